@@ -1316,9 +1316,9 @@ public class CliConfigParser
         // Prefer mapping from ID, fall back to text.
         if (OsdElement.ElementMap.TryGetValue(element.ItemId, out var meta))
         {
-            element.DisplayName = meta.displayName;
-            element.ChineseName = meta.chineseName;
-            element.Group = meta.group;
+            element.DisplayName = meta.DisplayName;
+            element.ChineseName = meta.ChineseName;
+            element.Group = meta.Group;
         }
         else if (parts.Length >= 4)
         {

@@ -63,27 +63,6 @@ namespace GardeTro.Comm
         Paused
     }
 
-    /// <summary>
-    /// OSD元素分组（按功能类型分类）
-    /// </summary>
-    public enum OsdElementGroup
-    {
-        /// <summary>
-        /// Explicit values keep each group's number fixed if members are reordered. Other = 9 is
-        /// the catch-all for anything unclassified.
-        /// </summary>
-        FlightCore = 0,       // 核心飞行数据（高度、速度、电压）
-        PowerInfo = 1,       // 电池/电源信息
-        GpsInfo = 2,       // GPS定位数据
-        AltitudeAttitude = 3, // 高度/姿态相关
-        FlightMode = 4,       // 飞行模式标识
-        TimeStats = 5,       // 时间/统计数据
-        SystemStatus = 6,     // 系统状态提示
-        PidRate = 7,       // PID/速率参数
-        DebugInfo = 8,        // 调试信息
-        Other = 9,       // 未知/未分类
-    }
-
     // 系统枚举（按模块/项目）
     public static class SystemNames
     {

@@ -27,7 +27,7 @@ namespace GardeTro.UI.Controls
                     o._hoveredFrame = v;
                     o.HoveredFrameChanged?.Invoke(o, v);
                 },
-                defaultValue: null,
+                unsetValue: null,
                 defaultBindingMode: Avalonia.Data.BindingMode.OneWay);
 
         public IBlackBoxFrame? HoveredFrame

@@ -215,7 +215,7 @@ public class RcStickIndicator : Control
     
     private void InitializeExpoCurves()
     {
-        _rollExpoCurve = new ExpoCurve(0, DefaultExpoPower);
+        _rollExpoCurve = new ExpoCurve(0, DefaultExpoPower, 1.0, 1.0);
     }
     
     private (double XValue, double YValue, string XLabel, string YLabel) GetLeftStickInput()
