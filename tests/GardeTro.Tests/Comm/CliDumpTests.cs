@@ -1,0 +1,41 @@
+using GardeTro.Comm;
+using GardeTro.Stubs.FlightController;
+using Xunit;
+
+namespace GardeTro.Tests.Comm;
+
+public class CliDumpTests
+{
+    // A Betaflight dump, with the MSP OSD layout appended the way the program appends it.
+    private static (FcSettings Fc, FlightCliConfig Cli) ParseDump()
+    {
+        var fc = new FcSettings();
+        string osdl = string.Concat(fc.OsdLayout().Select(e => $"# OSDL {e.Id:D3} {e.X:D3} {e.Y:D3} item\n"));
+        return (fc, new CliConfigParser().ParseContent(fc.Dump() + osdl));
+    }
+
+    [Fact]
+    public void Dump_IsParsedIntoMasterProfilesRatesAuxAndOsd()
+    {
+        var (fc, cli) = ParseDump();
+
+        Assert.Equal(("Betaflight", "4.5.4", "SPEEDYBEEF405V4", "GARDETRO"), (cli.FirmwareType, cli.FirmwareVersion, cli.BoardName, cli.CraftName));
+        Assert.Equal("DSHOT600", cli.RawSettings["motor_pwm_protocol"]);
+        Assert.Equal(["45", "47", "49", "51"], cli.ProfiledSettings.Select(p => p!["p_roll"]));
+        Assert.Equal("9", cli.RatedSettings[2]!["roll_rc_rate"]);
+        Assert.Equal((2, 13, 2, 1800, 2100), (cli.AuxChannels[2].Index, cli.AuxChannels[2].ModeId, cli.AuxChannels[2].Channel, cli.AuxChannels[2].RangeLow, cli.AuxChannels[2].RangeHigh));
+        Assert.Equal(fc.OsdLayout().Select(e => (e.Id, e.X, e.Y)), cli.OsdElements.Select(e => (e.ItemId, e.X, e.Y)));
+        // Bits 11-13 of osd_<name>_pos tell the OSD profiles an element shows in.
+        Assert.Equal([1, 7], cli.OsdElements.Take(2).Select(e => e.ProfileFlags));
+    }
+
+    [Fact]
+    public void SectionBuilders_WriteBackSetLines()
+    {
+        var (_, cli) = ParseDump();
+
+        Assert.Contains("set p_roll = 49", CliConfigParser.BuildPidConfig(cli, 2).ToCliCommands());
+        Assert.Contains("set roll_rc_rate = 8", CliConfigParser.BuildRateConfig(cli, 1).ToCliCommands());
+        Assert.Contains("aux 1 1 1 900 1300 0 0", CliConfigParser.BuildAuxChannelsConfig(cli).ToCliCommands());
+    }
+}
