@@ -83,9 +83,11 @@ public sealed class FlightControllerStandIn : IDisposable
         Directory.CreateDirectory(_drive);
         if (mount("btfl_msc", _drive, "tmpfs", 0, "size=4m") != 0)
             throw new IOException($"mount {_drive} failed, errno {Marshal.GetLastPInvokeError()}");
-        Directory.CreateDirectory(Path.Combine(_drive, "LOGS"));
+        // The folder is filled aside and renamed into place, so the drive shows its logs whole.
+        string logs = Directory.CreateDirectory(Path.Combine(_drive, ".LOGS")).FullName;
         for (int i = 0; i < _logs.Count; i++)
-            File.WriteAllBytes(Path.Combine(_drive, "LOGS", $"LOG{i + 1:D5}.BFL"), _logs[i]);
+            File.WriteAllBytes(Path.Combine(logs, $"LOG{i + 1:D5}.BFL"), _logs[i]);
+        Directory.Move(logs, Path.Combine(_drive, "LOGS"));
         while (File.ReadAllText("/proc/self/mountinfo").Contains($" {_drive} "))
         {
             if (_stop) { System.Diagnostics.Process.Start("umount", _drive).WaitForExit(); return; }

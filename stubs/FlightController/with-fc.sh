@@ -15,7 +15,7 @@ fi
 host_dev="$(mktemp -d)"
 mount --rbind /dev "$host_dev"
 mount -t tmpfs -o mode=755 gardetro-dev /dev
-for node in null zero full random urandom tty ptmx; do
+for node in null zero full random urandom tty; do
     touch "/dev/$node"
     mount --bind "$host_dev/$node" "/dev/$node"
 done
@@ -23,6 +23,7 @@ for dir in pts shm; do
     mkdir "/dev/$dir"
     mount --rbind "$host_dev/$dir" "/dev/$dir"
 done
+ln -s pts/ptmx /dev/ptmx
 ln -s /proc/self/fd /dev/fd
 ln -s /proc/self/fd/0 /dev/stdin
 ln -s /proc/self/fd/1 /dev/stdout
