@@ -709,4 +709,49 @@ namespace GardeTro.Comm.Client
         public string DisplayName { get; set; } = "";
         public double Score { get; set; }
     }
+
+    // 当前终端绑定的用户信息
+    public class UserInfoResult
+    {
+        public bool IsLoggedIn { get; set; }
+        public string? UserId { get; set; }
+    }
+
+    // 登录/注册结果
+    public class LoginResult
+    {
+        public string UserId { get; set; } = "";
+        public string UserName { get; set; } = "";
+        public string DisplayName { get; set; } = "";
+    }
+
+    // 用户统计：本终端 / 全部终端的数据量及其它终端
+    public class UserStatsResult
+    {
+        public int AircraftCount { get; set; }
+        public int ConfigCount { get; set; }
+        public int BlackboxCount { get; set; }
+        public int OtherDeviceCount { get; set; }
+        public List<string> OtherDeviceNames { get; set; } = new();
+        public List<string> OtherDeviceIds { get; set; } = new();
+        public int AllAircraftCount { get; set; }
+        public int AllConfigCount { get; set; }
+        public int AllBlackboxCount { get; set; }
+    }
+
+    // 飞机关联检查结果：本地飞机中已关联到当前用户的部分
+    public class AircraftLinkResult
+    {
+        public int Total { get; set; }
+        public int Linked { get; set; }
+        public List<string> LinkedAircraftIds { get; set; } = new();
+    }
+
+    // 请求体
+    public record LoginRequest(string UserName, string Password);
+    public record RegisterRequest(string UserName, string DisplayName, string Password);
+    public record UpdateProfileRequest(string DisplayName);
+    public record ChangePasswordRequest(string OldPassword, string NewPassword);
+    public record EnsureFlightControllerRequest(string BoardName, string? McuType);
+    public record RatingRequest(string TargetId, int Score);
 }
