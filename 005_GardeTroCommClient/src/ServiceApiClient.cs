@@ -1,5 +1,5 @@
 using System.Globalization;
-using System.Net.Http.Json;
+using System.Text;
 using System.Text.Json;
 
 namespace GardeTro.Comm.Client;
@@ -169,7 +169,7 @@ public class ServiceApiClient
         request.Headers.Add(ServiceApiRoutes.AppNameHeader, _appName);
         request.Headers.Add(ServiceApiRoutes.AppVersionHeader, _version);
         if (body != null)
-            request.Content = JsonContent.Create(body, body.GetType(), options: JsonOptions);
+            request.Content = new StringContent(JsonSerializer.Serialize(body, body.GetType(), JsonOptions), Encoding.UTF8, "application/json");
 
         using var response = await Http.SendAsync(request);
         response.EnsureSuccessStatusCode();
@@ -177,10 +177,10 @@ public class ServiceApiClient
     }
 
     /// <summary>
-    /// 路径加查询字符串；值为 null 的参数不发送
+    /// 路径加查询字符串；值为 null 的参数不发送，布尔值写作 true/false
     /// </summary>
     private static string Url(string path, params (string Name, object? Value)[] query)
         => path + "?" + string.Join("&", query.Where(q => q.Value != null)
-            .Select(q => q.Name + "=" + Uri.EscapeDataString(Convert.ToString(q.Value, CultureInfo.InvariantCulture)!)));
+            .Select(q => q.Name + "=" + Uri.EscapeDataString(q.Value is bool b ? (b ? "true" : "false") : Convert.ToString(q.Value, CultureInfo.InvariantCulture)!)));
     #endregion
 }
