@@ -6,4 +6,5 @@
 var builder = WebApplication.CreateBuilder(args);
 var app = builder.Build();
 
+app.MapApi();
 app.Run();
