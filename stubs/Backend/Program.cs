@@ -7,4 +7,5 @@ var builder = WebApplication.CreateBuilder(args);
 var app = builder.Build();
 
 app.MapApi();
+app.MapUpdates(app.Configuration["updates"]);
 app.Run();
