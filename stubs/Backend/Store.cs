@@ -88,7 +88,7 @@ public sealed class Store
             if (_bindings.TryGetValue(clientId, out var bound) && bound != user.UserId)
                 return Fail<LoginResult>("该终端已绑定到其他用户，不允许切换用户登录");
             _bindings[clientId] = user.UserId;
-            return Ok(new LoginResult { UserId = user.UserId, UserName = user.UserName, DisplayName = user.DisplayName }, "登录成功");
+            return Ok(Session(user), "登录成功");
         }
     }
 
@@ -106,35 +106,32 @@ public sealed class Store
             user.Hash = HashPassword(user.Salt, req.Password);
             _users.Add(user);
             _bindings[clientId] = user.UserId;
-            return Ok(new LoginResult { UserId = user.UserId, UserName = user.UserName, DisplayName = user.DisplayName }, "注册成功");
+            return Ok(Session(user), "注册成功");
         }
     }
 
     public ApiResult<object> UpdateProfile(string clientId, UpdateProfileRequest req)
-    {
-        if (string.IsNullOrWhiteSpace(req.DisplayName))
-            return Fail<object>("显示名称不能为空");
-        lock (_gate)
+        => string.IsNullOrWhiteSpace(req.DisplayName) ? Fail<object>("显示名称不能为空") : AsUser(clientId, user =>
         {
-            var user = UserOf(clientId);
-            if (user == null) return Fail<object>("当前终端未登录");
             user.DisplayName = req.DisplayName.Trim();
             return Ok<object>(new { user.UserId, user.DisplayName }, "资料已更新");
-        }
-    }
+        });
 
     public ApiResult<object> ChangePassword(string clientId, ChangePasswordRequest req)
-    {
-        if (string.IsNullOrEmpty(req.NewPassword))
-            return Fail<object>("新密码不能为空");
-        lock (_gate)
+        => string.IsNullOrEmpty(req.NewPassword) ? Fail<object>("新密码不能为空") : AsUser(clientId, user =>
         {
-            var user = UserOf(clientId);
-            if (user == null) return Fail<object>("当前终端未登录");
             if (!PasswordMatches(user, req.OldPassword)) return Fail<object>("原密码错误");
             user.Salt = RandomNumberGenerator.GetBytes(16);
             user.Hash = HashPassword(user.Salt, req.NewPassword);
             return Ok<object>(null, "密码已修改");
+        });
+
+    private ApiResult<object> AsUser(string clientId, Func<User, ApiResult<object>> change)
+    {
+        lock (_gate)
+        {
+            var user = UserOf(clientId);
+            return user == null ? Fail<object>("当前终端未登录") : change(user);
         }
     }
 
@@ -143,6 +140,9 @@ public sealed class Store
         lock (_gate)
             return _bindings.Remove(clientId) ? Ok<object>(null, "已解除当前终端的用户绑定") : Fail<object>("当前终端未绑定用户");
     }
+
+    private static LoginResult Session(User user)
+        => new() { UserId = user.UserId, UserName = user.UserName, DisplayName = user.DisplayName };
 
     private User? UserOf(string clientId)
         => _bindings.TryGetValue(clientId, out var id) ? _users.First(u => u.UserId == id) : null;
