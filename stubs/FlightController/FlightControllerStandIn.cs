@@ -66,7 +66,8 @@ public sealed class FlightControllerStandIn : IDisposable
                 _in.AddRange(_pty.Read(50));
                 reboot = Process();
             }
-            // Unplugged: the port leaves the system while the board restarts.
+            // The last reply goes out before the board restarts; then the port leaves the system.
+            Thread.Sleep(200);
             File.Delete(_link);
             Directory.Delete(_sysEntry, true);
             _pty.Dispose();
