@@ -134,28 +134,23 @@ public sealed class FcSettings
         Line();
         Line("# master");
         foreach (var (k, v) in Master) Line($"set {k} = {v}");
-        for (int p = 0; p < ProfileCount; p++)
+        foreach (var (word, sections) in new[] { ("profile", Profiles), ("rateprofile", RateProfiles) })
+        {
+            for (int p = 0; p < ProfileCount; p++)
+            {
+                Line();
+                Line($"{word} {p}");
+                Line();
+                Line($"# {word} {p}");
+                foreach (var (k, v) in sections[p]) Line($"set {k} = {v}");
+            }
+        }
+        foreach (var (word, selected) in new[] { ("profile", Profile), ("rateprofile", RateProfile) })
         {
             Line();
-            Line($"profile {p}");
-            Line();
-            Line($"# profile {p}");
-            foreach (var (k, v) in Profiles[p]) Line($"set {k} = {v}");
+            Line($"# restore original {word} selection");
+            Line($"{word} {selected}");
         }
-        for (int r = 0; r < ProfileCount; r++)
-        {
-            Line();
-            Line($"rateprofile {r}");
-            Line();
-            Line($"# rateprofile {r}");
-            foreach (var (k, v) in RateProfiles[r]) Line($"set {k} = {v}");
-        }
-        Line();
-        Line("# restore original profile selection");
-        Line($"profile {Profile}");
-        Line();
-        Line("# restore original rateprofile selection");
-        Line($"rateprofile {RateProfile}");
         Line();
         Line("# save configuration");
         Line("save");

@@ -9,7 +9,8 @@
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
 if [ -z "${GARDETRO_FC_NAMESPACE:-}" ]; then
-    exec env GARDETRO_FC_NAMESPACE=1 unshare --mount --propagation private "$here/with-fc.sh" "$@"
+    as_root=(); [ "$(id -u)" = 0 ] || as_root=(--map-root-user)
+    exec env GARDETRO_FC_NAMESPACE=1 unshare --mount --propagation private "${as_root[@]}" "$here/with-fc.sh" "$@"
 fi
 
 host_dev="$(mktemp -d)"
@@ -19,10 +20,10 @@ for node in null zero full random urandom tty; do
     touch "/dev/$node"
     mount --bind "$host_dev/$node" "/dev/$node"
 done
-for dir in pts shm; do
-    mkdir "/dev/$dir"
-    mount --rbind "$host_dev/$dir" "/dev/$dir"
-done
+mkdir /dev/shm /dev/pts
+mount --rbind "$host_dev/shm" /dev/shm
+# The namespace's own pseudo-terminals, which the stand-in opens through /dev/ptmx.
+mount -t devpts -o newinstance,ptmxmode=0666,mode=0620 gardetro-pts /dev/pts
 ln -s pts/ptmx /dev/ptmx
 ln -s /proc/self/fd /dev/fd
 ln -s /proc/self/fd/0 /dev/stdin
