@@ -50,6 +50,19 @@ public sealed class FlightControllerStandIn : IDisposable
 
     private void Run()
     {
+        try
+        {
+            Boot();
+        }
+        catch (Exception ex)
+        {
+            // A board that fails stays unplugged; the program then finds no port.
+            Console.Error.WriteLine($"Flight-controller stand-in stopped: {ex.Message}");
+        }
+    }
+
+    private void Boot()
+    {
         while (!_stop)
         {
             _live = _saved.Clone();

@@ -20,8 +20,13 @@ for node in null zero full random urandom tty; do
     touch "/dev/$node"
     mount --bind "$host_dev/$node" "/dev/$node"
 done
-mkdir /dev/shm /dev/pts
-mount --rbind "$host_dev/shm" /dev/shm
+for dir in shm dri; do
+    if [ -d "$host_dev/$dir" ]; then
+        mkdir "/dev/$dir"
+        mount --rbind "$host_dev/$dir" "/dev/$dir"
+    fi
+done
+mkdir /dev/pts
 # The namespace's own pseudo-terminals, which the stand-in opens through /dev/ptmx.
 mount -t devpts -o newinstance,ptmxmode=0666,mode=0620 gardetro-pts /dev/pts
 ln -s pts/ptmx /dev/ptmx
