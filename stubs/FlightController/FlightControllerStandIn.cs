@@ -1,6 +1,7 @@
 // Stand-in for a flight controller: answers as a Betaflight 4.5 board on a pseudo-terminal
 // (MSP v1 and the CLI), appears as /dev/ttyACM<n> inside the private namespace that with-fc.sh
 // makes, and reboots into a USB drive holding its blackbox logs. Not product code.
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -77,7 +78,7 @@ public sealed class FlightControllerStandIn : IDisposable
             while (!_stop && reboot == Reboot.None)
             {
                 _in.AddRange(_pty.Read(50));
-                reboot = Process();
+                reboot = Handle();
             }
             // The last reply goes out before the board restarts; then the port leaves the system.
             Thread.Sleep(200);
@@ -104,13 +105,13 @@ public sealed class FlightControllerStandIn : IDisposable
         Directory.Move(logs, Path.Combine(_drive, "LOGS"));
         while (File.ReadAllText("/proc/self/mountinfo").Contains($" {_drive} "))
         {
-            if (_stop) { System.Diagnostics.Process.Start("umount", _drive).WaitForExit(); return; }
+            if (_stop) { Process.Start("umount", _drive).WaitForExit(); return; }
             Thread.Sleep(100);
         }
     }
 
     /// <summary>Handles every complete MSP frame or CLI line in the input.</summary>
-    private Reboot Process()
+    private Reboot Handle()
     {
         while (_in.Count > 0)
         {

@@ -46,6 +46,6 @@ if [ "${1:-}" = "--fc" ]; then
     dotnet run --no-build --project "$here/FlightController.csproj" &
     fc_pid=$!
     trap 'kill "$fc_pid"; wait "$fc_pid" || true' EXIT
-    while [ ! -e /dev/ttyACM0 ]; do sleep 0.2; done
+    for _ in $(seq 150); do [ -e /dev/ttyACM0 ] && break; sleep 0.2; done
 fi
 "$@"
