@@ -34,6 +34,7 @@ public sealed class PluginDbContext : DbContext
         // only when none were given, such as with the parameterless constructor.
         if (!optionsBuilder.IsConfigured)
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(LocalPluginConfigs.PluginsRegistryData)!);
             optionsBuilder.UseSqlite($"Data Source={LocalPluginConfigs.PluginsRegistryData}");
         }
     }

@@ -483,7 +483,7 @@ public sealed class PluginManager : IPluginManager, IDisposable
         var localGuid = existingRecord?.LocalGuid ?? Guid.NewGuid().ToString("D");
         var runtimePath = existingRecord?.RuntimePath ?? LocalPluginConfigs.GetPluginRuntimePath(localGuid);
 
-        var context = new PluginContext(this, _logger, info.InstallPath, runtimePath, localGuid);
+        var context = new PluginHost(this, _logger, info.InstallPath, runtimePath, localGuid);
 
         try
         {
@@ -498,7 +498,7 @@ public sealed class PluginManager : IPluginManager, IDisposable
                 return;
             }
 
-            PluginStateMachine.ShouldBe(instance.State, PluginState.Initialized);
+            instance.State.ShouldBe(PluginState.Initialized);
 
             FileLogger.Log("PluginLoad", "[Init] 调用 StartAsync...");
             await instance.StartAsync(ct);

@@ -5,5 +5,6 @@
 // Start: dotnet run --project stubs/Backend -- --urls http://127.0.0.1:5080 [--plugins DIR] [--updates DIR]
 var builder = WebApplication.CreateBuilder(args);
 var app = builder.Build();
+app.MapMarket(app.Configuration["plugins"]);
 
 app.Run();
