@@ -10,5 +10,5 @@ public static class ServiceConfigs
     /// Reads the market address: the vendor's server, or the one GARDETRO_SERVER names.
     /// </summary>
     public static void Load() =>
-        MarketUrl = TODO_SERVER_RULE + "/api/plugin-market";
+        MarketUrl = GardeTro.Comm.Client.ServiceApiRoutes.ServerBaseAddress + "/api/plugin-market";
 }
