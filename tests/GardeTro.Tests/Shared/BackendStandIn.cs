@@ -6,7 +6,9 @@ namespace GardeTro.Tests;
 
 /// <summary>
 /// Runs the backend stand-in (stubs/Backend) inside the test process on a free 127.0.0.1 port;
-/// it stays up until the test process ends. Each call starts its own instance.
+/// it stays up until the test process ends. Each call starts its own instance and points
+/// GARDETRO_SERVER at it, so clients made after the call (ServiceApiClient takes the address when
+/// made) talk to it.
 /// </summary>
 public static class BackendStandIn
 {
@@ -25,8 +27,10 @@ public static class BackendStandIn
         using var http = new HttpClient();
         for (var tries = 1; ; tries++)
         {
-            try { await http.GetAsync(url); return url; }
+            try { await http.GetAsync(url); break; }
             catch (HttpRequestException) when (tries < 100) { await Task.Delay(100); }
         }
+        Environment.SetEnvironmentVariable("GARDETRO_SERVER", url);
+        return url;
     }
 }
