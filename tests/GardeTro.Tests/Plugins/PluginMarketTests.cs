@@ -6,6 +6,8 @@ using Xunit;
 
 namespace GardeTro.Tests.Plugins;
 
+// In the sequential collection: the stand-in points the process-wide GARDETRO_SERVER at itself.
+[Collection(TestUserData.Collection)]
 public class PluginMarketTests
 {
     /// <summary>Writes a plug-in package: a zip holding only the given manifest.json.</summary>
@@ -20,10 +22,11 @@ public class PluginMarketTests
 
     private static async Task<PluginMarketService> StartMarketAsync(string packagesDir)
     {
-        var server = await BackendStandIn.StartAsync("--plugins", packagesDir);
+        // As the program does it (004 MainWindow.InitializePluginsAsync), with GARDETRO_SERVER set by the stand-in.
+        await BackendStandIn.StartAsync("--plugins", packagesDir);
+        ServiceConfigs.Load();
         var manager = new PluginManager(NullLogger<PluginManager>.Instance, Directory.CreateTempSubdirectory().FullName);
-        return new PluginMarketService(NullLogger<PluginMarketService>.Instance, null, "GardeTro.SimpleDiag",
-            server + "/api/plugin-market", manager);
+        return new PluginMarketService(NullLogger<PluginMarketService>.Instance, null, "GardeTro.SimpleDiag", null, manager);
     }
 
     [Fact]
