@@ -51,6 +51,9 @@ namespace GardeTro.Comm
         /// </summary>
         public bool IsLoaded => _frames.Count > 0;
 
+        /// <summary>当前帧来自文本解析器（而非上一个文件留在解析器中的帧）</summary>
+        private bool FramesFromTextParser => _parser.FrameCount > 0 && _frames.Count > 0 && _parser.Frames[0] == _frames[0];
+
         /// <summary>
         /// 帧总数
         /// </summary>
@@ -229,9 +232,9 @@ namespace GardeTro.Comm
                     string content = await File.ReadAllTextAsync(filePath);
                     success = _parser.ParseCsvContent(content);
                 }
-                else if (ext == ".bbl")
+                else if (ext == ".bbl" || ext == ".bfl")
                 {
-                    // BBL 格式（Betaflight二进制）
+                    // BBL/BFL 格式（Betaflight二进制）
                     success = await Task.Run(() => _binaryParser.ParseBinaryFile(filePath));
                     if (success)
                     {
@@ -284,15 +287,15 @@ namespace GardeTro.Comm
 
                 if (success)
                 {
-                    // 文本解析器的帧尚未复制到 _frames 时补充
-                    if (_frames.Count == 0 && _binaryParser.FrameCount <= 0)
+                    // 文本解析器的帧尚未复制到 _frames 时补充（二进制解析成功时已复制）
+                    if (_frames.Count == 0)
                     {
                         _frames.AddRange(_parser.Frames);
                         _eventMarkers.AddRange(_parser.EventMarkers);
                     }
                     
                     // 使用已解析的数据计算统计信息，避免重复解析导致数据丢失
-                    if (_parser.FrameCount > 0)
+                    if (FramesFromTextParser)
                     {
                         _statistics = _parser.CalculateStatistics();
                     }
@@ -1199,7 +1202,7 @@ namespace GardeTro.Comm
             }
 
             // 如果有可用的解析器数据，使用解析器统计
-            if (_parser.FrameCount > 0)
+            if (FramesFromTextParser)
             {
                 _statistics = _parser.CalculateStatistics();
             }
@@ -1243,8 +1246,8 @@ namespace GardeTro.Comm
                     // Home is the first frame where both GPS_coord values are present and
                     // non-zero; coordinates are stored in units of 1e-7 degrees. Until home is
                     // set, every frame gets NaN distance and azimuth.
-                    if (frame.RawValues.TryGetValue("GPS_coord[0]", out long gpsLon) &&
-                        frame.RawValues.TryGetValue("GPS_coord[1]", out long gpsLat) &&
+                    if (frame.RawValues.TryGetValue("GPS_coord[0]", out long gpsLat) &&
+                        frame.RawValues.TryGetValue("GPS_coord[1]", out long gpsLon) &&
                         gpsLon != 0 && gpsLat != 0)
                     {
                         homeLon = gpsLon / 1e7;
@@ -1260,8 +1263,8 @@ namespace GardeTro.Comm
                 }
 
                 // 计算cartesianCoords（相对于家用位置的坐标）
-                if (homeSet && frame.RawValues.TryGetValue("GPS_coord[0]", out long gpsLonVal) &&
-                    frame.RawValues.TryGetValue("GPS_coord[1]", out long gpsLatVal))
+                if (homeSet && frame.RawValues.TryGetValue("GPS_coord[0]", out long gpsLatVal) &&
+                    frame.RawValues.TryGetValue("GPS_coord[1]", out long gpsLonVal))
                 {
                     // 简化的坐标转换（假设短距离，使用ENU近似）
                     // 纬度约1度=111km, 经度根据纬度变化

@@ -1040,7 +1040,7 @@ namespace GardeTro.Comm
                 switch (predictor)
                 {
                     case FLIGHT_LOG_FIELD_PREDICTOR_PREVIOUS:
-                        if (result != null && i > 0) value += result[i - 1];
+                        value += result[i];   // 上一个 G 帧的同一字段（本字段尚未覆盖）
                         break;
                     case FLIGHT_LOG_FIELD_PREDICTOR_LAST_MAIN_FRAME_TIME:
                         value += _lastMainFrameTime;
@@ -1895,10 +1895,10 @@ namespace GardeTro.Comm
             if (_gFieldIndexMap.TryGetValue("GPS_numSat", out int satIdx) && satIdx < _gCurrentFrame.Length)
                 frame.GPSNumSats = (int)_gCurrentFrame[satIdx];
             // Coordinates are divided by 10,000,000: 123456789 becomes 12.3456789.
-            if (_gFieldIndexMap.TryGetValue("GPS_coord[0]", out int lonIdx) && lonIdx < _gCurrentFrame.Length)
-                frame.GPSLon = _gCurrentFrame[lonIdx] / 10000000.0;
-            if (_gFieldIndexMap.TryGetValue("GPS_coord[1]", out int latIdx) && latIdx < _gCurrentFrame.Length)
+            if (_gFieldIndexMap.TryGetValue("GPS_coord[0]", out int latIdx) && latIdx < _gCurrentFrame.Length)
                 frame.GPSLat = _gCurrentFrame[latIdx] / 10000000.0;
+            if (_gFieldIndexMap.TryGetValue("GPS_coord[1]", out int lonIdx) && lonIdx < _gCurrentFrame.Length)
+                frame.GPSLon = _gCurrentFrame[lonIdx] / 10000000.0;
             // Ground course is divided by 10 with integer truncation.
             if (_gFieldIndexMap.TryGetValue("GPS_ground_course", out int hdgIdx) && hdgIdx < _gCurrentFrame.Length)
                 frame.GPSHeading = (int)(_gCurrentFrame[hdgIdx] / 10L);

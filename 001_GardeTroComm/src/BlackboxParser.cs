@@ -1103,10 +1103,10 @@ namespace GardeTro.Comm
 
                 // 解析GPS坐标
                 if (_fieldIndexMap.TryGetValue("GPS_coord[0]", out int gcLatIdx) && gcLatIdx < values.Length && long.TryParse(values[gcLatIdx].Trim(), out long gcLat))
-                    frame.GPSLon = gcLat / 1e7;
+                    frame.GPSLat = gcLat / 1e7;
                 // Coordinates are divided by 1e7: 473977420 becomes 47.397742.
                 if (_fieldIndexMap.TryGetValue("GPS_coord[1]", out int gcLonIdx) && gcLonIdx < values.Length && long.TryParse(values[gcLonIdx].Trim(), out long gcLon))
-                    frame.GPSLat = gcLon / 1e7;
+                    frame.GPSLon = gcLon / 1e7;
 
                 _debugFrameCounter++;
                 return frame;

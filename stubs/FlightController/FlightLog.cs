@@ -12,7 +12,8 @@ public readonly record struct FlightSample(
     int[] Motor,       // 1000..2000
     int[] Attitude,    // roll, pitch in tenths of a degree, yaw in degrees
     int VbatCentiVolts,
-    int AmperageCentiAmps)
+    int AmperageCentiAmps,
+    int[] GpsCoord)    // latitude, longitude in 1e-7 degrees
 {
     /// <summary>The flight t seconds after take-off: a hover that weaves and climbs, with the battery sagging.</summary>
     public static FlightSample At(double t)
@@ -27,7 +28,8 @@ public readonly record struct FlightSample(
             motor,
             [(int)(250 * Math.Sin(t * 1.7 - 0.5)), (int)(150 * Math.Sin(t * 1.1 + 0.5)), (int)(t * 20) % 360],
             Math.Max(1400, 1680 - (int)(t * 2) - (thr - 1000) / 10),
-            (thr - 1000) * 5);
+            (thr - 1000) * 5,
+            [473977420 + (int)(t * 900), 85455940 + (int)(t * 2500)]);
     }
 }
 
@@ -68,8 +70,15 @@ public static class BlackboxLogWriter
         // previous frame; each P frame carries only the differences, signed variable-byte.
         Header("Field P predictor:" + string.Join(",", Fields.Select((_, i) => i == 0 ? 6 : i == 1 ? 2 : 1)));
         Header("Field P encoding:" + string.Join(",", Fields.Select((_, i) => i == 0 ? 9 : 0)));
+        // A GPS fix ten times a second: time of the last main frame, satellites, and the coordinates
+        // as differences from the previous G frame (Betaflight's own logs use home-relative ones).
+        Header("Field G name:time,GPS_numSat,GPS_coord[0],GPS_coord[1]");
+        Header("Field G signed:0,0,1,1");
+        Header("Field G predictor:10,0,1,1");
+        Header("Field G encoding:1,1,0,0");
 
         long[]? prev = null, prev2 = null;
+        int[] gps = [0, 0];
         int frames = (int)(seconds * rateHz);
         for (int n = 0; n < frames; n++)
         {
@@ -95,6 +104,15 @@ public static class BlackboxLogWriter
                     WriteVb(log, ZigZag(v[i] - prev[i]));
                 prev2 = prev;
                 prev = v;
+            }
+            if (n % (rateHz / 10) == 0)
+            {
+                log.WriteByte((byte)'G');
+                WriteVb(log, 0);
+                WriteVb(log, 12);
+                for (int i = 0; i < 2; i++)
+                    WriteVb(log, ZigZag(s.GpsCoord[i] - gps[i]));
+                gps = s.GpsCoord;
             }
         }
         log.WriteByte((byte)'E');

@@ -11,7 +11,7 @@ public class BlackBoxTests
     [Fact]
     public async Task BinaryLog_IsAnalysed_AndExportedAsCsv()
     {
-        string bbl = TempFile(".bbl"), csv = TempFile(".csv");
+        string bbl = TempFile(".BFL"), csv = TempFile(".csv");   // the flight controller names its logs LOG00001.BFL
         File.WriteAllBytes(bbl, BlackboxLogWriter.Write(seconds: 2, rateHz: 250));
         var analyzer = new BlackBoxAnalyzer();
 
@@ -21,6 +21,10 @@ public class BlackBoxTests
         var last = FlightSample.At(499 / 250.0);
         Assert.Equal((last.RcCommand[3], last.Motor[2], last.VbatCentiVolts / 100f), (analyzer.Frames[^1].Throttle, analyzer.Frames[^1].Motor3, analyzer.Frames[^1].Voltage));
         Assert.InRange(analyzer.Statistics.MaxG, 1.0, 1.3);
+        // GPS_coord[0] is latitude; the last fix is at 1.9 s, home the first at 0 s (north 1710e-7°, east 4750e-7°)
+        int[] fix = FlightSample.At(1.9).GpsCoord;
+        Assert.Equal((fix[0] / 1e7, fix[1] / 1e7), (analyzer.Frames[^1].GPSLat, analyzer.Frames[^1].GPSLon));
+        Assert.Equal((19.0, 35.8), (Math.Round(analyzer.Frames[^1].GpsCartesianY, 1), Math.Round(analyzer.Frames[^1].GpsCartesianX, 1)));
 
         Assert.True(await analyzer.ExportToCsvAsync(csv));
         string[] rows = File.ReadAllLines(csv);
@@ -31,18 +35,41 @@ public class BlackBoxTests
         File.Delete(csv);
     }
 
+    private const string CsvLog = "loopIteration,time (us),rcCommand[3],vbatLatest,motor[0],gyroADC[0],GPS_coord[0],GPS_coord[1]\n";
+    private const string Rows = "0,1000000,1200,1650,1210,-30,473977420,85455940\n1,1002000,1500,1640,1520,45,473977420,85455940\n2,1004000,1400,1630,1390,12,473977430,85455960\n";
+
     [Theory]
-    [InlineData(".txt", "H Product:Blackbox flight data recorder\nH Field I name:loopIteration,time,rcCommand[3],vbatLatest,motor[0],gyroADC[0]\n")]
-    [InlineData(".csv", "loopIteration,time (us),rcCommand[3],vbatLatest,motor[0],gyroADC[0]\n")]
-    public async Task DecodedLog_IsAnalysed(string ext, string header)
+    [InlineData(".txt", "H Product:Blackbox flight data recorder\nH Field I name:loopIteration,time,rcCommand[3],vbatLatest,motor[0],gyroADC[0],GPS_coord[0],GPS_coord[1]\n", 47.397743)]
+    [InlineData(".csv", CsvLog, 0.0)]   // the CSV reader takes no GPS columns
+    public async Task DecodedLog_IsAnalysed(string ext, string header, double lastLatitude)
     {
         string path = TempFile(ext);
-        File.WriteAllText(path, header + "0,1000000,1200,1650,1210,-30\n1,1002000,1500,1640,1520,45\n2,1004000,1400,1630,1390,12\n");
+        File.WriteAllText(path, header + Rows);
         var analyzer = new BlackBoxAnalyzer();
 
         Assert.True(await analyzer.LoadFileAsync(path));
         var stats = analyzer.Statistics;
         Assert.Equal((3, 1.004, 1500, 1520), (stats.TotalFrames, stats.Duration, stats.MaxThrottle, stats.MaxMotorOutput));
+        Assert.Equal(lastLatitude, analyzer.Frames[^1].GPSLat);
         File.Delete(path);
+    }
+
+    [Fact]
+    public async Task NextLog_ReplacesThePrevious()
+    {
+        string csv = TempFile(".csv"), bbl = TempFile(".bbl");
+        File.WriteAllText(csv, CsvLog + Rows);
+        File.WriteAllBytes(bbl, BlackboxLogWriter.Write(seconds: 1, rateHz: 250));
+        var analyzer = new BlackBoxAnalyzer();
+
+        Assert.True(await analyzer.LoadFileAsync(csv));
+        Assert.True(await analyzer.LoadFileAsync(bbl));
+        Assert.Equal((250, 250), (analyzer.FrameCount, analyzer.Statistics.TotalFrames));
+        analyzer.RecalculateStatistics();
+        Assert.Equal(250, analyzer.Statistics.TotalFrames);
+        Assert.True(await analyzer.LoadFileAsync(csv));
+        Assert.Equal((3, 3), (analyzer.FrameCount, analyzer.Statistics.TotalFrames));
+        File.Delete(csv);
+        File.Delete(bbl);
     }
 }
