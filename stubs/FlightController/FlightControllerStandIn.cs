@@ -18,7 +18,7 @@ public sealed class FlightControllerStandIn : IDisposable
     private enum Reboot { None, Firmware, MassStorage }
 
     private readonly string _link, _sysEntry, _drive;
-    private readonly List<byte[]> _logs = [BlackboxLogWriter.Write(12)];
+    private readonly List<byte[]> _logs = [BlackboxLogWriter.Write(40)];   // the program imports no log shorter than 30 s
     private readonly Thread _thread;
     private FcSettings _saved = new(), _live = new();
     private Pty? _pty;

@@ -139,7 +139,7 @@ public class FlightControllerTests
         Assert.Equal(("LOG00001.BFL", fc.Fc.DrivePath + "/LOGS/LOG00001.BFL"), (log.FileName, log.SourcePath));
         var parser = new BlackBoxBinaryParser();
         Assert.True(parser.ParseBinaryFile(log.SourcePath));
-        Assert.Equal(3000, parser.FrameCount);
+        Assert.Equal(10000, parser.FrameCount);
 
         Assert.True(dataflash.EjectUsbDrive(Path.GetPathRoot(log.SourcePath)!));
         WaitForPort(fc.Msp);
