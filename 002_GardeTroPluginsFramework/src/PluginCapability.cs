@@ -33,4 +33,7 @@ public enum PluginCapability
 
     /// <summary>消息总线（监听或发布事件）。</summary>
     MessageBus = 1 << 8,
+
+    /// <summary>插件页面（在主窗口内容区显示）。</summary>
+    Page = 1 << 9,
 }

@@ -39,5 +39,7 @@ public enum NavArea
     /// <summary>状态栏</summary>
     StatusBar,
     /// <summary>隐藏</summary>
-    Hidden
+    Hidden,
+    /// <summary>插件页面（扩展功能下的页面入口）</summary>
+    Page
 }

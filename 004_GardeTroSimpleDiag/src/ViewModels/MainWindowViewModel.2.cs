@@ -94,21 +94,6 @@ namespace GardeTro.SimpleDiag.ViewModels
         /// </summary>
         public bool IsSelectedAircraftNotVisible => !IsSelectedAircraftVisible;
 
-        [ObservableProperty]
-        private string _currentPage = "connection";
-        [ObservableProperty]
-        private bool _isSidebarCollapsed;
-        [ObservableProperty]
-        private bool _isPluginsExpanded;
-
-        [ObservableProperty]
-        private ObservableCollection<PluginManageItem> _pluginManageList = new();
-        [ObservableProperty]
-        private bool _hasInstalledPlugins;
-        [ObservableProperty]
-        private bool _isPluginManaging;
-        [ObservableProperty]
-        private string _pluginManageStatus = "";
 
         /// <summary>电机输出统一数组（+值 = CW 正转，-值 = CCW 反转）</summary>
         public int[] MotorOutputArray => _motorOutputArray;
@@ -140,28 +125,6 @@ namespace GardeTro.SimpleDiag.ViewModels
             }
         }
 
-        [ObservableProperty]
-        private bool _isConnected;
-        [ObservableProperty]
-        private string _connectionStatus = "未连接";
-        [ObservableProperty]
-        private string _connectButtonText = "连接";
-        [ObservableProperty]
-        private SolidColorBrush _statusColor = new(Colors.Gray);
-        [ObservableProperty]
-        private ObservableCollection<string> _availablePorts = new();
-        [ObservableProperty]
-        private string? _selectedPort;
-        [ObservableProperty]
-        private string _firmwareVariant = "";
-        [ObservableProperty]
-        private string _firmwareVersion = "";
-        [ObservableProperty]
-        private string _boardName = "";
-        [ObservableProperty]
-        private string _fullBoardName = "";
-        [ObservableProperty]
-        private string _mcuType = "";
 
         public bool IsPageConnection => CurrentPage == "connection";
         public bool IsPageMyHangar => CurrentPage == "myhangar";

@@ -67,16 +67,16 @@ public partial class MainWindow : Window
             {
                 _viewModel.SetMarketResults(
                     Array.Empty<string>(),
-                    pluginName: _ => null,
-                    pluginVersion: _ => null,
-                    pluginAuthor: _ => null,
-                    pluginDescription: _ => null,
-                    pluginDownloadCount: _ => 0,
-                    pluginCategories: _ => new List<string>(),
-                    pluginOfficial: _ => false,
-                    categoryDict: categoryDict,
-                    marketUrl: marketUrl,
-                    pluginVersionDict: pluginVersionDict);
+                    getName: _ => null,
+                    getVersion: _ => null,
+                    getAuthor: _ => null,
+                    getDescription: _ => null,
+                    getDownloadCount: _ => 0,
+                    getCategories: _ => new List<string>(),
+                    getIsOfficial: _ => false,
+                    categoryDisplayNames: categoryDict,
+                    serverUrl: marketUrl,
+                    installedVersions: pluginVersionDict);
             }
             else
             {
@@ -85,16 +85,16 @@ public partial class MainWindow : Window
                 var pluginIds = plugins.Select(p => p.PluginId).ToList();
                 _viewModel.SetMarketResults(
                     pluginIds,
-                    pluginName: id => plugins.FirstOrDefault(p => p.PluginId == id)?.Name,
-                    pluginVersion: id => plugins.FirstOrDefault(p => p.PluginId == id)?.Version,
-                    pluginAuthor: id => plugins.FirstOrDefault(p => p.PluginId == id)?.Author,
-                    pluginDescription: id => plugins.FirstOrDefault(p => p.PluginId == id)?.Description,
-                    pluginDownloadCount: id => plugins.FirstOrDefault(p => p.PluginId == id)?.DownloadCount ?? 0,
-                    pluginCategories: id => plugins.FirstOrDefault(p => p.PluginId == id)?.Categories ?? new List<string>(),
-                    pluginOfficial: id => plugins.FirstOrDefault(p => p.PluginId == id)?.IsOfficial ?? false,
-                    categoryDict: categoryDict,
-                    marketUrl: marketUrl,
-                    pluginVersionDict: pluginVersionDict);
+                    getName: id => plugins.FirstOrDefault(p => p.PluginId == id)?.Name,
+                    getVersion: id => plugins.FirstOrDefault(p => p.PluginId == id)?.Version,
+                    getAuthor: id => plugins.FirstOrDefault(p => p.PluginId == id)?.Author,
+                    getDescription: id => plugins.FirstOrDefault(p => p.PluginId == id)?.Description,
+                    getDownloadCount: id => plugins.FirstOrDefault(p => p.PluginId == id)?.DownloadCount ?? 0,
+                    getCategories: id => plugins.FirstOrDefault(p => p.PluginId == id)?.Categories ?? new List<string>(),
+                    getIsOfficial: id => plugins.FirstOrDefault(p => p.PluginId == id)?.IsOfficial ?? false,
+                    categoryDisplayNames: categoryDict,
+                    serverUrl: marketUrl,
+                    installedVersions: pluginVersionDict);
             }
 
             // The flag lives on the window, so the update toast shows at most once per window, and
@@ -127,7 +127,7 @@ public partial class MainWindow : Window
         var items = new List<TopMenuItem>();
         if (_navRegistrar == null) return items;
 
-        var navItems = _navRegistrar.GetByArea(NavArea.Window);
+        var navItems = _navRegistrar.GetByArea(NavArea.TopMenu);
 
         // Only roots and their direct children are shown; deeper entries never appear in the menu.
         var rootItems = navItems.Where(i => string.IsNullOrEmpty(i.ParentId)).OrderBy(i => i.Order);
@@ -460,7 +460,7 @@ public partial class MainWindow : Window
         PluginStatusBarItems.Children.Clear();
         if (_navRegistrar == null) return;
 
-        var statusItems = _navRegistrar.GetByArea(NavArea.Status);
+        var statusItems = _navRegistrar.GetByArea(NavArea.StatusBar);
         // 将所有状态项的标签拼接后显示
         if (statusItems.Count > 0)
         {
@@ -556,7 +556,7 @@ public partial class MainWindow : Window
 
     internal async Task ShowLoginDialogAsync()
     {
-        var dialog = new global::GardeTro.SimpleDiag.Views.LoginDialog();
+        var dialog = new global::GardeTro.SimpleDiag.Views.LoginWindow(_apiClient);
         var result = await dialog.ShowDialog<bool>(this);
         if (result)
         {
@@ -577,20 +577,8 @@ public partial class MainWindow : Window
             await ShowLoginDialogAsync();
             return;
         }
-        // The name falls back to LoginName, then to an empty string.
-        var dialog = new global::GardeTro.SimpleDiag.Views.UserCenterDialog(
-            user.DisplayName ?? user.LoginName ?? "",
-            user.Description,
-            user.AvatarPath,
-            user.ChatConfigured);
-        var result = await dialog.ShowDialog<bool>(this);
-        if (result)
-        {
-            var refreshed = LocalUserContext.CurrentUser;
-            if (refreshed != null)
-                UpdateLoginDisplay(refreshed.DisplayName);
-        }
-        dialog.Close();
+        // The account window refreshes the login display itself once it closes.
+        OnOpenAccountManage(sender, e);
     }
 
     private void LogoutMenuItem_Click(object? sender, RoutedEventArgs e)

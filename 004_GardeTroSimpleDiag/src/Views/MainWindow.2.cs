@@ -632,7 +632,7 @@ public partial class MainWindow : Window
             .AddItem("导入配置", "📥", ImportLocalConfigMenu_Click)
             .AddSeparator()
             .AddItem("编辑", "✏️", EditAircraftMenu_Click)
-            .AddItem("删除", "🗑️", DeleteAircraftMenu_Click, showIcon: true, isDanger: true)
+            .AddItem("删除", "🗑️", DeleteAircraftMenu_Click, isDanger: true)
             .Build();
         Resources["AircraftContextMenu"] = menu;
     }
@@ -646,7 +646,7 @@ public partial class MainWindow : Window
             .AddItem("查看数据", "📊", ViewBlackboxDataMenu_Click)
             .AddSeparator()
             .AddItem("编辑", "✏️", EditBlackboxMenu_Click)
-            .AddItem("删除", "🗑️", DeleteBlackboxMenu_Click, showIcon: true, isDanger: true)
+            .AddItem("删除", "🗑️", DeleteBlackboxMenu_Click, isDanger: true)
             .Build();
 
         Resources["BlackboxContextMenu"] = menu;
@@ -735,7 +735,7 @@ public partial class MainWindow : Window
         if (blackbox == null) { ShowToast("无法获取黑盒子数据", "warning"); return; }
         var deleteConfirm = await GardeTro.UI.Dialogs.StandardConfirmDialog.ShowDeleteAsync(this,
             "确定要删除此黑盒子记录吗？\n\nID: " + LocalUserContext.ToShortId(blackbox.BlackBoxId) +
-            "\n格式: " + blackbox.FileFormat + "\n时长: " + blackbox.DurationMs.ToString("F0") + "ms" +
+            "\n格式: " + blackbox.FileFormat + "\n时长: " + blackbox.DurationMs?.ToString("F0") + "ms" +
             "\n\n此操作不可恢复！",
             "删除黑盒子记录");
         if (!deleteConfirm) return;

@@ -236,12 +236,17 @@ public partial class MainWindow : Window
 
                     if (profileCombo is not null)
                     {
+                        var profileEditor = new ProfileEditorContext
+                        {
+                            owner = this, cliConfig = cliConfig, cliBox = cliBox,
+                            profileCombo = profileCombo, isRate = isRate, fieldsGrid = fieldsGrid
+                        };
                         // 把当前视觉数据切到活跃 profile
-                        OnCurrentProfile(displayProfile);
+                        profileEditor.RefreshForProfile(displayProfile);
 
                         // Subscribed before SelectedIndex is assigned below, so that assignment
                         // may already raise the handler.
-                        profileCombo.SelectionChanged += OnProfileChanged;
+                        profileCombo.SelectionChanged += profileEditor.OnProfileSelectionChanged;
 
                         // 插入到顶部
                         var profileRow = new StackPanel

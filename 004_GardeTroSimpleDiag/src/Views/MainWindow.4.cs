@@ -396,7 +396,7 @@ namespace GardeTro.SimpleDiag.Views
             {
                 // The finally block always ends the process, whether the sync completes or throws.
                 FileLogger.Log("DataSync: 用户关闭窗口，开始后台同步...");
-                var http = new Comm.Client.ServiceApiClient("GardeTro.SimpleDiag", Comm.GetVersionText());
+                var http = new global::GardeTro.Comm.Client.ServiceApiClient("GardeTro.SimpleDiag", Comm.GetVersionText());
                 var dataSync = new DataSyncService(http);
                 await dataSync.SyncAllAsync();
                 FileLogger.Log("DataSync: 后台同步完成");
@@ -642,7 +642,7 @@ namespace GardeTro.SimpleDiag.Views
                 if (files.Count == 0) return;
 
                 // 构造伪 Dataflash 文件列表 (SourcePath 指向本地)
-                var fileList = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(files, f => new Comm.Client.Dataflash.DataflashFileInfo
+                var fileList = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(files, f => new global::GardeTro.Comm.Client.Dataflash.DataflashFileInfo
                 {
                     FileName = System.IO.Path.GetFileName(f.Name),
                     SizeBytes = new System.IO.FileInfo(f.Path.LocalPath).Length,

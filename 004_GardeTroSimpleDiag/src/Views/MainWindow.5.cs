@@ -17,8 +17,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
-using NavItem = GardeTro.UI.Controls.NavSidebarItem;
-using MainNavSidebarItem = GardeTro.UI.Controls.NavSidebarItem;
 using System.Threading;
 
 namespace GardeTro.SimpleDiag.Views;
@@ -104,7 +102,7 @@ public partial class MainWindow : Window
             System.Collections.Generic.List<DataflashFileInfo> files = await dataflashMgr.DownloadBlackboxFilesAsync(CancellationToken.None);
             // The controller may drop the serial link when it reboots as a USB drive, so the
             // connection state is refreshed before IsConnected is read below.
-            UpdateConnectionStatus(flushUi: false);
+            UpdateConnectionStatus(connected: _msp.IsConnected);
             if (files.Count == 0)
             {
                 _viewModel.IsBlackboxDownloading = false;
@@ -201,7 +199,7 @@ public partial class MainWindow : Window
                 Log(msg);
             };
             System.Collections.Generic.List<DataflashFileInfo> files = await dataflashMgr.DownloadBlackboxFilesAsync(CancellationToken.None);
-            UpdateConnectionStatus(flushUi: false);
+            UpdateConnectionStatus(connected: _msp.IsConnected);
             if (files.Count == 0)
             {
                 _viewModel.IsBlackboxDownloading = false;

@@ -41,6 +41,7 @@ namespace GardeTro.SimpleDiag.Views
             Failsafe = 7,
         }
 
+#if LEGACY_LOGIN // uncalled inline login overload; its AccountManager calls and login result shape exist nowhere else
         #region 账号登录
 
         private async Task ShowLoginDialogAsync(MainWindow mainWindow)
@@ -291,8 +292,9 @@ namespace GardeTro.SimpleDiag.Views
         }
 
         #endregion
+#endif
 
-        private async Task ConnectFlightControllerAsync()
+        internal async Task ConnectFlightControllerAsync()
         {
             if (_msp == null)
                 return;
@@ -314,7 +316,7 @@ namespace GardeTro.SimpleDiag.Views
             if (string.IsNullOrEmpty(portName))
             {
                 ShowToast("请先在连接页面选择串口", "warning");
-                OnNavigationRequested("connect");
+                OnNavigationRequested("connection");
                 return;
             }
 

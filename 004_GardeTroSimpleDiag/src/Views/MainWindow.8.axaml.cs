@@ -272,6 +272,7 @@ public partial class MainWindow : Window
         public TextBox passwordConfirmBox;
         public ServiceApiClient api;
         public CheckBox rememberMeCheck;
+        public Button modeToggleBtn;
 
         internal void ToggleMode(object sender, RoutedEventArgs e)
         {

@@ -44,6 +44,7 @@ public partial class MainWindow : Window
         }
     }
 
+#if LEGACY_LOGIN // LoginWindow code-behind (TryLogin) standing in MainWindow; LoginViewModel.SubmitAsync is the built copy
     // ==================== 登录/注册（通过服务器 API） ====================
 
     private async Task<bool> TryLogin()
@@ -193,6 +194,7 @@ public partial class MainWindow : Window
         ErrorBlock.IsVisible = true;
         return false;
     }
+#endif
 
     // ==================== 控制标签页导入 ====================
 

@@ -113,7 +113,7 @@ namespace GardeTro.SimpleDiag.Views
 
                 // WriteCliConfigAsync 内部已自动加载 defaults 干净起点（与备份流程一致）
                 var (success, failedCount) = await _msp.WriteCliConfigAsync(
-                    allCommands, loadDefaults: true, progress: progress);
+                    allCommands, save: true, progress: progress);
 
                 if (showProgress)
                 {
@@ -313,7 +313,7 @@ namespace GardeTro.SimpleDiag.Views
 
         private async void ConnectionStatusButton_Click(object? sender, RoutedEventArgs e)
         {
-            await ToggleConnectionAsync();
+            await ConnectFlightControllerAsync();
         }
 
         private async Task AutoDetectReceiverInfoAsync()
@@ -549,9 +549,9 @@ namespace GardeTro.SimpleDiag.Views
                             if (e.Payload.Length > 8)
                             {
                                 var pos = 8;
-                                targetName = SafeReadString(e.Payload, ref pos);
-                                boardName = SafeReadString(e.Payload, ref pos);
-                                mcuBus = SafeReadString(e.Payload, ref pos);
+                                targetName = ReadString(e.Payload, ref pos);
+                                boardName = ReadString(e.Payload, ref pos);
+                                mcuBus = ReadString(e.Payload, ref pos);
                             }
                         }
                         else
@@ -560,14 +560,14 @@ namespace GardeTro.SimpleDiag.Views
                             if (e.Payload.Length > 6)
                             {
                                 var pos = 6;
-                                targetName = SafeReadLegacyString(e.Payload, ref pos);
+                                targetName = ReadCString(e.Payload, ref pos);
                                 // boardName: 4 字节固定
                                 if (pos + 4 <= e.Payload.Length)
                                 {
                                     boardName = Encoding.ASCII.GetString(e.Payload, pos, 4).Trim();
                                     pos += 4;
                                 }
-                                mcuBus = SafeReadLegacyString(e.Payload, ref pos);
+                                mcuBus = ReadCString(e.Payload, ref pos);
                             }
                         }
                         _viewModel.FullBoardName = targetName;

@@ -14,6 +14,33 @@ using GardeTro.UI.Controls;
 
 namespace GardeTro.SimpleDiag.Views {
     public partial class MainWindow : Avalonia.Controls.Window {
+        internal TopMenuBar TopMenu;
+        internal NavSidebar NavSidebar;
+        internal Button LoginBtn;
+        internal TextBlock LoginBtnText;
+        internal Popup UserMenuPopup;
+        internal ConnectionPage ConnectionPageView;
+        internal BlackboxPage BlackboxPageView;
+        internal CliToolBoxView CliToolBoxPageView;
+        internal StackPanel PluginStatusBarItems;
+
+        /// <summary>
+        /// Builds the window through BuildLayout, then fills the named-control fields from its
+        /// NameScope.
+        /// </summary>
+        private void InitializeComponent() {
+            BuildLayout();
+            TopMenu = this.FindControl<TopMenuBar>("TopMenu");
+            NavSidebar = this.FindControl<NavSidebar>("NavSidebar");
+            LoginBtn = this.FindControl<Button>("LoginBtn");
+            LoginBtnText = this.FindControl<TextBlock>("LoginBtnText");
+            UserMenuPopup = this.FindControl<Popup>("UserMenuPopup");
+            ConnectionPageView = this.FindControl<ConnectionPage>("ConnectionPageView");
+            BlackboxPageView = this.FindControl<BlackboxPage>("BlackboxPageView");
+            CliToolBoxPageView = this.FindControl<CliToolBoxView>("CliToolBoxPageView");
+            PluginStatusBarItems = this.FindControl<StackPanel>("PluginStatusBarItems");
+        }
+
         /// <summary>
         /// Builds the whole window in code. Named controls go into a local NameScope that is
         /// attached to the window only at the end, so lookups by name on the window fail until this
@@ -79,7 +106,7 @@ namespace GardeTro.SimpleDiag.Views {
             // already be reachable from the window at that point. If it is not, `as` yields null
             // and the binding runs without a converter.
             toast.Bind(Border.BorderBrushProperty, new ReflectionBinding("ToastType") {
-                Converter = this.FindResource("ToastTypeToColor") as IValueConverter
+                Converter = this.FindResource("ToastTypeToColorConverter") as IValueConverter
             });
             toastHost.Child = toast;
 

@@ -32,13 +32,13 @@ public partial class MainWindow : Window
         {
             // 获取提供命令集的活跃插件
             var activePluginKeys = _pluginManager.ActivePlugins
-                .Where(p => p.Manifest.Capabilities.HasFlag(PluginCapability.CommandSet))
+                .Where(p => p.Manifest.Capabilities.HasFlag(PluginCapability.PluginMenu))
                 .Select(p => p.PluginKey).ToHashSet();
             
             var menuItems = BuildPluginBaseMenuItems();
 
             // 添加插件通过导航 API 注册的命令
-            foreach (var item in _navRegistrar.GetByArea(NavArea.Menu))
+            foreach (var item in _navRegistrar.GetByArea(NavArea.PluginMenu))
             {
                 // A menu command belongs to a plugin when its Id begins with that plugin's key;
                 // commands from inactive plugins or plugins without CommandSet are dropped.
@@ -120,9 +120,9 @@ public partial class MainWindow : Window
         var sidebarEntries = _navRegistrar.GetByArea(NavArea.Sidebar);
         if (sidebarEntries.Count > 0)
         {
-            var roots = sidebarEntries.Where(e => e.IsRoot)
-                .OrderBy(e => e.OrderWeight).ToList();
-            var children = sidebarEntries.Where(e => !e.IsRoot).ToList();
+            var roots = sidebarEntries.Where(e => string.IsNullOrEmpty(e.ParentId))
+                .OrderBy(e => e.Order).ToList();
+            var children = sidebarEntries.Where(e => !string.IsNullOrEmpty(e.ParentId)).ToList();
 
             // 构建侧边栏导航项
             var builtSidebarItems = new System.Collections.Generic.List<NavMenuItem>();
@@ -136,11 +136,11 @@ public partial class MainWindow : Window
                     Label = root.Label
                 };
 
-                // A child appears only under a root whose Id equals its ParentNavId; children of
+                // A child appears only under a root whose Id equals its ParentId; children of
                 // unregistered roots are not shown.
                 var childEntries = children
-                    .Where(c => c.ParentNavId == root.Id)
-                    .OrderBy(c => c.OrderWeight).ToList();
+                    .Where(c => c.ParentId == root.Id)
+                    .OrderBy(c => c.Order).ToList();
                 foreach (var child in childEntries)
                 {
                     navItem.Children.Add(new NavMenuItem
