@@ -72,6 +72,8 @@ namespace GardeTro.Comm.Client
         public int CurrentBaudRate => _currentBaudRate;
         public MspVersion MspVersion => _mspVersion;
         public bool GotApiVersion => _gotApiVersion;
+        /// <summary>已连接的串口名；未连接时为 null</summary>
+        public string? ConnectedPort => _isConnected ? _serialPort?.PortName : null;
         /// <summary>
         /// UTC, and DateTime.MinValue until the first connection.
         /// </summary>

@@ -774,6 +774,38 @@ namespace GardeTro.SimpleDiag.Views
             return IsFirmwareAtLeast(_viewModel.FirmwareVersion, "4.5.4");
         }
 
+        /// <summary>
+        /// 通过 CLI "get pilot_name" 读取飞手名称（PilotNameReader 收集回复行）。
+        /// Shares _cliOperationLock with the dump, so the two never use the CLI at once.
+        /// </summary>
+        private async Task ReadPilotNameViaCliAsync()
+        {
+            if (_msp == null || !_msp.IsConnected) return;
+            if (!await _cliOperationLock.WaitAsync(TimeSpan.FromSeconds(5))) return;
+            var reader = new PilotNameReader { owner = this };
+            _msp.CliTextReceived += reader.OnLineReceived;
+            try
+            {
+                StopTelemetry();
+                _msp.EnterCliMode();
+                await Task.Delay(1000);
+                _msp.ResetCliBuffer();
+                _msp.WriteRaw(Encoding.ASCII.GetBytes("get pilot_name\n"));
+                await Task.Delay(1000);
+                var exitCmd = SupportsExitNoReboot() ? "exit noreboot" : "exit";
+                _msp.WriteRaw(Encoding.ASCII.GetBytes(exitCmd + "\n"));
+                _msp.ForceExitCliMode();
+                await Task.Delay(300);
+            }
+            finally
+            {
+                _msp.CliTextReceived -= reader.OnLineReceived;
+                _cliOperationLock.Release();
+            }
+            Dispatcher.UIThread.Post(reader.ApplyPilotName);
+            StartTelemetry();
+        }
+
         private void Msp_LogReceived(object? sender, string log)
         {
             Dispatcher.UIThread.Post(() => Log(log));
