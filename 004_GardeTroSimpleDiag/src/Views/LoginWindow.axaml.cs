@@ -20,6 +20,12 @@ public partial class LoginWindow : Window
     [DllImport("imm32.dll", SetLastError = true)]
     private static extern nint ImmAssociateContextEx(nint hWnd, nint hIMC, uint dwFlags);
 
+    /// <summary>
+    /// The XAML compiler needs a public parameterless constructor; the program itself opens the
+    /// window with its ServiceApiClient.
+    /// </summary>
+    public LoginWindow() => InitializeComponent(true);
+
     public LoginWindow(ServiceApiClient api)
     {
         InitializeComponent(true);

@@ -404,10 +404,9 @@ namespace GardeTro.SimpleDiag.Views {
 
             var cliToolBoxPageView = new CliToolBoxView { Name = "CliToolBoxPageView" };
             nameScope.Register("CliToolBoxPageView", cliToolBoxPageView);
-            // Unlike its neighbours, this flag is read from ContentArea's DataContext by element
-            // name, not from the view's own DataContext. It therefore depends on ContentArea being
-            // registered under that exact name in this scope.
-            cliToolBoxPageView.Bind(Visual.IsVisibleProperty, new ReflectionBinding("#ContentArea.DataContext.IsPageCliToolBox"));
+            // Unlike its neighbours, this flag is read from ContentArea's DataContext, not from the
+            // view's own DataContext (the CLI toolbox view model).
+            cliToolBoxPageView.Bind(Visual.IsVisibleProperty, new ReflectionBinding("DataContext.IsPageCliToolBox") { Source = contentArea });
             builtinPages.Children.Add(cliToolBoxPageView);
 
             var logPageView = new LogPage { Name = "LogPageView" };
