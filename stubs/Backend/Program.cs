@@ -8,4 +8,5 @@ var app = builder.Build();
 
 app.MapApi();
 app.MapUpdates(app.Configuration["updates"]);
+app.MapMarket(app.Configuration["plugins"]);
 app.Run();
