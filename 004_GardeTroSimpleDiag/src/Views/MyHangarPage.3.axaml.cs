@@ -15,6 +15,14 @@ namespace GardeTro.SimpleDiag.Views;
 
 public partial class MyHangarPage : UserControl
 {
+    private StackPanel BlackboxFilesList;
+
+    private void InitializeComponent()
+    {
+        BuildLayout(null, this);
+        BlackboxFilesList = this.FindControl<StackPanel>("BlackboxFilesList");
+    }
+
     private static void BuildLayout(IServiceProvider serviceProvider, MyHangarPage root)
     {
         var nameScope = new NameScope();
@@ -109,7 +117,7 @@ public partial class MyHangarPage : UserControl
 
         var aircraftItems = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_4.Build_1(serviceProvider))
+            ItemTemplate = new FuncDataTemplate<object>((item, scope) => root.BuildAircraftListItem(item, scope))
         };
         aircraftItems.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("HangarAircrafts"));
         var aircraftScroll = new ScrollViewer
@@ -197,7 +205,7 @@ public partial class MyHangarPage : UserControl
 
         var configItems = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_4.Build_2(serviceProvider))
+            ItemTemplate = new FuncDataTemplate<object>((item, _) => root.BuildConfigCard(item))
         };
         configItems.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("SelectedAircraftConfigs"));
 
@@ -228,13 +236,13 @@ public partial class MyHangarPage : UserControl
         // The converter is looked up on the page first and then on the application. If neither
         // lookup yields an IValueConverter, it stays null and MaxHeight receives the unscaled
         // height.
-        var multiplyConverter = (root.TryFindResource("Multiply", out var multiplyResource)
+        var multiplyConverter = (root.TryFindResource("MultiplyConverter", out var multiplyResource)
             ? multiplyResource
-            : Application.Current?.FindResource("Multiply")) as IValueConverter;
+            : Application.Current?.FindResource("MultiplyConverter")) as IValueConverter;
         // This caps the config list at half the height of the nearest ancestor Grid, which is
         // detailGrid. For example, a height of 600 with parameter "0.5" gives a MaxHeight of 300.
         // Without the cap, a long config list would push the flight-log rows out of view.
-        configScroll.Bind(Layoutable.MaxHeightProperty, new ReflectionBinding("$parent[Grid].ActualHeight")
+        configScroll.Bind(Layoutable.MaxHeightProperty, new ReflectionBinding("$parent[Grid].Bounds.Height")
         {
             Converter = multiplyConverter,
             ConverterParameter = "0.5"

@@ -6,6 +6,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
+using GardeTro.Comm.Client.Data;
 using GardeTro.SimpleDiag.Converters;
 
 namespace GardeTro.SimpleDiag.Views
@@ -16,7 +17,7 @@ namespace GardeTro.SimpleDiag.Views
         /// Builds one card whose ReflectionBindings resolve against the card's DataContext, the
         /// saved configuration it displays.
         /// </summary>
-        private Border BuildConfigCard()
+        private Border BuildConfigCard(object? item)
         {
             var card = new Border
             {
@@ -27,17 +28,16 @@ namespace GardeTro.SimpleDiag.Views
                 BorderThickness = new Thickness(1),
                 Cursor = new Cursor(StandardCursorType.Hand),
             };
-            // The highlight is bound to ConfigId through the EqBorder resource. FindResource runs
+            // The highlight compares SelectedConfigId with this card's ConfigId through the
+            // EqualityToBorderBrushConverter resource. FindResource runs
             // while the card is being built, so that resource must be reachable from this page at
             // that point. Otherwise the cast yields a null converter.
             card.Bind(
                 Border.BorderBrushProperty,
-                new ReflectionBinding("ConfigId")
+                new ReflectionBinding("$parent[ItemsControl].DataContext.SelectedConfigId")
                 {
-                    Converter = this.FindResource("EqBorder") as IValueConverter,
-                    ConverterParameter = new ReflectionBinding(
-                        "$parent[ItemsControl].DataContext.SelectedConfigId"
-                    ),
+                    Converter = this.FindResource("EqualityToBorderBrushConverter") as IValueConverter,
+                    ConverterParameter = (item as BfConfigRecord)?.ConfigId,
                 }
             );
             card.PointerEntered += ListItem_PointerEntered;
@@ -154,7 +154,7 @@ namespace GardeTro.SimpleDiag.Views
                 InputElement.IsEnabledProperty,
                 new ReflectionBinding("$parent[ItemsControl].DataContext.IsConnected")
             );
-            restoreButton.Click += RestoreConfig_Click;
+            restoreButton.Click += OnRestoreClicked;
             actions.Children.Add(restoreButton);
 
             // U+FE0F asks for the emoji form of the wastebasket symbol.

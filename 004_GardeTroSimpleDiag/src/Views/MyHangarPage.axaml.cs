@@ -456,7 +456,7 @@ public partial class MyHangarPage : UserControl
 
         EnsurePreviewPanel();
         // Not awaited, so the pointer handler returns before the preview data is loaded.
-        _ = LoadBlackboxPreviewAsync(bb);
+        _ = ShowBlackboxPreviewAsync(bb);
     }
 
     private void ApplySelectionStyle()

@@ -9,6 +9,7 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Threading;
 using System;
+using GardeTro.Comm.Client.Data;
 using GardeTro.SimpleDiag.Converters;
 using GardeTro.SimpleDiag.ViewModels;
 
@@ -30,10 +31,10 @@ public partial class MyHangarPage : UserControl
             Padding = new Thickness(12),
             Margin = new Thickness(0, 0, 0, 6),
         };
-        itemBorder.Bind(Border.BorderBrushProperty, new ReflectionBinding("AircraftId")
+        itemBorder.Bind(Border.BorderBrushProperty, new ReflectionBinding("$parent[ItemsControl].DataContext.SelectedAircraftId")
         {
-            Converter = this.FindResource("EqBorder") as IValueConverter,
-            ConverterParameter = new ReflectionBinding("$parent[ItemsControl].DataContext.SelectedAircraftId"),
+            Converter = this.FindResource("EqualityToBorderBrushConverter") as IValueConverter,
+            ConverterParameter = (item as AircraftRecord)?.AircraftId,
         });
         // The thickness stays 1 whether or not the row is selected. Only the brush changes, so
         // selecting a row never shifts its content.
@@ -138,7 +139,7 @@ public partial class MyHangarPage : UserControl
         // An empty path binds the whole aircraft item, so the click handler can read the aircraft
         // from the button's Tag.
         rateButton.Bind(Control.TagProperty, new ReflectionBinding());
-        rateButton.Click += RateDroneType_Click;
+        rateButton.Click += OnRateClicked;
         headerGrid.Children.Add(rateButton);
 
         var ratingText = new TextBlock { FontSize = 10 };
