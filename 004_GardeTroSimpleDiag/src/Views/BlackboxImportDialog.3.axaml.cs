@@ -25,6 +25,8 @@ public partial class BlackboxImportDialog : Window
     public BlackboxImportDialog()
     {
         InitializeComponent();
+        DataContext = _viewModel;
+        BuildLayout();
     }
 
     private static Control BuildRecordItem()

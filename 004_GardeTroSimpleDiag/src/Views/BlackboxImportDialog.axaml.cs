@@ -4,6 +4,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
@@ -412,7 +413,7 @@ public partial class BlackboxImportDialog : Window
                     {
                         [!ItemsControl.ItemsSourceProperty] = new Binding("ConfigList"),
                         [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedConfig"),
-                        ItemTemplate = new FuncDataTemplate<BfConfigRecord>((_, _) => BuildConfigItem()),
+                        ItemTemplate = new FuncDataTemplate<BfConfigRecord>((_, _) => BuildRecordItem()),
                     }
                 },
             }
@@ -666,5 +667,93 @@ public partial class BlackboxImportDialog : Window
         // Complete() closes the scope. Register any further named control before this call,
         // because later registrations are refused.
         nameScope.Complete();
+    }
+
+    private readonly BlackboxImportViewModel _viewModel = new();
+
+    public bool ImportCompleted => _viewModel.ImportDone;
+    public int ImportedCount => _viewModel.ImportedCount;
+    public int SkippedCount => _viewModel.SkippedCount;
+    public string? LastImportedFilePath => _viewModel.LastImportedFilePath;
+
+    /// <summary>设置待导入的文件（默认全选）；勾选变化时更新已选数量</summary>
+    public void SetFileList(List<DataflashFileInfo> files)
+    {
+        foreach (var file in files)
+        {
+            file.IsSelected = true;
+            file.PropertyChanged += (_, _) => _viewModel.UpdateSelectedFileCount();
+        }
+        _viewModel.DataflashFiles = new(files);
+        _viewModel.UpdateSelectedFileCount();
+    }
+
+    public async void LoadAircraftList()
+    {
+        try { await _viewModel.LoadAircraftListAsync(); }
+        catch (Exception ex) { ShowWarning("加载飞机列表失败: " + ex.Message); }
+    }
+
+    public void PreSelectAircraftAndConfig(AircraftRecord aircraft, BfConfigRecord config)
+    {
+        _viewModel.AircraftList = new() { aircraft };
+        _viewModel.IsAircraftEmpty = false;
+        _viewModel.SelectedConfig = config;
+        _viewModel.SelectedAircraft = aircraft;
+    }
+
+    // The file and aircraft rows are the DataTemplates of BlackboxImportDialog.axaml.
+    private Control BuildFileItem() => FileRows.ItemTemplate!.Build(null)!;
+
+    private Control BuildAircraftItem() => AircraftRows.ItemTemplate!.Build(null)!;
+
+    private void ShowWarning(string message) => (Owner as MainWindow)?.ShowToast(message, "warning");
+
+    private void SelectAll_Click(object? sender, RoutedEventArgs e)
+    {
+        foreach (var file in _viewModel.DataflashFiles) file.IsSelected = true;
+    }
+
+    private void DeselectAll_Click(object? sender, RoutedEventArgs e)
+    {
+        foreach (var file in _viewModel.DataflashFiles) file.IsSelected = false;
+    }
+
+    /// <summary>新建飞机需要已连接飞控的硬件信息（与机库「新增飞机」相同）</summary>
+    private async void CreateNewAircraft_Click(object? sender, RoutedEventArgs e)
+    {
+        var mainVm = (Owner as MainWindow)?.ViewModel;
+        if (mainVm == null || !mainVm.IsConnected || string.IsNullOrEmpty(mainVm.HardwareId))
+        {
+            ShowWarning("请先连接飞控");
+            return;
+        }
+        var created = await NewAircraftWizard.ShowAsync(this, mainVm.HardwareId, mainVm.FirmwareVariant,
+            mainVm.FirmwareVersion, mainVm.BoardName, null, null);
+        if (created == null) return;
+        await _viewModel.LoadAircraftListAsync();
+        _viewModel.SelectedAircraft = _viewModel.AircraftList.FirstOrDefault(a => a.AircraftId == created.AircraftId);
+    }
+
+    private void PrevStep_Click(object? sender, RoutedEventArgs e)
+    {
+        if (_viewModel.Step > 1) _viewModel.Step--;
+    }
+
+    /// <summary>步骤 1 需至少选一个文件，步骤 2 需选择飞机；配置可不选</summary>
+    private void NextStep_Click(object? sender, RoutedEventArgs e)
+    {
+        if (_viewModel.Step == 1 && _viewModel.SelectedFileCount == 0) { ShowWarning("请至少选择一个文件"); return; }
+        if (_viewModel.Step == 2 && _viewModel.SelectedAircraft == null) { ShowWarning("请选择飞机"); return; }
+        if (_viewModel.Step < 4) _viewModel.Step++;
+    }
+
+    /// <summary>导入完成后关闭返回 true，否则返回 false</summary>
+    private void Cancel_Click(object? sender, RoutedEventArgs e) => Close(ImportCompleted);
+
+    private async void Import_Click(object? sender, RoutedEventArgs e)
+    {
+        try { await _viewModel.ImportAsync(); }
+        catch (Exception ex) { ShowWarning("导入失败: " + ex.Message); }
     }
 }

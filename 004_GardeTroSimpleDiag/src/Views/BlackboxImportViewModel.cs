@@ -128,5 +128,59 @@ namespace GardeTro.SimpleDiag.Views
         {
             OnPropertyChanged(nameof(CanStartImport));
         }
+
+        public int ImportedCount { get; private set; }
+        public int SkippedCount { get; private set; }
+        public string? LastImportedFilePath { get; private set; }
+
+        /// <summary>加载机库中的飞机（不含已删除）</summary>
+        public async Task LoadAircraftListAsync()
+        {
+            var aircrafts = await LocalDataQueries.GetMyAircraftsAsync();
+            AircraftList = new ObservableCollection<AircraftRecord>(aircrafts);
+            IsAircraftEmpty = aircrafts.Count == 0;
+        }
+
+        /// <summary>
+        /// 选择飞机后加载它的配置。已选配置若属于该飞机则保持选中（预选飞机+配置时如此）。
+        /// </summary>
+        partial void OnSelectedAircraftChanged(AircraftRecord? value) => _ = LoadConfigsAsync(value);
+
+        private async Task LoadConfigsAsync(AircraftRecord? aircraft)
+        {
+            var keepConfigId = SelectedConfig?.ConfigId;
+            var configs = aircraft == null ? [] : await LocalDataQueries.GetLocalConfigsAsync(aircraft.AircraftId);
+            ConfigList = new ObservableCollection<BfConfigRecord>(configs);
+            SelectedConfig = configs.FirstOrDefault(c => c.ConfigId == keepConfigId);
+        }
+
+        /// <summary>
+        /// 导入选中的文件到所选飞机（及配置）下。单个文件出错计为跳过，其余继续。
+        /// </summary>
+        public async Task ImportAsync()
+        {
+            if (SelectedAircraft is not { } aircraft) return;
+            var files = DataflashFiles.Where(f => f.IsSelected).ToList();
+            IsImporting = true;
+            for (int i = 0; i < files.Count; i++)
+            {
+                ImportProgress = $"正在导入 {i + 1}/{files.Count}: {files[i].FileName}";
+                try
+                {
+                    var localPath = await MainWindow.ImportBlackboxFileAsync(files[i].SourcePath, files[i].FileName, aircraft.AircraftId, SelectedConfig?.ConfigId);
+                    if (localPath == null) { SkippedCount++; continue; }
+                    ImportedCount++;
+                    LastImportedFilePath = localPath;
+                }
+                catch (Exception ex)
+                {
+                    FileLogger.Log($"[导入黑盒] 处理 {files[i].FileName} 出错: {ex.Message}");
+                    SkippedCount++;
+                }
+            }
+            ImportProgress = $"成功 {ImportedCount} 个" + (SkippedCount > 0 ? $"，跳过 {SkippedCount} 个（重复、无法解析或短于 30 秒）" : "");
+            IsImporting = false;
+            ImportDone = true;
+        }
     }
 }
