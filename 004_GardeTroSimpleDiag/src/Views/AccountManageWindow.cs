@@ -32,6 +32,9 @@ public partial class AccountManageWindow : Window
     private TextBlock _otherDeviceInfo;
     private TextBlock _allDevicesSummary;
     private TextBlock _statusBar;
+    private Button _refreshBtn;
+    private Button _syncBtn;
+    private Button _roamingBtn;
 
     /// <summary>解绑成功后回调（供 MainWindow 刷新 nav bar）</summary>
     public System.Action OnUnbindCompleted { get; set; }
@@ -1462,8 +1465,8 @@ public partial class AccountManageWindow : Window
             title: "解除绑定",
             confirmText: "确认解绑",
             cancelText: "取消",
-            icon: "🔓",
-            buttonColor: "#d9534f");
+            iconText: "🔓",
+            confirmColor: "#d9534f");
         // The confirm dialog returns false on cancel, and then no request is sent.
         if (!confirm)
         {

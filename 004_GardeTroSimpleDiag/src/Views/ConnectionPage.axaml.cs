@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using GardeTro.SimpleDiag.ViewModels;
@@ -66,8 +67,8 @@ public partial class ConnectionPage : UserControl
             "此操作不可逆，与官方 Betaflight Configurator 的「擦除闪存」功能一致。",
             "清空黑盒子",
             "擦除闪存",
-            icon: "🗑",
-            accentColor: "#ff4757");
+            iconText: "🗑",
+            confirmColor: "#ff4757");
         if (!confirmed) return;
 
         await vm.EraseBlackboxAsync();
@@ -141,7 +142,7 @@ public partial class ConnectionPage : UserControl
             // save is always added last, even when no set command was added.
             cmds.Add("save");
 
-            var (sent, total) = await main.Msp.WriteCliConfigAsync(cmds);
+            var (sent, total) = await main.Msp.WriteCliConfigAsync(cmds, save: true);
             // Any sent command counts as success, even if not all of them went out.
             if (sent > 0)
             {

@@ -752,7 +752,7 @@ public static class NewAircraftWizard
                     filterRow.IsVisible = true; // 数据加载完成后显示筛选行
                 }
             },
-            onLeave: w =>
+            onExit: w =>
             {
                 // 捕获当前选择的机型
                 var sel = droneTypeListBox.SelectedItem as DroneTypeItem;
@@ -814,7 +814,7 @@ public static class NewAircraftWizard
                     droneTypeScoreSection.IsVisible = false;
                 }
             },
-            validate: w =>
+            onValidate: w =>
             {
                 // Step1 无需验证
                 _ = droneTypeListBox.SelectedItem;
@@ -922,7 +922,7 @@ public static class NewAircraftWizard
             if (autoWeight.HasValue && txtWeight.Text != autoWeight.ToString())
                 txtWeight.Text = autoWeight.ToString();
         },
-        validate: w =>
+        onValidate: w =>
         {
             // An aircraft name is the only required field. A blank name turns the border red and
             // keeps the wizard on this step.

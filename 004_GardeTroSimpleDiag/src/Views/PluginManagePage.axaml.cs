@@ -81,7 +81,7 @@ public partial class PluginManagePage : UserControl
         {
             // Crashed and every other non-enabled state both call EnableAsync; only the toast text
             // differs.
-            if (item.State == PluginState.Enabled)
+            if (item.State == PluginState.Running)
             {
                 await mgr.DisableAsync(pluginKey);
                 main!.ShowToast($"已禁用插件: {item.Name}", "info");
