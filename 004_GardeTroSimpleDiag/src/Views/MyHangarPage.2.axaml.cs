@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.VisualTree;
-using GardeTro.Comm.Client.Http;
 using GardeTro.Comm.Client.Data;
 using System.Linq;
 using System.Threading.Tasks;
