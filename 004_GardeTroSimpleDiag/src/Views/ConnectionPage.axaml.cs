@@ -44,7 +44,7 @@ public partial class ConnectionPage : UserControl
     {
         var mainWindow = this.FindAncestorOfType<MainWindow>();
         if (mainWindow is null) return;
-        await mainWindow.ToggleConnectionAsync();
+        await mainWindow.ConnectFlightControllerAsync();
     }
 
     private async void BindReceiver_Click(object? sender, RoutedEventArgs e)
