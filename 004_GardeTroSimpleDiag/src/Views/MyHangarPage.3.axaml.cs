@@ -242,8 +242,9 @@ public partial class MyHangarPage : UserControl
         // This caps the config list at half the height of the nearest ancestor Grid, which is
         // detailGrid. For example, a height of 600 with parameter "0.5" gives a MaxHeight of 300.
         // Without the cap, a long config list would push the flight-log rows out of view.
-        configScroll.Bind(Layoutable.MaxHeightProperty, new ReflectionBinding("$parent[Grid].Bounds.Height")
+        configScroll.Bind(Layoutable.MaxHeightProperty, new ReflectionBinding("Bounds.Height")
         {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Grid), Tree = TreeType.Logical },
             Converter = multiplyConverter,
             ConverterParameter = "0.5"
         });

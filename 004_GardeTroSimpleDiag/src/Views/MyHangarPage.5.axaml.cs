@@ -34,8 +34,9 @@ namespace GardeTro.SimpleDiag.Views
             // that point. Otherwise the cast yields a null converter.
             card.Bind(
                 Border.BorderBrushProperty,
-                new ReflectionBinding("$parent[ItemsControl].DataContext.SelectedConfigId")
+                new ReflectionBinding("DataContext.SelectedConfigId")
                 {
+                    RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl), Tree = TreeType.Logical },
                     Converter = this.FindResource("EqualityToBorderBrushConverter") as IValueConverter,
                     ConverterParameter = (item as BfConfigRecord)?.ConfigId,
                 }
@@ -148,11 +149,14 @@ namespace GardeTro.SimpleDiag.Views
 
             var restoreButton = ActionButton("🔄 恢复配置", 0xFF1A3A5C, 0xFF00D4FF);
             // Restore follows the list's IsConnected, not the card's item, so it stays disabled
-            // while no controller is connected. The $parent lookup resolves only once the card
+            // while no controller is connected. The ancestor lookup resolves only once the card
             // sits inside an ItemsControl.
             restoreButton.Bind(
                 InputElement.IsEnabledProperty,
-                new ReflectionBinding("$parent[ItemsControl].DataContext.IsConnected")
+                new ReflectionBinding("DataContext.IsConnected")
+                {
+                    RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl), Tree = TreeType.Logical },
+                }
             );
             restoreButton.Click += OnRestoreClicked;
             actions.Children.Add(restoreButton);

@@ -31,8 +31,9 @@ public partial class MyHangarPage : UserControl
             Padding = new Thickness(12),
             Margin = new Thickness(0, 0, 0, 6),
         };
-        itemBorder.Bind(Border.BorderBrushProperty, new ReflectionBinding("$parent[ItemsControl].DataContext.SelectedAircraftId")
+        itemBorder.Bind(Border.BorderBrushProperty, new ReflectionBinding("DataContext.SelectedAircraftId")
         {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl), Tree = TreeType.Logical },
             Converter = this.FindResource("EqualityToBorderBrushConverter") as IValueConverter,
             ConverterParameter = (item as AircraftRecord)?.AircraftId,
         });
