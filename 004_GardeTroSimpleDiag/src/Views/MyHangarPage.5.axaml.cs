@@ -6,6 +6,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
+using GardeTro.Comm.Client.Data;
 using GardeTro.SimpleDiag.Converters;
 
 namespace GardeTro.SimpleDiag.Views
@@ -16,7 +17,7 @@ namespace GardeTro.SimpleDiag.Views
         /// Builds one card whose ReflectionBindings resolve against the card's DataContext, the
         /// saved configuration it displays.
         /// </summary>
-        private Border BuildConfigCard()
+        private Border BuildConfigCard(object? item)
         {
             var card = new Border
             {
@@ -27,17 +28,17 @@ namespace GardeTro.SimpleDiag.Views
                 BorderThickness = new Thickness(1),
                 Cursor = new Cursor(StandardCursorType.Hand),
             };
-            // The highlight is bound to ConfigId through the EqBorder resource. FindResource runs
+            // The highlight compares SelectedConfigId with this card's ConfigId through the
+            // EqualityToBorderBrushConverter resource. FindResource runs
             // while the card is being built, so that resource must be reachable from this page at
             // that point. Otherwise the cast yields a null converter.
             card.Bind(
                 Border.BorderBrushProperty,
-                new ReflectionBinding("ConfigId")
+                new ReflectionBinding("DataContext.SelectedConfigId")
                 {
-                    Converter = this.FindResource("EqBorder") as IValueConverter,
-                    ConverterParameter = new ReflectionBinding(
-                        "$parent[ItemsControl].DataContext.SelectedConfigId"
-                    ),
+                    RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl), Tree = TreeType.Logical },
+                    Converter = this.FindResource("EqualityToBorderBrushConverter") as IValueConverter,
+                    ConverterParameter = (item as BfConfigRecord)?.ConfigId,
                 }
             );
             card.PointerEntered += ListItem_PointerEntered;
@@ -148,13 +149,16 @@ namespace GardeTro.SimpleDiag.Views
 
             var restoreButton = ActionButton("🔄 恢复配置", 0xFF1A3A5C, 0xFF00D4FF);
             // Restore follows the list's IsConnected, not the card's item, so it stays disabled
-            // while no controller is connected. The $parent lookup resolves only once the card
+            // while no controller is connected. The ancestor lookup resolves only once the card
             // sits inside an ItemsControl.
             restoreButton.Bind(
                 InputElement.IsEnabledProperty,
-                new ReflectionBinding("$parent[ItemsControl].DataContext.IsConnected")
+                new ReflectionBinding("DataContext.IsConnected")
+                {
+                    RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl), Tree = TreeType.Logical },
+                }
             );
-            restoreButton.Click += RestoreConfig_Click;
+            restoreButton.Click += OnRestoreClicked;
             actions.Children.Add(restoreButton);
 
             // U+FE0F asks for the emoji form of the wastebasket symbol.
