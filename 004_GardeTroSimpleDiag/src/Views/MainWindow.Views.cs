@@ -113,7 +113,7 @@ namespace GardeTro.SimpleDiag.Views
 
                 // WriteCliConfigAsync 内部已自动加载 defaults 干净起点（与备份流程一致）
                 var (success, failedCount) = await _msp.WriteCliConfigAsync(
-                    allCommands, loadDefaults: true, progress: progress);
+                    allCommands, save: true, progress: progress);
 
                 if (showProgress)
                 {
@@ -313,7 +313,7 @@ namespace GardeTro.SimpleDiag.Views
 
         private async void ConnectionStatusButton_Click(object? sender, RoutedEventArgs e)
         {
-            await ToggleConnectionAsync();
+            await ConnectFlightControllerAsync();
         }
 
         private async Task AutoDetectReceiverInfoAsync()
@@ -549,9 +549,9 @@ namespace GardeTro.SimpleDiag.Views
                             if (e.Payload.Length > 8)
                             {
                                 var pos = 8;
-                                targetName = SafeReadString(e.Payload, ref pos);
-                                boardName = SafeReadString(e.Payload, ref pos);
-                                mcuBus = SafeReadString(e.Payload, ref pos);
+                                targetName = ReadString(e.Payload, ref pos);
+                                boardName = ReadString(e.Payload, ref pos);
+                                mcuBus = ReadString(e.Payload, ref pos);
                             }
                         }
                         else
@@ -560,14 +560,14 @@ namespace GardeTro.SimpleDiag.Views
                             if (e.Payload.Length > 6)
                             {
                                 var pos = 6;
-                                targetName = SafeReadLegacyString(e.Payload, ref pos);
+                                targetName = ReadCString(e.Payload, ref pos);
                                 // boardName: 4 字节固定
                                 if (pos + 4 <= e.Payload.Length)
                                 {
                                     boardName = Encoding.ASCII.GetString(e.Payload, pos, 4).Trim();
                                     pos += 4;
                                 }
-                                mcuBus = SafeReadLegacyString(e.Payload, ref pos);
+                                mcuBus = ReadCString(e.Payload, ref pos);
                             }
                         }
                         _viewModel.FullBoardName = targetName;
@@ -772,6 +772,38 @@ namespace GardeTro.SimpleDiag.Views
         private bool SupportsExitNoReboot()
         {
             return IsFirmwareAtLeast(_viewModel.FirmwareVersion, "4.5.4");
+        }
+
+        /// <summary>
+        /// 通过 CLI "get pilot_name" 读取飞手名称（PilotNameReader 收集回复行）。
+        /// Shares _cliOperationLock with the dump, so the two never use the CLI at once.
+        /// </summary>
+        private async Task ReadPilotNameViaCliAsync()
+        {
+            if (_msp == null || !_msp.IsConnected) return;
+            if (!await _cliOperationLock.WaitAsync(TimeSpan.FromSeconds(5))) return;
+            var reader = new PilotNameReader { owner = this };
+            _msp.CliTextReceived += reader.OnLineReceived;
+            try
+            {
+                StopTelemetry();
+                _msp.EnterCliMode();
+                await Task.Delay(1000);
+                _msp.ResetCliBuffer();
+                _msp.WriteRaw(Encoding.ASCII.GetBytes("get pilot_name\n"));
+                await Task.Delay(1000);
+                var exitCmd = SupportsExitNoReboot() ? "exit noreboot" : "exit";
+                _msp.WriteRaw(Encoding.ASCII.GetBytes(exitCmd + "\n"));
+                _msp.ForceExitCliMode();
+                await Task.Delay(300);
+            }
+            finally
+            {
+                _msp.CliTextReceived -= reader.OnLineReceived;
+                _cliOperationLock.Release();
+            }
+            Dispatcher.UIThread.Post(reader.ApplyPilotName);
+            StartTelemetry();
         }
 
         private void Msp_LogReceived(object? sender, string log)
