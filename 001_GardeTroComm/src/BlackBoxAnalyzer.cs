@@ -218,7 +218,7 @@ namespace GardeTro.Comm
                 OnLog($"开始加载: {Path.GetFileName(filePath)}");
 
                 // Cleared before parsing, so a failed or throwing load leaves the analyzer empty
-                // rather than holding the previous file.
+                // rather than holding the previous file (and says so through DataLoaded).
                 _frames.Clear();
                 _eventMarkers.Clear();
 
@@ -327,12 +327,14 @@ namespace GardeTro.Comm
                 else
                 {
                     OnLog("解析文件失败");
+                    OnDataLoaded(false);
                     return false;
                 }
             }
             catch (Exception ex)
             {
                 OnLog($"加载失败: {ex.Message}");
+                OnDataLoaded(false);
                 return false;
             }
         }

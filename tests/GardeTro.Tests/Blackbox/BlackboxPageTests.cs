@@ -1,0 +1,81 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using GardeTro.SimpleDiag.Views;
+using GardeTro.Stubs.FlightController;
+using Xunit;
+
+namespace GardeTro.Tests.Blackbox;
+
+/// <summary>The blackbox page of the program: MainWindow as App creates it, behind the backend stand-in.</summary>
+[Collection(TestUserData.Collection)]
+public class BlackboxPageTests
+{
+    private static readonly Task<string> Backend = BackendStandIn.StartAsync();
+
+    internal static async Task<MainWindow> ShowMainWindowAsync()
+    {
+        await Backend;
+        var mw = new MainWindow();
+        mw.Show();
+        return mw;
+    }
+
+    internal static string WriteLog(string name, double seconds)
+    {
+        string path = Path.Combine(TestUserData.Root, $"{Guid.NewGuid():N}-{name}");
+        File.WriteAllBytes(path, BlackboxLogWriter.Write(seconds));
+        return path;
+    }
+
+    /// <summary>Runs the UI's queued work until `done` holds (at most 30 s).</summary>
+    internal static async Task Until(Func<bool> done)
+    {
+        for (int i = 0; i < 1500 && !done(); i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+        Assert.True(done());
+    }
+
+    private static BlackboxPage Page(MainWindow mw) => mw.FindControl<BlackboxPage>("BlackboxPageView")!;
+
+    [AvaloniaFact]
+    public async Task OpenBinaryLog_ThenCsvLog_EachShowsItsOwnStatistics()
+    {
+        string bfl = WriteLog("LOG00001.BFL", 2), csv = Path.Combine(TestUserData.Root, $"{Guid.NewGuid():N}.csv");
+        File.WriteAllText(csv, "loopIteration,time (us),rcCommand[3],vbatLatest,motor[0]\n0,1000000,1200,1650,1210\n1,1002000,1500,1640,1520\n2,1004000,1400,1630,1390\n");
+        var mw = await ShowMainWindowAsync();
+        var vm = mw.ViewModel;
+
+        await mw.LoadBlackboxFileAsync(bfl);
+        Assert.Equal(("500", "00:01.996", "GARDETRO"), (vm.BlackboxDataCount, vm.BlackboxFlightTime, vm.BlackboxCraftName));
+        // Hovering a frame of the chart shows its values.
+        Dispatcher.UIThread.RunJobs();
+        Page(mw).Chart.SetSelectedFrame(250);
+        var sample = FlightSample.At(1.0);
+        await Until(() => vm.CurrentCursorTime == "00:01.000");
+        Assert.Equal(($"{sample.VbatCentiVolts / 100f:F1}V", $"{sample.AmperageCentiAmps / 100f:F1}A"), (vm.BbVoltage, vm.BbCurrent));
+
+        await mw.LoadBlackboxFileAsync(csv);
+        Assert.Equal(("3", "00:00.004"), (vm.BlackboxDataCount, vm.BlackboxFlightTime));
+        Page(mw).Chart.SetSelectedFrame(2);
+        Assert.Equal(1400, ((GardeTro.Comm.BlackBoxFrame)Page(mw).Chart.HoveredFrame!).Throttle);
+    }
+
+    [AvaloniaFact]
+    public async Task OpeningAFileThatIsNoLog_ShowsTheError_AndLeavesTheChartEmpty()
+    {
+        string bfl = WriteLog("LOG00001.BFL", 1), text = Path.Combine(TestUserData.Root, $"{Guid.NewGuid():N}.txt");
+        File.WriteAllText(text, "shopping list\nmilk\neggs\n");
+        var mw = await ShowMainWindowAsync();
+        await mw.LoadBlackboxFileAsync(bfl);
+
+        await mw.LoadBlackboxFileAsync(text);
+
+        Assert.Equal(("加载失败", "黑盒文件加载失败", false), (mw.ViewModel.BlackboxStatus, mw.ViewModel.ToastMessage, mw.ViewModel.HasBlackboxData));
+        Page(mw).Chart.SetSelectedFrame(0);
+        Assert.Null(Page(mw).Chart.HoveredFrame);
+    }
+}
