@@ -1,16 +1,19 @@
+using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Headless;
-using Avalonia.Themes.Fluent;
 
 [assembly: AvaloniaTestApplication(typeof(GardeTro.Tests.TestApp))]
 
 namespace GardeTro.Tests;
 
-// Minimal headless application until 004 builds and its own App takes over.
-public class TestApp : Application
+// The program's own App, built headless: without a desktop lifetime no main window, no licence
+// check and no startup sync start by themselves. The server calls a window makes go to a closed
+// local port, never to the address the code names.
+public static class TestApp
 {
-    public override void Initialize() => Styles.Add(new FluentTheme());
+    [ModuleInitializer]
+    internal static void Init() => Environment.SetEnvironmentVariable("GARDETRO_SERVER", "http://127.0.0.1:9");
 
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<GardeTro.SimpleDiag.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }
