@@ -7,15 +7,12 @@ using Xunit;
 
 namespace GardeTro.Tests.Blackbox;
 
-/// <summary>The blackbox page of the program: MainWindow as App creates it, behind the backend stand-in.</summary>
+/// <summary>The blackbox page of the program, through MainWindow as App creates it.</summary>
 [Collection(TestUserData.Collection)]
 public class BlackboxPageTests
 {
-    private static readonly Task<string> Backend = BackendStandIn.StartAsync();
-
-    internal static async Task<MainWindow> ShowMainWindowAsync()
+    internal static MainWindow ShowMainWindow()
     {
-        await Backend;
         var mw = new MainWindow();
         mw.Show();
         return mw;
@@ -46,7 +43,7 @@ public class BlackboxPageTests
     {
         string bfl = WriteLog("LOG00001.BFL", 2), csv = Path.Combine(TestUserData.Root, $"{Guid.NewGuid():N}.csv");
         File.WriteAllText(csv, "loopIteration,time (us),rcCommand[3],vbatLatest,motor[0]\n0,1000000,1200,1650,1210\n1,1002000,1500,1640,1520\n2,1004000,1400,1630,1390\n");
-        var mw = await ShowMainWindowAsync();
+        var mw = ShowMainWindow();
         var vm = mw.ViewModel;
 
         await mw.LoadBlackboxFileAsync(bfl);
@@ -69,7 +66,7 @@ public class BlackboxPageTests
     {
         string bfl = WriteLog("LOG00001.BFL", 1), text = Path.Combine(TestUserData.Root, $"{Guid.NewGuid():N}.txt");
         File.WriteAllText(text, "shopping list\nmilk\neggs\n");
-        var mw = await ShowMainWindowAsync();
+        var mw = ShowMainWindow();
         await mw.LoadBlackboxFileAsync(bfl);
 
         await mw.LoadBlackboxFileAsync(text);
