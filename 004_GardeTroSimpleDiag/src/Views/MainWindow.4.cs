@@ -640,31 +640,41 @@ namespace GardeTro.SimpleDiag.Views
                 // A cancelled picker returns an empty list, and the method then returns without a
                 // toast.
                 if (files.Count == 0) return;
-
-                // 构造伪 Dataflash 文件列表 (SourcePath 指向本地)
-                var fileList = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(files, f => new global::GardeTro.Comm.Client.Dataflash.DataflashFileInfo
-                {
-                    FileName = System.IO.Path.GetFileName(f.Name),
-                    SizeBytes = new System.IO.FileInfo(f.Path.LocalPath).Length,
-                    SourcePath = f.Path.LocalPath,
-                }));
-                Log($"[黑盒] 选择了 {fileList.Count} 个本地黑盒文件，打开导入对话框");
-
-                BlackboxImportDialog dialog = new BlackboxImportDialog();
-                dialog.SetFileList(fileList);
-                dialog.LoadAircraftList();
-                // Success is reported only when the dialog returns true and also reports that an
-                // import completed.
-                if (await dialog.ShowDialog<bool>(this) && dialog.ImportCompleted)
-                {
-                    ShowToast($"导入完成：成功 {dialog.ImportedCount} 个" + (dialog.SkippedCount > 0 ? $"，跳过 {dialog.SkippedCount} 个" : ""), "success");
-                    Log($"[黑盒] 本地导入完成: 成功 {dialog.ImportedCount}, 跳过 {dialog.SkippedCount}");
-                }
+                await ImportLocalBlackboxFilesAsync(System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(files, f => f.Path.LocalPath)));
             }
             catch (Exception ex)
             {
                 ShowToast("导入失败: " + ex.Message, "error");
                 Log("[黑盒] 本地导入失败: " + ex.Message);
+            }
+        }
+
+
+        /// <summary>
+        /// 把选中的本地黑盒文件交给导入对话框；导入完成后把最后导入的一个加载到曲线图
+        /// </summary>
+        public async Task ImportLocalBlackboxFilesAsync(List<string> paths)
+        {
+            // 构造伪 Dataflash 文件列表 (SourcePath 指向本地)
+            var fileList = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(paths, path => new global::GardeTro.Comm.Client.Dataflash.DataflashFileInfo
+            {
+                FileName = System.IO.Path.GetFileName(path),
+                SizeBytes = new System.IO.FileInfo(path).Length,
+                SourcePath = path,
+            }));
+            Log($"[黑盒] 选择了 {fileList.Count} 个本地黑盒文件，打开导入对话框");
+
+            BlackboxImportDialog dialog = new BlackboxImportDialog();
+            dialog.SetFileList(fileList);
+            dialog.LoadAircraftList();
+            // Success is reported only when the dialog returns true and also reports that an
+            // import completed.
+            if (await dialog.ShowDialog<bool>(this) && dialog.ImportCompleted)
+            {
+                ShowToast($"导入完成：成功 {dialog.ImportedCount} 个" + (dialog.SkippedCount > 0 ? $"，跳过 {dialog.SkippedCount} 个" : ""), "success");
+                Log($"[黑盒] 本地导入完成: 成功 {dialog.ImportedCount}, 跳过 {dialog.SkippedCount}");
+                if (!string.IsNullOrEmpty(dialog.LastImportedFilePath))
+                    await LoadBlackboxFileAsync(dialog.LastImportedFilePath);
             }
         }
 

@@ -1,0 +1,66 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using GardeTro.Comm.Client;
+using GardeTro.Comm.Client.Data;
+using GardeTro.SimpleDiag;
+using GardeTro.SimpleDiag.Views;
+using Xunit;
+using static GardeTro.Tests.Blackbox.BlackboxPageTests;
+
+namespace GardeTro.Tests.Blackbox;
+
+/// <summary>Logs imported into the hangar through the four-step BlackboxImportDialog.</summary>
+[Collection(TestUserData.Collection)]
+public class BlackboxImportTests
+{
+    private static AircraftRecord AddAircraft()
+    {
+        var aircraft = new AircraftRecord { DisplayName = "Test 5\"" };
+        using var db = ClientDbHelper.CreateDb()!;
+        db.Aircrafts.Add(aircraft);
+        db.SaveChanges();
+        return aircraft;
+    }
+
+    /// <summary>Walks the open dialog through its steps with `aircraft`, imports and closes it.</summary>
+    internal static async Task<BlackboxImportDialog> ImportThroughDialogAsync(MainWindow mw, AircraftRecord aircraft)
+    {
+        await Until(() => mw.OwnedWindows.OfType<BlackboxImportDialog>().Any());
+        var dialog = mw.OwnedWindows.OfType<BlackboxImportDialog>().Single();
+        var vm = (BlackboxImportViewModel)dialog.DataContext!;
+        void Press(string content) => dialog.GetVisualDescendants().OfType<Button>()
+            .Single(b => b.IsEffectivelyVisible && b.Content as string == content).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        Press("下一步 →");
+        await Until(() => vm.AircraftList.Any(a => a.AircraftId == aircraft.AircraftId));
+        vm.SelectedAircraft = vm.AircraftList.First(a => a.AircraftId == aircraft.AircraftId);
+        Press("下一步 →");
+        Press("下一步 →");
+        Press("开始导入");
+        await Until(() => vm.ImportDone);
+        Press("取消");
+        return dialog;
+    }
+
+    [AvaloniaFact]
+    public async Task ImportTwoLogs_TheSecondTheSameFile_ImportsOne_SkipsOne_AndChartsIt()
+    {
+        var aircraft = AddAircraft();
+        string log = WriteLog("LOG00001.BFL", 31), copy = log + ".copy.bfl";
+        File.Copy(log, copy);
+        var mw = ShowMainWindow();
+
+        var import = mw.ImportLocalBlackboxFilesAsync([log, copy]);
+        var dialog = await ImportThroughDialogAsync(mw, aircraft);
+        await import;
+
+        Assert.Equal((1, 1), (dialog.ImportedCount, dialog.SkippedCount));
+        using var db = ClientDbHelper.CreateDb()!;
+        var record = Assert.Single(db.BlackBoxes.Where(b => b.AircraftId == aircraft.AircraftId));
+        string stored = Path.Combine(LocalUserContext.GetLocalBlackboxesDir(aircraft.AircraftId), LocalUserContext.ToShortId(record.BlackBoxId) + ".bbl");
+        Assert.Equal(File.ReadAllBytes(log), File.ReadAllBytes(stored));
+        Assert.Equal(("7750", "已加载 " + Path.GetFileName(stored)), (mw.ViewModel.BlackboxDataCount, mw.ViewModel.BlackboxStatus));
+    }
+}
