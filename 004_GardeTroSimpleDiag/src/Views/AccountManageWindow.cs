@@ -63,7 +63,7 @@ public partial class AccountManageWindow : Window
 
     // 漫游新导入的 ID（用于下载文件）
     private List<(string ConfigId, string AircraftId)> _newConfigIds = new();
-    private List<(string BlackBoxId, string AircraftId)> _newBlackBoxIds = new();
+    private List<(string BlackBoxId, string AircraftId, string FileFormat)> _newBlackBoxIds = new();
 
     public AccountManageWindow(ServiceApiClient api)
     {
@@ -1242,7 +1242,7 @@ public partial class AccountManageWindow : Window
                     existing.SyncStatus = 1;
                 }
                 // 记录需要下载文件的黑盒子 ID
-                _newBlackBoxIds.Add((bb.BlackBoxId, bb.AircraftId ?? ""));
+                _newBlackBoxIds.Add((bb.BlackBoxId, bb.AircraftId ?? "", bb.FileFormat ?? "bbl"));
             }
         }
 
@@ -1263,7 +1263,7 @@ public partial class AccountManageWindow : Window
     /// <summary>下载新导入的配置文件和黑盒子文件到本地（返回实际完成的步数）</summary>
     private async Task<int> DownloadImportedFilesAsync(
         List<(string ConfigId, string AircraftId)> configIds,
-        List<(string BlackBoxId, string AircraftId)> blackBoxIds,
+        List<(string BlackBoxId, string AircraftId, string FileFormat)> blackBoxIds,
         IProgress<RoamingProgressState> progress,
         int doneSteps,
         int totalSteps)
@@ -1292,10 +1292,11 @@ public partial class AccountManageWindow : Window
             progress?.Report(new RoamingProgressState(doneSteps, totalSteps, $"下载配置文件 ({doneSteps}/{totalSteps})"));
         }
 
-        // The tuple comes from `_newBlackBoxIds` as (BlackBoxId, AircraftId). So `acId` holds the
-        // black-box id, which is what is passed to the download call and used as the file name,
-        // and `cfgId` holds the aircraft id that picks the folder.
-        foreach (var (acId, cfgId) in blackBoxIds)
+        // The tuple comes from `_newBlackBoxIds` as (BlackBoxId, AircraftId, FileFormat). So `acId`
+        // holds the black-box id, which is what is passed to the download call and used as the file
+        // name, `cfgId` holds the aircraft id that picks the folder, and the format is the
+        // extension every reader opens.
+        foreach (var (acId, cfgId, fileFormat) in blackBoxIds)
         {
             try
             {
@@ -1304,7 +1305,7 @@ public partial class AccountManageWindow : Window
                 {
                     var dir = LocalUserContext.GetLocalBlackboxesDir(cfgId);
                     Directory.CreateDirectory(dir);
-                    var path = Path.Combine(dir, LocalUserContext.ToShortId(acId) + ".bbl");
+                    var path = Path.Combine(dir, LocalUserContext.ToShortId(acId) + "." + fileFormat);
                     await File.WriteAllBytesAsync(path, bytes);
                 }
             }

@@ -31,6 +31,8 @@ public partial class LoginWindow : Window
         InitializeComponent(true);
         _viewModel = new LoginViewModel(api);
         DataContext = _viewModel;
+        // A successful login or register closes the window with true, the result ShowDialog<bool> awaits.
+        _viewModel.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(LoginViewModel.LoginSucceeded) && _viewModel.LoginSucceeded) Close(true); };
     }
 
     public bool LoginSucceeded => _viewModel.LoginSucceeded;

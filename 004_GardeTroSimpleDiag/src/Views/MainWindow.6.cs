@@ -266,7 +266,7 @@ namespace GardeTro.SimpleDiag.Views
 
                             // Registration only reports success; it doesn't sign in or save
                             // anything through AccountManager.
-                            var result = await api.RegisterAsync(username, password, displayName);
+                            var result = await api.RegisterAsync(username, displayName, password);
                             if (result.Success)
                             {
                                 await ShowSuccessNotification($"注册成功！欢迎，{result.Username}");
