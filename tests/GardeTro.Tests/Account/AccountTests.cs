@@ -11,6 +11,7 @@ using GardeTro.Comm.Client;
 using GardeTro.Comm.Client.Data;
 using GardeTro.SimpleDiag.ViewModels;
 using GardeTro.SimpleDiag.Views;
+using GardeTro.UI.Dialogs;
 using Xunit;
 
 namespace GardeTro.Tests.Account;
@@ -101,11 +102,38 @@ public class AccountTests
         StartTerminal(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!);
         Assert.Equal("飞手小王", new MainWindow().FindControl<TextBlock>("LoginBtnText")!.Text);
 
-        // 用户菜单 → 账号管理
-        Click(mw.FindControl<Button>("AccountMenuItem")!);
-        (await OwnedAsync<AccountManageWindow>(mw)).Close();
         Click(mw.FindControl<Button>("LogoutMenuItem")!);
         Assert.Null(LocalUserContext.CurrentUser);
+    }
+
+    [AvaloniaFact]
+    public async Task AccountWindow_ChangesNicknameAndPassword_UnbindLogsOut()
+    {
+        await BackendStandIn.StartAsync();
+        await SubmitAsync(new LoginViewModel(Api()), "owner", "secret1", "旧名");
+        var mw = new MainWindow();
+        mw.Show();
+
+        // 用户菜单 → 账号管理
+        Click(mw.FindControl<Button>("AccountMenuItem")!);
+        var account = await OwnedAsync<AccountManageWindow>(mw);
+        TextBox Box(string hint) => account.GetLogicalDescendants().OfType<TextBox>().First(b => b.PlaceholderText == hint);
+
+        Box("输入新昵称").Text = "新名";
+        Click(ButtonOf(account, "保存昵称"));
+        (await OwnedAsync<StandardMessageDialog>(account)).Close();
+        Assert.Equal("新名", LocalUserContext.CurrentUser.DisplayName);
+
+        (Box("输入原密码").Text, Box("输入新密码（至少6位）").Text, Box("再次输入新密码").Text) = ("secret1", "secret2", "secret2");
+        Click(ButtonOf(account, "修改密码"));
+        (await OwnedAsync<StandardMessageDialog>(account)).Close();
+        Assert.True((await Api().LoginAsync("owner", "secret2"))!.Success);
+
+        Click(ButtonOf(account, "解除当前终端的用户绑定"));
+        Click(ButtonOf(await OwnedAsync<StandardConfirmDialog>(account), "确认解绑"));
+        await Until(() => LocalUserContext.CurrentUser == null);
+        Assert.Equal("登录", mw.FindControl<TextBlock>("LoginBtnText")!.Text);
+        Assert.False((await Api().GetMyUserInfoAsync())!.Data.IsLoggedIn);
     }
 
     [AvaloniaFact]
@@ -175,6 +203,24 @@ public class AccountTests
             StartTerminal(home);
             LocalUserContext.ClearLoginSession();
         }
+    }
+
+    [AvaloniaFact]
+    public async Task ScoresOfSyncedAircraft_ComeBackIntoTheHangar()
+    {
+        await BackendStandIn.StartAsync();
+        var aircraft = new AircraftRecord { HardwareId = "STM32H743-SCORE", DisplayName = "评分 7寸" };
+        using (var db = MainWindow.CreateClientDb()!)
+        {
+            db.AddRange(aircraft, new BfConfigRecord { AircraftId = aircraft.AircraftId, UserScore = 4 });
+            db.SaveChanges();
+        }
+        await new DataSyncService(Api()).SyncAllAsync();
+
+        var mw = new MainWindow();
+        mw.Show();
+        mw.OnNavigationRequested("myhangar");
+        await Until(() => mw.ViewModel.HangarAircrafts.Any(a => a.AircraftId == aircraft.AircraftId && a.AvgScore == 4));
     }
 
     [Fact]
