@@ -18,7 +18,8 @@ namespace GardeTro.SimpleDiag.Services;
 /// </summary>
 public class UpdateService
 {
-    private const string UpdateVersionUrl = "https://www.diag-vendor.example/download/simplediag/update_version.json";
+    // The same host as ServiceApiClient, so GARDETRO_SERVER replaces it too.
+    private static string UpdateVersionUrl => ServiceApiRoutes.ServerBaseAddress + "/download/simplediag/update_version.json";
 
     private readonly HttpClient _http;
     private CancellationTokenSource? _downloadCts;

@@ -93,6 +93,7 @@ public partial class MainWindowViewModel : ObservableObject
             new() { Id = "plugins", Icon = "💼", Label = "扩展功能", IsExpanded = false },
             new() { Id = "knowledgebase", Icon = "📚", Label = "知识库"},
             new() { Id = "cli_tool_box", Icon = "🔧", Label = "CLI写入"},
+            new() { Id = "log", Icon = "📜", Label = "日志"},
         ];
         // Kept apart from SidebarItems so it can be shown at the bottom of the sidebar.
         SidebarFooterItems =

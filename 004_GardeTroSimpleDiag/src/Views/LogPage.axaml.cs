@@ -21,7 +21,8 @@ public partial class LogPage : UserControl
         if (main?.ViewModel is MainWindowViewModel vm)
         {
             main.Log("日志已清空");
-            vm.LogContent = "";
+            // MainWindow's clear also empties the buffer that Log republishes.
+            main.ClearLog_Click(sender, e);
         }
     }
 

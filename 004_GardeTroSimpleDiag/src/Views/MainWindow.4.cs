@@ -162,7 +162,7 @@ namespace GardeTro.SimpleDiag.Views
 
         #endregion
 
-        private void ClearLog_Click(object? sender, RoutedEventArgs e)
+        internal void ClearLog_Click(object? sender, RoutedEventArgs e)
         {
             _logBuilder.Clear();
             _viewModel.LogContent = "";
