@@ -294,10 +294,10 @@ public partial class MainWindow : Window
                 if (pluginInfo?.Instance != null)
                 {
                     // On this path asmName is ignored: the class is looked up by full name in
-                    // whatever assembly holds the plugin's Instance.
-                    var pluginAsm = pluginInfo.Instance.GetType().Assembly;
-                    targetType = pluginAsm.GetType(fqCls);
-                    FileLogger.Log($"[PluginInvoke] Instance asm: {pluginAsm.FullName}, fqCls={fqCls}, resolve={targetType?.Name ?? "null"}");
+                    // the plugin's own assembly.
+                    var pluginAsm = GetPluginAssembly(pluginInfo);
+                    targetType = pluginAsm?.GetType(fqCls);
+                    FileLogger.Log($"[PluginInvoke] Instance asm: {pluginAsm?.FullName}, fqCls={fqCls}, resolve={targetType?.Name ?? "null"}");
                 }
 
                 // 回退: 遍历 AppDomain 所有程序集
@@ -442,7 +442,7 @@ public partial class MainWindow : Window
             }
             // Content is set before navigating so the page opens with the new view.
             _viewModel!.PluginContent = pluginView;
-            _viewModel.NavigateTo(pageId);
+            _viewModel.NavigateTo("plugin:" + pageId);
         }
         catch (Exception ex)
         {

@@ -322,7 +322,7 @@ public partial class MainWindow : Window
             {
                 if (activePlugin.Instance == null) continue;
 
-                var pluginAssemblyName = activePlugin.Instance.GetType().Assembly.GetName().Name;
+                var pluginAssemblyName = GetPluginAssembly(activePlugin)?.GetName().Name;
                 FileLogger.Log("PluginFramework", $"[CrashDetect] Checking plugin: {activePlugin.PluginKey} (asm={pluginAssemblyName})");
 
                 if (!string.IsNullOrEmpty(pluginAssemblyName) && stack.Contains(pluginAssemblyName))

@@ -154,7 +154,9 @@ public partial class MainWindow : Window
             }
 
             // 插入到系统设置之前（设置状态栏上方）
-            var settingsIdx = sidebarItems.FindIndex(i => i.Id == "settings");
+            // "settings" sits in SidebarFooterItems, below every SidebarItems entry, so the end of
+            // SidebarItems is the place just above it.
+            var settingsIdx = _viewModel.SidebarFooterItems.Any(i => i.Id == "settings") ? sidebarItems.Count : -1;
             // Without a settings item, the built plugin entries are not inserted at all.
             if (settingsIdx >= 0 && builtSidebarItems.Count > 0)
             {
@@ -162,10 +164,10 @@ public partial class MainWindow : Window
             }
         }
 
-        // 3. 增量更新运行时插件集合节点（active-plugins）：如已存在则只更新子项
-        var activePluginsItem = sidebarItems.FirstOrDefault(i => i.Id == "active-plugins");
-        // Page entries exist only if the active-plugins node is already present; otherwise this
-        // step is skipped.
+        // 3. 增量更新运行时插件集合节点（plugins，扩展功能）：如已存在则只更新子项
+        var activePluginsItem = sidebarItems.FirstOrDefault(i => i.Id == "plugins");
+        // Page entries exist only if the plugins node is already present; otherwise this step is
+        // skipped.
         if (activePluginsItem != null)
         {
             var pagesChildren = new System.Collections.Generic.List<NavMenuItem>();
@@ -275,9 +277,9 @@ public partial class MainWindow : Window
     /// <summary>通过插件的程序集创建视图对象</summary>
     private static object? CreatePluginView(LoadedPluginInfo plugin, string viewTypeFullName)
     {
-        // The view type is looked up only in the assembly that defines the plugin's instance
-        // class; a type from any other assembly resolves to null.
-        var pluginAssembly = plugin.Instance?.GetType().Assembly;
+        // The view type is looked up only in the plugin's own assembly; a type from any other
+        // assembly resolves to null.
+        var pluginAssembly = GetPluginAssembly(plugin);
         if (pluginAssembly == null) return null;
 
         // Keeps only the part before the first comma, so "Foo.Views.MainView, Foo" becomes
@@ -291,6 +293,21 @@ public partial class MainWindow : Window
         // Needs a public parameterless constructor; otherwise this throws, and the exception
         // reaches the catch in ShowPluginPage.
         return type != null ? Activator.CreateInstance(type) : null;
+    }
+
+    /// <summary>
+    /// The plugin's own assembly. Instance is the framework's SafePluginWrapper, so the assembly is
+    /// taken from the plugin's load context (its runtime folder is named by the LocalGuid), by the
+    /// assembly name EntryType gives.
+    /// </summary>
+    private static System.Reflection.Assembly? GetPluginAssembly(LoadedPluginInfo plugin)
+    {
+        var entryType = plugin.Manifest.EntryType;
+        var asmName = entryType.Contains(',') ? entryType[(entryType.IndexOf(',') + 1)..].Trim() : null;
+        return System.Runtime.Loader.AssemblyLoadContext.All.OfType<PluginLoadContext>()
+            .Where(c => System.IO.Path.GetFileName(c.RuntimeDirectory) == plugin.LocalGuid)
+            .SelectMany(c => c.Assemblies)
+            .FirstOrDefault(a => asmName == null || a.GetName().Name == asmName);
     }
 
     #endregion
