@@ -692,6 +692,9 @@ public sealed class PluginManager : IPluginManager, IDisposable
             }
 
             progress?.Report(100);
+            // Closed before installing: until then the package may sit unwritten in the buffer, and
+            // the open FileShare.None handle keeps the installer from reading it.
+            await fileStream.DisposeAsync();
             _logger.LogInformation("Download completed: {TempFile} ({Size} bytes)", tempFile, totalRead);
 
             // Install from local file using unified detection logic
