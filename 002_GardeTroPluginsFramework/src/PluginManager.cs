@@ -529,7 +529,8 @@ public sealed class PluginManager : IPluginManager, IDisposable
     /// <inheritdoc />
     public async Task<bool> EnableAsync(string pluginKey, CancellationToken cancellationToken = default)
     {
-        if (_plugins.TryGetValue(pluginKey, out var info) && info.Instance != null)
+        // _instances, not info.Instance: KillPluginAsync drops the instance from _instances only.
+        if (_plugins.TryGetValue(pluginKey, out var info) && _instances.ContainsKey(pluginKey))
         {
             // Instance exists: just start it and mark DB enabled.
             // Do NOT clear _instances/_contexts — after DisableAsync those already exist.
@@ -541,9 +542,12 @@ public sealed class PluginManager : IPluginManager, IDisposable
         }
         else if (info != null && !string.IsNullOrEmpty(info.InstallPath))
         {
-            // Instance missing (e.g. failed to load earlier): reload properly.
+            // Instance missing (e.g. failed to load earlier, or killed): reload properly.
             _logger.LogInformation("Plugin {PluginKey} not loaded yet, reloading from {Path}", pluginKey, info.InstallPath);
             await LoadPluginFromDirectoryAsync(info.InstallPath, cancellationToken);
+            // A killed plugin is still disabled in the DB, so the load leaves it Loaded.
+            if (_plugins[pluginKey].State == PluginState.Loaded)
+                await InitializeAndStartPluginAsync(pluginKey, cancellationToken);
         }
 
         // Re-read state after LoadPluginFromDirectoryAsync may have changed it

@@ -132,7 +132,7 @@ public class PluginProgramTests
     }
 
     [AvaloniaFact]
-    public async Task APluginWhoseClickHandlerThrows_IsKilled_AndTheWindowGoesOn()
+    public async Task APluginWhoseClickHandlerThrows_IsKilled_TheWindowGoesOn_AndItCanBeStartedAgain()
     {
         var window = await OpenWindowAsync();
         await InstallFromFileAsync(window);
@@ -151,7 +151,14 @@ public class PluginProgramTests
         await WaitUntil(() => State(window) == PluginState.Crashed);
 
         Assert.True(window.IsVisible);
+        Assert.Equal("error", window.ViewModel.ToastType);
         Assert.Empty(window.PluginHost.Navigation.GetByPlugin("testplugin"));
+
+        // The manage page's button starts a crashed plug-in again.
+        window.OnNavigationRequested("plugin-manage");
+        Click(ButtonsTagged(window.FindControl<PluginManagePage>("PluginManagePageView")!, "testplugin")[0]);
+        await WaitUntil(() => State(window) == PluginState.Running);
+        Assert.NotEmpty(window.PluginHost.Navigation.GetByPlugin("testplugin"));
         await window.PluginManager.UninstallAsync("testplugin");
     }
 
