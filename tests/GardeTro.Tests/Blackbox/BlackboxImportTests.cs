@@ -6,6 +6,7 @@ using GardeTro.Comm.Client;
 using GardeTro.Comm.Client.Data;
 using GardeTro.SimpleDiag;
 using GardeTro.SimpleDiag.Views;
+using GardeTro.Tests.FlightController;
 using Xunit;
 using static GardeTro.Tests.Blackbox.BlackboxPageTests;
 
@@ -17,7 +18,7 @@ public class BlackboxImportTests
 {
     private static AircraftRecord AddAircraft()
     {
-        var aircraft = new AircraftRecord { DisplayName = "Test 5\"" };
+        var aircraft = new AircraftRecord { DisplayName = "Test 5\"", HardwareId = Guid.NewGuid().ToString("N") };
         using var db = ClientDbHelper.CreateDb()!;
         db.Aircrafts.Add(aircraft);
         db.SaveChanges();
@@ -62,5 +63,24 @@ public class BlackboxImportTests
         string stored = Path.Combine(LocalUserContext.GetLocalBlackboxesDir(aircraft.AircraftId), LocalUserContext.ToShortId(record.BlackBoxId) + ".bbl");
         Assert.Equal(File.ReadAllBytes(log), File.ReadAllBytes(stored));
         Assert.Equal(("7750", "已加载 " + Path.GetFileName(stored)), (mw.ViewModel.BlackboxDataCount, mw.ViewModel.BlackboxStatus));
+    }
+
+    [AvaloniaFact]
+    public async Task DownloadFromTheFlightController_ImportsItsLog_EjectsTheDrive_AndChartsIt()
+    {
+        var aircraft = AddAircraft();
+        using var fc = new FlightControllerTests.StandIn();
+        var mw = ShowMainWindow();
+        Assert.True((await mw.Msp.ConnectAutoAsync()).Success);
+
+        mw.DownloadBlackbox_Click(null, new RoutedEventArgs());
+        var dialog = await ImportThroughDialogAsync(mw, aircraft);
+        await Until(() => mw.ViewModel.BlackboxStatus.StartsWith("已加载"));
+
+        Assert.Equal((1, 0), (dialog.ImportedCount, dialog.SkippedCount));
+        Assert.False(Directory.Exists(Path.Combine(fc.Fc.DrivePath, "LOGS")));   // ejected
+        Assert.Equal(("10000", "已加载 " + Path.GetFileName(dialog.LastImportedFilePath)), (mw.ViewModel.BlackboxDataCount, mw.ViewModel.BlackboxStatus));
+        using var db = ClientDbHelper.CreateDb()!;
+        Assert.Equal("bbl", db.BlackBoxes.Single(b => b.AircraftId == aircraft.AircraftId).FileFormat);
     }
 }

@@ -9,12 +9,14 @@ namespace GardeTro.Tests.FlightController;
 
 /// <summary>
 /// Against the stand-in flight controller, which must run inside stubs/FlightController/with-fc.sh.
-/// One class, so that no two stand-ins share /dev/ttyACM0.
+/// In the sequential collection, as is every program test that starts a stand-in, so that no two
+/// stand-ins share /dev/ttyACM0.
 /// </summary>
+[Collection(TestUserData.Collection)]
 public class FlightControllerTests
 {
     /// <summary>Starts the stand-in, waits until the port is listed, and stops it when disposed.</summary>
-    private sealed class StandIn : IDisposable
+    internal sealed class StandIn : IDisposable
     {
         public readonly FlightControllerStandIn Fc = new();
         public readonly MspCommunicator Msp = new();
