@@ -99,7 +99,7 @@ public partial class MainWindow : Window
             {
                 Log(msg);
             };
-            System.Collections.Generic.List<DataflashFileInfo> files = await dataflashMgr.DownloadBlackboxFilesAsync(CancellationToken.None);
+            System.Collections.Generic.List<DataflashFileInfo> files = await dataflashMgr.DownloadBlackboxFilesAsync((_blackboxDownloadCts = new CancellationTokenSource()).Token);
             // The controller may drop the serial link when it reboots as a USB drive, so the
             // connection state is refreshed before IsConnected is read below.
             UpdateConnectionStatus(connected: _msp.IsConnected);
@@ -166,6 +166,10 @@ public partial class MainWindow : Window
                 _viewModel.BlackboxStatus = "等待操作...";
             }
         }
+        catch (OperationCanceledException)
+        {
+            // 「停止」已更新状态
+        }
         catch (Exception ex)
         {
             _viewModel.IsBlackboxDownloading = false;
@@ -198,7 +202,7 @@ public partial class MainWindow : Window
             {
                 Log(msg);
             };
-            System.Collections.Generic.List<DataflashFileInfo> files = await dataflashMgr.DownloadBlackboxFilesAsync(CancellationToken.None);
+            System.Collections.Generic.List<DataflashFileInfo> files = await dataflashMgr.DownloadBlackboxFilesAsync((_blackboxDownloadCts = new CancellationTokenSource()).Token);
             UpdateConnectionStatus(connected: _msp.IsConnected);
             if (files.Count == 0)
             {
@@ -248,6 +252,10 @@ public partial class MainWindow : Window
                 _viewModel.BlackboxStatus = "等待操作...";
             }
         }
+        catch (OperationCanceledException)
+        {
+            // 「停止」已更新状态
+        }
         catch (Exception ex)
         {
             _viewModel.IsBlackboxDownloading = false;
@@ -276,8 +284,12 @@ public partial class MainWindow : Window
         Log("[黑盒] 下载完成");
     }
 
+    /// <summary>下载进行中时由「停止」取消</summary>
+    private CancellationTokenSource? _blackboxDownloadCts;
+
     public void StopBlackboxDownload_Click(object? sender, RoutedEventArgs e)
     {
+        _blackboxDownloadCts?.Cancel();
         _viewModel.IsBlackboxDownloading = false;
         _viewModel.BlackboxStatus = "下载已停止";
         Log("[黑盒] 下载已停止");

@@ -51,6 +51,7 @@ namespace GardeTro.Comm.Client.Dataflash
                 _msp.SendMspCommand(MSP_REBOOT, new[] { MSP_REBOOT_MSC });
                 if (await Task.WhenAny(replied.Task, Task.Delay(3000, cancellationToken)) != replied.Task)
                 {
+                    cancellationToken.ThrowIfCancellationRequested();
                     Log("[黑盒] 飞控未响应重启命令");
                     return files;
                 }

@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using GardeTro.Comm.Client;
 using GardeTro.Comm.Client.Data;
@@ -82,5 +83,24 @@ public class BlackboxImportTests
         Assert.Equal(("10000", "已加载 " + Path.GetFileName(dialog.LastImportedFilePath)), (mw.ViewModel.BlackboxDataCount, mw.ViewModel.BlackboxStatus));
         using var db = ClientDbHelper.CreateDb()!;
         Assert.Equal("bbl", db.BlackBoxes.Single(b => b.AircraftId == aircraft.AircraftId).FileFormat);
+    }
+
+    [AvaloniaFact]
+    public async Task StopDuringADownload_CancelsIt()
+    {
+        using var fc = new FlightControllerTests.StandIn();
+        var mw = ShowMainWindow();
+        Assert.True((await mw.Msp.ConnectAutoAsync()).Success);
+
+        mw.DownloadBlackbox_Click(null, new RoutedEventArgs());
+        mw.StopBlackboxDownload_Click(null, new RoutedEventArgs());
+        for (int i = 0; i < 150; i++)   // 3 s: long enough for the drive to appear
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+
+        Assert.Empty(mw.OwnedWindows);
+        Assert.Equal(("下载已停止", false), (mw.ViewModel.BlackboxStatus, mw.ViewModel.IsBlackboxDownloading));
     }
 }
