@@ -1723,8 +1723,9 @@ namespace GardeTro.Comm
             for (int i = 0; i < _sFieldNames.Count && i < _sCurrentFrame.Length; i++)
                 frame.RawValues[_sFieldNames[i]] = _sCurrentFrame[i];
 
+            // G 帧的 "time" 不覆盖主帧的 time
             for (int i = 0; i < _gFieldNames.Count && i < _gCurrentFrame.Length; i++)
-                frame.RawValues[_gFieldNames[i]] = _gCurrentFrame[i];
+                frame.RawValues.TryAdd(_gFieldNames[i], _gCurrentFrame[i]);
 
             // Must run before the check below, because it sets _hasAttitudeField and fills the
             // gyro, acceleration and GPS values that the estimator reads.

@@ -62,6 +62,22 @@ public class BlackboxPageTests
     }
 
     [AvaloniaFact]
+    public async Task Export_WritesTheLoadedLogAsCsv_AndAsRawCsv()
+    {
+        string bfl = WriteLog("LOG00001.BFL", 2), csv = bfl + ".csv", raw = bfl + ".raw.csv";
+        var mw = ShowMainWindow();
+        await mw.LoadBlackboxFileAsync(bfl);
+
+        // What the two export buttons call once the save picker has given a path.
+        Assert.True(await mw.BlackboxAnalyzer.ExportToCsvAsync(csv));
+        Assert.True(await mw.BlackboxAnalyzer.ExportToRawCsvAsync(raw));
+
+        string[] rows = File.ReadAllLines(csv), rawRows = File.ReadAllLines(raw);
+        Assert.Equal((501, "499,2996000,"), (rows.Length, rows[^1][..12]));
+        Assert.Equal(("\"loopIteration\",\"time\",", "499,2996000,"), (rawRows[^501][..23], rawRows[^1][..12]));
+    }
+
+    [AvaloniaFact]
     public async Task OpeningAFileThatIsNoLog_ShowsTheError_AndLeavesTheChartEmpty()
     {
         string bfl = WriteLog("LOG00001.BFL", 1), text = Path.Combine(TestUserData.Root, $"{Guid.NewGuid():N}.txt");
