@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.LogicalTree;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using GardeTro.SimpleDiag.Views;
@@ -75,6 +76,18 @@ public class BlackboxPageTests
         string[] rows = File.ReadAllLines(csv), rawRows = File.ReadAllLines(raw);
         Assert.Equal((501, "499,2996000,"), (rows.Length, rows[^1][..12]));
         Assert.Equal(("\"loopIteration\",\"time\",", "499,2996000,"), (rawRows[^501][..23], rawRows[^1][..12]));
+    }
+
+    [AvaloniaFact]
+    public void StickModeBox_SwitchesTheStickIndicator()
+    {
+        var page = Page(ShowMainWindow());
+        var box = page.GetLogicalDescendants().OfType<ComboBox>().Single();
+
+        box.SelectedIndex = 0;
+        Assert.Equal(GardeTro.UI.Controls.StickMode.Mode1, page.RcStick.StickMode);
+        box.SelectedIndex = 2;
+        Assert.Equal(GardeTro.UI.Controls.StickMode.Mode3, page.RcStick.StickMode);
     }
 
     [AvaloniaFact]
