@@ -32,8 +32,7 @@ public class BlackboxImportTests
         await Until(() => mw.OwnedWindows.OfType<BlackboxImportDialog>().Any());
         var dialog = mw.OwnedWindows.OfType<BlackboxImportDialog>().Single();
         var vm = (BlackboxImportViewModel)dialog.DataContext!;
-        void Press(string content) => dialog.GetVisualDescendants().OfType<Button>()
-            .Single(b => b.IsEffectivelyVisible && b.Content as string == content).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        void Press(string content) => BlackboxPageTests.Press(dialog, content);
 
         Press("下一步 →");
         await Until(() => vm.AircraftList.Any(a => a.AircraftId == aircraft.AircraftId));
@@ -102,5 +101,51 @@ public class BlackboxImportTests
 
         Assert.Empty(mw.OwnedWindows);
         Assert.Equal(("下载已停止", false), (mw.ViewModel.BlackboxStatus, mw.ViewModel.IsBlackboxDownloading));
+    }
+
+    [AvaloniaFact]
+    public async Task HangarBlackboxRow_IsViewedEditedAndDeleted()
+    {
+        var aircraft = AddAircraft();
+        var mw = ShowMainWindow();
+        var import = mw.ImportLocalBlackboxFilesAsync([WriteLog("LOG00001.BFL", 31)]);
+        await ImportThroughDialogAsync(mw, aircraft);
+        await import;
+        BlackBoxRecord? Record()
+        {
+            using var db = ClientDbHelper.CreateDb()!;
+            return db.BlackBoxes.SingleOrDefault(b => b.AircraftId == aircraft.AircraftId);
+        }
+        var record = Record()!;
+        string stored = Path.Combine(LocalUserContext.GetLocalBlackboxesDir(aircraft.AircraftId), LocalUserContext.ToShortId(record.BlackBoxId) + ".bbl");
+        // The row's context menu, as a right click on the row leaves it.
+        mw.ContextMenuBlackbox = record;
+        void Menu(string header) => ((ContextMenu)mw.Resources["BlackboxContextMenu"]!).Items.OfType<MenuItem>()
+            .Single(i => i.Header as string == header).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+
+        await mw.LoadBlackboxFileAsync(WriteLog("other.BFL", 1));
+        Menu("查看数据");
+        await Until(() => mw.ViewModel.BlackboxDataCount == "7750");
+        Assert.Equal("blackbox", mw.ViewModel.CurrentPage);
+
+        Menu("编辑");
+        await Until(() => mw.OwnedWindows.Any(w => w.GetVisualDescendants().OfType<Slider>().Any()));
+        var edit = mw.OwnedWindows.Single();
+        await Until(() => edit.GetVisualDescendants().OfType<CheckBox>().Any(c => c.Tag != null));
+        var tag = edit.GetVisualDescendants().OfType<CheckBox>().First(c => c.Tag != null);
+        tag.IsChecked = true;
+        edit.GetVisualDescendants().OfType<CheckBox>().Single(c => c.Content as string == "暂不评分").IsChecked = false;
+        edit.GetVisualDescendants().OfType<Slider>().Single().Value = 8;
+        edit.GetVisualDescendants().OfType<TextBox>().Single().Text = "windy";
+        Press(edit, "保存");
+        await Until(() => Record()!.Notes == "windy");
+        Assert.Equal(8, Record()!.UserScore);
+        Assert.Contains(tag.Tag!.ToString()!, Record()!.SubjectiveTagsJson);
+
+        Menu("删除");
+        await Until(() => mw.OwnedWindows.Any());
+        Press(mw.OwnedWindows.Single(), "删除");
+        await Until(() => Record() == null);
+        Assert.False(File.Exists(stored));
     }
 }

@@ -1,5 +1,7 @@
 using Avalonia.Controls;
+using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using GardeTro.SimpleDiag.Views;
@@ -36,6 +38,10 @@ public class BlackboxPageTests
         }
         Assert.True(done());
     }
+
+    /// <summary>Clicks the visible button of `window` whose text is `content`.</summary>
+    internal static void Press(Window window, string content) => window.GetVisualDescendants().OfType<Button>()
+        .Single(b => b.IsEffectivelyVisible && b.Content as string == content).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     private static BlackboxPage Page(MainWindow mw) => mw.FindControl<BlackboxPage>("BlackboxPageView")!;
 
