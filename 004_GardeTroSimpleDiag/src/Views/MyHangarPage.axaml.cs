@@ -447,6 +447,8 @@ public partial class MyHangarPage : UserControl
 
         _selectedBbRecord = bb;
         _selectedBlackboxBorder = border;
+        // Created before the rebuild, which places it under the selected row.
+        EnsurePreviewPanel();
 
         // Rebuilding replaces every item border, so the border saved just above is already
         // detached from the list. ApplySelectionStyle must run after the rebuild to find and style
@@ -454,7 +456,6 @@ public partial class MyHangarPage : UserControl
         RebuildBlackboxList();
         ApplySelectionStyle();
 
-        EnsurePreviewPanel();
         // Not awaited, so the pointer handler returns before the preview data is loaded.
         _ = ShowBlackboxPreviewAsync(bb);
     }

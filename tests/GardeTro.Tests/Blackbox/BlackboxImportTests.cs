@@ -1,4 +1,7 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -27,7 +30,7 @@ public class BlackboxImportTests
     }
 
     /// <summary>Walks the open dialog through its steps with `aircraft`, imports and closes it.</summary>
-    internal static async Task<BlackboxImportDialog> ImportThroughDialogAsync(MainWindow mw, AircraftRecord aircraft)
+    internal static async Task<BlackboxImportDialog> ImportThroughDialogAsync(MainWindow mw, AircraftRecord aircraft, BfConfigRecord? config = null)
     {
         await Until(() => mw.OwnedWindows.OfType<BlackboxImportDialog>().Any());
         var dialog = mw.OwnedWindows.OfType<BlackboxImportDialog>().Single();
@@ -38,6 +41,8 @@ public class BlackboxImportTests
         await Until(() => vm.AircraftList.Any(a => a.AircraftId == aircraft.AircraftId));
         vm.SelectedAircraft = vm.AircraftList.First(a => a.AircraftId == aircraft.AircraftId);
         Press("下一步 →");
+        await Until(() => config == null || vm.ConfigList.Any());
+        vm.SelectedConfig = vm.ConfigList.FirstOrDefault(c => c.ConfigId == config?.ConfigId);
         Press("下一步 →");
         Press("开始导入");
         await Until(() => vm.ImportDone);
@@ -104,12 +109,18 @@ public class BlackboxImportTests
     }
 
     [AvaloniaFact]
-    public async Task HangarBlackboxRow_IsViewedEditedAndDeleted()
+    public async Task HangarBlackboxRow_IsPreviewedViewedEditedAndDeleted()
     {
         var aircraft = AddAircraft();
+        var config = new BfConfigRecord { AircraftId = aircraft.AircraftId, CraftName = "GARDETRO" };
+        using (var db = ClientDbHelper.CreateDb()!)
+        {
+            db.BfConfigs.Add(config);
+            db.SaveChanges();
+        }
         var mw = ShowMainWindow();
         var import = mw.ImportLocalBlackboxFilesAsync([WriteLog("LOG00001.BFL", 31)]);
-        await ImportThroughDialogAsync(mw, aircraft);
+        await ImportThroughDialogAsync(mw, aircraft, config);
         await import;
         BlackBoxRecord? Record()
         {
@@ -118,6 +129,18 @@ public class BlackboxImportTests
         }
         var record = Record()!;
         string stored = Path.Combine(LocalUserContext.GetLocalBlackboxesDir(aircraft.AircraftId), LocalUserContext.ToShortId(record.BlackBoxId) + ".bbl");
+        // The config's blackbox rows in the hangar; a click on one previews it.
+        mw.NavigateTo("myhangar");
+        mw.LoadConfigBlackboxes(config.ConfigId);
+        var hangar = mw.FindControl<MyHangarPage>("MyHangarPageView")!;
+        Dispatcher.UIThread.RunJobs();
+        var row = hangar.GetVisualDescendants().OfType<Border>().First(b => b.DataContext is BlackBoxRecord);
+        var at = row.TranslatePoint(new Point(row.Bounds.Width / 2, row.Bounds.Height / 2), mw)!.Value;
+        mw.MouseDown(at, MouseButton.Left);
+        mw.MouseUp(at, MouseButton.Left);
+        var preview = () => hangar.GetVisualDescendants().OfType<GardeTro.UI.Controls.BlackBoxChart>().SingleOrDefault();
+        await Until(() => { preview()?.SetSelectedFrame(7749); return preview()?.HoveredFrame != null; });
+
         // The row's context menu, as a right click on the row leaves it.
         mw.ContextMenuBlackbox = record;
         void Menu(string header) => ((ContextMenu)mw.Resources["BlackboxContextMenu"]!).Items.OfType<MenuItem>()
