@@ -29,6 +29,14 @@ public class BlackboxImportTests
         return aircraft;
     }
 
+    /// <summary>Connects to the stand-in through the title bar's connection button.</summary>
+    private static async Task ConnectAsync(MainWindow mw)
+    {
+        mw.ViewModel.SelectedPort = "/dev/ttyACM0";
+        mw.GetVisualDescendants().OfType<Button>().Single(b => b.Classes.Contains("connection-status-btn")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Until(() => mw.ViewModel.IsConnected);
+    }
+
     /// <summary>Walks the open dialog through its steps with `aircraft`, imports and closes it.</summary>
     internal static async Task<BlackboxImportDialog> ImportThroughDialogAsync(MainWindow mw, AircraftRecord aircraft, BfConfigRecord? config = null)
     {
@@ -76,7 +84,7 @@ public class BlackboxImportTests
         var aircraft = AddAircraft();
         using var fc = new FlightControllerTests.StandIn();
         var mw = ShowMainWindow();
-        Assert.True((await mw.Msp.ConnectAutoAsync()).Success);
+        await ConnectAsync(mw);
 
         mw.DownloadBlackbox_Click(null, new RoutedEventArgs());
         var dialog = await ImportThroughDialogAsync(mw, aircraft);
@@ -90,11 +98,39 @@ public class BlackboxImportTests
     }
 
     [AvaloniaFact]
+    public async Task ConfigCardDownload_OpensTheDialogWithAircraftAndConfigChosen_AndImportsUnderThem()
+    {
+        var aircraft = AddAircraft();
+        var config = new BfConfigRecord { AircraftId = aircraft.AircraftId, CraftName = "GARDETRO" };
+        using (var db = ClientDbHelper.CreateDb()!)
+        {
+            db.BfConfigs.Add(config);
+            db.SaveChanges();
+        }
+        using var fc = new FlightControllerTests.StandIn();
+        var mw = ShowMainWindow();
+        await ConnectAsync(mw);
+        var card = new Border();
+        mw.BuildConfigCardMenu(card, config, aircraft);
+
+        card.ContextMenu!.Items.OfType<MenuItem>().Single(i => i.Header as string == "下载黑盒子").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        await Until(() => mw.OwnedWindows.OfType<BlackboxImportDialog>().Any());
+        var vm = (BlackboxImportViewModel)mw.OwnedWindows.Single().DataContext!;
+        await Until(() => vm.SelectedConfig != null);
+        Assert.Equal((aircraft.AircraftId, config.ConfigId), (vm.SelectedAircraft!.AircraftId, vm.SelectedConfig!.ConfigId));
+        await ImportThroughDialogAsync(mw, aircraft, config);
+        await Until(() => mw.ViewModel.BlackboxStatus.StartsWith("已加载"));
+
+        using var check = ClientDbHelper.CreateDb()!;
+        Assert.Equal(config.ConfigId, check.BlackBoxes.Single(b => b.AircraftId == aircraft.AircraftId).BfConfigId);
+    }
+
+    [AvaloniaFact]
     public async Task StopDuringADownload_CancelsIt()
     {
         using var fc = new FlightControllerTests.StandIn();
         var mw = ShowMainWindow();
-        Assert.True((await mw.Msp.ConnectAutoAsync()).Success);
+        await ConnectAsync(mw);
 
         mw.DownloadBlackbox_Click(null, new RoutedEventArgs());
         mw.StopBlackboxDownload_Click(null, new RoutedEventArgs());
