@@ -29,6 +29,15 @@ public class BlackboxImportTests
         return aircraft;
     }
 
+    private static BfConfigRecord AddConfig(AircraftRecord aircraft)
+    {
+        var config = new BfConfigRecord { AircraftId = aircraft.AircraftId, CraftName = "GARDETRO" };
+        using var db = ClientDbHelper.CreateDb()!;
+        db.BfConfigs.Add(config);
+        db.SaveChanges();
+        return config;
+    }
+
     /// <summary>Connects to the stand-in through the title bar's connection button.</summary>
     private static async Task ConnectAsync(MainWindow mw)
     {
@@ -101,12 +110,7 @@ public class BlackboxImportTests
     public async Task ConfigCardDownload_OpensTheDialogWithAircraftAndConfigChosen_AndImportsUnderThem()
     {
         var aircraft = AddAircraft();
-        var config = new BfConfigRecord { AircraftId = aircraft.AircraftId, CraftName = "GARDETRO" };
-        using (var db = ClientDbHelper.CreateDb()!)
-        {
-            db.BfConfigs.Add(config);
-            db.SaveChanges();
-        }
+        var config = AddConfig(aircraft);
         using var fc = new FlightControllerTests.StandIn();
         var mw = ShowMainWindow();
         await ConnectAsync(mw);
@@ -148,12 +152,7 @@ public class BlackboxImportTests
     public async Task HangarBlackboxRow_IsPreviewedViewedEditedAndDeleted()
     {
         var aircraft = AddAircraft();
-        var config = new BfConfigRecord { AircraftId = aircraft.AircraftId, CraftName = "GARDETRO" };
-        using (var db = ClientDbHelper.CreateDb()!)
-        {
-            db.BfConfigs.Add(config);
-            db.SaveChanges();
-        }
+        var config = AddConfig(aircraft);
         var mw = ShowMainWindow();
         var import = mw.ImportLocalBlackboxFilesAsync([WriteLog("LOG00001.BFL", 31)]);
         await ImportThroughDialogAsync(mw, aircraft, config);
