@@ -213,8 +213,9 @@ public partial class MainWindow : Window
         };
         cv.AddMarkerRequested += (s, time) =>
         {
-            // Markers are ignored until blackbox data is loaded.
-            if (!_viewModel.HasBlackboxData || _blackboxAnalyzer == null) return;
+            // Markers are ignored until blackbox data is loaded. A negative time is a marker the
+            // chart has just removed, not one to add.
+            if (!_viewModel.HasBlackboxData || _blackboxAnalyzer == null || time < 0) return;
             _blackboxAnalyzer.AddEventMarker("user", $"标记 @ {time:F1}s");
             ShowToast($"已在 {time:F1}s 添加事件标记", "success");
         };

@@ -1,7 +1,10 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using GardeTro.SimpleDiag.Views;
@@ -82,6 +85,33 @@ public class BlackboxPageTests
         string[] rows = File.ReadAllLines(csv), rawRows = File.ReadAllLines(raw);
         Assert.Equal((501, "499,2996000,"), (rows.Length, rows[^1][..12]));
         Assert.Equal(("\"loopIteration\",\"time\",", "499,2996000,"), (rawRows[^501][..23], rawRows[^1][..12]));
+    }
+
+    [AvaloniaFact]
+    public async Task RightClicks_AddAMarkerToTheChart_AndRemoveIt()
+    {
+        var mw = ShowMainWindow();
+        mw.NavigateTo("blackbox");
+        await mw.LoadBlackboxFileAsync(WriteLog("LOG00001.BFL", 2));
+        var chart = Page(mw).Chart;
+        Dispatcher.UIThread.RunJobs();
+        var at = chart.TranslatePoint(new Point(chart.Bounds.Width / 2, chart.Bounds.Height / 2), mw)!.Value;
+        void RightClick()
+        {
+            mw.MouseDown(at, MouseButton.Right);
+            mw.MouseUp(at, MouseButton.Right);
+        }
+
+        RightClick();
+        Assert.Single(chart.EventMarkers);
+        Assert.StartsWith("已在 ", mw.ViewModel.ToastMessage);
+        mw.ViewModel.ToastMessage = "";
+        await Task.Delay(50);
+        mw.MouseMove(at);   // hovering the marker lets the next right click remove it
+        RightClick();
+
+        Assert.Empty(chart.EventMarkers);
+        Assert.Equal("", mw.ViewModel.ToastMessage);
     }
 
     [AvaloniaFact]
