@@ -38,14 +38,6 @@ public class BlackboxImportTests
         return config;
     }
 
-    /// <summary>Connects to the stand-in through the title bar's connection button.</summary>
-    private static async Task ConnectAsync(MainWindow mw)
-    {
-        mw.ViewModel.SelectedPort = "/dev/ttyACM0";
-        mw.GetVisualDescendants().OfType<Button>().Single(b => b.Classes.Contains("connection-status-btn")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await Until(() => mw.ViewModel.IsConnected);
-    }
-
     /// <summary>Walks the open dialog through its steps with `aircraft`, imports and closes it.</summary>
     internal static async Task<BlackboxImportDialog> ImportThroughDialogAsync(MainWindow mw, AircraftRecord aircraft, BfConfigRecord? config = null)
     {
@@ -93,7 +85,7 @@ public class BlackboxImportTests
         var aircraft = AddAircraft();
         using var fc = new FlightControllerTests.StandIn();
         var mw = ShowMainWindow();
-        await ConnectAsync(mw);
+        Assert.True((await mw.Msp.ConnectAutoAsync()).Success);
 
         mw.DownloadBlackbox_Click(null, new RoutedEventArgs());
         var dialog = await ImportThroughDialogAsync(mw, aircraft);
@@ -113,7 +105,7 @@ public class BlackboxImportTests
         var config = AddConfig(aircraft);
         using var fc = new FlightControllerTests.StandIn();
         var mw = ShowMainWindow();
-        await ConnectAsync(mw);
+        Assert.True((await mw.Msp.ConnectAutoAsync()).Success);
         var card = new Border();
         mw.BuildConfigCardMenu(card, config, aircraft);
 
@@ -134,7 +126,7 @@ public class BlackboxImportTests
     {
         using var fc = new FlightControllerTests.StandIn();
         var mw = ShowMainWindow();
-        await ConnectAsync(mw);
+        Assert.True((await mw.Msp.ConnectAutoAsync()).Success);
 
         mw.DownloadBlackbox_Click(null, new RoutedEventArgs());
         mw.StopBlackboxDownload_Click(null, new RoutedEventArgs());
