@@ -118,7 +118,8 @@ public partial class MainWindow : Window
                 _isUpdatingViewModel = true;
                 try
                 {
-                    UpdateViewModelFromFrame(frame);
+                    // The view model's bindings belong to the UI thread.
+                    Dispatcher.UIThread.Invoke(() => UpdateViewModelFromFrame(frame));
                 }
                 finally
                 {

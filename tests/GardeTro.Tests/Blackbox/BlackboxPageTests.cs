@@ -58,12 +58,15 @@ public class BlackboxPageTests
 
         await mw.LoadBlackboxFileAsync(bfl);
         Assert.Equal(("500", "00:01.996", "GARDETRO"), (vm.BlackboxDataCount, vm.BlackboxFlightTime, vm.BlackboxCraftName));
-        // Hovering a frame of the chart shows its values.
+        // Hovering a frame of the chart shows its values, set on the UI thread that the bindings live on.
         Dispatcher.UIThread.RunJobs();
+        bool offUiThread = false;
+        vm.PropertyChanged += (_, _) => offUiThread |= !Dispatcher.UIThread.CheckAccess();
         Page(mw).Chart.SetSelectedFrame(250);
         var sample = FlightSample.At(1.0);
         await Until(() => vm.CurrentCursorTime == "00:01.000");
         Assert.Equal(($"{sample.VbatCentiVolts / 100f:F1}V", $"{sample.AmperageCentiAmps / 100f:F1}A"), (vm.BbVoltage, vm.BbCurrent));
+        Assert.False(offUiThread);
 
         await mw.LoadBlackboxFileAsync(csv);
         Assert.Equal(("3", "00:00.004"), (vm.BlackboxDataCount, vm.BlackboxFlightTime));
