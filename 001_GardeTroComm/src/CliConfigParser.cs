@@ -61,9 +61,10 @@ public class CliConfigParser
                 currentSection = "profile";
                 // A header whose number does not parse still changes the section but keeps the
                 // previous index. For example, "profile x" after "profile 2" goes on filling index
-                // 2.
+                // 2. The last header, the dump's restore of the original selection, leaves the
+                // active index.
                 if (int.TryParse(line["profile ".Length..].Trim(), out int p))
-                    currentProfile = p;
+                    currentProfile = config.ActiveProfileIndex = p;
                 continue;
             }
 
@@ -71,7 +72,7 @@ public class CliConfigParser
             {
                 currentSection = "rateprofile";
                 if (int.TryParse(line["rateprofile ".Length..].Trim(), out int rp))
-                    currentRateProfile = rp;
+                    currentRateProfile = config.ActiveRateProfileIndex = rp;
                 continue;
             }
 

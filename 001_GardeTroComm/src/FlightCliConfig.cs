@@ -29,6 +29,12 @@ public class FlightCliConfig
     /// <summary>当前激活的 PID profile 名称</summary>
     public string ProfileName { get; set; }
 
+    /// <summary>dump 末尾恢复的 PID profile 选择（profile N）</summary>
+    public int ActiveProfileIndex { get; set; }
+
+    /// <summary>dump 末尾恢复的 Rate profile 选择（rateprofile N）</summary>
+    public int ActiveRateProfileIndex { get; set; }
+
     // ---- PID ----
     public int P_Roll { get; set; }
     /// <summary>

@@ -17,7 +17,7 @@ public static class ClientDbHelper
         try
         {
             // SQLite creates the database file but not missing folders.
-            Directory.CreateDirectory(LocalUserContext.DataDir);
+            LocalUserContext.EnsureDirectories();
             var options = new DbContextOptionsBuilder<ClientDbContext>()
                 .UseSqlite($"Data Source={LocalUserContext.ClientDbPath}")
                 .Options;

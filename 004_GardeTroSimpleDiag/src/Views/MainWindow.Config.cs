@@ -49,8 +49,8 @@ public partial class MainWindow
 
         // ── Profile 选择器（PID / Rate 分区额外显示）─────────────────
         int activeProfileIndex = section == ConfigSectionType.PID
-            ? _activePidProfile
-            : _activeRateProfile;
+            ? cli.ActiveProfileIndex
+            : cli.ActiveRateProfileIndex;
 
         // For sections other than PID and Rate the selector is null, so the rate index computed
         // above goes unused there. The out value is discarded because the incoming index is

@@ -203,7 +203,7 @@ namespace GardeTro.SimpleDiag.Views
         {
             try
             {
-                Directory.CreateDirectory(LocalUserContext.DataDir);
+                LocalUserContext.EnsureDirectories();
                 var options = new Microsoft.EntityFrameworkCore.DbContextOptionsBuilder<GardeTro.Comm.Client.Data.ClientDbContext>()
                     .UseSqlite($"Data Source={LocalUserContext.ClientDbPath}")
                     .Options;

@@ -1478,7 +1478,7 @@ public static class NewAircraftWizard
         {
             // SQLite creates the database file on first open but not missing folders, so the
             // directory has to exist first.
-            Directory.CreateDirectory(LocalUserContext.DataDir);
+            LocalUserContext.EnsureDirectories();
             var options = new DbContextOptionsBuilder<GardeTro.Comm.Client.Data.ClientDbContext>()
                 .UseSqlite($"Data Source={LocalUserContext.ClientDbPath}")
                 .Options;
