@@ -496,6 +496,8 @@ namespace GardeTro.SimpleDiag.Views
 
                 UpdateSelectedAircraftDisplay();
                 RefreshHangarList();
+                // The header button turns into the config import for this controller.
+                CheckCurrentAircraftRegistration();
                 ShowToast($"飞机「{result.DisplayName}」已添加到机库", "success");
             }
         }

@@ -1,0 +1,182 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using GardeTro.Comm;
+using GardeTro.Comm.Client;
+using GardeTro.SimpleDiag;
+using GardeTro.SimpleDiag.Views;
+using GardeTro.Stubs.FlightController;
+using GardeTro.UI.Dialogs;
+using Xunit;
+
+namespace GardeTro.Tests.Hangar;
+
+/// <summary>
+/// The hangar through MainWindow and MyHangarPage against both stand-ins (inside with-fc.sh). Each
+/// test has its own user folder, so its client_data.db starts empty.
+/// </summary>
+[Collection(TestUserData.Collection)]
+public class HangarTests : IDisposable
+{
+    private readonly FlightControllerStandIn _fc = new();
+    private MainWindow _mw = null!;
+
+    public HangarTests()
+    {
+        var home = Path.Combine(TestUserData.Root, Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(home);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+    }
+
+    public void Dispose()
+    {
+        _mw?.Msp.ForceDisconnect();
+        _mw?.Close();
+        _fc.Dispose();
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", TestUserData.Root);
+    }
+
+    /// <summary>Waits (letting the UI run) until the value is there.</summary>
+    private static async Task<T> Until<T>(Func<T?> get, int seconds = 30)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); ; await Task.Delay(50))
+        {
+            var v = get();
+            if (v is not null and not false) return v;
+            if (DateTime.UtcNow > end) throw new TimeoutException();
+        }
+    }
+
+    private static void Click(Control c) => c.RaiseEvent(new RoutedEventArgs(c is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
+
+    private static Button ButtonOf(Window w, string text) =>
+        w.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == text);
+
+    private Task<T> DialogAsync<T>() where T : Window => Until(() => _mw.OwnedWindows.OfType<T>().FirstOrDefault(), 60);
+
+    private MyHangarPage Page => _mw.GetLogicalDescendants().OfType<MyHangarPage>().Single();
+
+    /// <summary>
+    /// Starts the backend and the board (running the CLI lines first, saved), then MainWindow as App
+    /// makes it, connected to the board, on the hangar page.
+    /// </summary>
+    private async Task StartAsync(params string[] cli)
+    {
+        await BackendStandIn.StartAsync();
+        _fc.Start();
+        var msp = new MspCommunicator();
+        for (int i = 0; i < 50 && !msp.GetAvailablePorts().Contains(_fc.Link); i++) await Task.Delay(100);
+        if (cli.Length > 0)
+        {
+            Assert.True((await msp.ConnectAutoAsync()).Success);
+            await msp.WriteCliConfigAsync(cli, save: true);
+            msp.ForceDisconnect();
+            await Task.Delay(1000);
+            for (int i = 0; i < 50 && !msp.GetAvailablePorts().Contains(_fc.Link); i++) await Task.Delay(100);
+        }
+
+        _mw = new MainWindow();
+        _mw.Show();
+        _mw.ViewModel.SelectedPort = _fc.Link;
+        await _mw.ConnectFlightControllerAsync();
+        await Until(() => !string.IsNullOrEmpty(_mw.ViewModel.HardwareId));
+        _mw.OnNavigationRequested("myhangar");
+    }
+
+    /// <summary>The header button, the wizard driven through its steps with a catalogue drone type.</summary>
+    private async Task AddConnectedAircraftAsync()
+    {
+        Click(Page.FindControl<Button>("BtnHangarAction")!);
+        var wizard = await DialogAsync<StandardWizardDialog>();
+        var types = await Until(() => wizard.GetLogicalDescendants().OfType<ListBox>().FirstOrDefault(l => l.ItemCount > 1));
+        types.SelectedIndex = 1;
+        wizard.GoNext();
+        wizard.GoNext();
+        wizard.GoNext();
+        wizard.FinishDialog();
+        await Until(() => _mw.ViewModel.HangarAircrafts.Count == 1);
+    }
+
+    private static int StoredConfigs()
+    {
+        using var db = ClientDbHelper.CreateDb()!;
+        return db.BfConfigs.Count();
+    }
+
+    [AvaloniaFact]
+    public async Task AddConnectedAircraft_ListsItWithOneConfig_AndTheSameConfigIsNotStoredTwice()
+    {
+        await StartAsync();
+
+        await AddConnectedAircraftAsync();
+
+        var aircraft = Assert.Single(_mw.ViewModel.HangarAircrafts);
+        Assert.Equal(_mw.ViewModel.HardwareId, aircraft.HardwareId);
+        var config = Assert.Single(_mw.ViewModel.SelectedAircraftConfigs);
+        Assert.True(File.Exists(Path.Combine(LocalUserContext.GetLocalConfigsDir(aircraft.AircraftId), LocalUserContext.ToShortId(config.ConfigId) + ".txt")));
+        // Once registered, the same button imports the controller's config instead.
+        Assert.True(_mw.ViewModel.IsHardwareIdExists);
+        await _mw.ImportConfigAsync(null, new RoutedEventArgs());
+        Assert.Equal(1, StoredConfigs());
+    }
+
+    [AvaloniaFact]
+    public async Task ConfigSection_ShowsTheValueSetOnTheFc_AndRestoreToAnotherHardwareIdIsRefused()
+    {
+        await StartAsync("set small_angle = 40");
+        await AddConnectedAircraftAsync();
+
+        var card = await Until(() => Page.GetLogicalDescendants().OfType<Border>().FirstOrDefault(b => b.ContextMenu != null && b.DataContext is Comm.Client.Data.BfConfigRecord));
+        Click(card.ContextMenu!.Items.OfType<MenuItem>().First(i => i.Header as string == "基础设置"));
+        var dialog = await DialogAsync<StandardDetailDialog>();
+        var fields = dialog.GetLogicalDescendants().OfType<Grid>().First(g => g.Name == "FieldsGrid").Children.OfType<TextBlock>().ToList();
+        Assert.Equal("40", fields[fields.FindIndex(t => t.Text == "  Small Angle") + 1].Text);
+        dialog.CloseDialog(false);
+
+        var config = Assert.Single(_mw.ViewModel.SelectedAircraftConfigs);
+        var other = _mw.SelectedAircraft;
+        other.HardwareId = "0123456789abcdef01234567";
+        var restore = _mw.RestoreConfigToFcAsync(config, other);
+        var confirm = await DialogAsync<StandardConfirmDialog>();
+        Click(ButtonOf(confirm, "取消"));
+        await restore;
+        Assert.False(_mw.ViewModel.IsWriting);
+        Assert.NotEqual("配置已恢复", _mw.ViewModel.StatusText);
+    }
+
+    [AvaloniaFact]
+    public async Task DeleteAircraft_RemovesItsConfigsAndFiles()
+    {
+        await StartAsync();
+        await AddConnectedAircraftAsync();
+        var aircraftDir = Path.Combine(LocalUserContext.CurrentDataDir, "aircrafts", LocalUserContext.ToShortId(_mw.SelectedAircraft.AircraftId));
+        Assert.True(Directory.Exists(aircraftDir));
+
+        var menu = (ContextMenu)_mw.Resources["AircraftContextMenu"]!;
+        Click(menu.Items.OfType<MenuItem>().First(i => (i.Header as string)!.Contains("删除")));
+        Click(ButtonOf(await DialogAsync<StandardConfirmDialog>(), "删除"));
+
+        await Until(() => _mw.ViewModel.HangarAircrafts.Count == 0);
+        Assert.Equal(0, StoredConfigs());
+        Assert.False(Directory.Exists(aircraftDir));
+    }
+
+    [AvaloniaFact]
+    public async Task Rating_SendsTheScore_AndTheCardShowsTheNewAverage()
+    {
+        await StartAsync();
+        Assert.True((await _mw.ApiClient.RegisterAsync("hangar-rater", "评分员", "secret"))!.Success);
+        await AddConnectedAircraftAsync();
+        var aircraft = _mw.ViewModel.HangarAircrafts[0];
+
+        var rate = await Until(() => Page.GetLogicalDescendants().OfType<Button>().FirstOrDefault(b => b.Tag == aircraft));
+        Click(rate);
+        var form = await DialogAsync<StandardFormDialog>();
+        form.GetLogicalDescendants().OfType<Slider>().Single().Value = 4;
+        Click(ButtonOf(form, "提交评分"));
+
+        await Until(() => _mw.ViewModel.HangarAircrafts.FirstOrDefault()?.DroneTypeScore == 4);
+        Assert.Equal(4, await _mw.ApiClient.GetMyDroneTypeRatingAsync(aircraft.DroneTypeId!));
+    }
+}
