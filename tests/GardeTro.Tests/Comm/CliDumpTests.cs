@@ -9,7 +9,7 @@ public class CliDumpTests
     // A Betaflight dump, with the MSP OSD layout appended the way the program appends it.
     private static (FcSettings Fc, FlightCliConfig Cli) ParseDump()
     {
-        var fc = new FcSettings();
+        var fc = new FcSettings { Profile = 2, RateProfile = 1 };
         string osdl = string.Concat(fc.OsdLayout().Select(e => $"# OSDL {e.Id:D3} {e.X:D3} {e.Y:D3} item\n"));
         return (fc, new CliConfigParser().ParseContent(fc.Dump() + osdl));
     }
@@ -23,6 +23,7 @@ public class CliDumpTests
         Assert.Equal("DSHOT600", cli.RawSettings["motor_pwm_protocol"]);
         Assert.Equal(["45", "47", "49", "51"], cli.ProfiledSettings.Select(p => p!["p_roll"]));
         Assert.Equal("9", cli.RatedSettings[2]!["roll_rc_rate"]);
+        Assert.Equal((2, 1), (cli.ActiveProfileIndex, cli.ActiveRateProfileIndex));
         Assert.Equal((2, 13, 2, 1800, 2100), (cli.AuxChannels[2].Index, cli.AuxChannels[2].ModeId, cli.AuxChannels[2].Channel, cli.AuxChannels[2].RangeLow, cli.AuxChannels[2].RangeHigh));
         Assert.Equal(fc.OsdLayout().Select(e => (e.Id, e.X, e.Y)), cli.OsdElements.Select(e => (e.ItemId, e.X, e.Y)));
         // Bits 11-13 of osd_<name>_pos tell the OSD profiles an element shows in.

@@ -5,6 +5,7 @@ using Avalonia.LogicalTree;
 using GardeTro.Comm;
 using GardeTro.Comm.Client;
 using GardeTro.SimpleDiag;
+using GardeTro.SimpleDiag.ViewModels;
 using GardeTro.SimpleDiag.Views;
 using GardeTro.Stubs.FlightController;
 using GardeTro.UI.Dialogs;
@@ -31,8 +32,10 @@ public class HangarTests : IDisposable
 
     public void Dispose()
     {
+        // Close would run the program's exit (shutdown sync, then the process ends).
         _mw?.Msp.ForceDisconnect();
-        _mw?.Close();
+        _mw?.Hide();
+        LocalUserContext.ClearLoginSession();
         _fc.Dispose();
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", TestUserData.Root);
     }
@@ -50,8 +53,8 @@ public class HangarTests : IDisposable
 
     private static void Click(Control c) => c.RaiseEvent(new RoutedEventArgs(c is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
 
-    private static Button ButtonOf(Window w, string text) =>
-        w.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == text);
+    private static Task<Button> ButtonOf(Window w, string text) =>
+        Until(() => w.GetLogicalDescendants().OfType<Button>().FirstOrDefault(b => b.Content as string == text));
 
     private Task<T> DialogAsync<T>() where T : Window => Until(() => _mw.OwnedWindows.OfType<T>().FirstOrDefault(), 60);
 
@@ -124,22 +127,29 @@ public class HangarTests : IDisposable
     [AvaloniaFact]
     public async Task ConfigSection_ShowsTheValueSetOnTheFc_AndRestoreToAnotherHardwareIdIsRefused()
     {
-        await StartAsync("set small_angle = 40");
+        await StartAsync("set small_angle = 40", "profile 2");
         await AddConnectedAircraftAsync();
 
-        var card = await Until(() => Page.GetLogicalDescendants().OfType<Border>().FirstOrDefault(b => b.ContextMenu != null && b.DataContext is Comm.Client.Data.BfConfigRecord));
-        Click(card.ContextMenu!.Items.OfType<MenuItem>().First(i => i.Header as string == "基础设置"));
-        var dialog = await DialogAsync<StandardDetailDialog>();
-        var fields = dialog.GetLogicalDescendants().OfType<Grid>().First(g => g.Name == "FieldsGrid").Children.OfType<TextBlock>().ToList();
-        Assert.Equal("40", fields[fields.FindIndex(t => t.Text == "  Small Angle") + 1].Text);
-        dialog.CloseDialog(false);
+        var card = await Until(() => Page.GetLogicalDescendants().OfType<Border>().FirstOrDefault(b => b.ContextMenu != null && b.DataContext is GardeTro.Comm.Client.Data.BfConfigRecord));
+        async Task<string?> ShownAsync(string section, string label)
+        {
+            Click(card.ContextMenu!.Items.OfType<MenuItem>().First(i => i.Header as string == section));
+            var dialog = await DialogAsync<StandardDetailDialog>();
+            var fields = dialog.GetLogicalDescendants().OfType<Grid>().First(g => g.Name == "FieldsGrid").Children.OfType<TextBlock>().ToList();
+            dialog.CloseDialog(false);
+            await Until(() => !_mw.OwnedWindows.Any());
+            return fields[fields.FindIndex(t => t.Text == label) + 1].Text;
+        }
+        Assert.Equal("40", await ShownAsync("基础设置", "  Small Angle"));
+        // The board's selected PID profile (2) is the one shown.
+        Assert.Equal("49", await ShownAsync("PID详情", "  P Roll"));
 
         var config = Assert.Single(_mw.ViewModel.SelectedAircraftConfigs);
         var other = _mw.SelectedAircraft;
         other.HardwareId = "0123456789abcdef01234567";
         var restore = _mw.RestoreConfigToFcAsync(config, other);
         var confirm = await DialogAsync<StandardConfirmDialog>();
-        Click(ButtonOf(confirm, "取消"));
+        Click(await ButtonOf(confirm, "取消"));
         await restore;
         Assert.False(_mw.ViewModel.IsWriting);
         Assert.NotEqual("配置已恢复", _mw.ViewModel.StatusText);
@@ -155,7 +165,7 @@ public class HangarTests : IDisposable
 
         var menu = (ContextMenu)_mw.Resources["AircraftContextMenu"]!;
         Click(menu.Items.OfType<MenuItem>().First(i => (i.Header as string)!.Contains("删除")));
-        Click(ButtonOf(await DialogAsync<StandardConfirmDialog>(), "删除"));
+        Click(await ButtonOf(await DialogAsync<StandardConfirmDialog>(), "删除"));
 
         await Until(() => _mw.ViewModel.HangarAircrafts.Count == 0);
         Assert.Equal(0, StoredConfigs());
@@ -166,7 +176,10 @@ public class HangarTests : IDisposable
     public async Task Rating_SendsTheScore_AndTheCardShowsTheNewAverage()
     {
         await StartAsync();
-        Assert.True((await _mw.ApiClient.RegisterAsync("hangar-rater", "评分员", "secret"))!.Success);
+        // Signed up as the program does; the user's data folder does not exist yet.
+        var signUp = new LoginViewModel(_mw.ApiClient) { IsLoginMode = false, UserName = "hangar-rater", DisplayName = "评分员", Password = "secret", RememberMe = false };
+        await signUp.SubmitCommand.ExecuteAsync(null);
+        Assert.True(signUp.LoginSucceeded, signUp.ErrorMessage);
         await AddConnectedAircraftAsync();
         var aircraft = _mw.ViewModel.HangarAircrafts[0];
 
@@ -174,7 +187,7 @@ public class HangarTests : IDisposable
         Click(rate);
         var form = await DialogAsync<StandardFormDialog>();
         form.GetLogicalDescendants().OfType<Slider>().Single().Value = 4;
-        Click(ButtonOf(form, "提交评分"));
+        Click(await ButtonOf(form, "提交评分"));
 
         await Until(() => _mw.ViewModel.HangarAircrafts.FirstOrDefault()?.DroneTypeScore == 4);
         Assert.Equal(4, await _mw.ApiClient.GetMyDroneTypeRatingAsync(aircraft.DroneTypeId!));
