@@ -64,9 +64,18 @@ public class HangarTests : IDisposable
     /// Starts the backend and the board (running the CLI lines first, saved), then MainWindow as App
     /// makes it, connected to the board, on the hangar page.
     /// </summary>
-    private async Task StartAsync(params string[] cli)
+    private async Task StartAsync(string? signUp = null, params string[] cli)
     {
         await BackendStandIn.StartAsync();
+        if (signUp != null)
+        {
+            // Signed up as the program does, on a fresh machine: the user's data folder does not
+            // exist yet.
+            var vm = new LoginViewModel(new ServiceApiClient("GardeTro.SimpleDiag", "1.0.0"))
+                { IsLoginMode = false, UserName = signUp, DisplayName = signUp, Password = "secret", RememberMe = false };
+            await vm.SubmitCommand.ExecuteAsync(null);
+            Assert.True(vm.LoginSucceeded, vm.ErrorMessage);
+        }
         _fc.Start();
         var msp = new MspCommunicator();
         for (int i = 0; i < 50 && !msp.GetAvailablePorts().Contains(_fc.Link); i++) await Task.Delay(100);
@@ -127,7 +136,7 @@ public class HangarTests : IDisposable
     [AvaloniaFact]
     public async Task ConfigSection_ShowsTheValueSetOnTheFc_AndRestoreToAnotherHardwareIdIsRefused()
     {
-        await StartAsync("set small_angle = 40", "profile 2");
+        await StartAsync(null, "set small_angle = 40", "profile 2");
         await AddConnectedAircraftAsync();
 
         var card = await Until(() => Page.GetLogicalDescendants().OfType<Border>().FirstOrDefault(b => b.ContextMenu != null && b.DataContext is GardeTro.Comm.Client.Data.BfConfigRecord));
@@ -175,11 +184,7 @@ public class HangarTests : IDisposable
     [AvaloniaFact]
     public async Task Rating_SendsTheScore_AndTheCardShowsTheNewAverage()
     {
-        await StartAsync();
-        // Signed up as the program does; the user's data folder does not exist yet.
-        var signUp = new LoginViewModel(_mw.ApiClient) { IsLoginMode = false, UserName = "hangar-rater", DisplayName = "评分员", Password = "secret", RememberMe = false };
-        await signUp.SubmitCommand.ExecuteAsync(null);
-        Assert.True(signUp.LoginSucceeded, signUp.ErrorMessage);
+        await StartAsync(signUp: "hangar-rater");
         await AddConnectedAircraftAsync();
         var aircraft = _mw.ViewModel.HangarAircrafts[0];
 
