@@ -4,6 +4,7 @@ using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using GardeTro.Comm;
 using GardeTro.Comm.Client;
+using GardeTro.Comm.Client.Data;
 using GardeTro.SimpleDiag;
 using GardeTro.SimpleDiag.ViewModels;
 using GardeTro.SimpleDiag.Views;
@@ -139,7 +140,7 @@ public class HangarTests : IDisposable
         await StartAsync(null, "set small_angle = 40", "profile 2");
         await AddConnectedAircraftAsync();
 
-        var card = await Until(() => Page.GetLogicalDescendants().OfType<Border>().FirstOrDefault(b => b.ContextMenu != null && b.DataContext is GardeTro.Comm.Client.Data.BfConfigRecord));
+        var card = await Until(() => Page.GetLogicalDescendants().OfType<Border>().FirstOrDefault(b => b.ContextMenu != null && b.DataContext is BfConfigRecord));
         async Task<string?> ShownAsync(string section, string label)
         {
             Click(card.ContextMenu!.Items.OfType<MenuItem>().First(i => i.Header as string == section));
@@ -182,19 +183,33 @@ public class HangarTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task Rating_SendsTheScore_AndTheCardShowsTheNewAverage()
+    public async Task Rating_OpensWithTheUsersScore_AndTheCardShowsTheNewAverage()
     {
         await StartAsync(signUp: "hangar-rater");
         await AddConnectedAircraftAsync();
-        var aircraft = _mw.ViewModel.HangarAircrafts[0];
 
-        var rate = await Until(() => Page.GetLogicalDescendants().OfType<Button>().FirstOrDefault(b => b.Tag == aircraft));
-        Click(rate);
-        var form = await DialogAsync<StandardFormDialog>();
+        async Task<StandardFormDialog> RateAsync()
+        {
+            Click(await Until(() => Page.GetLogicalDescendants().OfType<Button>().FirstOrDefault(b => b.Tag is AircraftRecord)));
+            return await DialogAsync<StandardFormDialog>();
+        }
+        var form = await RateAsync();
         form.GetLogicalDescendants().OfType<Slider>().Single().Value = 4;
         Click(await ButtonOf(form, "提交评分"));
+        await Until(() => RatingShown(Page) == "机型评分 4.0");
 
-        await Until(() => _mw.ViewModel.HangarAircrafts.FirstOrDefault()?.DroneTypeScore == 4);
-        Assert.Equal(4, await _mw.ApiClient.GetMyDroneTypeRatingAsync(aircraft.DroneTypeId!));
+        form = await RateAsync();
+        Assert.Equal(4, form.GetLogicalDescendants().OfType<Slider>().Single().Value);
+        Click(await ButtonOf(form, "取消"));
+
+        // The next start pulls the scores from the server onto the cards.
+        var next = new MainWindow();
+        next.Show();
+        next.OnNavigationRequested("myhangar");
+        await Until(() => RatingShown(next.GetLogicalDescendants().OfType<MyHangarPage>().Single()) == "机型评分 4.0");
+        next.Hide();
     }
+
+    private static string? RatingShown(MyHangarPage page) =>
+        page.GetLogicalDescendants().OfType<Button>().FirstOrDefault(b => b.Tag is AircraftRecord)?.Content is TextBlock t ? t.Text : null;
 }
