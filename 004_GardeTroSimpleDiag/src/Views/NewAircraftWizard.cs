@@ -1478,7 +1478,7 @@ public static class NewAircraftWizard
         {
             // SQLite creates the database file on first open but not missing folders, so the
             // directory has to exist first.
-            LocalUserContext.EnsureDirectories();
+            Directory.CreateDirectory(LocalUserContext.CurrentDataDir);
             var options = new DbContextOptionsBuilder<GardeTro.Comm.Client.Data.ClientDbContext>()
                 .UseSqlite($"Data Source={LocalUserContext.ClientDbPath}")
                 .Options;
