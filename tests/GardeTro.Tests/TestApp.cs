@@ -1,16 +1,13 @@
 using Avalonia;
 using Avalonia.Headless;
-using Avalonia.Themes.Fluent;
 
 [assembly: AvaloniaTestApplication(typeof(GardeTro.Tests.TestApp))]
 
 namespace GardeTro.Tests;
 
-// Minimal headless application until 004 builds and its own App takes over.
-public class TestApp : Application
+// The program's own App, headless: no lifetime, so no main window and no licence check start.
+public static class TestApp
 {
-    public override void Initialize() => Styles.Add(new FluentTheme());
-
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<GardeTro.SimpleDiag.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }

@@ -337,7 +337,10 @@ namespace GardeTro.SimpleDiag.ViewModels
 
         public async Task RefreshDeviceInfoAsync()
         {
-            await Task.CompletedTask;
+            // Reads the device info again the way connecting does.
+            var main = GetMain();
+            if (main is null) return;
+            await main.FetchFlightControllerInfoAsync();
         }
 
         // ==================== 闪存擦除 ====================

@@ -9,8 +9,10 @@ namespace GardeTro.Tests.FlightController;
 
 /// <summary>
 /// Against the stand-in flight controller, which must run inside stubs/FlightController/with-fc.sh.
-/// One class, so that no two stand-ins share /dev/ttyACM0.
+/// One class, so that no two stand-ins share /dev/ttyACM0; in the collection of the program's
+/// tests, which start the stand-in too.
 /// </summary>
+[Collection(TestUserData.Collection)]
 public class FlightControllerTests
 {
     /// <summary>Starts the stand-in, waits until the port is listed, and stops it when disposed.</summary>
