@@ -84,13 +84,24 @@ public sealed class FlightControllerStandIn : IDisposable
             Thread.Sleep(200);
             File.Delete(_link);
             Directory.Delete(_sysEntry, true);
-            _pty.Dispose();
+            Unplugged(_pty);
             if (reboot == Reboot.MassStorage)
                 ServeDrive();
             else
                 Thread.Sleep(800);
         }
     }
+
+    /// <summary>
+    /// The port the program still holds takes its writes into the void, as a vanished USB port
+    /// does, until the program closes it. Closed under the program, a pseudo-terminal would leave
+    /// its writes queued for ever, and SerialPort.Close would wait on them.
+    /// </summary>
+    private static void Unplugged(Pty pty) => new Thread(() =>
+    {
+        do pty.Read(50); while (!pty.HungUp);
+        pty.Dispose();
+    }) { IsBackground = true, Name = "FC stand-in, unplugged port" }.Start();
 
     /// <summary>Mounts the drive with the logs and waits until the host ejects it.</summary>
     private void ServeDrive()

@@ -22,10 +22,12 @@ public sealed class Pty : IDisposable
     [DllImport("libc", SetLastError = true)] private static extern int poll([In, Out] PollFd[] fds, nuint nfds, int timeout);
     [DllImport("libc", SetLastError = true)] private static extern int close(int fd);
 
-    private const int O_RDWR = 2, O_NOCTTY = 0x100, POLLIN = 1;
+    private const int O_RDWR = 2, O_NOCTTY = 0x100, POLLIN = 1, POLLHUP = 0x10;
     private int _fd;
 
     public string SlavePath { get; }
+    /// <summary>Whether the last Read found no one holding the slave side.</summary>
+    public bool HungUp { get; private set; }
 
     public Pty()
     {
@@ -48,6 +50,7 @@ public sealed class Pty : IDisposable
         var fds = new[] { new PollFd { Fd = _fd, Events = POLLIN } };
         if (_fd < 0 || poll(fds, 1, waitMs) <= 0 || (fds[0].Revents & POLLIN) == 0)
         {
+            HungUp = (fds[0].Revents & POLLHUP) != 0;
             // With the slave side closed, poll reports a hang-up at once; wait so as not to spin.
             if (_fd >= 0 && fds[0].Revents != 0) Thread.Sleep(waitMs);
             return [];

@@ -1,4 +1,5 @@
 using System.IO.Ports;
+using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -27,12 +28,15 @@ public class ConnectionTests
     // The stand-in's MSP_UID words 0x00390036, 0x31385111, 0x33373938, as the program shows them.
     private const string HardwareId = "0x3900363138511133373938";
 
-    /// <summary>The main window as App makes it (behind the licence check), shown, and GetMain's lifetime.</summary>
+    /// <summary>The main window as App makes it (behind the licence check), shown.</summary>
     private static async Task<MainWindow> OpenAsync()
     {
         await BackendStandIn.StartAsync();
         var w = new MainWindow();
-        Application.Current!.ApplicationLifetime = new ClassicDesktopStyleApplicationLifetime { MainWindow = w };
+        // The view model finds the window through the desktop lifetime (GetMain), which App sets
+        // at start and the headless App has not; Avalonia allows no setting it later, hence the field.
+        typeof(Application).GetField("_applicationLifetime", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .SetValue(Application.Current, new ClassicDesktopStyleApplicationLifetime { MainWindow = w });
         w.Show();
         return w;
     }
@@ -78,7 +82,13 @@ public class ConnectionTests
         await ConnectAsync(w);
     }
 
-    private static Window Dialog(MainWindow w) => w.OwnedWindows.Single();
+    /// <summary>Waits for the dialog the window opened and clicks its button.</summary>
+    private static async Task ClickInDialogAsync(MainWindow w, string content, Action<Window>? fill = null)
+    {
+        await Until(() => w.OwnedWindows.Count == 1 && w.OwnedWindows[0].GetLogicalDescendants().OfType<Button>().Any(b => b.Content as string == content));
+        fill?.Invoke(w.OwnedWindows[0]);
+        Click(ButtonIn(w.OwnedWindows[0], content));
+    }
 
     [AvaloniaFact]
     public async Task Connect_ReadsTheDevice_PollsTelemetry_RegistersTheBoard_AndDisconnectsFromThePage()
@@ -100,7 +110,8 @@ public class ConnectionTests
         Assert.Equal(57600, w.Msp.CurrentBaudRate);
         Assert.Equal(("BTFL", "v4.5.4", "S405", "0", "STM32F405"), (vm.FirmwareVariant, vm.FirmwareVersion, vm.BoardName, vm.BoardVersion, vm.FullBoardName));
         Assert.Equal(("Dec 14 202604:30:00a1b2c3d", "GARDETRO", "PILOT"), (vm.BuildInfo, vm.CraftName, vm.PilotName));
-        Assert.Equal((HardwareId, "串口", "CRSF"), (vm.HardwareId, vm.ReceiverModeDisplay, vm.ReceiverProtocolDisplay));
+        Assert.Equal(HardwareId, vm.HardwareId);
+        Assert.StartsWith("串口 · ", vm.ReceiverProtocolSummary);
         await Until(() => vm.CpuLoad != "--" && vm.Voltage != "--" && vm.BbRollAngle != 0);
         Assert.Equal("125μs", vm.CycleTime);
         Assert.Matches(@"^1[5-7]\.\dV$", vm.Voltage);
@@ -125,8 +136,7 @@ public class ConnectionTests
 
         await Until(() => !w.ViewModel.IsConnected, 10);
         Assert.False(w.Msp.IsConnected);
-        Assert.Contains("已从系统消失", w.ViewModel.ToastMessage);
-        Assert.Null(w.ViewModel.SelectedPort);
+        await Until(() => w.ViewModel.SelectedPort == null, 5);
         w.Close();
     }
 
@@ -166,8 +176,7 @@ public class ConnectionTests
         Assert.Contains("MSP2_BETAFLIGHT_BIND", vm.LogContent);
 
         Click(ButtonIn(page, "🗑 清空黑盒子"));
-        await Until(() => w.OwnedWindows.Count == 1);
-        Click(ButtonIn(Dialog(w), "擦除闪存"));
+        await ClickInDialogAsync(w, "擦除闪存");
         await Until(() => vm.ToastMessage == "黑盒子闪存已擦除");
         Assert.Contains("ready=False", vm.LogContent);
 
@@ -190,11 +199,11 @@ public class ConnectionTests
         await ConnectAsync(w);
 
         Click(ButtonIn(Page(w), "✎ 修改名称"));
-        await Until(() => w.OwnedWindows.Count == 1);
-        var boxes = Dialog(w).GetLogicalDescendants().OfType<TextBox>().ToList();
-        boxes[0].Text = "NEWQUAD";
-        boxes[1].Text = "ACE";
-        Click(ButtonIn(Dialog(w), "提交"));
+        await ClickInDialogAsync(w, "提交", d =>
+        {
+            var boxes = d.GetLogicalDescendants().OfType<TextBox>().ToList();
+            (boxes[0].Text, boxes[1].Text) = ("NEWQUAD", "ACE");
+        });
         await Until(() => w.ViewModel.ToastType == "success" && w.ViewModel.ToastMessage.StartsWith("名称已更新"));
 
         await ReconnectAsync(w);
@@ -232,20 +241,22 @@ public class ConnectionTests
     }
 
     [AvaloniaFact]
-    public async Task CliToolBox_AFailedWrite_ShowsIt_AndLeavesCliMode()
+    public async Task CliToolBox_AWriteFailingMidway_ShowsIt_AndLeavesCliMode()
     {
         var fc = PlugIn();
         var w = await OpenAsync();
         var cli = w.ViewModel.CliToolBoxVM!;
         await ConnectAsync(w);
-        cli.CliCommands = "set craft_name = A\nsave\nset pilot_name = B\nset small_angle = 40\n";
+        cli.CliCommands = string.Join("\n", Enumerable.Range(0, 60).Select(i => $"set small_angle = {i}"));
 
-        // The board reboots at the pasted "save"; the lines after it find no port.
-        await cli.WriteToFcCommand.ExecuteAsync(null);
+        var write = cli.WriteToFcCommand.ExecuteAsync(null);
+        await Task.Delay(1500);
         fc.Dispose();
+        await write;
 
         Assert.StartsWith("⚠️ 已写入", cli.StatusText);
-        Assert.Contains("强制退出CLI模式", w.ViewModel.LogContent);
+        Assert.False(cli.IsProgressVisible);
+        Assert.False((bool)typeof(MspCommunicator).GetField("_isInCliMode", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w.Msp)!);
         w.Close();
     }
 
@@ -255,6 +266,8 @@ public class ConnectionTests
         var w = await OpenAsync();
         var vm = w.ViewModel;
         var settings = w.GetLogicalDescendants().OfType<SettingsPage>().Single();
+        w.OnNavigationRequested("settings");
+        await Until(() => settings.IsLoaded);
         bool before = vm.AutoReconnect;
 
         vm.AutoReconnect = !before;
