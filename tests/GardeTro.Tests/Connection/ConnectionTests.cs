@@ -22,8 +22,10 @@ namespace GardeTro.Tests.Connection;
 /// main window and its own handlers, against the flight-controller stand-in (inside with-fc.sh).
 /// </summary>
 [Collection(TestUserData.Collection)]
-public class ConnectionTests
+public class ConnectionTests : IDisposable
 {
+    private static readonly FieldInfo Lifetime = typeof(Application).GetField("_applicationLifetime", BindingFlags.NonPublic | BindingFlags.Instance)!;
+
     private const string Port = "/dev/ttyACM0";
     // The stand-in's MSP_UID words 0x00390036, 0x31385111, 0x33373938, as the program shows them.
     private const string HardwareId = "0x3900363138511133373938";
@@ -34,12 +36,14 @@ public class ConnectionTests
         await BackendStandIn.StartAsync();
         var w = new MainWindow();
         // The view model finds the window through the desktop lifetime (GetMain), which App sets
-        // at start and the headless App has not; Avalonia allows no setting it later, hence the field.
-        typeof(Application).GetField("_applicationLifetime", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .SetValue(Application.Current, new ClassicDesktopStyleApplicationLifetime { MainWindow = w });
+        // at start and the headless App has not; Avalonia allows no setting it later, hence the
+        // field, cleared again after the test. The windows stay open: closing one ends the program.
+        Lifetime.SetValue(Application.Current, new ClassicDesktopStyleApplicationLifetime { MainWindow = w });
         w.Show();
         return w;
     }
+
+    public void Dispose() => Lifetime.SetValue(Application.Current, null);
 
     private static FlightControllerStandIn PlugIn()
     {
@@ -122,7 +126,6 @@ public class ConnectionTests
         Assert.False(vm.IsConnected);
         Assert.False(w.Msp.IsConnected);
         Assert.Equal("未连接", vm.ConnectionStatus);
-        w.Close();
     }
 
     [AvaloniaFact]
@@ -137,7 +140,6 @@ public class ConnectionTests
         await Until(() => !w.ViewModel.IsConnected, 10);
         Assert.False(w.Msp.IsConnected);
         await Until(() => w.ViewModel.SelectedPort == null, 5);
-        w.Close();
     }
 
     [AvaloniaFact]
@@ -159,7 +161,6 @@ public class ConnectionTests
         Assert.Equal("连接失败: 未找到可用串口", vm.ToastMessage);
         Assert.False(vm.IsConnected);
         Assert.Equal("未连接", vm.ConnectionStatus);
-        w.Close();
     }
 
     [AvaloniaFact]
@@ -188,7 +189,6 @@ public class ConnectionTests
         vm.FirmwareVariant = "";
         Click(ButtonIn(page, "🔄 重新读取"));
         await Until(() => vm.CraftName == "GARDETRO" && vm.FirmwareVariant == "BTFL");
-        w.Close();
     }
 
     [AvaloniaFact]
@@ -209,7 +209,6 @@ public class ConnectionTests
         await ReconnectAsync(w);
 
         Assert.Equal(("NEWQUAD", "ACE"), (w.ViewModel.CraftName, w.ViewModel.PilotName));
-        w.Close();
     }
 
     [AvaloniaFact]
@@ -237,7 +236,6 @@ public class ConnectionTests
         Assert.Equal((1, 0), await cli.WriteToFcFunc!(["set craft_name = LOST"], false));
         await ReconnectAsync(w);
         Assert.Equal("SAVED", w.ViewModel.CraftName);
-        w.Close();
     }
 
     [AvaloniaFact]
@@ -257,7 +255,6 @@ public class ConnectionTests
         Assert.StartsWith("⚠️ 已写入", cli.StatusText);
         Assert.False(cli.IsProgressVisible);
         Assert.False((bool)typeof(MspCommunicator).GetField("_isInCliMode", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w.Msp)!);
-        w.Close();
     }
 
     [AvaloniaFact]
@@ -280,6 +277,5 @@ public class ConnectionTests
         await Task.Delay(300);
         Assert.Equal(idBox.Text, await w.Clipboard!.TryGetTextAsync());
         vm.AutoReconnect = before;
-        w.Close();
     }
 }
