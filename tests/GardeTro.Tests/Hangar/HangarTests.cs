@@ -26,6 +26,8 @@ public class HangarTests : IDisposable
 
     public HangarTests()
     {
+        // LocalUserContext fixes its .session path when it initializes: that stays in the shared home.
+        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(LocalUserContext).TypeHandle);
         var home = Path.Combine(TestUserData.Root, Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
