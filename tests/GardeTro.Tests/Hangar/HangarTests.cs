@@ -133,6 +133,7 @@ public class HangarTests : IDisposable
         // Once registered, the same button imports the controller's config instead.
         Assert.True(_mw.ViewModel.IsHardwareIdExists);
         await _mw.ImportConfigAsync(null, new RoutedEventArgs());
+        Assert.Equal("当前配置与已有配置完全相同，无需重复导入", _mw.ViewModel.ToastMessage);
         Assert.Equal(1, StoredConfigs());
     }
 
@@ -161,6 +162,7 @@ public class HangarTests : IDisposable
         other.HardwareId = "0123456789abcdef01234567";
         var restore = _mw.RestoreConfigToFcAsync(config, other);
         var confirm = await DialogAsync<StandardConfirmDialog>();
+        Assert.Contains(confirm.GetLogicalDescendants().OfType<SelectableTextBlock>(), t => t.Text!.Contains("不是同一架"));
         Click(await ButtonOf(confirm, "取消"));
         await restore;
         Assert.False(_mw.ViewModel.IsWriting);
