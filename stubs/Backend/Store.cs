@@ -421,12 +421,12 @@ public sealed class Store
 
     #region 评分
     /// <summary>
-    /// 评分 1-5，每个用户对每一项只保留最后一次；目标须在字典里
+    /// 评分 1-10（程序的评分框），每个用户对每一项只保留最后一次；目标须在字典里
     /// </summary>
     public ApiResult<RatingResultItem> Rate(string clientId, string kind, RatingRequest req)
     {
-        if (req.Score is < 1 or > 5)
-            return Fail<RatingResultItem>("评分须在 1-5 之间");
+        if (req.Score is < 1 or > 10)
+            return Fail<RatingResultItem>("评分须在 1-10 之间");
         lock (_gate)
         {
             var user = _bindings.GetValueOrDefault(clientId);
