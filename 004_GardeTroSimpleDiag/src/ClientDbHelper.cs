@@ -17,7 +17,7 @@ public static class ClientDbHelper
         try
         {
             // SQLite creates the database file but not missing folders.
-            Directory.CreateDirectory(LocalUserContext.DataDir);
+            Directory.CreateDirectory(LocalUserContext.CurrentDataDir);
             var options = new DbContextOptionsBuilder<ClientDbContext>()
                 .UseSqlite($"Data Source={LocalUserContext.ClientDbPath}")
                 .Options;
