@@ -3,6 +3,10 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(GardeTro.Tests.TestApp))]
+// One application and dispatcher for the whole run: the windows and timers of earlier tests stay
+// alive (closing MainWindow ends the process), and with a new dispatcher per test their work reached
+// the next test's, whose start then failed now and then ("a different thread owns it").
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace GardeTro.Tests;
 
