@@ -339,10 +339,6 @@ public partial class MainWindow : Window
             var aircraftId = aircraft.AircraftId;
             var configId = cfg.ConfigId;
 
-            // 本地缓存目录
-            var blackboxesDir = LocalUserContext.GetLocalBlackboxesDir(aircraftId);
-            Directory.CreateDirectory(blackboxesDir);
-
             int imported = 0;
             int skipped = 0;
 
@@ -356,92 +352,7 @@ public partial class MainWindow : Window
 
                 try
                 {
-                    // 计算 SHA256 hash
-                    string fileHash;
-                    // A picked file that no longer exists on disk is counted as skipped.
-                    if (!File.Exists(sourcePath)) { skipped++; continue; }
-
-                    using (var sha256 = SHA256.Create())
-                    using (var stream = File.OpenRead(sourcePath))
-                    {
-                        var hashBytes = await sha256.ComputeHashAsync(stream);
-                        fileHash = Convert.ToHexString(hashBytes).ToLowerInvariant();
-                    }
-
-                    // 检查是否已导入（Hash 去重）
-                    var db = CreateClientDb();
-                    // Duplicates are matched per aircraft, not per config, so the same file
-                    // already imported under another config of this aircraft is skipped.
-                    bool exists = db != null && db.BlackBoxes.Any(b => b.AircraftId == aircraftId && b.FileHash == fileHash);
-                    if (db != null) db.Dispose();
-                    if (exists) { skipped++; continue; }
-
-                    // 解析黑盒统计
-                    var analyzer = new BlackBoxAnalyzer();
-                    var loadResult = await analyzer.LoadFileAsync(sourcePath);
-                    if (!loadResult) { skipped++; continue; }
-
-                    var duration = analyzer.Statistics.Duration;
-                    // Duration is in seconds, since it is stored below as duration * 1000. Logs
-                    // shorter than 30 s are counted as skipped.
-                    if (duration < 30) { skipped++; continue; } // < 30s 跳过
-
-                    var stats = analyzer.Statistics;
-                    var summary = analyzer.Summary;
-
-                    // GetExtension returns an empty string for a name without one, so such files
-                    // fall to "bbl". Only csv, log and txt map to anything else; bbl and blackbox
-                    // stay "bbl".
-                    var ext = Path.GetExtension(fileName)?.TrimStart('.').ToLowerInvariant() ?? "bbl";
-                    var fileFormat = ext switch
-                    {
-                        "csv" => "csv",
-                        "log" or "txt" => "log",
-                        _ => "bbl"
-                    };
-
-                    var blackBoxId = Guid.NewGuid().ToString();
-                    var record = new BlackBoxRecord
-                    {
-                        BlackBoxId = blackBoxId,
-                        AircraftId = aircraftId,
-                        BfConfigId = configId,
-                        FileSizeBytes = new FileInfo(sourcePath).Length,
-                        FileHash = fileHash,
-                        FileFormat = fileFormat,
-                        SampleRate = summary.SampleRate,
-                        HasGPS = summary.HasGPS || CheckFramesForGPS(analyzer.Frames),
-                        TotalDataPoints = analyzer.FrameCount,
-                        DurationMs = duration * 1000,
-                        MaxSpeed = stats.MaxSpeed * 3.6, // m/s -> km/h
-                        AvgSpeed = stats.AvgSpeed * 3.6,
-                        MaxG = stats.MaxG,
-                        AvgG = stats.AvgG,
-                        UploadedAt = DateTime.UtcNow
-                    };
-
-                    // 复制文件到本地缓存目录
-                    var fileExt = record.FileFormat ?? "bbl";
-                    var localPath = Path.Combine(blackboxesDir,
-                        LocalUserContext.ToShortId(blackBoxId) + "." + fileExt);
-                    // The copy happens before the database insert. If the target name already
-                    // exists Copy throws, and the file is counted as skipped with no record
-                    // written.
-                    File.Copy(sourcePath, localPath, overwrite: false);
-
-                    // 存入本地 DB
-                    var saveDb = CreateClientDb();
-                    if (saveDb != null)
-                    {
-                        saveDb.BlackBoxes.Add(record);
-                        // SaveChanges runs off the UI thread so the window stays responsive during
-                        // large batches.
-                        await Task.Run(() => saveDb.SaveChanges());
-                        saveDb.Dispose();
-                    }
-
-                    // 同步到服务器（独立重试队列）
-                    DataSyncService.FireSyncBlackbox(record.BlackBoxId);
+                    if (await ImportBlackboxFileAsync(sourcePath, fileName, aircraftId, configId) == null) { skipped++; continue; }
 
                     imported++;
                 }
@@ -468,6 +379,104 @@ public partial class MainWindow : Window
             ShowToast("导入失败: " + ex.Message, "error");
             Log("[导入黑盒] 异常: " + ex.Message);
         }
+    }
+
+    /// <summary>
+    /// Imports one blackbox log into an aircraft (and config): the file is stored under the aircraft's
+    /// bf_blackboxs folder and recorded in client_data.db. Returns the stored file's path, or null
+    /// when the log is skipped (missing, already stored, unreadable or shorter than 30 s).
+    /// </summary>
+    internal static async Task<string?> ImportBlackboxFileAsync(string sourcePath, string fileName, string aircraftId, string? configId)
+    {
+        // 计算 SHA256 hash
+        string fileHash;
+        // A picked file that no longer exists on disk is counted as skipped.
+        if (!File.Exists(sourcePath)) return null;
+
+        using (var sha256 = SHA256.Create())
+        using (var stream = File.OpenRead(sourcePath))
+        {
+            var hashBytes = await sha256.ComputeHashAsync(stream);
+            fileHash = Convert.ToHexString(hashBytes).ToLowerInvariant();
+        }
+
+        // 检查是否已导入（Hash 去重）
+        var db = CreateClientDb();
+        // Duplicates are matched per aircraft, not per config, so the same file
+        // already imported under another config of this aircraft is skipped.
+        bool exists = db != null && db.BlackBoxes.Any(b => b.AircraftId == aircraftId && b.FileHash == fileHash);
+        if (db != null) db.Dispose();
+        if (exists) return null;
+
+        // 解析黑盒统计
+        var analyzer = new BlackBoxAnalyzer();
+        var loadResult = await analyzer.LoadFileAsync(sourcePath);
+        if (!loadResult) return null;
+
+        var duration = analyzer.Statistics.Duration;
+        // Duration is in seconds, since it is stored below as duration * 1000. Logs
+        // shorter than 30 s are counted as skipped.
+        if (duration < 30) return null; // < 30s 跳过
+
+        var stats = analyzer.Statistics;
+        var summary = analyzer.Summary;
+
+        // GetExtension returns an empty string for a name without one, so such files
+        // fall to "bbl". Only csv, log and txt map to anything else; bbl and blackbox
+        // stay "bbl".
+        var ext = Path.GetExtension(fileName)?.TrimStart('.').ToLowerInvariant() ?? "bbl";
+        var fileFormat = ext switch
+        {
+            "csv" => "csv",
+            "log" or "txt" => "log",
+            _ => "bbl"
+        };
+
+        var blackBoxId = Guid.NewGuid().ToString();
+        var record = new BlackBoxRecord
+        {
+            BlackBoxId = blackBoxId,
+            AircraftId = aircraftId,
+            BfConfigId = configId,
+            FileSizeBytes = new FileInfo(sourcePath).Length,
+            FileHash = fileHash,
+            FileFormat = fileFormat,
+            SampleRate = summary.SampleRate,
+            HasGPS = summary.HasGPS || CheckFramesForGPS(analyzer.Frames),
+            TotalDataPoints = analyzer.FrameCount,
+            DurationMs = duration * 1000,
+            MaxSpeed = stats.MaxSpeed * 3.6, // m/s -> km/h
+            AvgSpeed = stats.AvgSpeed * 3.6,
+            MaxG = stats.MaxG,
+            AvgG = stats.AvgG,
+            UploadedAt = DateTime.UtcNow
+        };
+
+        // 复制文件到本地缓存目录
+        var blackboxesDir = LocalUserContext.GetLocalBlackboxesDir(aircraftId);
+        Directory.CreateDirectory(blackboxesDir);
+        var fileExt = record.FileFormat ?? "bbl";
+        var localPath = Path.Combine(blackboxesDir,
+            LocalUserContext.ToShortId(blackBoxId) + "." + fileExt);
+        // The copy happens before the database insert. If the target name already
+        // exists Copy throws, and the file is counted as skipped with no record
+        // written.
+        File.Copy(sourcePath, localPath, overwrite: false);
+
+        // 存入本地 DB
+        var saveDb = CreateClientDb();
+        if (saveDb != null)
+        {
+            saveDb.BlackBoxes.Add(record);
+            // SaveChanges runs off the UI thread so the window stays responsive during
+            // large batches.
+            await Task.Run(() => saveDb.SaveChanges());
+            saveDb.Dispose();
+        }
+
+        // 同步到服务器（独立重试队列）
+        DataSyncService.FireSyncBlackbox(record.BlackBoxId);
+        return localPath;
     }
 
     private static bool CheckFramesForGPS(IReadOnlyList<BlackBoxFrame> frames)

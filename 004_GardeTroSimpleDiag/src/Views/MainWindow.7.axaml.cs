@@ -5,7 +5,6 @@
   using System;
   using System.Collections.Generic;
   using System.Text;
-  using GardeTro.Comm.Client.Data;
 
 namespace GardeTro.SimpleDiag.Views;
 
@@ -105,71 +104,6 @@ public partial class MainWindow : Window
         // a later ReadString returns "" at once.
         offset++;
         return s;
-    }
-
-    #endregion
-
-    #region 黑盒文件导入
-
-    /// <summary>
-    /// 导入一个黑盒日志文件（与 ImportBlackboxForConfigAsync 的单文件步骤相同）：按 SHA-256 去重，
-    /// 解析统计，复制到该飞机的 bf_blackboxs 目录（&lt;短ID&gt;.&lt;格式&gt;），写入 client_data.db 并排入同步。
-    /// 返回本地文件路径；文件不存在、同一飞机下已导入、无法解析或短于 30 s 时跳过，返回 null。
-    /// </summary>
-    internal static async Task<string?> ImportBlackboxFileAsync(string sourcePath, string fileName, string aircraftId, string? configId)
-    {
-        if (!File.Exists(sourcePath)) return null;
-
-        // 检查是否已导入（Hash 去重，按飞机）
-        var fileHash = ComputeSha256(sourcePath);
-        using (var db = ClientDbHelper.CreateDb())
-        {
-            if (db != null && db.BlackBoxes.Any(b => b.AircraftId == aircraftId && b.FileHash == fileHash)) return null;
-        }
-
-        // 解析黑盒统计
-        var analyzer = new BlackBoxAnalyzer();
-        if (!await analyzer.LoadFileAsync(sourcePath)) return null;
-        var stats = analyzer.Statistics;
-        if (stats.Duration < 30) return null; // < 30s 跳过
-        var summary = analyzer.Summary;
-
-        var ext = Path.GetExtension(fileName)?.TrimStart('.').ToLowerInvariant() ?? "bbl";
-        var record = new BlackBoxRecord
-        {
-            AircraftId = aircraftId,
-            BfConfigId = configId,
-            FileSizeBytes = new FileInfo(sourcePath).Length,
-            FileHash = fileHash,
-            FileFormat = ext switch { "csv" => "csv", "log" or "txt" => "log", _ => "bbl" },
-            SampleRate = summary.SampleRate,
-            HasGPS = summary.HasGPS || CheckFramesForGPS(analyzer.Frames),
-            TotalDataPoints = analyzer.FrameCount,
-            DurationMs = stats.Duration * 1000,
-            MaxSpeed = stats.MaxSpeed * 3.6, // m/s -> km/h
-            AvgSpeed = stats.AvgSpeed * 3.6,
-            MaxG = stats.MaxG,
-            AvgG = stats.AvgG,
-            UploadedAt = DateTime.UtcNow
-        };
-
-        // 复制文件到本地缓存目录，再存入本地 DB
-        var blackboxesDir = LocalUserContext.GetLocalBlackboxesDir(aircraftId);
-        Directory.CreateDirectory(blackboxesDir);
-        var localPath = Path.Combine(blackboxesDir, LocalUserContext.ToShortId(record.BlackBoxId) + "." + record.FileFormat);
-        File.Copy(sourcePath, localPath, overwrite: false);
-        using (var saveDb = ClientDbHelper.CreateDb())
-        {
-            if (saveDb != null)
-            {
-                saveDb.BlackBoxes.Add(record);
-                await Task.Run(() => saveDb.SaveChanges());
-            }
-        }
-
-        // 同步到服务器（独立重试队列）
-        DataSyncService.FireSyncBlackbox(record.BlackBoxId);
-        return localPath;
     }
 
     #endregion
