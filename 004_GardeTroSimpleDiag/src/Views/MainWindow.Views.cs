@@ -111,7 +111,7 @@ namespace GardeTro.SimpleDiag.Views
                     }
                 });
 
-                // WriteCliConfigAsync 内部已自动加载 defaults 干净起点（与备份流程一致）
+                // WriteCliConfigAsync 逐条写入后 save 保存（它不加载 defaults）
                 var (success, failedCount) = await _msp.WriteCliConfigAsync(
                     allCommands, save: true, progress: progress);
 
