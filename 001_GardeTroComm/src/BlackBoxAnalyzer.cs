@@ -1469,9 +1469,8 @@ namespace GardeTro.Comm
             stats.AvgG = _frames.Count > 1 ? totalG / (_frames.Count - 1) : 0;
             stats.MaxAltitude = maxAltitude;
             stats.TotalFrames = _frames.Count;
-            // Measured from time zero rather than from the first frame, so it exceeds
-            // TotalDuration whenever the first frame's Time is above zero.
-            stats.Duration = _frames.Count > 0 ? _frames[_frames.Count - 1].Time / 1000.0 : 0;
+            // Measured from the first frame, like TotalDuration.
+            stats.Duration = _frames.Count > 0 ? (_frames[_frames.Count - 1].Time - _frames[0].Time) / 1000.0 : 0;
 
             return stats;
         }

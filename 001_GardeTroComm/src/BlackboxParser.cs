@@ -1145,9 +1145,8 @@ namespace GardeTro.Comm
 
             // 时间
             var lastFrame = _frames[^1];
-            // Duration is the last frame's Time in seconds counted from zero, not from the first
-            // frame: a last Time of 65000 ms gives 65.0.
-            stats.Duration = lastFrame.Time / 1000.0;
+            // Duration in seconds from the first frame: first 5000 ms, last 65000 ms give 60.0.
+            stats.Duration = (lastFrame.Time - _frames[0].Time) / 1000.0;
 
             // 计算最大速度和平均速度（基于速度数据或加速度积分）
             float totalSpeed = 0;

@@ -60,20 +60,22 @@ public class BlackboxImportTests
     }
 
     [AvaloniaFact]
-    public async Task ImportTwoLogs_TheSecondTheSameFile_ImportsOne_SkipsOne_AndChartsIt()
+    public async Task ImportThreeLogs_OneTwiceAndOneUnder30s_ImportsOne_SkipsTwo_AndChartsIt()
     {
         var aircraft = AddAircraft();
-        string log = WriteLog("LOG00001.BFL", 31), copy = log + ".copy.bfl";
+        // The logs' clock starts 1 s after power-on: the short one ends at 30.5 s, 29.5 s after its first frame.
+        string log = WriteLog("LOG00001.BFL", 31), copy = log + ".copy.bfl", brief = WriteLog("LOG00002.BFL", 29.5);
         File.Copy(log, copy);
         var mw = ShowMainWindow();
 
-        var import = mw.ImportLocalBlackboxFilesAsync([log, copy]);
+        var import = mw.ImportLocalBlackboxFilesAsync([log, copy, brief]);
         var dialog = await ImportThroughDialogAsync(mw, aircraft);
         await import;
 
-        Assert.Equal((1, 1), (dialog.ImportedCount, dialog.SkippedCount));
+        Assert.Equal((1, 2), (dialog.ImportedCount, dialog.SkippedCount));
         using var db = ClientDbHelper.CreateDb()!;
         var record = Assert.Single(db.BlackBoxes.Where(b => b.AircraftId == aircraft.AircraftId));
+        Assert.Equal(30996, record.DurationMs!.Value, 3);   // 7750 frames, 4 ms apart
         string stored = Path.Combine(LocalUserContext.GetLocalBlackboxesDir(aircraft.AircraftId), LocalUserContext.ToShortId(record.BlackBoxId) + ".bbl");
         Assert.Equal(File.ReadAllBytes(log), File.ReadAllBytes(stored));
         Assert.Equal(("7750", "已加载 " + Path.GetFileName(stored)), (mw.ViewModel.BlackboxDataCount, mw.ViewModel.BlackboxStatus));

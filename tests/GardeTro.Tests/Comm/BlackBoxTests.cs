@@ -17,7 +17,7 @@ public class BlackBoxTests
 
         Assert.True(await analyzer.LoadFileAsync(bbl));
         Assert.Equal(500, analyzer.Statistics.TotalFrames);
-        Assert.Equal(2.996, analyzer.Statistics.Duration);   // time starts at 1 s, 4 ms a frame
+        Assert.Equal(1.996, analyzer.Statistics.Duration);   // from the first frame (at 1 s), 4 ms a frame
         var last = FlightSample.At(499 / 250.0);
         Assert.Equal((last.RcCommand[3], last.Motor[2], last.VbatCentiVolts / 100f), (analyzer.Frames[^1].Throttle, analyzer.Frames[^1].Motor3, analyzer.Frames[^1].Voltage));
         Assert.InRange(analyzer.Statistics.MaxG, 1.0, 1.3);
@@ -49,7 +49,7 @@ public class BlackBoxTests
 
         Assert.True(await analyzer.LoadFileAsync(path));
         var stats = analyzer.Statistics;
-        Assert.Equal((3, 1.004, 1500, 1520), (stats.TotalFrames, stats.Duration, stats.MaxThrottle, stats.MaxMotorOutput));
+        Assert.Equal((3, 0.004, 1500, 1520), (stats.TotalFrames, stats.Duration, stats.MaxThrottle, stats.MaxMotorOutput));
         Assert.Equal(lastLatitude, analyzer.Frames[^1].GPSLat);
         File.Delete(path);
     }
