@@ -837,6 +837,8 @@ namespace GardeTro.Comm
                 // Names are trimmed and lowercased, so every lookup below must use a lowercase key
                 // such as "rccommand[0]". A repeated name maps to its last column.
                 var fields = headerLine.Split(',', StringSplitOptions.None).Select(f => f.Trim().ToLower()).ToArray();
+                // RawValues keep the names as written, without a unit suffix: "time (us)" is "time".
+                var rawNames = headerLine.Split(',', StringSplitOptions.None).Select(f => f.Trim().Split(' ')[0]).ToArray();
 
                 for (int i = 0; i < fields.Length; i++)
                 {
@@ -851,6 +853,10 @@ namespace GardeTro.Comm
                     if (parts.Length < 5) continue;
 
                     var frame = new BlackBoxFrame();
+                    // Whole-number columns, for the exports; decimal ones are left out.
+                    for (int j = 0; j < parts.Length && j < rawNames.Length; j++)
+                        if (long.TryParse(parts[j], out long raw)) frame.RawValues[rawNames[j]] = raw;
+                    frame.RawTime = frame.RawValues.GetValueOrDefault("time");
 
                     // time_us -> 转换为毫秒（业务统一使用毫秒）
                     if (_fieldIndexMap.TryGetValue("time (us)", out int timeIdx) && timeIdx < parts.Length)

@@ -55,6 +55,24 @@ public class BlackBoxTests
     }
 
     [Fact]
+    public async Task CsvLog_IsExportedWithItsValues()
+    {
+        string path = TempFile(".csv"), csv = TempFile(".csv"), raw = TempFile(".csv");
+        File.WriteAllText(path, CsvLog + Rows);
+        var analyzer = new BlackBoxAnalyzer();
+        Assert.True(await analyzer.LoadFileAsync(path));
+
+        Assert.True(await analyzer.ExportToCsvAsync(csv));
+        Assert.True(await analyzer.ExportToRawCsvAsync(raw));
+        string[] rows = File.ReadAllLines(csv), rawRows = File.ReadAllLines(raw);
+        Assert.Equal(("loopIteration,time,rcCommand[3],vbatLatest,gyroADC[0],motor[0],GPS_coord[0],GPS_coord[1]", "2,1004000,1400,1630,12,1390,473977430,85455960"), (rows[0], rows[^1]));
+        Assert.Equal((4, "2,1004000,1400,1630,12,1390,473977430,85455960,"), (rawRows.Length, rawRows[^1][..47]));
+        File.Delete(path);
+        File.Delete(csv);
+        File.Delete(raw);
+    }
+
+    [Fact]
     public async Task NextLog_ReplacesThePrevious()
     {
         string csv = TempFile(".csv"), bbl = TempFile(".bbl");
