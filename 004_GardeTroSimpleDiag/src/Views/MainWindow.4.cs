@@ -596,7 +596,9 @@ namespace GardeTro.SimpleDiag.Views
                 _viewModel.BlackboxFlightTime = TimeSpan.FromSeconds(_blackboxAnalyzer.TotalDuration).ToString(@"mm\:ss\.fff");
                 _viewModel.BlackboxMaxSpeed = $"{stats.MaxSpeed:F1} m/s";
                 _viewModel.BlackboxMaxG = $"{stats.MaxG:F1} G";
-                // The chart receives the analyzer's whole frame set each time a log loads.
+                // The chart receives the analyzer's whole frame set each time a log loads, without
+                // the previous log's markers.
+                BlackboxPageView.Chart.ClearMarkers();
                 BlackboxPageView.Chart.SetFrames(_blackboxAnalyzer.Frames);
             }
             else

@@ -91,7 +91,7 @@ public class BlackboxPageTests
     }
 
     [AvaloniaFact]
-    public async Task RightClicks_AddAMarkerToTheChart_AndRemoveIt()
+    public async Task RightClicks_AddAMarkerToTheChart_AndRemoveIt_AndTheNextLogHasNone()
     {
         var mw = ShowMainWindow();
         mw.NavigateTo("blackbox");
@@ -115,6 +115,10 @@ public class BlackboxPageTests
 
         Assert.Empty(chart.EventMarkers);
         Assert.Equal("", mw.ViewModel.ToastMessage);
+        RightClick();
+        Assert.Single(chart.EventMarkers);
+        await mw.LoadBlackboxFileAsync(WriteLog("LOG00002.BFL", 2));
+        Assert.Empty(chart.EventMarkers);
     }
 
     [AvaloniaFact]
