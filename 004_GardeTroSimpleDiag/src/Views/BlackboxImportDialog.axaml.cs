@@ -181,19 +181,19 @@ public partial class BlackboxImportDialog : Window
             {
                 StepCircle(0, "Step1CircleBrush"),
                 StepNumber(0, "1", "Step1TextBrush"),
-                StepLabel(1, "选择文件", "Step1TextBrush", new Thickness(4, 0, 8, 0)),
+                StepLabel(1, "选择文件", "Step1LabelBrush", new Thickness(4, 0, 8, 0)),
                 StepArrow(2),
                 StepCircle(3, "Step2CircleBrush"),
                 StepNumber(3, "2", "Step2TextBrush"),
-                StepLabel(4, "关联飞机", "Step2TextBrush", new Thickness(4, 0, 8, 0)),
+                StepLabel(4, "关联飞机", "Step2LabelBrush", new Thickness(4, 0, 8, 0)),
                 StepArrow(5),
                 StepCircle(6, "Step3CircleBrush"),
                 StepNumber(6, "3", "Step3TextBrush"),
-                StepLabel(7, "关联配置", "Step3TextBrush", new Thickness(4, 0, 8, 0)),
+                StepLabel(7, "关联配置", "Step3LabelBrush", new Thickness(4, 0, 8, 0)),
                 StepArrow(8),
                 StepCircle(9, "Step4CircleBrush"),
                 StepNumber(9, "4", "Step4TextBrush"),
-                StepLabel(10, "确认导入", "Step4TextBrush", new Thickness(4, 0, 0, 0)),
+                StepLabel(10, "确认导入", "Step4LabelBrush", new Thickness(4, 0, 0, 0)),
             }
         };
 

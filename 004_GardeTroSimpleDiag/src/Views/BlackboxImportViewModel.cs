@@ -67,7 +67,7 @@ namespace GardeTro.SimpleDiag.Views
         /// <summary>
         /// The &gt;= test keeps finished steps lit, so Step 3 highlights circles 1 to 3 and leaves
         /// circle 4 inactive. Number text on a lit circle uses ActiveCircleFg (black) so it reads
-        /// against the cyan fill.
+        /// against the cyan fill; a reached step's label, on the dark background, uses ActiveText.
         /// </summary>
         public Avalonia.Media.ISolidColorBrush Step1CircleBrush => Step >= 1 ? ActiveCircle : InactiveCircle;
         public Avalonia.Media.ISolidColorBrush Step1TextBrush => Step >= 1 ? ActiveCircleFg : InactiveText;
@@ -77,6 +77,10 @@ namespace GardeTro.SimpleDiag.Views
         public Avalonia.Media.ISolidColorBrush Step3TextBrush => Step >= 3 ? ActiveCircleFg : InactiveText;
         public Avalonia.Media.ISolidColorBrush Step4CircleBrush => Step >= 4 ? ActiveCircle : InactiveCircle;
         public Avalonia.Media.ISolidColorBrush Step4TextBrush => Step >= 4 ? ActiveCircleFg : InactiveText;
+        public Avalonia.Media.ISolidColorBrush Step1LabelBrush => Step >= 1 ? ActiveText : InactiveText;
+        public Avalonia.Media.ISolidColorBrush Step2LabelBrush => Step >= 2 ? ActiveText : InactiveText;
+        public Avalonia.Media.ISolidColorBrush Step3LabelBrush => Step >= 3 ? ActiveText : InactiveText;
+        public Avalonia.Media.ISolidColorBrush Step4LabelBrush => Step >= 4 ? ActiveText : InactiveText;
 
         /// <summary>
         /// Static, so all instances share these brushes.
@@ -117,6 +121,10 @@ namespace GardeTro.SimpleDiag.Views
             OnPropertyChanged(nameof(Step3TextBrush));
             OnPropertyChanged(nameof(Step4CircleBrush));
             OnPropertyChanged(nameof(Step4TextBrush));
+            OnPropertyChanged(nameof(Step1LabelBrush));
+            OnPropertyChanged(nameof(Step2LabelBrush));
+            OnPropertyChanged(nameof(Step3LabelBrush));
+            OnPropertyChanged(nameof(Step4LabelBrush));
         }
 
         partial void OnIsImportingChanged(bool value)

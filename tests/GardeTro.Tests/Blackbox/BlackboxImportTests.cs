@@ -55,6 +55,8 @@ public class BlackboxImportTests
         Press("下一步 →");
         Press("开始导入");
         await Until(() => vm.ImportDone);
+        // A reached step's label stays readable on the dark background.
+        Assert.NotEqual(Avalonia.Media.Colors.Black, ((Avalonia.Media.ISolidColorBrush)dialog.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Text == "关联飞机").Foreground!).Color);
         Press("取消");
         return dialog;
     }
