@@ -718,11 +718,11 @@ public partial class MainWindow : Window
                     FileLogger.LogException(syncEx, "EditBlackbox.Sync");
                     ShowToast("黑盒子信息已保存到本地，但同步失败，稍后将自动重试", "warning");
                 }
-                // The list is reloaded from the view model's current config. With none selected,
-                // the list is not refreshed.
-                var config = _viewModel.SelectedConfig;
-                if (config != null)
-                    LoadConfigBlackboxes(config.ConfigId);
+                // The list is reloaded from the selected config's id. With none selected, the
+                // list is not refreshed.
+                var configId = _viewModel.SelectedConfigId;
+                if (configId != null)
+                    LoadConfigBlackboxes(configId);
             }
         }
         catch (Exception ex) { ShowToast($"编辑失败: {ex.Message}", "error"); }
@@ -763,9 +763,9 @@ public partial class MainWindow : Window
                 db.SaveChanges();
             }
             // 刷新黑盒子列表
-            var config = _viewModel.SelectedConfig;
-            if (config != null)
-                LoadConfigBlackboxes(config.ConfigId);
+            var configId = _viewModel.SelectedConfigId;
+            if (configId != null)
+                LoadConfigBlackboxes(configId);
             ShowToast("黑盒子记录已删除", "success");
         }
         catch (Exception ex) { ShowToast($"删除失败: {ex.Message}", "error"); }

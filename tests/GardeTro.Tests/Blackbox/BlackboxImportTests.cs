@@ -160,15 +160,21 @@ public class BlackboxImportTests
         }
         var record = Record()!;
         string stored = Path.Combine(LocalUserContext.GetLocalBlackboxesDir(aircraft.AircraftId), LocalUserContext.ToShortId(record.BlackBoxId) + ".bbl");
-        // The config's blackbox rows in the hangar; a click on one previews it.
-        mw.NavigateTo("myhangar");
-        mw.LoadConfigBlackboxes(config.ConfigId);
+        // In the hangar a click on the aircraft (the newest, on top) lists its config cards, a click
+        // on the card lists its blackbox rows, and a click on a row previews it.
+        mw.OnNavigationRequested("myhangar");
         var hangar = mw.FindControl<MyHangarPage>("MyHangarPageView")!;
-        Dispatcher.UIThread.RunJobs();
-        var row = hangar.GetVisualDescendants().OfType<Border>().First(b => b.DataContext is BlackBoxRecord);
-        var at = row.TranslatePoint(new Point(row.Bounds.Width / 2, row.Bounds.Height / 2), mw)!.Value;
-        mw.MouseDown(at, MouseButton.Left);
-        mw.MouseUp(at, MouseButton.Left);
+        Border? Shown<T>() => hangar.GetVisualDescendants().OfType<Border>().FirstOrDefault(b => b.DataContext is T);
+        async Task ClickAsync<T>()
+        {
+            await Until(() => Shown<T>() != null);
+            var at = Shown<T>()!.TranslatePoint(new Point(5, 5), mw)!.Value;   // its edge, clear of its buttons
+            mw.MouseDown(at, MouseButton.Left);
+            mw.MouseUp(at, MouseButton.Left);
+        }
+        await ClickAsync<AircraftRecord>();
+        await ClickAsync<BfConfigRecord>();
+        await ClickAsync<BlackBoxRecord>();
         var preview = () => hangar.GetVisualDescendants().OfType<GardeTro.UI.Controls.BlackBoxChart>().SingleOrDefault();
         await Until(() => { preview()?.SetSelectedFrame(7749); return preview()?.HoveredFrame != null; });
 
@@ -194,6 +200,7 @@ public class BlackboxImportTests
         Press(edit, "保存");
         await Until(() => Record()!.Notes == "windy");
         Assert.Equal(8, Record()!.UserScore);
+        await Until(() => hangar.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "评分 8"));   // the row shows it
         Assert.Contains(tag.Tag!.ToString()!, Record()!.SubjectiveTagsJson);
 
         Menu("删除");
@@ -201,5 +208,6 @@ public class BlackboxImportTests
         Press(mw.OwnedWindows.Single(), "删除");
         await Until(() => Record() == null);
         Assert.False(File.Exists(stored));
+        await Until(() => Shown<BlackBoxRecord>() == null);   // and the row is gone
     }
 }
