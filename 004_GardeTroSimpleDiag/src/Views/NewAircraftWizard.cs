@@ -578,23 +578,28 @@ public static class NewAircraftWizard
 
         // ========== Step3 场景多选 ==========
         var sceneContainer = new WrapPanel { Orientation = Avalonia.Layout.Orientation.Horizontal };
-        // 如果 scenes 为空但缓存有数据，从缓存重新加载
-        var scenesForUi = scenes.Count > 0 ? scenes
-            : (DictionaryCacheService.GetCached<FlightSceneItem>("scenes") ?? []);
-        foreach (var sc in scenesForUi)
+        // Built when step 3 is entered, from the scenes step 1 loaded; once built, they stay.
+        void BuildSceneCheckBoxes()
         {
-            var cb = new CheckBox
+            if (sceneContainer.Children.Count > 0) return;
+            // 如果 scenes 为空但缓存有数据，从缓存重新加载
+            var scenesForUi = scenes.Count > 0 ? scenes
+                : (DictionaryCacheService.GetCached<FlightSceneItem>("scenes") ?? []);
+            foreach (var sc in scenesForUi)
             {
-                Content = sc.DisplayName, Tag = sc,
-                Margin = new Thickness(0, 4, 16, 4)
-            };
-            cb.IsCheckedChanged += (_, _) =>
-            {
-                // Scenes are kept in a set, so repeated check events do not add duplicates.
-                if (cb.IsChecked == true && cb.Tag is FlightSceneItem ci) selectedSceneSet.Add(ci);
-                else if (cb.Tag is FlightSceneItem sci) selectedSceneSet.Remove(sci);
-            };
-            sceneContainer.Children.Add(cb);
+                var cb = new CheckBox
+                {
+                    Content = sc.DisplayName, Tag = sc,
+                    Margin = new Thickness(0, 4, 16, 4)
+                };
+                cb.IsCheckedChanged += (_, _) =>
+                {
+                    // Scenes are kept in a set, so repeated check events do not add duplicates.
+                    if (cb.IsChecked == true && cb.Tag is FlightSceneItem ci) selectedSceneSet.Add(ci);
+                    else if (cb.Tag is FlightSceneItem sci) selectedSceneSet.Remove(sci);
+                };
+                sceneContainer.Children.Add(cb);
+            }
         }
 
         var droneTypeScoreSection = new Border
@@ -937,7 +942,7 @@ public static class NewAircraftWizard
         });
 
         // Step 3: 评价与场景
-        wizard.AddStep("评价与场景", scrollStep3);
+        wizard.AddStep("评价与场景", scrollStep3, onEnter: _ => BuildSceneCheckBoxes());
 
         // Step 4: 确认
         wizard.AddStep("确认提交", scrollStep4, onEnter: w =>

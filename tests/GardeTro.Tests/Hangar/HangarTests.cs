@@ -99,7 +99,10 @@ public class HangarTests : IDisposable
         _mw.OnNavigationRequested("myhangar");
     }
 
-    /// <summary>The header button, the wizard driven through its steps with a catalogue drone type.</summary>
+    /// <summary>
+    /// The header button, the wizard driven through its steps with a catalogue drone type and the
+    /// first flight scene of step 3.
+    /// </summary>
     private async Task AddConnectedAircraftAsync()
     {
         Click(Page.FindControl<Button>("BtnHangarAction")!);
@@ -108,6 +111,7 @@ public class HangarTests : IDisposable
         types.SelectedIndex = 1;
         wizard.GoNext();
         wizard.GoNext();
+        wizard.GetLogicalDescendants().OfType<CheckBox>().First(c => c.Tag is FlightSceneItem).IsChecked = true;
         wizard.GoNext();
         wizard.FinishDialog();
         await Until(() => _mw.ViewModel.HangarAircrafts.Count == 1);
@@ -122,12 +126,12 @@ public class HangarTests : IDisposable
     [AvaloniaFact]
     public async Task AddConnectedAircraft_ListsItWithOneConfig_AndTheSameConfigIsNotStoredTwice()
     {
-        await StartAsync();
+        await StartAsync();   // a fresh install: no catalogue cached yet
 
         await AddConnectedAircraftAsync();
 
         var aircraft = Assert.Single(_mw.ViewModel.HangarAircrafts);
-        Assert.Equal(_mw.ViewModel.HardwareId, aircraft.HardwareId);
+        Assert.Equal((_mw.ViewModel.HardwareId, "[1]"), (aircraft.HardwareId, aircraft.FlightScenes));
         var config = Assert.Single(_mw.ViewModel.SelectedAircraftConfigs);
         Assert.True(File.Exists(Path.Combine(LocalUserContext.GetLocalConfigsDir(aircraft.AircraftId), LocalUserContext.ToShortId(config.ConfigId) + ".txt")));
         // Once registered, the same button imports the controller's config instead.
