@@ -185,13 +185,19 @@ namespace GardeTro.SimpleDiag.Views {
                 // The query is materialised with ToList before any Remove, so the tracked set is
                 // not changed while it is being enumerated. Logs are matched on BfConfigId equal
                 // to this ConfigId, and they are removed in the same SaveChanges as the config, so
-                // the config and its logs are written together.
+                // the config and its logs are written together. Their files go after the save.
+                var files = new List<string> { Path.Combine(GardeTro.Comm.Client.LocalUserContext.GetLocalConfigsDir(aircraft.AircraftId), GardeTro.Comm.Client.LocalUserContext.ToShortId(cfg.ConfigId) + ".txt") };
                 foreach (var bb in db.BlackBoxes.Where(b => b.BfConfigId == cfg.ConfigId).ToList())
+                {
                     db.BlackBoxes.Remove(bb);
+                    files.Add(Path.Combine(GardeTro.Comm.Client.LocalUserContext.GetLocalBlackboxesDir(bb.AircraftId), GardeTro.Comm.Client.LocalUserContext.ToShortId(bb.BlackBoxId) + "." + bb.FileFormat));
+                }
                 // EF Core's Remove begins tracking cfg as Deleted even if it was loaded by another
                 // context, so the record passed in from the card can be deleted directly.
                 db.BfConfigs.Remove(cfg);
                 ((Microsoft.EntityFrameworkCore.DbContext)db).SaveChanges();
+                foreach (var file in files)
+                    if (File.Exists(file)) File.Delete(file);
                 // The list is reloaded only after a successful save, so a failed delete leaves the
                 // card in place and shows the error toast instead.
                 LoadAircraftConfigs(aircraft.AircraftId);

@@ -174,12 +174,23 @@ public class HangarTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task DeleteAircraft_RemovesItsConfigsAndFiles()
+    public async Task DeleteConfig_ThenAircraft_RemovesTheirRowsAndFiles()
     {
         await StartAsync();
         await AddConnectedAircraftAsync();
         var aircraftDir = Path.Combine(LocalUserContext.CurrentDataDir, "aircrafts", LocalUserContext.ToShortId(_mw.SelectedAircraft.AircraftId));
-        Assert.True(Directory.Exists(aircraftDir));
+        var import = _mw.ImportLocalBlackboxFilesAsync([Blackbox.BlackboxPageTests.WriteLog("LOG00001.BFL", 31)]);
+        await Blackbox.BlackboxImportTests.ImportThroughDialogAsync(_mw, _mw.SelectedAircraft, Assert.Single(_mw.ViewModel.SelectedAircraftConfigs));
+        await import;
+        string[] Files() => Directory.GetFiles(aircraftDir, "*", SearchOption.AllDirectories);
+        Assert.Equal([".bbl", ".txt"], Files().Select(Path.GetExtension).Order());
+
+        // The config card's delete takes its file and its log's file with it.
+        var card = await Until(() => Page.GetLogicalDescendants().OfType<Border>().FirstOrDefault(b => b.ContextMenu != null && b.DataContext is BfConfigRecord));
+        Click(card.ContextMenu!.Items.OfType<MenuItem>().Single(i => i.Header as string == "删除"));
+        Click(await ButtonOf(await DialogAsync<StandardConfirmDialog>(), "删除"));
+        await Until(() => StoredConfigs() == 0);
+        Assert.Empty(Files());
 
         var menu = (ContextMenu)_mw.Resources["AircraftContextMenu"]!;
         Click(menu.Items.OfType<MenuItem>().First(i => (i.Header as string)!.Contains("删除")));
