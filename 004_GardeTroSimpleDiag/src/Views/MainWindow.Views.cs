@@ -597,13 +597,13 @@ namespace GardeTro.SimpleDiag.Views
                         break;
 
                     case 110: // ANALOG - VBat/Current/mAhDrawn/RSSI
-                        // Seven bytes are required although only the first three are read here.
+                        // Seven bytes reach the amperage at [5-6]; [1-2] is mAhDrawn.
                         if (e.Payload.Length >= 7)
                         {
                             // Voltage is one byte in 0.1 V units, so 168 shows "16.8V". Current is
                             // int16 in 0.01 A units, so 1234 shows "12.3A".
                             var voltage = e.Payload[0] / 10.0;
-                            var current = BitConverter.ToInt16(e.Payload, 1) / 100.0;
+                            var current = BitConverter.ToInt16(e.Payload, 5) / 100.0;
                             _viewModel.Voltage = $"{voltage:F1}V";
                             _viewModel.Current = $"{current:F1}A";
                         }

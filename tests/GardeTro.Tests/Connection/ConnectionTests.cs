@@ -119,6 +119,8 @@ public class ConnectionTests : IDisposable
         await Until(() => vm.CpuLoad != "--" && vm.Voltage != "--" && vm.BbRollAngle != 0);
         Assert.Equal("125μs", vm.CycleTime);
         Assert.Matches(@"^1[5-7]\.\dV$", vm.Voltage);
+        // The board draws 7.5 to 32.5 A.
+        Assert.InRange(double.Parse(vm.Current.TrimEnd('A')), 7.5, 32.5);
         await Until(() => MainWindow.CreateClientDb()!.Aircrafts.AsNoTracking().Single(a => a.HardwareId == HardwareId).FlightControllerId != null);
 
         Click(ButtonIn(Page(w), "断开"));
