@@ -682,6 +682,16 @@ namespace GardeTro.SimpleDiag.Views
                         }
                         break;
 
+                    case 105: // RC - 前四通道为 Betaflight 的 AETR 顺序
+                        if (e.Payload.Length >= 8)
+                        {
+                            _viewModel.RcRoll = BitConverter.ToUInt16(e.Payload, 0);
+                            _viewModel.RcPitch = BitConverter.ToUInt16(e.Payload, 2);
+                            _viewModel.RcThrottle = BitConverter.ToUInt16(e.Payload, 4);
+                            _viewModel.RcYaw = BitConverter.ToUInt16(e.Payload, 6);
+                        }
+                        break;
+
                     case 108: // ATTITUDE - 飞控传感器姿态
                         if (e.Payload.Length >= 6)
                         {

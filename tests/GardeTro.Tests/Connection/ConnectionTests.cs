@@ -119,8 +119,11 @@ public class ConnectionTests : IDisposable
         await Until(() => vm.CpuLoad != "--" && vm.Voltage != "--" && vm.BbRollAngle != 0);
         Assert.Equal("125μs", vm.CycleTime);
         Assert.Matches(@"^1[5-7]\.\dV$", vm.Voltage);
-        // The board draws 7.5 to 32.5 A.
+        // The board draws 7.5 to 32.5 A; its sticks come in AETR order, throttle swinging 1150 to
+        // 1650 while yaw stays within 60 of centre.
         Assert.InRange(double.Parse(vm.Current.TrimEnd('A')), 7.5, 32.5);
+        await Until(() => vm.RcRoll != 1500 && vm.RcThrottle is < 1430 or > 1570);
+        Assert.InRange(vm.RcYaw, 1440, 1560);
         await Until(() => MainWindow.CreateClientDb()!.Aircrafts.AsNoTracking().Single(a => a.HardwareId == HardwareId).FlightControllerId != null);
 
         Click(ButtonIn(Page(w), "断开"));
