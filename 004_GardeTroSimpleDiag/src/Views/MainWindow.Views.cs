@@ -446,24 +446,23 @@ namespace GardeTro.SimpleDiag.Views
             else if (providerByte > 0)
             {
                 mode = "串口";
-                // iNav ReceiverType (rx/rx.h) — decimal index
                 proto = providerByte switch
                 {
-                    1 => "SPEKTRUM1024",
-                    2 => "SPEKTRUM2048",
-                    3 => "SBUS",
-                    4 => "SUMD",
-                    5 => "SUMH",
-                    6 => "XBUS_MODE_B",
-                    7 => "XBUS_MODE_B_RJ01",
-                    8 => "IBUS",
-                    9 => "JETIEXBUS",
-                    17 => "CRSF",
-                    18 => "GHST",
-                    19 => "MAVLINK",
-                    20 => "FPort",
-                    21 => "FBus",
-                    22 => "AFHDS3",
+                    1 => "SPEKTRUM2048",
+                    2 => "SBUS",
+                    3 => "SUMD",
+                    4 => "SUMH",
+                    5 => "XBUS_MODE_B",
+                    6 => "XBUS_MODE_B_RJ01",
+                    7 => "IBUS",
+                    8 => "JETIEXBUS",
+                    9 => "CRSF",
+                    10 => "SRXL",
+                    11 => "CUSTOM",
+                    12 => "FPort",
+                    13 => "SRXL2",
+                    14 => "GHST",
+                    15 => "MAVLINK",
                     _  => $"PROVIDER_{providerByte}"
                 };
             }

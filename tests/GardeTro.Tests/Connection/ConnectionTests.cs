@@ -115,7 +115,7 @@ public class ConnectionTests : IDisposable
         Assert.Equal(("BTFL", "v4.5.4", "S405", "0", "STM32F405"), (vm.FirmwareVariant, vm.FirmwareVersion, vm.BoardName, vm.BoardVersion, vm.FullBoardName));
         Assert.Equal(("Dec 14 202604:30:00a1b2c3d", "GARDETRO", "PILOT"), (vm.BuildInfo, vm.CraftName, vm.PilotName));
         Assert.Equal(HardwareId, vm.HardwareId);
-        Assert.StartsWith("串口 · ", vm.ReceiverProtocolSummary);
+        Assert.Equal("串口 · CRSF", vm.ReceiverProtocolSummary);
         await Until(() => vm.CpuLoad != "--" && vm.Voltage != "--" && vm.BbRollAngle != 0);
         Assert.Equal("125μs", vm.CycleTime);
         Assert.Matches(@"^1[5-7]\.\dV$", vm.Voltage);
