@@ -9,6 +9,7 @@ using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using GardeTro.Comm.Client;
 using GardeTro.Comm.Client.Data;
+using GardeTro.SimpleDiag.Controls;
 using GardeTro.SimpleDiag.ViewModels;
 using GardeTro.SimpleDiag.Views;
 using GardeTro.Stubs.FlightController;
@@ -124,6 +125,8 @@ public class ConnectionTests : IDisposable
         Assert.InRange(double.Parse(vm.Current.TrimEnd('A')), 7.5, 32.5);
         await Until(() => vm.RcRoll != 1500 && vm.RcThrottle is < 1430 or > 1570);
         Assert.InRange(vm.RcYaw, 1440, 1560);
+        var attitude = w.GetLogicalDescendants().OfType<Aircraft3DIndicator>().Single();
+        Assert.Equal((vm.BbRollAngle, vm.BbPitchAngle, vm.BbYawAngle), (attitude.Roll, attitude.Pitch, attitude.Yaw));
         await Until(() => MainWindow.CreateClientDb()!.Aircrafts.AsNoTracking().Single(a => a.HardwareId == HardwareId).FlightControllerId != null);
 
         Click(ButtonIn(Page(w), "断开"));
