@@ -415,6 +415,10 @@ namespace GardeTro.SimpleDiag.ViewModels
                 main.Log("[Erase] 擦除失败: " + ex.Message);
                 main.ShowToast("擦除失败: " + ex.Message, "error");
             }
+            finally
+            {
+                main.StartTelemetry();
+            }
         }
     }
 }

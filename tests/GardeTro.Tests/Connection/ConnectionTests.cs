@@ -188,6 +188,8 @@ public class ConnectionTests : IDisposable
         await ClickInDialogAsync(w, "擦除闪存");
         await Until(() => vm.ToastMessage == "黑盒子闪存已擦除");
         Assert.Contains("ready=False", vm.LogContent);
+        vm.Motor1Int = 0;
+        await Until(() => vm.Motor1Int > 1000);   // live telemetry goes on
 
         Click(ButtonIn(page, "📋 复制"));
         await Task.Delay(300);
