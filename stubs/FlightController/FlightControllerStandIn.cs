@@ -85,10 +85,12 @@ public sealed class FlightControllerStandIn : IDisposable
             File.Delete(_link);
             Directory.Delete(_sysEntry, true);
             Unplugged(_pty);
+            // A rebooting board's USB port is gone while it re-enumerates: about 3 s, longer than
+            // the program's 2 s port scan, so the scan sees every reboot. An unplug waits for nothing.
             if (reboot == Reboot.MassStorage)
                 ServeDrive();
-            else
-                Thread.Sleep(800);
+            else if (reboot == Reboot.Firmware)
+                Thread.Sleep(3000);
         }
     }
 
