@@ -298,6 +298,7 @@ namespace GardeTro.SimpleDiag.Views
         {
             if (_msp == null)
                 return;
+            _reconnectPort = null;
 
             // The same action toggles: when already connected it disconnects, updates status and
             // stops telemetry instead of reconnecting.
@@ -337,6 +338,7 @@ namespace GardeTro.SimpleDiag.Views
                 {
                     ShowToast($"已连接到 {portName}", "success");
                     UpdateConnectionStatus(true);
+                    _reconnectPort = portName;
 
                     // Controller info is fetched and awaited before telemetry starts, so the two
                     // never run at the same time at connect.

@@ -284,6 +284,14 @@ namespace GardeTro.SimpleDiag.Views
                     // Runs on every tick whether connected or not. After an unplug, it moves the
                     // selection off the vanished port.
                     RefreshPorts();
+
+                    // 自动重连: the link was lost without the user's 断开 and its port is back.
+                    if (_viewModel.AutoReconnect && !_viewModel.IsConnected && _reconnectPort != null
+                        && _viewModel.AvailablePorts.Contains(_reconnectPort))
+                    {
+                        _viewModel.SelectedPort = _reconnectPort;
+                        _ = ConnectFlightControllerAsync();
+                    }
                 });
             };
             _portScanTimer.Start();

@@ -43,6 +43,8 @@ public partial class MainWindow : Window
     private System.Timers.Timer _toastTimer;
     private System.Timers.Timer _connectionTimer;
     private System.Timers.Timer _portScanTimer;
+    /// <summary>The port of the last connect, until the user's 断开: 自动重连 connects to it again.</summary>
+    private string? _reconnectPort;
     private DateTime _connectionStartTime;
     private bool _isPaused = false;
 

@@ -31,8 +31,10 @@ public class ConnectionTests : IDisposable
     // The stand-in's MSP_UID words 0x00390036, 0x31385111, 0x33373938, as the program shows them.
     private const string HardwareId = "0x3900363138511133373938";
 
+    private MainWindow? _w;
+
     /// <summary>The main window as App makes it (behind the licence check), shown.</summary>
-    private static async Task<MainWindow> OpenAsync()
+    private async Task<MainWindow> OpenAsync()
     {
         await BackendStandIn.StartAsync();
         var w = new MainWindow();
@@ -41,10 +43,20 @@ public class ConnectionTests : IDisposable
         // field, cleared again after the test. The windows stay open: closing one ends the program.
         Lifetime.SetValue(Application.Current, new ClassicDesktopStyleApplicationLifetime { MainWindow = w });
         w.Show();
-        return w;
+        return _w = w;
     }
 
-    public void Dispose() => Lifetime.SetValue(Application.Current, null);
+    public void Dispose()
+    {
+        Lifetime.SetValue(Application.Current, null);
+        Retire(_w);
+    }
+
+    /// <summary>The window stays open; its port scan stops, or its 自动重连 would take a later test's board.</summary>
+    internal static void Retire(MainWindow? w)
+    {
+        if (w != null) ((System.Timers.Timer)typeof(MainWindow).GetField("_portScanTimer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w)!).Stop();
+    }
 
     private static FlightControllerStandIn PlugIn()
     {
@@ -79,12 +91,12 @@ public class ConnectionTests : IDisposable
         await Until(() => w.ViewModel.PilotName != null && w.ViewModel.Motor1Int > 1000);
     }
 
-    /// <summary>After the board rebooted: connect again (disconnecting first if the link still looks up).</summary>
-    private static async Task ReconnectAsync(MainWindow w)
+    /// <summary>After the board rebooted: 自动重连 connects again by itself and the names are read from the board.</summary>
+    private static async Task AutoReconnectedAsync(MainWindow w)
     {
-        await Until(() => SerialPort.GetPortNames().Contains(Port));
-        if (w.ViewModel.IsConnected) Click(ButtonIn(Page(w), "断开"));
-        await ConnectAsync(w);
+        (w.ViewModel.CraftName, w.ViewModel.PilotName) = (null, null);
+        await Until(() => w.ViewModel.PilotName != null);
+        Assert.True(w.ViewModel.IsConnected);
     }
 
     /// <summary>Waits for the dialog the window opened and clicks its button.</summary>
@@ -202,7 +214,7 @@ public class ConnectionTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task EditNames_SetsAndSaves_TheNamesTheBoardReportsAfterItsReboot()
+    public async Task EditNames_SetsAndSaves_AndAfterTheRebootReconnectsByItself_ShowingTheBoardsNames()
     {
         using var fc = PlugIn();
         var w = await OpenAsync();
@@ -216,13 +228,13 @@ public class ConnectionTests : IDisposable
         });
         await Until(() => w.ViewModel.ToastType == "success" && w.ViewModel.ToastMessage.StartsWith("名称已更新"));
 
-        await ReconnectAsync(w);
+        await AutoReconnectedAsync(w);
 
         Assert.Equal(("NEWQUAD", "ACE"), (w.ViewModel.CraftName, w.ViewModel.PilotName));
     }
 
     [AvaloniaFact]
-    public async Task CliToolBox_WritesPastedLines_WithAndWithoutSave_OnlyWhileConnected()
+    public async Task CliToolBox_WritesPastedLines_WithAndWithoutSave_OnlyWhileConnected_ReconnectingAfterEachReboot()
     {
         using var fc = PlugIn();
         var w = await OpenAsync();
@@ -239,12 +251,12 @@ public class ConnectionTests : IDisposable
         Assert.Equal("✅ 已写入 3 条并保存", cli.StatusText);
         Assert.Equal(100, progress.Max());
         Assert.False(cli.IsProgressVisible);
-        await ReconnectAsync(w);
+        await AutoReconnectedAsync(w);
         Assert.Equal("SAVED", w.ViewModel.CraftName);
 
         // Without save the board drops the change when it leaves the CLI.
         Assert.Equal((1, 0), await cli.WriteToFcFunc!(["set craft_name = LOST"], false));
-        await ReconnectAsync(w);
+        await AutoReconnectedAsync(w);
         Assert.Equal("SAVED", w.ViewModel.CraftName);
     }
 

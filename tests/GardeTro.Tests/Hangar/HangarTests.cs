@@ -38,6 +38,7 @@ public class HangarTests : IDisposable
         // Close would run the program's exit (shutdown sync, then the process ends).
         _mw?.Msp.ForceDisconnect();
         _mw?.Hide();
+        Connection.ConnectionTests.Retire(_mw);
         LocalUserContext.ClearLoginSession();
         _fc.Dispose();
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", TestUserData.Root);
