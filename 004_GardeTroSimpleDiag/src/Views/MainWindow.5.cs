@@ -85,6 +85,13 @@ public partial class MainWindow : Window
             ShowToast("请先连接飞控", "warning");
             return;
         }
+        // The pilot-name read started at connect holds CLI mode under this lock, and CLI mode
+        // drops the reboot into mass storage, so the download waits for it as the dump does.
+        if (!await _cliOperationLock.WaitAsync(TimeSpan.FromSeconds(5)))
+        {
+            ShowToast("已有其他 CLI 操作在进行中，请稍后再试", "warning");
+            return;
+        }
         _ = _viewModel.SelectedPort;
         try
         {
@@ -177,6 +184,10 @@ public partial class MainWindow : Window
             ShowToast("操作失败: " + ex.Message, "error");
             Log("[黑盒] 操作失败: " + ex.Message);
         }
+        finally
+        {
+            _cliOperationLock.Release();
+        }
     }
 
     /// <summary>
@@ -189,6 +200,11 @@ public partial class MainWindow : Window
         if (_msp == null || !_msp.IsConnected)
         {
             ShowToast("请先连接飞控", "warning");
+            return;
+        }
+        if (!await _cliOperationLock.WaitAsync(TimeSpan.FromSeconds(5)))
+        {
+            ShowToast("已有其他 CLI 操作在进行中，请稍后再试", "warning");
             return;
         }
         try
@@ -262,6 +278,10 @@ public partial class MainWindow : Window
             _viewModel.BlackboxStatus = "操作失败";
             ShowToast("操作失败: " + ex.Message, "error");
             Log("[黑盒] 操作失败: " + ex.Message);
+        }
+        finally
+        {
+            _cliOperationLock.Release();
         }
     }
 

@@ -18,8 +18,12 @@ namespace GardeTro.Tests.Blackbox;
 
 /// <summary>Logs imported into the hangar through the four-step BlackboxImportDialog.</summary>
 [Collection(TestUserData.Collection)]
-public class BlackboxImportTests
+public class BlackboxImportTests : IDisposable
 {
+    private MainWindow? _mw;
+
+    public void Dispose() => Connection.ConnectionTests.Retire(_mw);
+
     private static AircraftRecord AddAircraft()
     {
         var aircraft = new AircraftRecord { DisplayName = "Test 5\"", HardwareId = Guid.NewGuid().ToString("N") };
@@ -80,12 +84,13 @@ public class BlackboxImportTests
     }
 
     [AvaloniaFact]
-    public async Task DownloadFromTheFlightController_ImportsItsLog_EjectsTheDrive_AndChartsIt()
+    public async Task DownloadRightAfterConnecting_ImportsItsLog_EjectsTheDrive_AndChartsIt()
     {
         var aircraft = AddAircraft();
         using var fc = new FlightControllerTests.StandIn();
-        var mw = ShowMainWindow();
-        Assert.True((await mw.Msp.ConnectAutoAsync()).Success);
+        var mw = _mw = ShowMainWindow();
+        // The program's connect: its pilot-name read holds the CLI while the download starts.
+        await mw.ConnectFlightControllerAsync();
 
         mw.DownloadBlackbox_Click(null, new RoutedEventArgs());
         var dialog = await ImportThroughDialogAsync(mw, aircraft);
@@ -99,13 +104,13 @@ public class BlackboxImportTests
     }
 
     [AvaloniaFact]
-    public async Task ConfigCardDownload_OpensTheDialogWithAircraftAndConfigChosen_AndImportsUnderThem()
+    public async Task ConfigCardDownloadRightAfterConnecting_OpensTheDialogWithAircraftAndConfigChosen_AndImportsUnderThem()
     {
         var aircraft = AddAircraft();
         var config = AddConfig(aircraft);
         using var fc = new FlightControllerTests.StandIn();
-        var mw = ShowMainWindow();
-        Assert.True((await mw.Msp.ConnectAutoAsync()).Success);
+        var mw = _mw = ShowMainWindow();
+        await mw.ConnectFlightControllerAsync();
         var card = new Border();
         mw.BuildConfigCardMenu(card, config, aircraft);
 
