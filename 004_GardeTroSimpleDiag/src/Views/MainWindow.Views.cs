@@ -284,6 +284,14 @@ namespace GardeTro.SimpleDiag.Views
                     // Runs on every tick whether connected or not. After an unplug, it moves the
                     // selection off the vanished port.
                     RefreshPorts();
+
+                    // 自动重连: the link was lost without the user's 断开 and its port is back.
+                    if (_viewModel.AutoReconnect && !_viewModel.IsConnected && _reconnectPort != null
+                        && _viewModel.AvailablePorts.Contains(_reconnectPort))
+                    {
+                        _viewModel.SelectedPort = _reconnectPort;
+                        _ = ConnectFlightControllerAsync();
+                    }
                 });
             };
             _portScanTimer.Start();
@@ -446,24 +454,23 @@ namespace GardeTro.SimpleDiag.Views
             else if (providerByte > 0)
             {
                 mode = "串口";
-                // iNav ReceiverType (rx/rx.h) — decimal index
                 proto = providerByte switch
                 {
-                    1 => "SPEKTRUM1024",
-                    2 => "SPEKTRUM2048",
-                    3 => "SBUS",
-                    4 => "SUMD",
-                    5 => "SUMH",
-                    6 => "XBUS_MODE_B",
-                    7 => "XBUS_MODE_B_RJ01",
-                    8 => "IBUS",
-                    9 => "JETIEXBUS",
-                    17 => "CRSF",
-                    18 => "GHST",
-                    19 => "MAVLINK",
-                    20 => "FPort",
-                    21 => "FBus",
-                    22 => "AFHDS3",
+                    1 => "SPEKTRUM2048",
+                    2 => "SBUS",
+                    3 => "SUMD",
+                    4 => "SUMH",
+                    5 => "XBUS_MODE_B",
+                    6 => "XBUS_MODE_B_RJ01",
+                    7 => "IBUS",
+                    8 => "JETIEXBUS",
+                    9 => "CRSF",
+                    10 => "SRXL",
+                    11 => "CUSTOM",
+                    12 => "FPort",
+                    13 => "SRXL2",
+                    14 => "GHST",
+                    15 => "MAVLINK",
                     _  => $"PROVIDER_{providerByte}"
                 };
             }
@@ -597,13 +604,13 @@ namespace GardeTro.SimpleDiag.Views
                         break;
 
                     case 110: // ANALOG - VBat/Current/mAhDrawn/RSSI
-                        // Seven bytes are required although only the first three are read here.
+                        // Seven bytes reach the amperage at [5-6]; [1-2] is mAhDrawn.
                         if (e.Payload.Length >= 7)
                         {
                             // Voltage is one byte in 0.1 V units, so 168 shows "16.8V". Current is
                             // int16 in 0.01 A units, so 1234 shows "12.3A".
                             var voltage = e.Payload[0] / 10.0;
-                            var current = BitConverter.ToInt16(e.Payload, 1) / 100.0;
+                            var current = BitConverter.ToInt16(e.Payload, 5) / 100.0;
                             _viewModel.Voltage = $"{voltage:F1}V";
                             _viewModel.Current = $"{current:F1}A";
                         }
@@ -679,6 +686,16 @@ namespace GardeTro.SimpleDiag.Views
                             _viewModel.Motor2Int = BitConverter.ToInt16(e.Payload, 2);
                             _viewModel.Motor3Int = BitConverter.ToInt16(e.Payload, 4);
                             _viewModel.Motor4Int = BitConverter.ToInt16(e.Payload, 6);
+                        }
+                        break;
+
+                    case 105: // RC - 前四通道为 Betaflight 的 AETR 顺序
+                        if (e.Payload.Length >= 8)
+                        {
+                            _viewModel.RcRoll = BitConverter.ToUInt16(e.Payload, 0);
+                            _viewModel.RcPitch = BitConverter.ToUInt16(e.Payload, 2);
+                            _viewModel.RcThrottle = BitConverter.ToUInt16(e.Payload, 4);
+                            _viewModel.RcYaw = BitConverter.ToUInt16(e.Payload, 6);
                         }
                         break;
 
