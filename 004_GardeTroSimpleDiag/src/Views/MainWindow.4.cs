@@ -203,8 +203,10 @@ namespace GardeTro.SimpleDiag.Views
             FileLogger.Log(message);
             var time = DateTime.Now.ToString("HH:mm:ss.fff");
             _logBuilder.AppendLine($"[{time}] {message}");
-            // The whole accumulated text is republished on every call, so LogContent always
-            // mirrors _logBuilder.
+            // The page keeps only a tail of whole lines (the log file keeps everything): its text
+            // is laid out again on every call, which a long log made too slow for the UI thread.
+            if (_logBuilder.Length > 20_000)
+                _logBuilder.Remove(0, _logBuilder.ToString().LastIndexOf('\n', _logBuilder.Length - 10_000) + 1);
             _viewModel.LogContent = _logBuilder.ToString();
         }
 

@@ -144,6 +144,13 @@ public class WindowJobsTests
         window.Log("第二行日志");
         Assert.False(Shows(logPage, "第一行日志"));
         Assert.True(Shows(logPage, "第二行日志"));
+
+        // With the board connected every MSP frame is logged: the page keeps a bounded tail of whole lines.
+        for (var i = 0; i < 1000; i++)
+            window.Log($"[MSP] 帧 {i} " + new string('0', 80));
+        Assert.InRange(window.ViewModel.LogContent.Length, 10_000, 20_000);
+        Assert.StartsWith("[", window.ViewModel.LogContent);
+        Assert.True(Shows(logPage, "帧 999 "));
     }
 
     [AvaloniaFact]
