@@ -37,11 +37,11 @@ namespace GardeTro.SimpleDiag
                 FileLogger.Log("MainWindow 创建完成");
 
                 // 退出时清理 Temp
-                desktop.ShutdownRequested += (_, _) =>
+                desktop.Exit += (_, _) =>
                 {
                     FileLogger.Log("App 退出，清空临时目录");
-                    // Runs on every requested shutdown, including the one triggered by a failed
-                    // device check.
+                    // Exit is raised on every shutdown, also by the program's own Shutdown calls,
+                    // which never raise ShutdownRequested.
                     LocalUserContext.ClearTempDir();
                 };
 
