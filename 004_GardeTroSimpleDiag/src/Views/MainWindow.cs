@@ -447,9 +447,10 @@ public partial class MainWindow : Window
             if (success)
             {
                 ShowToast("插件安装成功！", "success");
-                // Both the menu and the sidebar are rebuilt so the new plugin's entries show up.
+                // Menu, sidebar and status bar are rebuilt so the new plugin's entries show up.
                 RefreshPluginMenu();
                 RefreshPluginNav();
+                RefreshPluginStatusBar();
             }
             else
             {

@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Reflection;
 using System.Text.Json.Nodes;
 using Avalonia;
 using Avalonia.Controls;
@@ -6,6 +7,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using GardeTro.Plugins.Framework;
@@ -57,14 +59,28 @@ public class PluginProgramTests
         return window;
     }
 
-    /// <summary>What 从文件安装... and the manage page's install button do with the file picked.</summary>
+    /// <summary>The file picker, answered with one file (headless windows have none).</summary>
+    public class FilePicker : DispatchProxy
+    {
+        private IStorageFile _file = null!;
+
+        public static void Answer(TopLevel window, IStorageFile file)
+        {
+            var picker = Create<IStorageProvider, FilePicker>();
+            ((FilePicker)(object)picker)._file = file;
+            typeof(TopLevel).GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Single(f => f.FieldType == typeof(IStorageProvider)).SetValue(window, picker);
+        }
+
+        protected override object Invoke(MethodInfo? method, object?[]? args) => Task.FromResult<IReadOnlyList<IStorageFile>>([_file]);
+    }
+
+    /// <summary>插件 → 从文件安装..., the test plug-in's package picked.</summary>
     private static async Task InstallFromFileAsync(MainWindow window)
     {
-        Assert.True(await window.PluginManager.InstallFromFileAsync(PackTestPlugin(Directory.CreateTempSubdirectory().FullName)));
-        window.ViewModel.RefreshPluginManageList();
-        window.RefreshPluginMenu();
-        window.RefreshPluginNav();
-        window.RefreshPluginStatusBar();
+        var package = await window.StorageProvider.TryGetFileFromPathAsync(PackTestPlugin(Directory.CreateTempSubdirectory().FullName));
+        FilePicker.Answer(window, package!);
+        TopMenu(window).Single(m => m.Id == "plugins").Children.Single(c => c.Id == "plugin_install").Command!();
+        await WaitUntil(() => TopMenu(window).Any(m => m.Id == "nav_testplugin.menu"));
     }
 
     private static Button[] ButtonsTagged(Control page, string tag)
@@ -84,7 +100,6 @@ public class PluginProgramTests
         var vm = window.ViewModel;
         await InstallFromFileAsync(window);
 
-        Assert.Equal(PluginState.Running, Assert.Single(vm.PluginManageList).State);
         var top = TopMenu(window).Single(m => m.Id == "nav_testplugin.menu").Children;
         Assert.Contains(TopMenu(window).Single(m => m.Id == "plugins").Children, c => c.Id == "pluginmenu_testplugin.tool");
         Assert.Contains(vm.SidebarItems, i => i.Id == "plugin-sidebar:testplugin.crash");
@@ -110,6 +125,7 @@ public class PluginProgramTests
 
         // The manage page: its toggle disables and enables, its uninstall button removes it.
         window.OnNavigationRequested("plugin-manage");
+        Assert.Equal(PluginState.Running, Assert.Single(vm.PluginManageList).State);
         var manage = window.FindControl<PluginManagePage>("PluginManagePageView")!;
         Click(ButtonsTagged(manage, "testplugin")[0]);
         await WaitUntil(() => vm.PluginManageList.Single().State == PluginState.Disabled);
