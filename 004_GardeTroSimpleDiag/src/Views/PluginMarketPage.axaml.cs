@@ -48,6 +48,8 @@ public partial class PluginMarketPage : UserControl
         var mainWindow = this.FindAncestorOfType<MainWindow>();
         if (mainWindow?.ViewModel == null)
             return;
+        // The event comes before the binding writes OfficialOnly, so the box's new value is set first.
+        mainWindow.ViewModel.OfficialOnly = OfficialFilter.IsChecked == true;
         mainWindow.RefreshMarketPlugins();
     }
 

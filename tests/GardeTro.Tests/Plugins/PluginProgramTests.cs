@@ -215,6 +215,10 @@ public class PluginProgramTests
         PackTestPlugin(dir, "1.1.0");
         await window.RefreshMarketPlugins();
         Assert.Equal(MarketPluginInstallState.HasUpdate, Assert.Single(list).InstallState);
+
+        // Unticked, 仅官方 lists all again at once.
+        page.FindControl<CheckBox>("OfficialFilter")!.IsChecked = false;
+        await WaitUntil(() => list.Count == 2);
         await window.PluginManager.UninstallAsync("testplugin");
     }
 }
