@@ -270,7 +270,7 @@ public sealed class Store
                 b.Item.BlackBoxId, b.AircraftId, b.Item.BfConfigId, FileSizeBytes = b.Item.FileSizeBytes ?? 0, b.Item.FileHash,
                 b.Item.FileFormat, b.Item.SampleRate, b.Item.HasGPS, b.Item.TotalDataPoints, b.Item.DurationMs,
             }).ToList();
-            var deviceCount = aircrafts.Select(a => a.DeviceId).Append(clientId).Distinct().Count();
+            var deviceCount = aircrafts.Select(a => a.DeviceId).Where(d => d != clientId).Distinct().Count();
             return Ok<object>(new { deviceCount, aircrafts, configs, blackBoxes = blackboxes },
                 $"{aircrafts.Count} 架飞机，{configs.Count} 配置，{blackboxes.Count} 黑盒子");
         }

@@ -64,6 +64,12 @@ public class AccountTests
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
         foreach (var name in new[] { "_cachedClientId", "_cachedSession" })
             typeof(LocalUserContext).GetField(name, BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
+        if (Directory.Exists(LocalUserContext.UserDir))
+            return;
+        // A new home is another machine, so it keeps its own terminal id in its .client file.
+        var id = Guid.NewGuid().ToString("D");
+        Directory.CreateDirectory(LocalUserContext.UserDir);
+        File.WriteAllText(Path.Combine(LocalUserContext.UserDir, id + ".client"), TextCrypto.Encrypt(id, LocalUserContext.ClientDynamicFactor));
     }
 
     [AvaloniaFact]
@@ -171,6 +177,11 @@ public class AccountTests
             await Until(() => !sync.IsEnabled);
             await Until(() => sync.IsEnabled);
             Assert.Equal(1, (await Api().CheckAircraftsAsync([aircraft.AircraftId]))!.Data.Linked);
+            // 下载漫游 here: the user has no other terminal yet.
+            Click(ButtonOf(account, "下载漫游"));
+            var none = await OwnedAsync<StandardMessageDialog>(account);
+            Assert.Contains(none.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "当前账号没有其它终端的数据可供下载。");
+            none.Close();
             account.Close();
 
             // 终端 B：同一用户登录，下载漫游 → 飞机、配置、黑盒子及其文件回到本机
@@ -184,6 +195,7 @@ public class AccountTests
             Click(roaming);
             var done = await OwnedAsync<Window>(account);
             Assert.Contains(done.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "下载漫游完成");
+            Assert.Contains(done.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.StartsWith("已从 1 个其它终端下载数据") == true);
 
             using (var db = MainWindow.CreateClientDb()!)
             {
