@@ -668,11 +668,8 @@ public class CliConfigParser
 
     public static PIDConfig BuildPidConfig(FlightCliConfig cli, int profileIndex)
     {
-        // Index 0, an index outside 0-3, and a profile with no recorded overrides all fall back to
-        // the base build, whose ProfileIndex is 0 rather than the requested index.
-        if (profileIndex == 0)
-            return BuildPidConfig(cli);
-
+        // An index outside 0-3 and a profile with no recorded overrides fall back to the base
+        // build, whose ProfileIndex is 0 rather than the requested index.
         if (profileIndex < 0 || profileIndex >= 4)
             return BuildPidConfig(cli);
 
@@ -863,9 +860,6 @@ public class CliConfigParser
 
     public static RateConfig BuildRateConfig(FlightCliConfig cli, int rateProfileIndex)
     {
-        if (rateProfileIndex == 0)
-            return BuildRateConfig(cli);
-
         // An out-of-range index and an empty override slot both return the base config, labelled
         // with index 0.
         if (rateProfileIndex < 0 || rateProfileIndex >= 4)

@@ -39,4 +39,19 @@ public class CliDumpTests
         Assert.Contains("set roll_rc_rate = 8", CliConfigParser.BuildRateConfig(cli, 1).ToCliCommands());
         Assert.Contains("aux 1 1 1 900 1300 0 0", CliConfigParser.BuildAuxChannelsConfig(cli).ToCliCommands());
     }
+
+    [Fact]
+    public void SectionBuilders_ShowAndWriteTheDumpsOwnValues()
+    {
+        // Profile 0 is not the last block read; Betaflight writes rxfail modes as a/h/s and
+        // switches as ON/OFF.
+        var fc = new FcSettings();
+        fc.Master["gyro_cal_on_first_arm"] = "ON";
+        fc.Profiles[0]["iterm_rotation"] = "ON";
+        var cli = new CliConfigParser().ParseContent(fc.Dump().Replace("rxfail 3 a", "rxfail 3 h\r\nrxfail 5 s 1500"));
+
+        var pid0 = CliConfigParser.BuildPidConfig(cli, 0);
+        Assert.Equal((45, "FREESTYLE"), (pid0.P_Roll, pid0.ProfileName));
+        Assert.Equal(7, CliConfigParser.BuildRateConfig(cli, 0).RollRcRate);
+    }
 }
