@@ -528,13 +528,16 @@ public class CliConfigParser
     private static void ParseRxFailLine(FlightCliConfig config, string line)
     {
         string[] parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        // For example, "rxfail 4 1 1500" gives Channel 4, Mode 1 and Value 1500, and without the
-        // fourth token Value is 0. A channel or mode that is not an integer drops the line.
+        // Betaflight writes the mode as a letter: a (AUTO, 0), h (HOLD, 1) or s (SET, 2). For
+        // example, "rxfail 5 s 1500" gives Channel 5, Mode 2 and Value 1500, and "rxfail 3 h"
+        // gives Mode 1 and Value 0. A channel that is not an integer, or any other mode, drops
+        // the line.
         if (parts.Length < 3 || parts[0] != "rxfail")
             return;
 
         if (!int.TryParse(parts[1], out int channel)) return;
-        if (!int.TryParse(parts[2], out int mode)) return;
+        int mode = Array.IndexOf(["a", "h", "s"], parts[2]);
+        if (mode < 0) return;
         int value = parts.Length > 3 && int.TryParse(parts[3], out int v) ? v : 0;
 
         config.RxFailChannels.Add(new RxFailConfig

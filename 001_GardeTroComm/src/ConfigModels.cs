@@ -622,10 +622,10 @@ public class ReceiverConfig
         // lines, and a null entry throws NullReferenceException.
         foreach (var ch in RxFailChannels)
         {
-            // Mode goes out as its number, not ModeName, and Value is written for every mode, not
-            // only SET. For example, Channel 2 with Mode 2 and Value 1000 becomes "rxfail 2 2
-            // 1000". Channel is sent as the raw index, not the ChannelName label.
-            sb.AppendLine($"rxfail {ch.Channel} {ch.Mode} {ch.Value}");
+            // Mode goes out as Betaflight's letter (a, h, s) and Value only for SET. For example,
+            // Channel 2 with Mode 2 and Value 1000 becomes "rxfail 2 s 1000", and Mode 1 becomes
+            // "rxfail 2 h". Channel is sent as the raw index, not the ChannelName label.
+            sb.AppendLine($"rxfail {ch.Channel} {"ahs"[ch.Mode]}{(ch.Mode == 2 ? $" {ch.Value}" : "")}");
         }
 
         AddSet(sb, "serialrx_provider", SerialRxProvider);

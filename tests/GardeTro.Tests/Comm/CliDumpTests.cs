@@ -53,5 +53,9 @@ public class CliDumpTests
         var pid0 = CliConfigParser.BuildPidConfig(cli, 0);
         Assert.Equal((45, "FREESTYLE"), (pid0.P_Roll, pid0.ProfileName));
         Assert.Equal(7, CliConfigParser.BuildRateConfig(cli, 0).RollRcRate);
+        static IEnumerable<string> RxFail(string cmds) => cmds.Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("rxfail"));
+        string[] rxfail = ["rxfail 0 a", "rxfail 1 a", "rxfail 2 a", "rxfail 3 h", "rxfail 5 s 1500"];
+        Assert.Equal(rxfail, RxFail(CliConfigParser.BuildReceiverConfig(cli).ToCliCommands()));
+        Assert.Equal(rxfail, RxFail(CliConfigParser.BuildGPSRescueConfig(cli).ToCliCommands()));
     }
 }
