@@ -749,7 +749,7 @@ public class CliConfigParser
         TrySet(pid, raw, "iterm_relax_cutoff", v => pid.ITermRelaxCutoff = v);
         TrySet(pid, raw, "iterm_windup", v => pid.ITermWindup = v);
         TrySet(pid, raw, "iterm_limit", v => pid.ITermLimit = v);
-        TrySet(pid, raw, "iterm_rotation", v => pid.ITermRotation = ParseBool(v.ToString()));
+        TrySet(pid, raw, "iterm_rotation", v => pid.ITermRotation = v);
         TrySet(pid, raw, "pidsum_limit", v => pid.PidsumLimit = v);
         TrySet(pid, raw, "pidsum_limit_yaw", v => pid.PidsumLimitYaw = v);
         TrySet(pid, raw, "yaw_lowpass_hz", v => pid.YawLowpassHz = v);
@@ -758,7 +758,7 @@ public class CliConfigParser
         TrySet(pid, raw, "anti_gravity_p_gain", v => pid.AntiGravityPGain = v);
         TrySet(pid, raw, "acc_limit_yaw", v => pid.AccLimitYaw = v);
         TrySet(pid, raw, "acc_limit", v => pid.AccLimit = v);
-        TrySet(pid, raw, "pid_at_min_throttle", v => pid.PidAtMinThrottle = ParseBool(v.ToString()));
+        TrySet(pid, raw, "pid_at_min_throttle", v => pid.PidAtMinThrottle = v);
         TrySet(pid, raw, "crash_dthreshold", v => pid.CrashDthreshold = v);
         TrySet(pid, raw, "crash_gthreshold", v => pid.CrashGthreshold = v);
         TrySet(pid, raw, "crash_setpoint_threshold", v => pid.CrashSetpointThreshold = v);
@@ -767,7 +767,7 @@ public class CliConfigParser
         TrySet(pid, raw, "crash_recovery_angle", v => pid.CrashRecoveryAngle = v);
         TrySet(pid, raw, "crash_recovery_rate", v => pid.CrashRecoveryRate = v);
         TrySet(pid, raw, "crash_limit_yaw", v => pid.CrashLimitYaw = v);
-        TrySet(pid, raw, "crash_recovery", v => pid.CrashRecovery = ParseBool(v.ToString()));
+        TrySet(pid, raw, "crash_recovery", v => pid.CrashRecovery = v);
         TrySet(pid, raw, "throttle_boost", v => pid.ThrottleBoost = v);
         TrySet(pid, raw, "throttle_boost_cutoff", v => pid.ThrottleBoostCutoff = v);
         TrySet(pid, raw, "acro_trainer_angle_limit", v => pid.AcroTrainerAngleLimit = v);
@@ -782,19 +782,19 @@ public class CliConfigParser
         TrySet(pid, raw, "horizon_level_strength", v => pid.HorizonLevelStrength = v);
         TrySet(pid, raw, "horizon_limit_sticks", v => pid.HorizonLimitSticks = v);
         TrySet(pid, raw, "horizon_limit_degrees", v => pid.HorizonLimitDegrees = v);
-        TrySet(pid, raw, "horizon_ignore_sticks", v => pid.HorizonIgnoreSticks = ParseBool(v.ToString()));
+        TrySet(pid, raw, "horizon_ignore_sticks", v => pid.HorizonIgnoreSticks = v);
         TrySet(pid, raw, "horizon_delay_ms", v => pid.HorizonDelayMs = v);
         TrySet(pid, raw, "abs_control_gain", v => pid.AbsControlGain = v);
         TrySet(pid, raw, "abs_control_limit", v => pid.AbsControlLimit = v);
         TrySet(pid, raw, "abs_control_error_limit", v => pid.AbsControlErrorLimit = v);
         TrySet(pid, raw, "abs_control_cutoff", v => pid.AbsControlCutoff = v);
-        TrySet(pid, raw, "use_integrated_yaw", v => pid.UseIntegratedYaw = ParseBool(v.ToString()));
+        TrySet(pid, raw, "use_integrated_yaw", v => pid.UseIntegratedYaw = v);
         TrySet(pid, raw, "integrated_yaw_relax", v => pid.IntegratedYawRelax = v);
         TrySet(pid, raw, "motor_output_limit", v => pid.MotorOutputLimit = v);
         TrySet(pid, raw, "auto_profile_cell_count", v => pid.AutoProfileCellCount = v);
         TrySet(pid, raw, "vbat_sag_compensation", v => pid.VbatSagCompensation = v);
         pid.LaunchControlMode = ParseEnum(GetRawString(raw, "launch_control_mode"), LaunchControlMode.NORMAL);
-        TrySet(pid, raw, "launch_trigger_allow_reset", v => pid.LaunchTriggerAllowReset = ParseBool(v.ToString()));
+        TrySet(pid, raw, "launch_trigger_allow_reset", v => pid.LaunchTriggerAllowReset = v);
         TrySet(pid, raw, "launch_trigger_throttle_percent", v => pid.LaunchTriggerThrottlePercent = v);
         TrySet(pid, raw, "launch_angle_limit", v => pid.LaunchAngleLimit = v);
         TrySet(pid, raw, "launch_control_gain", v => pid.LaunchControlGain = v);
@@ -806,7 +806,7 @@ public class CliConfigParser
         TrySet(pid, raw, "dyn_idle_d_gain", v => pid.DynIdleDGain = v);
         TrySet(pid, raw, "dyn_idle_max_increase", v => pid.DynIdleMaxIncrease = v);
         TrySet(pid, raw, "dyn_idle_start_increase", v => pid.DynIdleStartIncrease = v);
-        TrySet(pid, raw, "level_race_mode", v => pid.LevelRaceMode = ParseBool(v.ToString()));
+        TrySet(pid, raw, "level_race_mode", v => pid.LevelRaceMode = v);
         pid.SimplifiedPidsMode = ParseEnum(GetRawString(raw, "simplified_pids_mode"), SimplifiedPidsMode.OFF);
         TrySet(pid, raw, "simplified_master_multiplier", v => pid.SimplifiedMasterMultiplier = v);
         TrySet(pid, raw, "simplified_i_gain", v => pid.SimplifiedIGain = v);
@@ -816,14 +816,14 @@ public class CliConfigParser
         TrySet(pid, raw, "simplified_feedforward_gain", v => pid.SimplifiedFeedforwardGain = v);
         TrySet(pid, raw, "simplified_pitch_d_gain", v => pid.SimplifiedPitchDGain = v);
         TrySet(pid, raw, "simplified_pitch_pi_gain", v => pid.SimplifiedPitchPiGain = v);
-        TrySet(pid, raw, "simplified_dterm_filter", v => pid.SimplifiedDtermFilter = ParseBool(v.ToString()));
+        TrySet(pid, raw, "simplified_dterm_filter", v => pid.SimplifiedDtermFilter = v);
         TrySet(pid, raw, "simplified_dterm_filter_multiplier", v => pid.SimplifiedDtermFilterMultiplier = v);
         pid.TpaMode = ParseEnum(GetRawString(raw, "tpa_mode"), TpaMode.PD);
         TrySet(pid, raw, "tpa_rate", v => pid.TpaRate = v);
         TrySet(pid, raw, "tpa_breakpoint", v => pid.TpaBreakpoint = v);
         TrySet(pid, raw, "tpa_low_rate", v => pid.TpaLowRate = v);
         TrySet(pid, raw, "tpa_low_breakpoint", v => pid.TpaLowBreakpoint = v);
-        TrySet(pid, raw, "tpa_low_always", v => pid.TpaLowAlways = ParseBool(v.ToString()));
+        TrySet(pid, raw, "tpa_low_always", v => pid.TpaLowAlways = v);
         TrySet(pid, raw, "ez_landing_threshold", v => pid.EzLandingThreshold = v);
         TrySet(pid, raw, "ez_landing_limit", v => pid.EzLandingLimit = v);
         TrySet(pid, raw, "ez_landing_speed", v => pid.EzLandingSpeed = v);
@@ -994,13 +994,13 @@ public class CliConfigParser
         if (raw.TryGetValue("baro_hardware", out string? baro)) master.BaroHardware = ParseBool(baro);
         if (raw.TryGetValue("mag_hardware", out string? mag)) master.MagHardware = ParseBool(mag);
         TrySet(master, raw, "gyro_sync_denom", v => master.GyroSyncDenom = v);
-        if (raw.TryGetValue("gyro_use_32khz", out string? g32) && bool.TryParse(g32, out bool u)) master.GyroUse32kHz = u;
-        if (raw.TryGetValue("gyro_high_fsr", out string? fsr) && bool.TryParse(fsr, out bool h)) master.GyroHighFsr = h;
+        if (raw.TryGetValue("gyro_use_32khz", out string? g32)) master.GyroUse32kHz = ParseBool(g32);
+        if (raw.TryGetValue("gyro_high_fsr", out string? fsr)) master.GyroHighFsr = ParseBool(fsr);
         master.PilotName = GetRawString(raw, "pilot_name");
         TrySet(master, raw, "fpv_cam_angle_degrees", v => master.FpvCamAngleDegrees = v);
         TrySet(master, raw, "auto_disarm_delay", v => master.AutoDisarmDelay = v);
-        if (raw.TryGetValue("disarm_kill_switch", out string? dks) && bool.TryParse(dks, out bool d)) master.DisarmKillSwitch = d;
-        if (raw.TryGetValue("gyro_cal_on_first_arm", out string? gcoa) && bool.TryParse(gcoa, out bool gc)) master.GyroCalOnFirstArm = gc;
+        if (raw.TryGetValue("disarm_kill_switch", out string? dks)) master.DisarmKillSwitch = ParseBool(dks);
+        if (raw.TryGetValue("gyro_cal_on_first_arm", out string? gcoa)) master.GyroCalOnFirstArm = ParseBool(gcoa);
         TrySet(master, raw, "align_board_roll", v => master.AlignBoardRoll = v);
         TrySet(master, raw, "align_board_pitch", v => master.AlignBoardPitch = v);
         TrySet(master, raw, "gyro_align_roll", v => master.AlignGyroRoll = v);
@@ -1059,12 +1059,12 @@ public class CliConfigParser
         TrySet(master, raw, "min_throttle", v => master.MinThrottle = v);
         TrySet(master, raw, "max_throttle", v => master.MaxThrottle = v);
         TrySet(master, raw, "min_command", v => master.MinCommand = v);
-        TrySet(master, raw, "use_unsynced_pwm", v => master.UseUnsyncedPwm = ParseBool(v.ToString()));
+        if (raw.TryGetValue("use_unsynced_pwm", out string? uup)) master.UseUnsyncedPwm = ParseBool(uup);
         TrySet(master, raw, "motor_pwm_rate", v => master.MotorPwmRate = v);
         TrySet(master, raw, "motor_idle", v => master.MotorIdle = v);
         TrySet(master, raw, "loop_time", v => master.LoopTime = v);
         TrySet(master, raw, "mixer", v => master.MixerType = v);
-        TrySet(master, raw, "reverse_motor_dir", v => master.ReverseMotorDir = ParseBool(v.ToString()));
+        if (raw.TryGetValue("reverse_motor_dir", out string? rmd)) master.ReverseMotorDir = ParseBool(rmd);
 
         return master;
     }
@@ -1427,6 +1427,15 @@ public class CliConfigParser
     {
         if (raw.TryGetValue(key, out string? s) && int.TryParse(s, out int v))
             setter(v);
+    }
+
+    /// <summary>
+    /// A present key always writes: ON and the other ParseBool true words give true.
+    /// </summary>
+    private static void TrySet(PIDConfig pid, Dictionary<string, string> raw, string key, Action<bool> setter)
+    {
+        if (raw.TryGetValue(key, out string? s))
+            setter(ParseBool(s));
     }
 
     private static bool IsKnownKey(string key)

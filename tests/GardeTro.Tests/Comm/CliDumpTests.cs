@@ -51,11 +51,13 @@ public class CliDumpTests
         var cli = new CliConfigParser().ParseContent(fc.Dump().Replace("rxfail 3 a", "rxfail 3 h\r\nrxfail 5 s 1500"));
 
         var pid0 = CliConfigParser.BuildPidConfig(cli, 0);
-        Assert.Equal((45, "FREESTYLE"), (pid0.P_Roll, pid0.ProfileName));
+        Assert.Equal((45, "FREESTYLE", true), (pid0.P_Roll, pid0.ProfileName, pid0.ITermRotation));
         Assert.Equal(7, CliConfigParser.BuildRateConfig(cli, 0).RollRcRate);
         static IEnumerable<string> RxFail(string cmds) => cmds.Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("rxfail"));
         string[] rxfail = ["rxfail 0 a", "rxfail 1 a", "rxfail 2 a", "rxfail 3 h", "rxfail 5 s 1500"];
         Assert.Equal(rxfail, RxFail(CliConfigParser.BuildReceiverConfig(cli).ToCliCommands()));
         Assert.Equal(rxfail, RxFail(CliConfigParser.BuildGPSRescueConfig(cli).ToCliCommands()));
+        var master = CliConfigParser.BuildMasterConfig(cli).ToCliCommands();
+        Assert.Contains("set gyro_cal_on_first_arm = ON", master);
     }
 }
