@@ -980,6 +980,10 @@ public class CliConfigParser
             VbatMaxCellVoltage = cli.VbatMaxCellVoltage,
             VbatWarningCellVoltage = cli.VbatWarningCellVoltage,
             VbatScale = cli.VbatScale,
+            DynNotchCount = cli.DynNotchCount,
+            DynNotchQ = cli.DynNotchQ,
+            DynNotchMinHz = cli.DynNotchMinHz,
+            DynNotchMaxHz = cli.DynNotchMaxHz,
             AlignBoardYaw = cli.AlignBoardYaw,
             DebugMode = cli.DebugMode,
             Features = cli.Features,
@@ -990,9 +994,9 @@ public class CliConfigParser
         // With no raw settings, only the typed fields copied in the initializer are set.
         if (raw.Count == 0) return master;
 
-        if (raw.TryGetValue("acc_hardware", out string? acc)) master.AccHardware = ParseBool(acc);
-        if (raw.TryGetValue("baro_hardware", out string? baro)) master.BaroHardware = ParseBool(baro);
-        if (raw.TryGetValue("mag_hardware", out string? mag)) master.MagHardware = ParseBool(mag);
+        if (raw.TryGetValue("acc_hardware", out string? acc)) master.AccHardware = acc;
+        if (raw.TryGetValue("baro_hardware", out string? baro)) master.BaroHardware = baro;
+        if (raw.TryGetValue("mag_hardware", out string? mag)) master.MagHardware = mag;
         TrySet(master, raw, "gyro_sync_denom", v => master.GyroSyncDenom = v);
         if (raw.TryGetValue("gyro_use_32khz", out string? g32)) master.GyroUse32kHz = ParseBool(g32);
         if (raw.TryGetValue("gyro_high_fsr", out string? fsr)) master.GyroHighFsr = ParseBool(fsr);

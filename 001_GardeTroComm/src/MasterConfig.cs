@@ -50,9 +50,9 @@ public class MasterConfig
     public int MotorCount { get; set; } = 4;
 
     // ===== 对准参数 =====
-    public bool AccHardware { get; set; } = true;        // 加速度计硬件: true=AUTO, false=NONE
-    public bool BaroHardware { get; set; } = true;       // 气压计硬件: true=AUTO, false=NONE
-    public bool MagHardware { get; set; } = true;        // 磁力计硬件: true=AUTO, false=NONE
+    public string AccHardware { get; set; } = "AUTO";    // 加速度计硬件: AUTO, NONE 或芯片名
+    public string BaroHardware { get; set; } = "AUTO";   // 气压计硬件: AUTO, NONE 或芯片名
+    public string MagHardware { get; set; } = "AUTO";    // 磁力计硬件: AUTO, NONE 或芯片名
     public int AlignBoardRoll { get; set; }
     public int AlignBoardPitch { get; set; }
     public int AlignBoardYaw { get; set; }

@@ -58,6 +58,7 @@ public class CliDumpTests
         Assert.Equal(rxfail, RxFail(CliConfigParser.BuildReceiverConfig(cli).ToCliCommands()));
         Assert.Equal(rxfail, RxFail(CliConfigParser.BuildGPSRescueConfig(cli).ToCliCommands()));
         var master = CliConfigParser.BuildMasterConfig(cli).ToCliCommands();
-        Assert.Contains("set gyro_cal_on_first_arm = ON", master);
+        foreach (var line in new[] { "gyro_cal_on_first_arm = ON", "acc_hardware = AUTO", "dyn_notch_count = 3", "dyn_notch_q = 300", "dyn_notch_min_hz = 100", "dyn_notch_max_hz = 600" })
+            Assert.Contains("set " + line, master);
     }
 }
