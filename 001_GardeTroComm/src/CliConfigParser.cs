@@ -1605,8 +1605,8 @@ public class CliConfigParser
     public static FilterConfig ParseFilterConfig(FlightCliConfig cli)
     {
         // This builds the filter view from the flat settings only, so the values reflect the last
-        // write of each key in the file. Unlike BuildMasterConfig, it reads the lowpass and
-        // rpm-notch key names.
+        // write of each key in the file. Unlike BuildMasterConfig, it reads the lowpass (or lpf)
+        // and rpm-notch key names.
         FilterConfig filter = new FilterConfig();
 
         var raw = cli.RawSettings;
@@ -1621,13 +1621,21 @@ public class CliConfigParser
         TrySet(filter, raw, "gyro_32khz_hardware_lpf", v => filter.Gyro32kHzHardwareLpf = v);
 
         // gyro_lowpass_type takes precedence and gyro_lpf1_type is the fallback. The lowpass type
-        // lookups below follow the same order.
+        // lookups below follow the same order, and so do the Hz values through Hz: Betaflight 4.3
+        // renamed gyro_lowpass_hz to gyro_lpf1_static_hz and so on. A value found under its new
+        // name sets LpfNames, so ToCliCommands writes the names the dump holds.
+        string Hz(string oldName, string newName)
+        {
+            if (raw.ContainsKey(oldName) || !raw.ContainsKey(newName)) return oldName;
+            filter.LpfNames = true;
+            return newName;
+        }
         filter.GyroLowpass1Type = ParseFilterType(GetRawString(raw, "gyro_lowpass_type") ?? GetRawString(raw, "gyro_lpf1_type"));
-        TrySet(filter, raw, "gyro_lowpass_hz", v => filter.GyroLowpass1Hz = v);
-        TrySet(filter, raw, "gyro_lowpass_dyn_min_hz", v => filter.GyroLowpass1DynMinHz = v);
-        TrySet(filter, raw, "gyro_lowpass_dyn_max_hz", v => filter.GyroLowpass1DynMaxHz = v);
+        TrySet(filter, raw, Hz("gyro_lowpass_hz", "gyro_lpf1_static_hz"), v => filter.GyroLowpass1Hz = v);
+        TrySet(filter, raw, Hz("gyro_lowpass_dyn_min_hz", "gyro_lpf1_dyn_min_hz"), v => filter.GyroLowpass1DynMinHz = v);
+        TrySet(filter, raw, Hz("gyro_lowpass_dyn_max_hz", "gyro_lpf1_dyn_max_hz"), v => filter.GyroLowpass1DynMaxHz = v);
         filter.GyroLowpass2Type = ParseFilterType(GetRawString(raw, "gyro_lowpass2_type") ?? GetRawString(raw, "gyro_lpf2_type"));
-        TrySet(filter, raw, "gyro_lowpass2_hz", v => filter.GyroLowpass2Hz = v);
+        TrySet(filter, raw, Hz("gyro_lowpass2_hz", "gyro_lpf2_static_hz"), v => filter.GyroLowpass2Hz = v);
         TrySet(filter, raw, "gyro_notch_hz", v => filter.GyroNotch1Hz = v);
         TrySet(filter, raw, "gyro_notch_cutoff", v => filter.GyroNotch1Cutoff = v);
         TrySet(filter, raw, "gyro_notch2_hz", v => filter.GyroNotch2Hz = v);
@@ -1642,12 +1650,12 @@ public class CliConfigParser
         TrySet(filter, raw, "dyn_notch_width_percent", v => filter.DynNotchWidthPercent = v);
 
         filter.DtermLowpass1Type = ParseFilterType(GetRawString(raw, "dterm_lowpass_type") ?? GetRawString(raw, "dterm_lpf_type"));
-        TrySet(filter, raw, "dterm_lowpass_hz", v => filter.DtermLowpass1Hz = v);
-        TrySet(filter, raw, "dterm_lowpass_dyn_min_hz", v => filter.DtermLowpass1DynMinHz = v);
-        TrySet(filter, raw, "dterm_lowpass_dyn_max_hz", v => filter.DtermLowpass1DynMaxHz = v);
+        TrySet(filter, raw, Hz("dterm_lowpass_hz", "dterm_lpf1_static_hz"), v => filter.DtermLowpass1Hz = v);
+        TrySet(filter, raw, Hz("dterm_lowpass_dyn_min_hz", "dterm_lpf1_dyn_min_hz"), v => filter.DtermLowpass1DynMinHz = v);
+        TrySet(filter, raw, Hz("dterm_lowpass_dyn_max_hz", "dterm_lpf1_dyn_max_hz"), v => filter.DtermLowpass1DynMaxHz = v);
         TrySet(filter, raw, "dyn_lpf_curve_expo", v => filter.DtermLowpass1DynExpo = v);
         filter.DtermLowpass2Type = ParseFilterType(GetRawString(raw, "dterm_lowpass2_type") ?? GetRawString(raw, "dterm_lpf2_type"));
-        TrySet(filter, raw, "dterm_lowpass2_hz", v => filter.DtermLowpass2Hz = v);
+        TrySet(filter, raw, Hz("dterm_lowpass2_hz", "dterm_lpf2_static_hz"), v => filter.DtermLowpass2Hz = v);
         TrySet(filter, raw, "dterm_notch_hz", v => filter.DtermNotchHz = v);
         TrySet(filter, raw, "dterm_notch_cutoff", v => filter.DtermNotchCutoff = v);
         TrySet(filter, raw, "yaw_lowpass_hz", v => filter.YawLowpassHz = v);

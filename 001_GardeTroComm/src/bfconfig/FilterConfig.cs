@@ -30,6 +30,11 @@ namespace GardeTro.Comm.bfconfig
         /// ToCliCommands does not write ProfileName or ProfileIndex.
         /// </summary>
         public int ProfileIndex { get; set; }
+        /// <summary>
+        /// True when the dump holds the Betaflight 4.3+ names of the lowpass Hz settings
+        /// (gyro_lpf1_static_hz and so on); ToCliCommands then writes those names.
+        /// </summary>
+        public bool LpfNames { get; set; }
 
         public double GyroFilterCoefficient { get; set; } = 1.1;
         public double DTermFilterCoefficient { get; set; } = 1.0;
@@ -112,11 +117,11 @@ namespace GardeTro.Comm.bfconfig
             // The enum member name is written as-is (BIQUAD or PT1), so renaming a FilterType
             // member changes the CLI value. An undefined numeric value is written as its number.
             AddSet(sb, "gyro_lowpass_type", GyroLowpass1Type.ToString());
-            AddSet(sb, "gyro_lowpass_hz", GyroLowpass1Hz);
-            AddSet(sb, "gyro_lowpass_dyn_min_hz", GyroLowpass1DynMinHz);
-            AddSet(sb, "gyro_lowpass_dyn_max_hz", GyroLowpass1DynMaxHz);
+            AddSet(sb, LpfNames ? "gyro_lpf1_static_hz" : "gyro_lowpass_hz", GyroLowpass1Hz);
+            AddSet(sb, LpfNames ? "gyro_lpf1_dyn_min_hz" : "gyro_lowpass_dyn_min_hz", GyroLowpass1DynMinHz);
+            AddSet(sb, LpfNames ? "gyro_lpf1_dyn_max_hz" : "gyro_lowpass_dyn_max_hz", GyroLowpass1DynMaxHz);
             AddSet(sb, "gyro_lowpass2_type", GyroLowpass2Type.ToString());
-            AddSet(sb, "gyro_lowpass2_hz", GyroLowpass2Hz);
+            AddSet(sb, LpfNames ? "gyro_lpf2_static_hz" : "gyro_lowpass2_hz", GyroLowpass2Hz);
             AddSet(sb, "gyro_notch_hz", GyroNotch1Hz);
             AddSet(sb, "gyro_notch_cutoff", GyroNotch1Cutoff);
             AddSet(sb, "gyro_notch2_hz", GyroNotch2Hz);
@@ -133,12 +138,12 @@ namespace GardeTro.Comm.bfconfig
             AddSet(sb, "dyn_notch_width_percent", DynNotchWidthPercent);
 
             AddSet(sb, "dterm_lowpass_type", DtermLowpass1Type.ToString());
-            AddSet(sb, "dterm_lowpass_hz", DtermLowpass1Hz);
-            AddSet(sb, "dterm_lowpass_dyn_min_hz", DtermLowpass1DynMinHz);
-            AddSet(sb, "dterm_lowpass_dyn_max_hz", DtermLowpass1DynMaxHz);
+            AddSet(sb, LpfNames ? "dterm_lpf1_static_hz" : "dterm_lowpass_hz", DtermLowpass1Hz);
+            AddSet(sb, LpfNames ? "dterm_lpf1_dyn_min_hz" : "dterm_lowpass_dyn_min_hz", DtermLowpass1DynMinHz);
+            AddSet(sb, LpfNames ? "dterm_lpf1_dyn_max_hz" : "dterm_lowpass_dyn_max_hz", DtermLowpass1DynMaxHz);
             AddSet(sb, "dyn_lpf_curve_expo", DtermLowpass1DynExpo);
             AddSet(sb, "dterm_lowpass2_type", DtermLowpass2Type.ToString());
-            AddSet(sb, "dterm_lowpass2_hz", DtermLowpass2Hz);
+            AddSet(sb, LpfNames ? "dterm_lpf2_static_hz" : "dterm_lowpass2_hz", DtermLowpass2Hz);
             AddSet(sb, "dterm_notch_hz", DtermNotchHz);
             AddSet(sb, "dterm_notch_cutoff", DtermNotchCutoff);
             AddSet(sb, "yaw_lowpass_hz", YawLowpassHz);

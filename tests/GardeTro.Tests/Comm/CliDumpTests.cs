@@ -60,5 +60,8 @@ public class CliDumpTests
         var master = CliConfigParser.BuildMasterConfig(cli).ToCliCommands();
         foreach (var line in new[] { "gyro_cal_on_first_arm = ON", "acc_hardware = AUTO", "dyn_notch_count = 3", "dyn_notch_q = 300", "dyn_notch_min_hz = 100", "dyn_notch_max_hz = 600" })
             Assert.Contains("set " + line, master);
+        var filter = CliConfigParser.ParseFilterConfig(cli);
+        Assert.Equal((250, 500, 250, 500), (filter.GyroLowpass1Hz, filter.GyroLowpass2Hz, filter.GyroLowpass1DynMinHz, filter.GyroLowpass1DynMaxHz));
+        Assert.Contains("set gyro_lpf1_static_hz = 250", filter.ToCliCommands());
     }
 }
