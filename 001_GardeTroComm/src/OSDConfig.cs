@@ -151,9 +151,7 @@ public class OSDConfig
                 var cliKey = OsdElement.GetCliKeySuffix(element.ItemId);
                 if (cliKey != null)
                 {
-                    // Every element with a key is written here, whether or not it is visible. The
-                    // encoded number depends on CanvasColumns, so the same X and Y give different
-                    // values for 30 and 29 columns.
+                    // Every element with a key is written here, whether or not it is visible.
                     int position = OsdElement.EncodePosition(element.X, element.Y, CanvasColumns, element.ProfileFlags);
                     sb.AppendLine($"set osd_{cliKey}_pos = {position}");
                 }

@@ -289,10 +289,10 @@ namespace GardeTro.Comm
         }
 
         /// <summary>
-        /// Packs a cell as y * canvasColumns + x in bits 0–10 and the profile flags in bits 11–13.
-        /// Example with 30 columns: (5, 3) gives 95, and flags 7 add 7 &lt;&lt; 11 = 14336, for
-        /// 14431. Indexes above 2047 wrap through the mask, and flag bits above the third are
-        /// dropped.
+        /// Packs a cell as Betaflight does: x in bits 0–4 (its bit 5 in bit 10), y in bits 5–9, and
+        /// the profile flags in bits 11–13; canvasColumns plays no part. Example: (5, 3) gives
+        /// 5 + 3 * 32 = 101, and flags 7 add 7 &lt;&lt; 11 = 14336, for 14437. Flag bits above the
+        /// third are dropped.
         /// </summary>
         public static int EncodePosition(int x, int y, int canvasColumns = 30, int profileFlags = 0)
         {
@@ -301,14 +301,14 @@ namespace GardeTro.Comm
             if (x < 0 || y < 0)
                 return 0;
 
-            int xyPacked = (y * canvasColumns + x) & 0x07FF;
+            int xyPacked = (x & 0x1F) | ((x << 5) & 0x0400) | ((y & 0x1F) << 5);
             int profilePacked = (profileFlags & 0x07) << 11;
             return xyPacked | profilePacked;
         }
 
         /// <summary>
-        /// Returns null when the suffix is not in CliKeySuffixToId. canvasColumns must be non-zero
-        /// and must match the value used to encode. Example: 14431 with 30 columns gives X 5, Y 3,
+        /// Returns null when the suffix is not in CliKeySuffixToId. The cell is unpacked as
+        /// EncodePosition packs it, whatever canvasColumns is. Example: 14437 gives X 5, Y 3,
         /// flags 7.
         /// </summary>
         public static OsdElement? ParseFromCliSetting(string cliKeySuffix, int packedValue, int canvasColumns = 30)
@@ -330,8 +330,8 @@ namespace GardeTro.Comm
             }
             else
             {
-                element.X = xyPacked % canvasColumns;
-                element.Y = xyPacked / canvasColumns;
+                element.X = (xyPacked & 0x1F) | ((xyPacked >> 5) & 0x20);
+                element.Y = (xyPacked >> 5) & 0x1F;
             }
 
             return element;

@@ -63,5 +63,9 @@ public class CliDumpTests
         var filter = CliConfigParser.ParseFilterConfig(cli);
         Assert.Equal((250, 500, 250, 500), (filter.GyroLowpass1Hz, filter.GyroLowpass2Hz, filter.GyroLowpass1DynMinHz, filter.GyroLowpass1DynMaxHz));
         Assert.Contains("set gyro_lpf1_static_hz = 250", filter.ToCliCommands());
+        // Without OSDL lines the layout comes from the osd_*_pos settings, packed as Betaflight packs them.
+        Assert.Equal(fc.OsdLayout(), cli.OsdElements.Where(e => (e.ProfileFlags & 1) != 0).Select(e => (e.ItemId, e.X, e.Y)));
+        var osd = CliConfigParser.BuildOsdConfig(cli).ToCliCommands();
+        Assert.All(fc.Master.Where(kv => kv.Key.EndsWith("_pos")), kv => Assert.Contains($"set {kv.Key} = {kv.Value}", osd));
     }
 }
