@@ -366,8 +366,8 @@ public partial class MainWindow : Window
             _ => "",
         };
 
-        // Normalises whitespace-only output to "".
-        return string.IsNullOrWhiteSpace(cliOutput) ? "" : cliOutput;
+        // Normalises whitespace-only output to "", and keeps only the settings the dump holds.
+        return string.IsNullOrWhiteSpace(cliOutput) ? "" : FilterSetLinesByRawSettings(cliOutput, cli.RawSettings);
     }
 
     /// <summary>

@@ -158,8 +158,9 @@ public partial class MainWindow : Window
                     var commands = isRate
                         ? CliConfigParser.BuildRateConfig(cliConfig, profileIdx).ToCliCommands()
                         : CliConfigParser.BuildPidConfig(cliConfig, profileIdx).ToCliCommands();
-                    // Whitespace-only output empties the box, and trailing newlines are trimmed.
-                    cliBox.Text = !string.IsNullOrWhiteSpace(commands) ? commands.TrimEnd() : "";
+                    // Whitespace-only output empties the box. Only the settings the dump holds are
+                    // kept, and trailing newlines are trimmed.
+                    cliBox.Text = !string.IsNullOrWhiteSpace(commands) ? FilterSetLinesByRawSettings(commands, cliConfig.RawSettings).TrimEnd() : "";
                 }
             }
             catch (Exception ex)

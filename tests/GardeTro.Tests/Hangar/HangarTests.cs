@@ -144,18 +144,23 @@ public class HangarTests : IDisposable
         await AddConnectedAircraftAsync();
 
         var card = await Until(() => Page.GetLogicalDescendants().OfType<Border>().FirstOrDefault(b => b.ContextMenu != null && b.DataContext is BfConfigRecord));
-        async Task<string?> ShownAsync(string section, string label)
+        async Task<(string? Field, string Cli)> ShownAsync(string section, string label)
         {
             Click(card.ContextMenu!.Items.OfType<MenuItem>().First(i => i.Header as string == section));
             var dialog = await DialogAsync<StandardDetailDialog>();
             var fields = dialog.GetLogicalDescendants().OfType<Grid>().First(g => g.Name == "FieldsGrid").Children.OfType<TextBlock>().ToList();
+            var cli = dialog.GetLogicalDescendants().OfType<TextBox>().Last().Text!;
             dialog.CloseDialog(false);
             await Until(() => !_mw.OwnedWindows.Any());
-            return fields[fields.FindIndex(t => t.Text == label) + 1].Text;
+            return (fields[fields.FindIndex(t => t.Text == label) + 1].Text, cli);
         }
-        Assert.Equal("40", await ShownAsync("基础设置", "  Small Angle"));
+        var master = await ShownAsync("基础设置", "  Small Angle");
+        Assert.Equal("40", master.Field);
+        // The text holds the dump's own values, and no settings the dump lacks.
+        Assert.Contains("set acc_hardware = AUTO", master.Cli);
+        Assert.DoesNotContain("gyro_sync_denom", master.Cli);
         // The board's selected PID profile (2) is the one shown.
-        Assert.Equal("49", await ShownAsync("PID详情", "  P Roll"));
+        Assert.Equal("49", (await ShownAsync("PID详情", "  P Roll")).Field);
 
         var config = Assert.Single(_mw.ViewModel.SelectedAircraftConfigs);
         var other = _mw.SelectedAircraft;
