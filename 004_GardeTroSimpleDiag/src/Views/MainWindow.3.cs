@@ -239,7 +239,8 @@ public partial class MainWindow : Window
                         var profileEditor = new ProfileEditorContext
                         {
                             owner = this, cliConfig = cliConfig, cliBox = cliBox,
-                            profileCombo = profileCombo, isRate = isRate, fieldsGrid = fieldsGrid
+                            profileCombo = profileCombo, isRate = isRate, fieldsGrid = fieldsGrid,
+                            activeProfile = displayProfile
                         };
                         // 把当前视觉数据切到活跃 profile
                         profileEditor.RefreshForProfile(displayProfile);
@@ -298,9 +299,9 @@ public partial class MainWindow : Window
                 // PID/Rate Profile 切换：按当前选的 Profile 写
                 if (section == ConfigSectionType.PID || section == ConfigSectionType.Rate)
                 {
-                    // A null combo or an out-of-range index falls back to profile 0. The selection
-                    // only feeds the log and toast; the commands written are the edited text as it
-                    // stands.
+                    // A null combo or an out-of-range index falls back to profile 0. The commands
+                    // written are the edited text as it stands, which RefreshForProfile starts with
+                    // the selected profile's "profile N" line.
                     var selectedProfile = profileCombo?.SelectedIndex ?? 0;
                     if (selectedProfile < 0 || selectedProfile > 3) selectedProfile = 0;
                     var isRate = section == ConfigSectionType.Rate;

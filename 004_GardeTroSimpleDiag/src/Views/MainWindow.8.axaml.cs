@@ -136,6 +136,7 @@ public partial class MainWindow : Window
         public ComboBox profileCombo;
         public bool isRate;
         public Grid fieldsGrid;
+        public int activeProfile;
 
         internal void RefreshForProfile(int profileIdx)
         {
@@ -159,8 +160,10 @@ public partial class MainWindow : Window
                         ? CliConfigParser.BuildRateConfig(cliConfig, profileIdx).ToCliCommands()
                         : CliConfigParser.BuildPidConfig(cliConfig, profileIdx).ToCliCommands();
                     // Whitespace-only output empties the box. Only the settings the dump holds are
-                    // kept, and trailing newlines are trimmed.
-                    cliBox.Text = !string.IsNullOrWhiteSpace(commands) ? FilterSetLinesByRawSettings(commands, cliConfig.RawSettings).TrimEnd() : "";
+                    // kept, after a "profile N" line that selects the shown profile, and a last
+                    // line selects the board's active one again (as BuildAllProfileCliCommands).
+                    var word = isRate ? "rateprofile" : "profile";
+                    cliBox.Text = !string.IsNullOrWhiteSpace(commands) ? $"{word} {profileIdx}\n{FilterSetLinesByRawSettings(commands, cliConfig.RawSettings).TrimEnd()}\n{word} {activeProfile}" : "";
                 }
             }
             catch (Exception ex)

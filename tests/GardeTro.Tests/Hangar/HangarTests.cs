@@ -174,6 +174,44 @@ public class HangarTests : IDisposable
         Assert.NotEqual("配置已恢复", _mw.ViewModel.StatusText);
     }
 
+    /// <summary>After a save the board has rebooted: connects again and stores its dump as the button does.</summary>
+    private async Task<FlightCliConfig?> ReadBackAsync()
+    {
+        _mw.Msp.ForceDisconnect();
+        _mw.UpdateConnectionStatus(false);
+        await Until(() => _mw.Msp.GetAvailablePorts().Contains(_fc.Link));
+        _mw.ViewModel.SelectedPort = _fc.Link;
+        await _mw.ConnectFlightControllerAsync();
+        string[] Stored() { using var db = ClientDbHelper.CreateDb()!; return [.. db.BfConfigs.Select(c => c.ConfigId)]; }
+        var before = Stored();
+        await _mw.ImportConfigAsync(null, new RoutedEventArgs());
+        var added = Stored().Except(before).SingleOrDefault();
+        return added == null ? null : new CliConfigParser().Parse(Path.Combine(LocalUserContext.GetLocalConfigsDir(_mw.SelectedAircraft.AircraftId), LocalUserContext.ToShortId(added) + ".txt"));
+    }
+
+    [AvaloniaFact]
+    public async Task PidWrite_ChangesOnlyTheChosenProfile()
+    {
+        await StartAsync(null, "profile 1");
+        await AddConnectedAircraftAsync();
+
+        var card = await Until(() => Page.GetLogicalDescendants().OfType<Border>().FirstOrDefault(b => b.ContextMenu != null && b.DataContext is BfConfigRecord));
+        Click(card.ContextMenu!.Items.OfType<MenuItem>().First(i => i.Header as string == "PID详情"));
+        var dialog = await DialogAsync<StandardDetailDialog>();
+        var target = dialog.GetLogicalDescendants().OfType<ComboBox>().First(c => c.Parent is StackPanel row && row.Children.OfType<TextBlock>().Any(t => t.Text == "目标 Profile:"));
+        target.SelectedIndex = 3;
+        var box = dialog.GetLogicalDescendants().OfType<TextBox>().Last();
+        Assert.StartsWith("profile 3\n", box.Text);
+        Assert.DoesNotContain("dterm_lpf1_static_hz", box.Text);
+        box.Text = box.Text!.Replace("set p_roll = 51", "set p_roll = 61");
+        Click(await ButtonOf(dialog, "写入飞控"));
+        await Until(() => _mw.ViewModel.ToastMessage?.StartsWith("已发送"));
+
+        var board = (await ReadBackAsync())!;
+        Assert.Equal(["45", "47", "49", "61"], board.ProfiledSettings.Select(p => p!["p_roll"]));
+        Assert.Equal(1, board.ActiveProfileIndex);
+    }
+
     [AvaloniaFact]
     public async Task DeleteAircraft_RemovesItsConfigsAndFiles()
     {
