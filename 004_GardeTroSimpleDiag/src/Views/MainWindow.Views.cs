@@ -67,8 +67,9 @@ namespace GardeTro.SimpleDiag.Views
                 var cmd = raw.Trim();
                 // Blank lines and '#' comment lines are skipped before any prefix check.
                 if (string.IsNullOrEmpty(cmd) || cmd.StartsWith("#")) continue;
-                // 只处理 set / aux / rxfail 命令（飞控参数）
-                if (cmd.StartsWith("set ") || cmd.StartsWith("aux ") || cmd.StartsWith("rxfail "))
+                // 只处理 set / aux / rxfail 命令（飞控参数），以及按原顺序切换的 profile / rateprofile
+                if (cmd.StartsWith("set ") || cmd.StartsWith("aux ") || cmd.StartsWith("rxfail ")
+                    || cmd.StartsWith("profile ") || cmd.StartsWith("rateprofile "))
                 {
                     allCommands.Add(cmd);
                 }

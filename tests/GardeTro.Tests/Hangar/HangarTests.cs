@@ -190,10 +190,11 @@ public class HangarTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task PidWrite_ChangesOnlyTheChosenProfile()
+    public async Task PidWrite_ChangesOnlyTheChosenProfile_AndRestoreBringsEveryProfileBack()
     {
         await StartAsync(null, "profile 1");
         await AddConnectedAircraftAsync();
+        var stored = Assert.Single(_mw.ViewModel.SelectedAircraftConfigs);
 
         var card = await Until(() => Page.GetLogicalDescendants().OfType<Border>().FirstOrDefault(b => b.ContextMenu != null && b.DataContext is BfConfigRecord));
         Click(card.ContextMenu!.Items.OfType<MenuItem>().First(i => i.Header as string == "PID详情"));
@@ -210,6 +211,11 @@ public class HangarTests : IDisposable
         var board = (await ReadBackAsync())!;
         Assert.Equal(["45", "47", "49", "61"], board.ProfiledSettings.Select(p => p!["p_roll"]));
         Assert.Equal(1, board.ActiveProfileIndex);
+
+        await _mw.RestoreConfigToFcAsync(stored, _mw.SelectedAircraft);
+        // The board's dump is the stored config again, every profile and the selection included.
+        Assert.Null(await ReadBackAsync());
+        Assert.Equal("当前配置与已有配置完全相同，无需重复导入", _mw.ViewModel.ToastMessage);
     }
 
     [AvaloniaFact]
