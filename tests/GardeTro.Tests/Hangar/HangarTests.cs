@@ -174,12 +174,19 @@ public class HangarTests : IDisposable
         Assert.NotEqual("配置已恢复", _mw.ViewModel.StatusText);
     }
 
-    /// <summary>After a save the board has rebooted: connects again and stores its dump as the button does.</summary>
-    private async Task<FlightCliConfig?> ReadBackAsync()
+    /// <summary>The pseudo-terminal the board's port leads to; each boot makes a new one.</summary>
+    private string? BoardPty => new FileInfo(_fc.Link).LinkTarget;
+
+    /// <summary>
+    /// Once the board is back from the reboot after a save (its port leads elsewhere than before,
+    /// or the program saw the port go): connects again and stores its dump as the header button
+    /// does; gives the new config, or null.
+    /// </summary>
+    private async Task<FlightCliConfig?> ReadBackAsync(string? ptyBefore)
     {
+        await Until(() => BoardPty is { } p && (p != ptyBefore || !_mw.ViewModel.IsConnected));
         _mw.Msp.ForceDisconnect();
         _mw.UpdateConnectionStatus(false);
-        await Until(() => _mw.Msp.GetAvailablePorts().Contains(_fc.Link));
         _mw.ViewModel.SelectedPort = _fc.Link;
         await _mw.ConnectFlightControllerAsync();
         string[] Stored() { using var db = ClientDbHelper.CreateDb()!; return [.. db.BfConfigs.Select(c => c.ConfigId)]; }
@@ -205,16 +212,18 @@ public class HangarTests : IDisposable
         Assert.StartsWith("profile 3\n", box.Text);
         Assert.DoesNotContain("dterm_lpf1_static_hz", box.Text);
         box.Text = box.Text!.Replace("set p_roll = 51", "set p_roll = 61");
+        var pty = BoardPty;
         Click(await ButtonOf(dialog, "写入飞控"));
         await Until(() => _mw.ViewModel.ToastMessage?.StartsWith("已发送"));
 
-        var board = (await ReadBackAsync())!;
+        var board = (await ReadBackAsync(pty))!;
         Assert.Equal(["45", "47", "49", "61"], board.ProfiledSettings.Select(p => p!["p_roll"]));
         Assert.Equal(1, board.ActiveProfileIndex);
 
+        pty = BoardPty;
         await _mw.RestoreConfigToFcAsync(stored, _mw.SelectedAircraft);
         // The board's dump is the stored config again, every profile and the selection included.
-        Assert.Null(await ReadBackAsync());
+        Assert.Null(await ReadBackAsync(pty));
         Assert.Equal("当前配置与已有配置完全相同，无需重复导入", _mw.ViewModel.ToastMessage);
     }
 
