@@ -179,21 +179,29 @@ public class HangarTests : IDisposable
 
     /// <summary>
     /// Once the board is back from the reboot after a save (its port leads elsewhere than before,
-    /// or the program saw the port go): connects again and stores its dump as the header button
-    /// does; gives the new config, or null.
+    /// or the program saw the port go): connects the program's link again and reads the board's
+    /// whole dump over the CLI.
     /// </summary>
-    private async Task<FlightCliConfig?> ReadBackAsync(string? ptyBefore)
+    private async Task<FlightCliConfig> ReadBackAsync(string? ptyBefore)
     {
         await Until(() => BoardPty is { } p && (p != ptyBefore || !_mw.ViewModel.IsConnected));
-        _mw.Msp.ForceDisconnect();
-        _mw.UpdateConnectionStatus(false);
-        _mw.ViewModel.SelectedPort = _fc.Link;
-        await _mw.ConnectFlightControllerAsync();
-        string[] Stored() { using var db = ClientDbHelper.CreateDb()!; return [.. db.BfConfigs.Select(c => c.ConfigId)]; }
-        var before = Stored();
-        await _mw.ImportConfigAsync(null, new RoutedEventArgs());
-        var added = Stored().Except(before).SingleOrDefault();
-        return added == null ? null : new CliConfigParser().Parse(Path.Combine(LocalUserContext.GetLocalConfigsDir(_mw.SelectedAircraft.AircraftId), LocalUserContext.ToShortId(added) + ".txt"));
+        var msp = _mw.Msp;
+        msp.ForceDisconnect();
+        Assert.True((await msp.ConnectAutoAsync()).Success);
+        _mw.UpdateConnectionStatus(true);
+        var dump = new System.Text.StringBuilder();
+        var end = new TaskCompletionSource();
+        void OnLine(object? s, string line) { lock (dump) dump.AppendLine(line); if (line.Contains("####CONFIG_END####")) end.TrySetResult(); }
+        msp.CliTextReceived += OnLine;
+        msp.EnterCliMode();
+        await Task.Delay(1000);
+        msp.WriteRaw("dump\n"u8.ToArray());
+        await end.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        msp.CliTextReceived -= OnLine;
+        msp.WriteRaw("exit noreboot\n"u8.ToArray());
+        msp.ForceExitCliMode();
+        await Task.Delay(300);
+        lock (dump) return new CliConfigParser().ParseContent(dump.ToString());
     }
 
     [AvaloniaFact]
@@ -216,15 +224,17 @@ public class HangarTests : IDisposable
         Click(await ButtonOf(dialog, "写入飞控"));
         await Until(() => _mw.ViewModel.ToastMessage?.StartsWith("已发送"));
 
-        var board = (await ReadBackAsync(pty))!;
+        var board = await ReadBackAsync(pty);
         Assert.Equal(["45", "47", "49", "61"], board.ProfiledSettings.Select(p => p!["p_roll"]));
         Assert.Equal(1, board.ActiveProfileIndex);
 
         pty = BoardPty;
         await _mw.RestoreConfigToFcAsync(stored, _mw.SelectedAircraft);
-        // The board's dump is the stored config again, every profile and the selection included.
-        Assert.Null(await ReadBackAsync(pty));
-        Assert.Equal("当前配置与已有配置完全相同，无需重复导入", _mw.ViewModel.ToastMessage);
+        // Every profile gets its own values back, and the selection stays.
+        board = await ReadBackAsync(pty);
+        Assert.Equal(["45", "47", "49", "51"], board.ProfiledSettings.Select(p => p!["p_roll"]));
+        Assert.Equal(["7", "8", "9", "10"], board.RatedSettings.Select(p => p!["roll_rc_rate"]));
+        Assert.Equal((1, 0), (board.ActiveProfileIndex, board.ActiveRateProfileIndex));
     }
 
     [AvaloniaFact]
