@@ -528,13 +528,16 @@ public class CliConfigParser
     private static void ParseRxFailLine(FlightCliConfig config, string line)
     {
         string[] parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        // For example, "rxfail 4 1 1500" gives Channel 4, Mode 1 and Value 1500, and without the
-        // fourth token Value is 0. A channel or mode that is not an integer drops the line.
+        // Betaflight writes the mode as a letter: a (AUTO, 0), h (HOLD, 1) or s (SET, 2). For
+        // example, "rxfail 5 s 1500" gives Channel 5, Mode 2 and Value 1500, and "rxfail 3 h"
+        // gives Mode 1 and Value 0. A channel that is not an integer, or any other mode, drops
+        // the line.
         if (parts.Length < 3 || parts[0] != "rxfail")
             return;
 
         if (!int.TryParse(parts[1], out int channel)) return;
-        if (!int.TryParse(parts[2], out int mode)) return;
+        int mode = Array.IndexOf(["a", "h", "s"], parts[2]);
+        if (mode < 0) return;
         int value = parts.Length > 3 && int.TryParse(parts[3], out int v) ? v : 0;
 
         config.RxFailChannels.Add(new RxFailConfig
@@ -668,11 +671,8 @@ public class CliConfigParser
 
     public static PIDConfig BuildPidConfig(FlightCliConfig cli, int profileIndex)
     {
-        // Index 0, an index outside 0-3, and a profile with no recorded overrides all fall back to
-        // the base build, whose ProfileIndex is 0 rather than the requested index.
-        if (profileIndex == 0)
-            return BuildPidConfig(cli);
-
+        // An index outside 0-3 and a profile with no recorded overrides fall back to the base
+        // build, whose ProfileIndex is 0 rather than the requested index.
         if (profileIndex < 0 || profileIndex >= 4)
             return BuildPidConfig(cli);
 
@@ -749,7 +749,7 @@ public class CliConfigParser
         TrySet(pid, raw, "iterm_relax_cutoff", v => pid.ITermRelaxCutoff = v);
         TrySet(pid, raw, "iterm_windup", v => pid.ITermWindup = v);
         TrySet(pid, raw, "iterm_limit", v => pid.ITermLimit = v);
-        TrySet(pid, raw, "iterm_rotation", v => pid.ITermRotation = ParseBool(v.ToString()));
+        TrySet(pid, raw, "iterm_rotation", v => pid.ITermRotation = v);
         TrySet(pid, raw, "pidsum_limit", v => pid.PidsumLimit = v);
         TrySet(pid, raw, "pidsum_limit_yaw", v => pid.PidsumLimitYaw = v);
         TrySet(pid, raw, "yaw_lowpass_hz", v => pid.YawLowpassHz = v);
@@ -758,7 +758,7 @@ public class CliConfigParser
         TrySet(pid, raw, "anti_gravity_p_gain", v => pid.AntiGravityPGain = v);
         TrySet(pid, raw, "acc_limit_yaw", v => pid.AccLimitYaw = v);
         TrySet(pid, raw, "acc_limit", v => pid.AccLimit = v);
-        TrySet(pid, raw, "pid_at_min_throttle", v => pid.PidAtMinThrottle = ParseBool(v.ToString()));
+        TrySet(pid, raw, "pid_at_min_throttle", v => pid.PidAtMinThrottle = v);
         TrySet(pid, raw, "crash_dthreshold", v => pid.CrashDthreshold = v);
         TrySet(pid, raw, "crash_gthreshold", v => pid.CrashGthreshold = v);
         TrySet(pid, raw, "crash_setpoint_threshold", v => pid.CrashSetpointThreshold = v);
@@ -767,7 +767,7 @@ public class CliConfigParser
         TrySet(pid, raw, "crash_recovery_angle", v => pid.CrashRecoveryAngle = v);
         TrySet(pid, raw, "crash_recovery_rate", v => pid.CrashRecoveryRate = v);
         TrySet(pid, raw, "crash_limit_yaw", v => pid.CrashLimitYaw = v);
-        TrySet(pid, raw, "crash_recovery", v => pid.CrashRecovery = ParseBool(v.ToString()));
+        TrySet(pid, raw, "crash_recovery", v => pid.CrashRecovery = v);
         TrySet(pid, raw, "throttle_boost", v => pid.ThrottleBoost = v);
         TrySet(pid, raw, "throttle_boost_cutoff", v => pid.ThrottleBoostCutoff = v);
         TrySet(pid, raw, "acro_trainer_angle_limit", v => pid.AcroTrainerAngleLimit = v);
@@ -782,19 +782,19 @@ public class CliConfigParser
         TrySet(pid, raw, "horizon_level_strength", v => pid.HorizonLevelStrength = v);
         TrySet(pid, raw, "horizon_limit_sticks", v => pid.HorizonLimitSticks = v);
         TrySet(pid, raw, "horizon_limit_degrees", v => pid.HorizonLimitDegrees = v);
-        TrySet(pid, raw, "horizon_ignore_sticks", v => pid.HorizonIgnoreSticks = ParseBool(v.ToString()));
+        TrySet(pid, raw, "horizon_ignore_sticks", v => pid.HorizonIgnoreSticks = v);
         TrySet(pid, raw, "horizon_delay_ms", v => pid.HorizonDelayMs = v);
         TrySet(pid, raw, "abs_control_gain", v => pid.AbsControlGain = v);
         TrySet(pid, raw, "abs_control_limit", v => pid.AbsControlLimit = v);
         TrySet(pid, raw, "abs_control_error_limit", v => pid.AbsControlErrorLimit = v);
         TrySet(pid, raw, "abs_control_cutoff", v => pid.AbsControlCutoff = v);
-        TrySet(pid, raw, "use_integrated_yaw", v => pid.UseIntegratedYaw = ParseBool(v.ToString()));
+        TrySet(pid, raw, "use_integrated_yaw", v => pid.UseIntegratedYaw = v);
         TrySet(pid, raw, "integrated_yaw_relax", v => pid.IntegratedYawRelax = v);
         TrySet(pid, raw, "motor_output_limit", v => pid.MotorOutputLimit = v);
         TrySet(pid, raw, "auto_profile_cell_count", v => pid.AutoProfileCellCount = v);
         TrySet(pid, raw, "vbat_sag_compensation", v => pid.VbatSagCompensation = v);
         pid.LaunchControlMode = ParseEnum(GetRawString(raw, "launch_control_mode"), LaunchControlMode.NORMAL);
-        TrySet(pid, raw, "launch_trigger_allow_reset", v => pid.LaunchTriggerAllowReset = ParseBool(v.ToString()));
+        TrySet(pid, raw, "launch_trigger_allow_reset", v => pid.LaunchTriggerAllowReset = v);
         TrySet(pid, raw, "launch_trigger_throttle_percent", v => pid.LaunchTriggerThrottlePercent = v);
         TrySet(pid, raw, "launch_angle_limit", v => pid.LaunchAngleLimit = v);
         TrySet(pid, raw, "launch_control_gain", v => pid.LaunchControlGain = v);
@@ -806,7 +806,7 @@ public class CliConfigParser
         TrySet(pid, raw, "dyn_idle_d_gain", v => pid.DynIdleDGain = v);
         TrySet(pid, raw, "dyn_idle_max_increase", v => pid.DynIdleMaxIncrease = v);
         TrySet(pid, raw, "dyn_idle_start_increase", v => pid.DynIdleStartIncrease = v);
-        TrySet(pid, raw, "level_race_mode", v => pid.LevelRaceMode = ParseBool(v.ToString()));
+        TrySet(pid, raw, "level_race_mode", v => pid.LevelRaceMode = v);
         pid.SimplifiedPidsMode = ParseEnum(GetRawString(raw, "simplified_pids_mode"), SimplifiedPidsMode.OFF);
         TrySet(pid, raw, "simplified_master_multiplier", v => pid.SimplifiedMasterMultiplier = v);
         TrySet(pid, raw, "simplified_i_gain", v => pid.SimplifiedIGain = v);
@@ -816,14 +816,14 @@ public class CliConfigParser
         TrySet(pid, raw, "simplified_feedforward_gain", v => pid.SimplifiedFeedforwardGain = v);
         TrySet(pid, raw, "simplified_pitch_d_gain", v => pid.SimplifiedPitchDGain = v);
         TrySet(pid, raw, "simplified_pitch_pi_gain", v => pid.SimplifiedPitchPiGain = v);
-        TrySet(pid, raw, "simplified_dterm_filter", v => pid.SimplifiedDtermFilter = ParseBool(v.ToString()));
+        TrySet(pid, raw, "simplified_dterm_filter", v => pid.SimplifiedDtermFilter = v);
         TrySet(pid, raw, "simplified_dterm_filter_multiplier", v => pid.SimplifiedDtermFilterMultiplier = v);
         pid.TpaMode = ParseEnum(GetRawString(raw, "tpa_mode"), TpaMode.PD);
         TrySet(pid, raw, "tpa_rate", v => pid.TpaRate = v);
         TrySet(pid, raw, "tpa_breakpoint", v => pid.TpaBreakpoint = v);
         TrySet(pid, raw, "tpa_low_rate", v => pid.TpaLowRate = v);
         TrySet(pid, raw, "tpa_low_breakpoint", v => pid.TpaLowBreakpoint = v);
-        TrySet(pid, raw, "tpa_low_always", v => pid.TpaLowAlways = ParseBool(v.ToString()));
+        TrySet(pid, raw, "tpa_low_always", v => pid.TpaLowAlways = v);
         TrySet(pid, raw, "ez_landing_threshold", v => pid.EzLandingThreshold = v);
         TrySet(pid, raw, "ez_landing_limit", v => pid.EzLandingLimit = v);
         TrySet(pid, raw, "ez_landing_speed", v => pid.EzLandingSpeed = v);
@@ -863,9 +863,6 @@ public class CliConfigParser
 
     public static RateConfig BuildRateConfig(FlightCliConfig cli, int rateProfileIndex)
     {
-        if (rateProfileIndex == 0)
-            return BuildRateConfig(cli);
-
         // An out-of-range index and an empty override slot both return the base config, labelled
         // with index 0.
         if (rateProfileIndex < 0 || rateProfileIndex >= 4)
@@ -983,6 +980,10 @@ public class CliConfigParser
             VbatMaxCellVoltage = cli.VbatMaxCellVoltage,
             VbatWarningCellVoltage = cli.VbatWarningCellVoltage,
             VbatScale = cli.VbatScale,
+            DynNotchCount = cli.DynNotchCount,
+            DynNotchQ = cli.DynNotchQ,
+            DynNotchMinHz = cli.DynNotchMinHz,
+            DynNotchMaxHz = cli.DynNotchMaxHz,
             AlignBoardYaw = cli.AlignBoardYaw,
             DebugMode = cli.DebugMode,
             Features = cli.Features,
@@ -993,17 +994,17 @@ public class CliConfigParser
         // With no raw settings, only the typed fields copied in the initializer are set.
         if (raw.Count == 0) return master;
 
-        if (raw.TryGetValue("acc_hardware", out string? acc)) master.AccHardware = ParseBool(acc);
-        if (raw.TryGetValue("baro_hardware", out string? baro)) master.BaroHardware = ParseBool(baro);
-        if (raw.TryGetValue("mag_hardware", out string? mag)) master.MagHardware = ParseBool(mag);
+        if (raw.TryGetValue("acc_hardware", out string? acc)) master.AccHardware = acc;
+        if (raw.TryGetValue("baro_hardware", out string? baro)) master.BaroHardware = baro;
+        if (raw.TryGetValue("mag_hardware", out string? mag)) master.MagHardware = mag;
         TrySet(master, raw, "gyro_sync_denom", v => master.GyroSyncDenom = v);
-        if (raw.TryGetValue("gyro_use_32khz", out string? g32) && bool.TryParse(g32, out bool u)) master.GyroUse32kHz = u;
-        if (raw.TryGetValue("gyro_high_fsr", out string? fsr) && bool.TryParse(fsr, out bool h)) master.GyroHighFsr = h;
+        if (raw.TryGetValue("gyro_use_32khz", out string? g32)) master.GyroUse32kHz = ParseBool(g32);
+        if (raw.TryGetValue("gyro_high_fsr", out string? fsr)) master.GyroHighFsr = ParseBool(fsr);
         master.PilotName = GetRawString(raw, "pilot_name");
         TrySet(master, raw, "fpv_cam_angle_degrees", v => master.FpvCamAngleDegrees = v);
         TrySet(master, raw, "auto_disarm_delay", v => master.AutoDisarmDelay = v);
-        if (raw.TryGetValue("disarm_kill_switch", out string? dks) && bool.TryParse(dks, out bool d)) master.DisarmKillSwitch = d;
-        if (raw.TryGetValue("gyro_cal_on_first_arm", out string? gcoa) && bool.TryParse(gcoa, out bool gc)) master.GyroCalOnFirstArm = gc;
+        if (raw.TryGetValue("disarm_kill_switch", out string? dks)) master.DisarmKillSwitch = ParseBool(dks);
+        if (raw.TryGetValue("gyro_cal_on_first_arm", out string? gcoa)) master.GyroCalOnFirstArm = ParseBool(gcoa);
         TrySet(master, raw, "align_board_roll", v => master.AlignBoardRoll = v);
         TrySet(master, raw, "align_board_pitch", v => master.AlignBoardPitch = v);
         TrySet(master, raw, "gyro_align_roll", v => master.AlignGyroRoll = v);
@@ -1062,12 +1063,12 @@ public class CliConfigParser
         TrySet(master, raw, "min_throttle", v => master.MinThrottle = v);
         TrySet(master, raw, "max_throttle", v => master.MaxThrottle = v);
         TrySet(master, raw, "min_command", v => master.MinCommand = v);
-        TrySet(master, raw, "use_unsynced_pwm", v => master.UseUnsyncedPwm = ParseBool(v.ToString()));
+        if (raw.TryGetValue("use_unsynced_pwm", out string? uup)) master.UseUnsyncedPwm = ParseBool(uup);
         TrySet(master, raw, "motor_pwm_rate", v => master.MotorPwmRate = v);
         TrySet(master, raw, "motor_idle", v => master.MotorIdle = v);
         TrySet(master, raw, "loop_time", v => master.LoopTime = v);
         TrySet(master, raw, "mixer", v => master.MixerType = v);
-        TrySet(master, raw, "reverse_motor_dir", v => master.ReverseMotorDir = ParseBool(v.ToString()));
+        if (raw.TryGetValue("reverse_motor_dir", out string? rmd)) master.ReverseMotorDir = ParseBool(rmd);
 
         return master;
     }
@@ -1432,6 +1433,15 @@ public class CliConfigParser
             setter(v);
     }
 
+    /// <summary>
+    /// A present key always writes: ON and the other ParseBool true words give true.
+    /// </summary>
+    private static void TrySet(PIDConfig pid, Dictionary<string, string> raw, string key, Action<bool> setter)
+    {
+        if (raw.TryGetValue(key, out string? s))
+            setter(ParseBool(s));
+    }
+
     private static bool IsKnownKey(string key)
     {
         return KnownKeys.Contains(key);
@@ -1595,8 +1605,8 @@ public class CliConfigParser
     public static FilterConfig ParseFilterConfig(FlightCliConfig cli)
     {
         // This builds the filter view from the flat settings only, so the values reflect the last
-        // write of each key in the file. Unlike BuildMasterConfig, it reads the lowpass and
-        // rpm-notch key names.
+        // write of each key in the file. Unlike BuildMasterConfig, it reads the lowpass (or lpf)
+        // and rpm-notch key names.
         FilterConfig filter = new FilterConfig();
 
         var raw = cli.RawSettings;
@@ -1611,13 +1621,21 @@ public class CliConfigParser
         TrySet(filter, raw, "gyro_32khz_hardware_lpf", v => filter.Gyro32kHzHardwareLpf = v);
 
         // gyro_lowpass_type takes precedence and gyro_lpf1_type is the fallback. The lowpass type
-        // lookups below follow the same order.
+        // lookups below follow the same order, and so do the Hz values through Hz: Betaflight 4.3
+        // renamed gyro_lowpass_hz to gyro_lpf1_static_hz and so on. A value found under its new
+        // name sets LpfNames, so ToCliCommands writes the names the dump holds.
+        string Hz(string oldName, string newName)
+        {
+            if (raw.ContainsKey(oldName) || !raw.ContainsKey(newName)) return oldName;
+            filter.LpfNames = true;
+            return newName;
+        }
         filter.GyroLowpass1Type = ParseFilterType(GetRawString(raw, "gyro_lowpass_type") ?? GetRawString(raw, "gyro_lpf1_type"));
-        TrySet(filter, raw, "gyro_lowpass_hz", v => filter.GyroLowpass1Hz = v);
-        TrySet(filter, raw, "gyro_lowpass_dyn_min_hz", v => filter.GyroLowpass1DynMinHz = v);
-        TrySet(filter, raw, "gyro_lowpass_dyn_max_hz", v => filter.GyroLowpass1DynMaxHz = v);
+        TrySet(filter, raw, Hz("gyro_lowpass_hz", "gyro_lpf1_static_hz"), v => filter.GyroLowpass1Hz = v);
+        TrySet(filter, raw, Hz("gyro_lowpass_dyn_min_hz", "gyro_lpf1_dyn_min_hz"), v => filter.GyroLowpass1DynMinHz = v);
+        TrySet(filter, raw, Hz("gyro_lowpass_dyn_max_hz", "gyro_lpf1_dyn_max_hz"), v => filter.GyroLowpass1DynMaxHz = v);
         filter.GyroLowpass2Type = ParseFilterType(GetRawString(raw, "gyro_lowpass2_type") ?? GetRawString(raw, "gyro_lpf2_type"));
-        TrySet(filter, raw, "gyro_lowpass2_hz", v => filter.GyroLowpass2Hz = v);
+        TrySet(filter, raw, Hz("gyro_lowpass2_hz", "gyro_lpf2_static_hz"), v => filter.GyroLowpass2Hz = v);
         TrySet(filter, raw, "gyro_notch_hz", v => filter.GyroNotch1Hz = v);
         TrySet(filter, raw, "gyro_notch_cutoff", v => filter.GyroNotch1Cutoff = v);
         TrySet(filter, raw, "gyro_notch2_hz", v => filter.GyroNotch2Hz = v);
@@ -1632,12 +1650,12 @@ public class CliConfigParser
         TrySet(filter, raw, "dyn_notch_width_percent", v => filter.DynNotchWidthPercent = v);
 
         filter.DtermLowpass1Type = ParseFilterType(GetRawString(raw, "dterm_lowpass_type") ?? GetRawString(raw, "dterm_lpf_type"));
-        TrySet(filter, raw, "dterm_lowpass_hz", v => filter.DtermLowpass1Hz = v);
-        TrySet(filter, raw, "dterm_lowpass_dyn_min_hz", v => filter.DtermLowpass1DynMinHz = v);
-        TrySet(filter, raw, "dterm_lowpass_dyn_max_hz", v => filter.DtermLowpass1DynMaxHz = v);
+        TrySet(filter, raw, Hz("dterm_lowpass_hz", "dterm_lpf1_static_hz"), v => filter.DtermLowpass1Hz = v);
+        TrySet(filter, raw, Hz("dterm_lowpass_dyn_min_hz", "dterm_lpf1_dyn_min_hz"), v => filter.DtermLowpass1DynMinHz = v);
+        TrySet(filter, raw, Hz("dterm_lowpass_dyn_max_hz", "dterm_lpf1_dyn_max_hz"), v => filter.DtermLowpass1DynMaxHz = v);
         TrySet(filter, raw, "dyn_lpf_curve_expo", v => filter.DtermLowpass1DynExpo = v);
         filter.DtermLowpass2Type = ParseFilterType(GetRawString(raw, "dterm_lowpass2_type") ?? GetRawString(raw, "dterm_lpf2_type"));
-        TrySet(filter, raw, "dterm_lowpass2_hz", v => filter.DtermLowpass2Hz = v);
+        TrySet(filter, raw, Hz("dterm_lowpass2_hz", "dterm_lpf2_static_hz"), v => filter.DtermLowpass2Hz = v);
         TrySet(filter, raw, "dterm_notch_hz", v => filter.DtermNotchHz = v);
         TrySet(filter, raw, "dterm_notch_cutoff", v => filter.DtermNotchCutoff = v);
         TrySet(filter, raw, "yaw_lowpass_hz", v => filter.YawLowpassHz = v);

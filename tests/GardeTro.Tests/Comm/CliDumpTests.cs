@@ -39,4 +39,33 @@ public class CliDumpTests
         Assert.Contains("set roll_rc_rate = 8", CliConfigParser.BuildRateConfig(cli, 1).ToCliCommands());
         Assert.Contains("aux 1 1 1 900 1300 0 0", CliConfigParser.BuildAuxChannelsConfig(cli).ToCliCommands());
     }
+
+    [Fact]
+    public void SectionBuilders_ShowAndWriteTheDumpsOwnValues()
+    {
+        // Profile 0 is not the last block read; Betaflight writes rxfail modes as a/h/s and
+        // switches as ON/OFF.
+        var fc = new FcSettings();
+        fc.Master["gyro_cal_on_first_arm"] = "ON";
+        fc.Profiles[0]["iterm_rotation"] = "ON";
+        var cli = new CliConfigParser().ParseContent(fc.Dump().Replace("rxfail 3 a", "rxfail 3 h\r\nrxfail 5 s 1500"));
+
+        var pid0 = CliConfigParser.BuildPidConfig(cli, 0);
+        Assert.Equal((45, "FREESTYLE", true), (pid0.P_Roll, pid0.ProfileName, pid0.ITermRotation));
+        Assert.Equal(7, CliConfigParser.BuildRateConfig(cli, 0).RollRcRate);
+        static IEnumerable<string> RxFail(string cmds) => cmds.Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("rxfail"));
+        string[] rxfail = ["rxfail 0 a", "rxfail 1 a", "rxfail 2 a", "rxfail 3 h", "rxfail 5 s 1500"];
+        Assert.Equal(rxfail, RxFail(CliConfigParser.BuildReceiverConfig(cli).ToCliCommands()));
+        Assert.Equal(rxfail, RxFail(CliConfigParser.BuildGPSRescueConfig(cli).ToCliCommands()));
+        var master = CliConfigParser.BuildMasterConfig(cli).ToCliCommands();
+        foreach (var line in new[] { "gyro_cal_on_first_arm = ON", "acc_hardware = AUTO", "dyn_notch_count = 3", "dyn_notch_q = 300", "dyn_notch_min_hz = 100", "dyn_notch_max_hz = 600" })
+            Assert.Contains("set " + line, master);
+        var filter = CliConfigParser.ParseFilterConfig(cli);
+        Assert.Equal((250, 500, 250, 500), (filter.GyroLowpass1Hz, filter.GyroLowpass2Hz, filter.GyroLowpass1DynMinHz, filter.GyroLowpass1DynMaxHz));
+        Assert.Contains("set gyro_lpf1_static_hz = 250", filter.ToCliCommands());
+        // Without OSDL lines the layout comes from the osd_*_pos settings, packed as Betaflight packs them.
+        Assert.Equal(fc.OsdLayout(), cli.OsdElements.Where(e => (e.ProfileFlags & 1) != 0).Select(e => (e.ItemId, e.X, e.Y)));
+        var osd = CliConfigParser.BuildOsdConfig(cli).ToCliCommands();
+        Assert.All(fc.Master.Where(kv => kv.Key.EndsWith("_pos")), kv => Assert.Contains($"set {kv.Key} = {kv.Value}", osd));
+    }
 }

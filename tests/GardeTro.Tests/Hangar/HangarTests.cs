@@ -149,18 +149,23 @@ public class HangarTests : IDisposable
         await AddConnectedAircraftAsync();
 
         var card = await Until(() => Page.GetLogicalDescendants().OfType<Border>().FirstOrDefault(b => b.ContextMenu != null && b.DataContext is BfConfigRecord));
-        async Task<string?> ShownAsync(string section, string label)
+        async Task<(string? Field, string Cli)> ShownAsync(string section, string label)
         {
             Click(card.ContextMenu!.Items.OfType<MenuItem>().First(i => i.Header as string == section));
             var dialog = await DialogAsync<StandardDetailDialog>();
             var fields = dialog.GetLogicalDescendants().OfType<Grid>().First(g => g.Name == "FieldsGrid").Children.OfType<TextBlock>().ToList();
+            var cli = dialog.GetLogicalDescendants().OfType<TextBox>().Last().Text!;
             dialog.CloseDialog(false);
             await Until(() => !_mw.OwnedWindows.Any());
-            return fields[fields.FindIndex(t => t.Text == label) + 1].Text;
+            return (fields[fields.FindIndex(t => t.Text == label) + 1].Text, cli);
         }
-        Assert.Equal("40", await ShownAsync("基础设置", "  Small Angle"));
+        var master = await ShownAsync("基础设置", "  Small Angle");
+        Assert.Equal("40", master.Field);
+        // The text holds the dump's own values, and no settings the dump lacks.
+        Assert.Contains("set acc_hardware = AUTO", master.Cli);
+        Assert.DoesNotContain("gyro_sync_denom", master.Cli);
         // The board's selected PID profile (2) is the one shown.
-        Assert.Equal("49", await ShownAsync("PID详情", "  P Roll"));
+        Assert.Equal("49", (await ShownAsync("PID详情", "  P Roll")).Field);
 
         var config = Assert.Single(_mw.ViewModel.SelectedAircraftConfigs);
         var other = _mw.SelectedAircraft;
@@ -172,6 +177,69 @@ public class HangarTests : IDisposable
         await restore;
         Assert.False(_mw.ViewModel.IsWriting);
         Assert.NotEqual("配置已恢复", _mw.ViewModel.StatusText);
+    }
+
+    /// <summary>The pseudo-terminal the board's port leads to; each boot makes a new one.</summary>
+    private string? BoardPty => new FileInfo(_fc.Link).LinkTarget;
+
+    /// <summary>
+    /// Once the board is back from the reboot after a save (its port leads elsewhere than before,
+    /// or the program saw the port go): connects the program's link again and reads the board's
+    /// whole dump over the CLI.
+    /// </summary>
+    private async Task<FlightCliConfig> ReadBackAsync(string? ptyBefore)
+    {
+        await Until(() => BoardPty is { } p && (p != ptyBefore || !_mw.ViewModel.IsConnected));
+        var msp = _mw.Msp;
+        msp.ForceDisconnect();
+        Assert.True((await msp.ConnectAutoAsync()).Success);
+        _mw.UpdateConnectionStatus(true);
+        var dump = new System.Text.StringBuilder();
+        var end = new TaskCompletionSource();
+        void OnLine(object? s, string line) { lock (dump) dump.AppendLine(line); if (line.Contains("####CONFIG_END####")) end.TrySetResult(); }
+        msp.CliTextReceived += OnLine;
+        msp.EnterCliMode();
+        await Task.Delay(1000);
+        msp.WriteRaw("dump\n"u8.ToArray());
+        await end.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        msp.CliTextReceived -= OnLine;
+        msp.WriteRaw("exit noreboot\n"u8.ToArray());
+        msp.ForceExitCliMode();
+        await Task.Delay(300);
+        lock (dump) return new CliConfigParser().ParseContent(dump.ToString());
+    }
+
+    [AvaloniaFact]
+    public async Task PidWrite_ChangesOnlyTheChosenProfile_AndRestoreBringsEveryProfileBack()
+    {
+        await StartAsync(null, "profile 1");
+        await AddConnectedAircraftAsync();
+        var stored = Assert.Single(_mw.ViewModel.SelectedAircraftConfigs);
+
+        var card = await Until(() => Page.GetLogicalDescendants().OfType<Border>().FirstOrDefault(b => b.ContextMenu != null && b.DataContext is BfConfigRecord));
+        Click(card.ContextMenu!.Items.OfType<MenuItem>().First(i => i.Header as string == "PID详情"));
+        var dialog = await DialogAsync<StandardDetailDialog>();
+        var target = dialog.GetLogicalDescendants().OfType<ComboBox>().First(c => c.Parent is StackPanel row && row.Children.OfType<TextBlock>().Any(t => t.Text == "目标 Profile:"));
+        target.SelectedIndex = 3;
+        var box = dialog.GetLogicalDescendants().OfType<TextBox>().Last();
+        Assert.StartsWith("profile 3\n", box.Text);
+        Assert.DoesNotContain("dterm_lpf1_static_hz", box.Text);
+        box.Text = box.Text!.Replace("set p_roll = 51", "set p_roll = 61");
+        var pty = BoardPty;
+        Click(await ButtonOf(dialog, "写入飞控"));
+        await Until(() => _mw.ViewModel.ToastMessage?.StartsWith("已发送"));
+
+        var board = await ReadBackAsync(pty);
+        Assert.Equal(["45", "47", "49", "61"], board.ProfiledSettings.Select(p => p!["p_roll"]));
+        Assert.Equal(1, board.ActiveProfileIndex);
+
+        pty = BoardPty;
+        await _mw.RestoreConfigToFcAsync(stored, _mw.SelectedAircraft);
+        // Every profile gets its own values back, and the selection stays.
+        board = await ReadBackAsync(pty);
+        Assert.Equal(["45", "47", "49", "51"], board.ProfiledSettings.Select(p => p!["p_roll"]));
+        Assert.Equal(["7", "8", "9", "10"], board.RatedSettings.Select(p => p!["roll_rc_rate"]));
+        Assert.Equal((1, 0), (board.ActiveProfileIndex, board.ActiveRateProfileIndex));
     }
 
     [AvaloniaFact]
