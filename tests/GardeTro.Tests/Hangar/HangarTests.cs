@@ -179,21 +179,15 @@ public class HangarTests : IDisposable
         Assert.NotEqual("配置已恢复", _mw.ViewModel.StatusText);
     }
 
-    /// <summary>The pseudo-terminal the board's port leads to; each boot makes a new one.</summary>
-    private string? BoardPty => new FileInfo(_fc.Link).LinkTarget;
-
     /// <summary>
-    /// Once the board is back from the reboot after a save (its port leads elsewhere than before,
-    /// or the program saw the port go): connects the program's link again and reads the board's
-    /// whole dump over the CLI.
+    /// Once the board is back from the reboot after a save and 自动重连 has connected the program
+    /// again (the pilot name, read last at connect, is in; the caller cleared it before the write):
+    /// reads the board's whole dump over the program's own link.
     /// </summary>
-    private async Task<FlightCliConfig> ReadBackAsync(string? ptyBefore)
+    private async Task<FlightCliConfig> ReadBackAsync()
     {
-        await Until(() => BoardPty is { } p && (p != ptyBefore || !_mw.ViewModel.IsConnected));
+        await Until(() => _mw.ViewModel.PilotName != null, 60);
         var msp = _mw.Msp;
-        msp.ForceDisconnect();
-        Assert.True((await msp.ConnectAutoAsync()).Success);
-        _mw.UpdateConnectionStatus(true);
         var dump = new System.Text.StringBuilder();
         var end = new TaskCompletionSource();
         void OnLine(object? s, string line) { lock (dump) dump.AppendLine(line); if (line.Contains("####CONFIG_END####")) end.TrySetResult(); }
@@ -225,18 +219,18 @@ public class HangarTests : IDisposable
         Assert.StartsWith("profile 3\n", box.Text);
         Assert.DoesNotContain("dterm_lpf1_static_hz", box.Text);
         box.Text = box.Text!.Replace("set p_roll = 51", "set p_roll = 61");
-        var pty = BoardPty;
+        _mw.ViewModel.PilotName = null;
         Click(await ButtonOf(dialog, "写入飞控"));
         await Until(() => _mw.ViewModel.ToastMessage?.StartsWith("已发送"));
 
-        var board = await ReadBackAsync(pty);
+        var board = await ReadBackAsync();
         Assert.Equal(["45", "47", "49", "61"], board.ProfiledSettings.Select(p => p!["p_roll"]));
         Assert.Equal(1, board.ActiveProfileIndex);
 
-        pty = BoardPty;
+        _mw.ViewModel.PilotName = null;
         await _mw.RestoreConfigToFcAsync(stored, _mw.SelectedAircraft);
         // Every profile gets its own values back, and the selection stays.
-        board = await ReadBackAsync(pty);
+        board = await ReadBackAsync();
         Assert.Equal(["45", "47", "49", "51"], board.ProfiledSettings.Select(p => p!["p_roll"]));
         Assert.Equal(["7", "8", "9", "10"], board.RatedSettings.Select(p => p!["roll_rc_rate"]));
         Assert.Equal((1, 0), (board.ActiveProfileIndex, board.ActiveRateProfileIndex));
