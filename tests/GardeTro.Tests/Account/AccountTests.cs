@@ -178,10 +178,13 @@ public class AccountTests
             await Until(() => sync.IsEnabled);
             Assert.Equal(1, (await Api().CheckAircraftsAsync([aircraft.AircraftId]))!.Data.Linked);
             // 下载漫游 here: the user has no other terminal yet.
-            Click(ButtonOf(account, "下载漫游"));
+            var roaming = ButtonOf(account, "下载漫游");
+            Click(roaming);
             var none = await OwnedAsync<StandardMessageDialog>(account);
             Assert.Contains(none.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "当前账号没有其它终端的数据可供下载。");
             none.Close();
+            // The click's handler ends (buttons enabled again) before its window closes.
+            await Until(() => roaming.IsEnabled);
             account.Close();
 
             // 终端 B：同一用户登录，下载漫游 → 飞机、配置、黑盒子及其文件回到本机
@@ -190,7 +193,7 @@ public class AccountTests
             Assert.False(File.Exists(ConfigFile()));
             account = new AccountManageWindow(Api());
             account.Show();
-            var roaming = ButtonOf(account, "下载漫游");
+            roaming = ButtonOf(account, "下载漫游");
             await Until(() => roaming.IsEnabled);
             Click(roaming);
             var done = await OwnedAsync<Window>(account);
@@ -208,6 +211,7 @@ public class AccountTests
             Assert.True(await analyzer.LoadFileAsync(BlackboxFile()));
             Assert.Equal(2, analyzer.Statistics.TotalFrames);
             done.Close();
+            await Until(() => roaming.IsEnabled);
             account.Close();
         }
         finally
