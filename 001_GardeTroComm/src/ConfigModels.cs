@@ -625,7 +625,7 @@ public class ReceiverConfig
             // Mode goes out as Betaflight's letter (a, h, s) and Value only for SET. For example,
             // Channel 2 with Mode 2 and Value 1000 becomes "rxfail 2 s 1000", and Mode 1 becomes
             // "rxfail 2 h". Channel is sent as the raw index, not the ChannelName label.
-            sb.AppendLine($"rxfail {ch.Channel} {"ahs"[ch.Mode]}{(ch.Mode == 2 ? $" {ch.Value}" : "")}");
+            sb.AppendLine(ch.CliLine);
         }
 
         AddSet(sb, "serialrx_provider", SerialRxProvider);
@@ -710,10 +710,13 @@ public class RxFailConfig
     /// 4-15=AUX1-AUX12，其余通道显示为 CH{n}。
     /// </summary>
     public int Channel { get; set; }
-    /// <summary>失效保护模式：0=AUTO, 1=HOLD, 2=SET, 3=NONE。</summary>
+    /// <summary>失效保护模式：0=AUTO, 1=HOLD, 2=SET（CLI 中为 a/h/s）。</summary>
     public int Mode { get; set; }
     /// <summary>通道输出值（µs）。当 Mode=SET 时有效；其他模式可忽略。</summary>
     public int Value { get; set; }
+
+    /// <summary>The CLI line as Betaflight writes it: "rxfail 3 h", or "rxfail 5 s 1500" for SET.</summary>
+    public string CliLine => $"rxfail {Channel} {"ahs"[Mode]}{(Mode == 2 ? $" {Value}" : "")}";
 
     /// <summary>便捷属性：通道名称，用于 UI 显示。</summary>
     public string ChannelName => Channel switch

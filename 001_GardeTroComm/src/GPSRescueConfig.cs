@@ -231,7 +231,7 @@ public class GPSRescueConfig
         // RX fail 设置
         foreach (var rf in RxFailChannels)
         {
-            sb.AppendLine($"rxfail {rf.Channel} {"ahs"[rf.Mode]}{(rf.Mode == 2 ? $" {rf.Value}" : "")}");
+            sb.AppendLine(rf.CliLine);
         }
         sb.AppendLine();
 
