@@ -1056,8 +1056,15 @@ namespace GardeTro.Comm
                     {
                         // Microseconds to milliseconds: 12,345,678 becomes 12345.
                         frame.Time = (int)(time / 1000); // 微秒转毫秒
+                        frame.RawTime = time;
                     }
                 }
+
+                // Whole-number columns under their unprefixed names, for the exports, as the CSV
+                // parser keeps them.
+                foreach (var field in _fieldIndexMap)
+                    if (!field.Key.Contains(':') && field.Value < values.Length && long.TryParse(values[field.Value].Trim(), out long raw))
+                        frame.RawValues[field.Key] = raw;
 
 
 

@@ -54,11 +54,13 @@ public class BlackBoxTests
         File.Delete(path);
     }
 
-    [Fact]
-    public async Task CsvLog_IsExportedWithItsValues()
+    [Theory]
+    [InlineData(".txt", "H Field I name:loopIteration,time,rcCommand[3],vbatLatest,motor[0],gyroADC[0],GPS_coord[0],GPS_coord[1]\n")]
+    [InlineData(".csv", CsvLog)]
+    public async Task DecodedLog_IsExportedWithItsValues(string ext, string header)
     {
-        string path = TempFile(".csv"), csv = TempFile(".csv"), raw = TempFile(".csv");
-        File.WriteAllText(path, CsvLog + Rows);
+        string path = TempFile(ext), csv = TempFile(".csv"), raw = TempFile(".csv");
+        File.WriteAllText(path, header + Rows);
         var analyzer = new BlackBoxAnalyzer();
         Assert.True(await analyzer.LoadFileAsync(path));
 
