@@ -203,11 +203,18 @@ namespace GardeTro.SimpleDiag.Views
             FileLogger.Log(message);
             var time = DateTime.Now.ToString("HH:mm:ss.fff");
             _logBuilder.AppendLine($"[{time}] {message}");
-            // The page keeps only a tail of whole lines (the log file keeps everything): its text
-            // is laid out again on every call, which a long log made too slow for the UI thread.
+            // The page keeps only a tail of whole lines (the log file keeps everything), and its
+            // text, laid out again on each change, is republished at most four times a second:
+            // with the board connected dozens of lines arrive every second.
             if (_logBuilder.Length > 20_000)
                 _logBuilder.Remove(0, _logBuilder.ToString().LastIndexOf('\n', _logBuilder.Length - 10_000) + 1);
-            _viewModel.LogContent = _logBuilder.ToString();
+            if (_logPublishPending) return;
+            _logPublishPending = true;
+            _ = Task.Delay(250).ContinueWith(_ => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+            {
+                _logPublishPending = false;
+                _viewModel.LogContent = _logBuilder.ToString();
+            }));
         }
 
 

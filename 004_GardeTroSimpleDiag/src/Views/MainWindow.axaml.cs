@@ -27,6 +27,7 @@ public partial class MainWindow : Window
 {
     private readonly MainWindowViewModel _viewModel;
     private readonly StringBuilder _logBuilder = new();
+    private bool _logPublishPending;
     private readonly object _updateLock = new();
     private readonly Random _random = new();
     /// <summary>

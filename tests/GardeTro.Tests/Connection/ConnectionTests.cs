@@ -194,12 +194,12 @@ public class ConnectionTests : IDisposable
 
         Click(ButtonIn(page, "📡 接收机对频"));
         Assert.Equal("success", vm.ToastType);
-        Assert.Contains("MSP2_BETAFLIGHT_BIND", vm.LogContent);
+        await Until(() => vm.LogContent.Contains("MSP2_BETAFLIGHT_BIND"));
 
         Click(ButtonIn(page, "🗑 清空黑盒子"));
         await ClickInDialogAsync(w, "擦除闪存");
         await Until(() => vm.ToastMessage == "黑盒子闪存已擦除");
-        Assert.Contains("ready=False", vm.LogContent);
+        await Until(() => vm.LogContent.Contains("ready=False"));
         vm.Motor1Int = 0;
         await Until(() => vm.Motor1Int > 1000);   // live telemetry goes on
 

@@ -134,7 +134,7 @@ public class WindowJobsTests
         Click(entry);
         Dispatcher.UIThread.RunJobs();
         Assert.True(logPage.IsEffectivelyVisible);
-        Assert.True(Shows(logPage, "第一行日志"));
+        await Until(() => Shows(logPage, "第一行日志"));
 
         Click(BottomButton(logPage, "复制全部")!);
         await Until(() => window.ViewModel.ShowToast);
@@ -143,14 +143,14 @@ public class WindowJobsTests
         Click(BottomButton(logPage, "清空")!);
         window.Log("第二行日志");
         Assert.False(Shows(logPage, "第一行日志"));
-        Assert.True(Shows(logPage, "第二行日志"));
+        await Until(() => Shows(logPage, "第二行日志"));
 
         // With the board connected every MSP frame is logged: the page keeps a bounded tail of whole lines.
         for (var i = 0; i < 1000; i++)
             window.Log($"[MSP] 帧 {i} " + new string('0', 80));
+        await Until(() => Shows(logPage, "帧 999 "));
         Assert.InRange(window.ViewModel.LogContent.Length, 10_000, 20_000);
         Assert.StartsWith("[", window.ViewModel.LogContent);
-        Assert.True(Shows(logPage, "帧 999 "));
     }
 
     [AvaloniaFact]
