@@ -301,13 +301,14 @@ namespace GardeTro.SimpleDiag.Views
             _reconnectPort = null;
 
             // The same action toggles: when already connected it disconnects, updates status and
-            // stops telemetry instead of reconnecting.
+            // stops telemetry and the connection timer instead of reconnecting.
             if (_msp.IsConnected)
             {
                 _msp.Disconnect();
                 ShowToast("已断开连接", "info");
                 UpdateConnectionStatus(false);
                 StopTelemetry();
+                _connectionTimer?.Stop();
                 return;
             }
 

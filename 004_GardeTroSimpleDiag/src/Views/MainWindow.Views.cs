@@ -391,7 +391,8 @@ namespace GardeTro.SimpleDiag.Views
                 // starts slightly late.
                 _connectionStartTime = DateTime.Now;
 
-                // 启动连接计时器，每秒更新
+                // 启动连接计时器，每秒更新 (the previous read's timer is stopped first)
+                _connectionTimer?.Dispose();
                 _connectionTimer = new System.Timers.Timer(1000);
                 _connectionTimer.Elapsed += (s, ev) =>
                 {
