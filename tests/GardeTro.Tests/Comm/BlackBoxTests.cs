@@ -35,11 +35,12 @@ public class BlackBoxTests
         File.Delete(csv);
     }
 
+    private const string TextLog = "H Product:Blackbox flight data recorder\nH Field I name:loopIteration,time,rcCommand[3],vbatLatest,motor[0],gyroADC[0],GPS_coord[0],GPS_coord[1]\n";
     private const string CsvLog = "loopIteration,time (us),rcCommand[3],vbatLatest,motor[0],gyroADC[0],GPS_coord[0],GPS_coord[1]\n";
     private const string Rows = "0,1000000,1200,1650,1210,-30,473977420,85455940\n1,1002000,1500,1640,1520,45,473977420,85455940\n2,1004000,1400,1630,1390,12,473977430,85455960\n";
 
     [Theory]
-    [InlineData(".txt", "H Product:Blackbox flight data recorder\nH Field I name:loopIteration,time,rcCommand[3],vbatLatest,motor[0],gyroADC[0],GPS_coord[0],GPS_coord[1]\n", 47.397743)]
+    [InlineData(".txt", TextLog, 47.397743)]
     [InlineData(".csv", CsvLog, 0.0)]   // the CSV reader takes no GPS columns
     public async Task DecodedLog_IsAnalysed(string ext, string header, double lastLatitude)
     {
@@ -55,7 +56,7 @@ public class BlackBoxTests
     }
 
     [Theory]
-    [InlineData(".txt", "H Field I name:loopIteration,time,rcCommand[3],vbatLatest,motor[0],gyroADC[0],GPS_coord[0],GPS_coord[1]\n")]
+    [InlineData(".txt", TextLog)]
     [InlineData(".csv", CsvLog)]
     public async Task DecodedLog_IsExportedWithItsValues(string ext, string header)
     {
