@@ -1603,15 +1603,15 @@ namespace GardeTro.Comm
                     values[0] = SignExtend5Bit((leadByte & 0x3E) >> 1);
                     int b = ReadByte();
                     if (b < 0) { values[1] = 0; values[2] = 0; break; }
-                    values[1] = SignExtend5Bit(((leadByte & 0x01) << 5) | ((b & 0x0F) >> 4));
+                    values[1] = SignExtend5Bit(((leadByte & 0x01) << 4) | ((b & 0xF0) >> 4));
                     values[2] = SignExtend4Bit(b & 0x0F);
                     break;
                 case 2:
                     int b2 = ReadByte();
                     if (b2 < 0) { values[0] = 0; values[1] = 0; values[2] = 0; break; }
                     values[0] = SignExtend8Bit(((leadByte & 0x3F) << 2) | ((b2 & 0xC0) >> 6));
-                    values[1] = SignExtend7Bit(((b2 & 0x3F) << 1) | ((b2 & 0x80) >> 7));
                     int b3 = ReadByte();
+                    values[1] = SignExtend7Bit(((b2 & 0x3F) << 1) | (b3 < 0 ? 0 : (b3 & 0x80) >> 7));
                     values[2] = (b3 < 0) ? 0 : SignExtend7Bit(b3 & 0x7F);
                     break;
                 case 3:
@@ -1652,7 +1652,7 @@ namespace GardeTro.Comm
 
         /// <summary>
         /// With a single value there is no header byte, only one signed varint. Otherwise a header
-        /// byte flags which values are present, with the most significant bit for the first value.
+        /// byte flags which values are present, with the least significant bit for the first value.
         /// Unflagged values are zero and consume no bytes.
         /// </summary>
         private void ReadTag8_8SVB(long[] values, int count)
@@ -1665,7 +1665,7 @@ namespace GardeTro.Comm
             int header = ReadByte();
             for (int i = 0; i < Math.Min(count, 8); i++)
             {
-                if ((header & (0x80 >> i)) != 0)
+                if ((header & (0x01 << i)) != 0)
                     values[i] = ReadSignedVB();
                 else
                     values[i] = 0;
@@ -2041,7 +2041,7 @@ namespace GardeTro.Comm
 
         /// <summary>
         /// Returns null below speed 50 or when the heading is exactly 0; both callers also require
-        /// a speed above 100. The conversion treats GPSHeading as tenths of a degree, so 900 gives
+        /// a speed above 100. The conversion treats GPSHeading as degrees, so 90 gives
         /// π/2.
         /// </summary>
         private double? ComputeGpsHeadingRad(BlackBoxFrame frame)
@@ -2049,7 +2049,7 @@ namespace GardeTro.Comm
             if (frame.GPSSpeed < 50 || frame.GPSHeading == 0)
                 return null;
 
-            return (frame.GPSHeading * Math.PI) / 1800.0;
+            return (frame.GPSHeading * Math.PI) / 180.0;
         }
 
         /// <summary>
