@@ -33,7 +33,11 @@ namespace GardeTro.UI.Controls
         public IBlackBoxFrame? HoveredFrame
         {
             get => _hoveredFrame;
-            set => SetAndRaise(HoveredFrameProperty, ref _hoveredFrame, value);
+            set
+            {
+                if (SetAndRaise(HoveredFrameProperty, ref _hoveredFrame, value))
+                    HoveredFrameChanged?.Invoke(this, value);
+            }
         }
 
         // Chart area constants
@@ -473,6 +477,7 @@ namespace GardeTro.UI.Controls
             // Removes only the first marker with exactly this value. Doubles are compared for
             // exact equality.
             _eventMarkers.Remove(time);
+            _hoveredMarkerIndex = -1;
             InvalidateVisual();
         }
 
@@ -482,6 +487,7 @@ namespace GardeTro.UI.Controls
         public void ClearMarkers()
         {
             _eventMarkers.Clear();
+            _hoveredMarkerIndex = -1;
             InvalidateVisual();
         }
 
