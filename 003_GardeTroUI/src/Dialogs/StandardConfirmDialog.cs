@@ -142,6 +142,7 @@ public class StandardConfirmDialog : Window
         var dialog = new StandardConfirmDialog(
             title ?? "确认操作", message, confirmText, cancelText, iconText, confirmColor);
         await dialog.ShowDialog(owner);
+        dialog._tcs.TrySetResult(false);
         return await dialog.Result;
     }
 
