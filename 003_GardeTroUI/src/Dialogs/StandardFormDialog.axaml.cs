@@ -14,8 +14,8 @@ namespace GardeTro.UI.Dialogs;
 public class StandardFormDialog : Window
 {
     /// <summary>
-    /// Completed only through CloseDialog. TrySetResult there means the first close path wins and
-    /// later calls are ignored.
+    /// Completed through CloseDialog, or as false in ShowAsync for other closes. TrySetResult means
+    /// the first close path wins and later calls are ignored.
     /// </summary>
     private readonly TaskCompletionSource<bool> _tcs;
     private readonly StackPanel _formContent;
@@ -374,7 +374,8 @@ public class StandardFormDialog : Window
             return false;
 
         await ShowDialog(OwnerWindow);
-        // CloseDialog sets Result before closing, so this completes as soon as ShowDialog returns.
+        // CloseDialog sets Result before closing. Any other close completes it here as cancel.
+        _tcs.TrySetResult(false);
         return await Result;
     }
 
