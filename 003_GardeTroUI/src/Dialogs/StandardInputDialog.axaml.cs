@@ -14,7 +14,7 @@ namespace GardeTro.UI.Dialogs;
 public class StandardInputDialog : Window
 {
     /// <summary>
-    /// Completed only through CloseDialog. The first of button, Escape or Enter wins.
+    /// Completed through CloseDialog, or with null when the window is closed any other way. The first of button, Escape or Enter wins.
     /// </summary>
     private readonly TaskCompletionSource<string?> _tcs = new();
     private readonly TextBox _inputBox;
@@ -156,6 +156,7 @@ public class StandardInputDialog : Window
         // Each call builds a fresh dialog, so its TaskCompletionSource is never reused.
         var dialog = new StandardInputDialog(title, message, defaultValue, iconText, placeholder);
         await dialog.ShowDialog(owner);
+        dialog._tcs.TrySetResult(null);
         return await dialog.Result;
     }
 }
