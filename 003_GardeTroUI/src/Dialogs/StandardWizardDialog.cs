@@ -14,7 +14,8 @@ namespace GardeTro.UI.Dialogs
     public class StandardWizardDialog : Window
     {
         /// <summary>
-        /// Completed exactly once by FinishDialog or CancelDialog. TrySetResult makes any later
+        /// Completed exactly once by FinishDialog or CancelDialog, or with false when the window
+        /// closes any other way. TrySetResult makes any later
         /// call a no-op, so the first result wins.
         /// </summary>
         private readonly TaskCompletionSource<bool> _tcs;
@@ -288,6 +289,9 @@ namespace GardeTro.UI.Dialogs
                     if (_steps.Count > 0 && _currentStepIndex < 0)
                         ShowStep(0);
                 };
+
+                // A close that bypasses Finish and Cancel still completes the result as cancelled.
+                Closed += (_, _) => _tcs.TrySetResult(false);
         }
 
         /// <summary>
