@@ -129,7 +129,7 @@ private void DrawAircraftTopView(DrawingContext context, double cx, double cy, d
 
             // Motors with a positive first offset move one way and the others move the opposite
             // way. At 30° roll this is 0.5×0.15 = 0.075 of the arm length.
-            double rollShift=Math.Sin(rollRad) * armLength * 0.15;
+            double rollShift=Math.Sin(rollRad) * 0.15;
             foreach (var (ev, ex, id, label) in motorPositions)
             {
                 double cos = Math.Cos(yawRad);
@@ -178,9 +178,9 @@ private void DrawAircraftTopView(DrawingContext context, double cx, double cy, d
             double p1x = effectiveRoll + Math.PI / 2;
             double p2x = effectiveRoll - Math.PI / 2;
             double noseWing1 = cx + (float)Math.Cos(p1x) * noseWidth * 2;
-            double noseWing1Y = cy - (float)Math.Sin(p1x) * noseWidth * 2;
+            double noseWing1Y = cy + (float)Math.Sin(p1x) * noseWidth * 2;
             double noseWing2 = cx + (float)Math.Cos(p2x) * noseWidth * 2;
-            double noseWing2Y = cy - (float)Math.Sin(p2x) * noseWidth * 2;
+            double noseWing2Y = cy + (float)Math.Sin(p2x) * noseWidth * 2;
             context.DrawLine(nosePen, new Point(noseTipX, noseTipY), new Point(noseWing1, noseWing1Y));
             context.DrawLine(nosePen, new Point(noseTipX, noseTipY), new Point(noseWing2, noseWing2Y));
             context.DrawLine(nosePen, new Point(noseWing1, noseWing1Y), new Point(noseWing2, noseWing2Y));
