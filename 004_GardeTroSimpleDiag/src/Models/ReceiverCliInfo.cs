@@ -119,9 +119,10 @@ public class ReceiverCliInfo
             // 2. serial_rx 包含协议名 → UART 接收机，非 SBUS 的支持绑定
             if (!string.IsNullOrWhiteSpace(SerialRxProvider))
             {
-                // Only SBUS, in any case, gives NotApplicable. Every other non-blank serial_rx
-                // value gives MspBindOnly.
+                // Only SBUS and NONE, in any case, give NotApplicable. Every other non-blank
+                // serial_rx value gives MspBindOnly.
                 return SerialRxProvider.Equals("SBUS", StringComparison.OrdinalIgnoreCase)
+                    || SerialRxProvider.Equals("NONE", StringComparison.OrdinalIgnoreCase)
                     ? BindSupport.NotApplicable
                     : BindSupport.MspBindOnly;
             }
