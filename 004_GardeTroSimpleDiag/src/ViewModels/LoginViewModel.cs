@@ -113,6 +113,12 @@ public partial class LoginViewModel : ObservableObject
             }
             else
             {
+                // A bound terminal refuses registration before any account is created.
+                if (!string.IsNullOrEmpty(boundUserId))
+                {
+                    ErrorMessage = "该终端已绑定到其他用户，不允许注册新用户";
+                    return;
+                }
                 var result = await _api.RegisterAsync(UserName, DisplayName, Password);
                 if (result?.Success == true && result.Data != null)
                 {
