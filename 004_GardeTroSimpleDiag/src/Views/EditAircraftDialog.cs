@@ -179,6 +179,7 @@ public static class EditAircraftDialog
             ColumnSpacing = 12,
         };
         row2Grid.Children.Add(firmwareBox);
+        Grid.SetColumn(boardBox, 1);
         row2Grid.Children.Add(boardBox);
         contentPanel.Children.Add(CreateCard(
             CreateLabelRow("固件信息", "(从飞控自动读取)"),
@@ -250,6 +251,10 @@ public static class EditAircraftDialog
             .WithConfirmText("保存")
             .WithContent(scrollViewer);
 
+        var typesLoaded = false;
+        var brandsLoaded = false;
+        var framesLoaded = false;
+
         // 右键菜单：可编辑输入框用标准菜单，只读框只提供复制和全选
         builder.Opened += async (_, _) =>
         {
@@ -264,12 +269,11 @@ public static class EditAircraftDialog
                 var fnTask = c.GetFrameNamesCachedAsync();
                 var btTask = c.GetBatteriesCachedAsync();
                 var scTask = c.GetScenesCachedAsync();
-                // If any of the five requests throws, WhenAll throws into the catch below and
-                // every list is dropped, including the ones that succeeded. Only scenes are then
-                // rebuilt from the cache.
-                await Task.WhenAll(dtTask, brTask, fnTask, btTask, scTask);
+                // A request that throws is skipped; lists from the requests that succeeded are
+                // still used, and scenes fall back to the cache.
+                try { await Task.WhenAll(dtTask, brTask, fnTask, btTask, scTask); } catch { }
 
-                if (dtTask.Result?.Data is { } dtypes)
+                if (dtTask.IsCompletedSuccessfully && dtTask.Result?.Data is { } dtypes)
                 {
                     var types = new List<DroneTypeItem>();
                     // Placed first so it heads the list; its id never comes from the service.
@@ -279,6 +283,7 @@ public static class EditAircraftDialog
                     // The view model swaps in a new collection, so the combo must be pointed at it
                     // again.
                     droneTypeCombo.ItemsSource = vm.DroneTypes;
+                    typesLoaded = true;
 
                     // 回填原机型，未设置时选中"自组飞机"
                     if (!string.IsNullOrWhiteSpace(aircraft.DroneTypeId))
@@ -290,13 +295,14 @@ public static class EditAircraftDialog
                     droneTypeCombo.SelectedItem = vm.SelectedDroneType;
                 }
 
-                if (brTask.Result?.Data is { } brands)
+                if (brTask.IsCompletedSuccessfully && brTask.Result?.Data is { } brands)
                 {
                     var brand = new List<BrandItem>();
                     brand.Add(new BrandItem { BrandId = CustomBrandId, DisplayName = "🔧 自组" });
                     brand.AddRange(brands);
                     vm.Brands = new ObservableCollection<BrandItem>(brand);
                     brandCombo.ItemsSource = vm.Brands;
+                    brandsLoaded = true;
 
                     // 按 BrandId 或 Slug 回填原品牌
                     if (!string.IsNullOrWhiteSpace(aircraft.BrandId))
@@ -306,13 +312,14 @@ public static class EditAircraftDialog
                     brandCombo.SelectedItem = vm.SelectedBrand;
                 }
 
-                if (fnTask.Result?.Data is { } fnames)
+                if (fnTask.IsCompletedSuccessfully && fnTask.Result?.Data is { } fnames)
                 {
                     var fnameAll = new List<FrameNameItem>();
                     fnameAll.Add(new FrameNameItem { FrameNameId = CustomFrameId, DisplayName = "🔧 自定义" });
                     fnameAll.AddRange(fnames);
                     vm.FrameNames = new ObservableCollection<FrameNameItem>(fnameAll);
                     frameCombo.ItemsSource = vm.FrameNames;
+                    framesLoaded = true;
 
                     // 按 Slug 或 FrameNameId 匹配，匹配不上时显示原文本
                     if (!string.IsNullOrWhiteSpace(aircraft.FrameNameSlug))
@@ -337,7 +344,7 @@ public static class EditAircraftDialog
                 }
 
                 // 电池列表 + 回填已选中的电池
-                if (btTask.Result?.Data is { } batts)
+                if (btTask.IsCompletedSuccessfully && btTask.Result?.Data is { } batts)
                 {
                     allBatteries = batts;
                     BuildBatteryUi(batteryPanel, selectedBatteryPanel, allBatteries, pendingBatteryIds, selectedBatteries);
@@ -345,7 +352,7 @@ public static class EditAircraftDialog
 
                 // 使用场景 + 回填已选
                 // 场景数据：优先使用服务端数据，为空时读取离线缓存
-                if (scTask.Result?.Data is { Count: > 0 } scenes)
+                if (scTask.IsCompletedSuccessfully && scTask.Result?.Data is { Count: > 0 } scenes)
                 {
                     allScenes = scenes;
                 }
@@ -390,32 +397,38 @@ public static class EditAircraftDialog
             // Out-of-range scores are dropped, not clamped: "11" or "0" saves null.
             aircraft.Score = int.TryParse(vm.ScoreText?.Trim(), out var sc) && sc is >= 1 and <= 10 ? sc : null;
             // Stored as a JSON array of BatteryId strings, the same shape read into
-            // pendingBatteryIds on open. An empty selection saves null, including when the battery
-            // list never loaded.
-            aircraft.BatterySetting = selectedBatteries.Count > 0
-                ? System.Text.Json.JsonSerializer.Serialize(selectedBatteries.Select(b => b.BatteryId).ToList())
-                : null;
+            // pendingBatteryIds on open. An empty selection saves null; when the battery list
+            // never loaded, the stored value is kept.
+            if (allBatteries.Count > 0)
+                aircraft.BatterySetting = selectedBatteries.Count > 0
+                    ? System.Text.Json.JsonSerializer.Serialize(selectedBatteries.Select(b => b.BatteryId).ToList())
+                    : null;
 
             var selectedType = droneTypeCombo.SelectedItem as DroneTypeItem;
             // The custom-build entry exists only in the UI and is saved as null, which is also
             // what makes the load path select it again.
-            aircraft.DroneTypeId = selectedType?.DroneTypeId == CustomBuildId ? null : selectedType?.DroneTypeId;
+            if (typesLoaded)
+                aircraft.DroneTypeId = selectedType?.DroneTypeId == CustomBuildId ? null : selectedType?.DroneTypeId;
 
             var selectedBrand = brandCombo.SelectedItem as BrandItem;
             // The custom brand is saved as null and a preset stores its BrandId. Free text typed
             // into the editable combo is stored as-is when no item is selected. Loading matches
-            // either BrandId or Slug, so a stored slug is selected again on the next open.
-            aircraft.BrandId = selectedBrand?.BrandId == CustomBrandId ? null
-                : selectedBrand?.BrandId ?? (string.IsNullOrWhiteSpace(brandCombo.Text?.Trim()) ? null : brandCombo.Text.Trim());
+            // either BrandId or Slug, so a stored slug is selected again on the next open. When the
+            // brand list never loaded and nothing was typed, the stored value is kept.
+            if (brandsLoaded || !string.IsNullOrWhiteSpace(brandCombo.Text))
+                aircraft.BrandId = selectedBrand?.BrandId == CustomBrandId ? null
+                    : selectedBrand?.BrandId ?? (string.IsNullOrWhiteSpace(brandCombo.Text?.Trim()) ? null : brandCombo.Text.Trim());
 
             var selectedFname = frameCombo.SelectedItem as FrameNameItem;
             var fnameText = frameCombo.Text?.Trim();
             // With the custom entry selected, the typed text is stored unless it is empty or still
             // equals the custom entry's own label. Otherwise the preset's Slug is stored, falling
-            // back to the typed text when nothing is selected or the Slug is null.
-            aircraft.FrameNameSlug = selectedFname?.FrameNameId == CustomFrameId
-                ? (string.IsNullOrWhiteSpace(fnameText) || fnameText == "🔧 自定义" ? null : fnameText)
-                : (selectedFname?.Slug ?? (string.IsNullOrWhiteSpace(fnameText) ? null : fnameText));
+            // back to the typed text when nothing is selected or the Slug is null. When the frame
+            // list never loaded and nothing was typed, the stored value is kept.
+            if (framesLoaded || !string.IsNullOrWhiteSpace(fnameText))
+                aircraft.FrameNameSlug = selectedFname?.FrameNameId == CustomFrameId
+                    ? (string.IsNullOrWhiteSpace(fnameText) || fnameText == "🔧 自定义" ? null : fnameText)
+                    : (selectedFname?.Slug ?? (string.IsNullOrWhiteSpace(fnameText) ? null : fnameText));
 
             CollectFlightScenes(selectedScenes, aircraft);
 
