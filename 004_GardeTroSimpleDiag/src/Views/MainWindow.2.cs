@@ -88,6 +88,7 @@ public partial class MainWindow : Window
 
             // 3. 清空命令前的缓冲
             lines.Clear();
+            gotResponse = false;
 
             // 4. 发读取命令（只需读取，不写入）
             // get rx_provider   → 主接收机模式（NONE/SERIAL/IBUS/SBUS/...）
@@ -102,12 +103,12 @@ public partial class MainWindow : Window
             // 5. 等待响应返回（超时 2 秒，收到响应即停止）
             var timeout = TimeSpan.FromSeconds(2);
             var startTime = DateTime.UtcNow;
-            // This polls every 80 ms for at most 2 s. It leaves on the first poll after any line
-            // has been collected.
+            // This polls every 80 ms for at most 2 s. It leaves once lines have been collected and
+            // none has arrived for 500 ms.
             while (DateTime.UtcNow - startTime < timeout)
             {
                 await Task.Delay(80);
-                if (gotResponse ||
+                if (gotResponse &&
                     (DateTime.UtcNow - lastLineTime > TimeSpan.FromMilliseconds(500) && lines.Count > 0))
                     break;
             }
