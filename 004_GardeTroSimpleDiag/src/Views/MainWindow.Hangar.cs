@@ -561,10 +561,12 @@ namespace GardeTro.SimpleDiag.Views
                     // 检测关键标志行
                     if (t.Contains("####CONFIG_END####") || t.Contains("# aux"))
                     {
-                        // Seeing either "####CONFIG_END####" or a "# aux" line counts as a
-                        // finished dump. TrySetResult tolerates several markers in one dump.
+                        // A "# aux" line marks the dump as under way, so the idle timeout may end
+                        // the wait; only "####CONFIG_END####" completes it. TrySetResult tolerates
+                        // several markers in one dump.
                         dumpReceived = true;
-                        tcs.TrySetResult(true);
+                        if (t.Contains("####CONFIG_END####"))
+                            tcs.TrySetResult(true);
                     }
                 }
             }
@@ -621,7 +623,7 @@ namespace GardeTro.SimpleDiag.Views
                 var idleTimeout = TimeSpan.FromSeconds(8);    // silence = done
                 var startTime = DateTime.UtcNow;
 
-                // The loop exits as soon as a marker line completes tcs. If no marker ever
+                // The loop exits as soon as the end marker completes tcs. If neither marker ever
                 // arrives, dumpReceived stays false, so the idle branch never fires and only the
                 // 90 s cap ends the wait.
                 while (!tcs.Task.IsCompleted)
