@@ -88,6 +88,7 @@ namespace GardeTro.Comm.Client.Data
                 if (needMigrate) return;
                 if (isOldTypeInt)
                 {
+                    using var tx = Database.BeginTransaction();
                     Database.ExecuteSqlRaw("ALTER TABLE cfg_aircrafts ADD COLUMN FlightScenes_Tmp TEXT");
                     // Each old number is wrapped into a one-element array: 7 becomes "[7]". NULL
                     // rows stay NULL.
@@ -96,6 +97,7 @@ namespace GardeTro.Comm.Client.Data
                     // new column take its name.
                     Database.ExecuteSqlRaw("ALTER TABLE cfg_aircrafts DROP COLUMN FlightScenes");
                     Database.ExecuteSqlRaw("ALTER TABLE cfg_aircrafts RENAME COLUMN FlightScenes_Tmp TO FlightScenes");
+                    tx.Commit();
                 }
             }
             catch { }
