@@ -367,7 +367,7 @@ public static class LocalUserContext
         foreach (var file in Directory.GetFiles(source))
         {
             var destFile = Path.Combine(target, Path.GetFileName(file));
-            try { File.Copy(file, destFile, overwrite: true); } catch { }
+            File.Copy(file, destFile, overwrite: true);
         }
         foreach (var dir in Directory.GetDirectories(source))
         {
