@@ -56,6 +56,8 @@ namespace GardeTro.Comm.Client
         private byte _crc;
         private byte _crcReceived;
         private bool _gotApiVersion;
+        private bool _isV2;
+        private int _v2CodeBytes;
 
         // CLI 模式标志：进入 CLI 后不再解析 MSP，所有数据按文本处理
         private volatile bool _isInCliMode;
@@ -399,26 +401,30 @@ namespace GardeTro.Comm.Client
             try
             {
                 // 帧格式:
-                // $ X < [SIZE_L] [SIZE_H] [FLAG=0x00] [CMD] [PAYLOAD...] [CHECKSUM]
-                // Checksum = CMD ^ payload[0] ^ ... ^ payload[n]
-                byte checksum = 0x00; // FLAG = 0x00
-                checksum ^= function; // CMD
+                // $ X < [FLAG=0x00] [CMD_L] [CMD_H] [SIZE_L] [SIZE_H] [PAYLOAD...] [CHECKSUM]
+                // Checksum = CRC8 DVB-S2 over FLAG, CMD, SIZE and payload
+                byte checksum = Crc8DvbS2(0, 0x00); // FLAG = 0x00
+                checksum = Crc8DvbS2(checksum, function); // CMD low
+                checksum = Crc8DvbS2(checksum, 0x00); // CMD high
+                checksum = Crc8DvbS2(checksum, (byte)(size & 0xFF));
+                checksum = Crc8DvbS2(checksum, (byte)((size >> 8) & 0xFF));
                 foreach (byte b in payload)
                 {
-                    checksum ^= b;
+                    checksum = Crc8DvbS2(checksum, b);
                 }
 
                 int idx = 0;
-                // Seven header bytes, the payload and one checksum byte. An empty payload gives an
-                // 8-byte frame.
-                byte[] packet = new byte[7 + size + 1];
+                // Eight header bytes, the payload and one checksum byte. An empty payload gives a
+                // 9-byte frame.
+                byte[] packet = new byte[8 + size + 1];
                 packet[idx++] = 0x24; // '$'
                 packet[idx++] = 0x58; // 'X'
                 packet[idx++] = 0x3C; // '<'  direction: to FC
+                packet[idx++] = 0x00;                      // flag
+                packet[idx++] = function;                  // command low
+                packet[idx++] = 0x00;                      // command high
                 packet[idx++] = (byte)(size & 0xFF);      // size low
                 packet[idx++] = (byte)((size >> 8) & 0xFF); // size high
-                packet[idx++] = 0x00;                      // flag
-                packet[idx++] = function;                  // command
                 if (size > 0)
                 {
                     Array.Copy(payload, 0, packet, idx, size);
@@ -693,19 +699,17 @@ namespace GardeTro.Comm.Client
                 if (!WriteRaw(Encoding.ASCII.GetBytes("exit\n")))
                 {
                     // 串口已断开，这是预期行为。
-                    ForceExitCliMode();
                     LogReceived?.Invoke(this, "[CLI写入] FC 已重启，串口断开（预期行为）");
                 }
+                ForceExitCliMode();
 
                 LogReceived?.Invoke(this, "[CLI写入] 配置已保存! FC 重启中...");
             }
             else
             {
                 var exitBytes = Encoding.ASCII.GetBytes("exit\n");
-                if (!WriteRaw(exitBytes))
-                {
-                    ForceExitCliMode();
-                }
+                WriteRaw(exitBytes);
+                ForceExitCliMode();
 
                 LogReceived?.Invoke(this, $"[CLI写入] {sentCount} 条配置命令已发送（未保存）");
             }
@@ -867,10 +871,12 @@ namespace GardeTro.Comm.Client
                         if (b == 0x4D) // 'M'
                         {
                             _state = MspState.Header2;
+                            _isV2 = false;
                         }
                         else if (b == 0x58) // 'X' - MSP v2
                         {
                             _state = MspState.Header2X;
+                            _isV2 = true;
                             // The direction is reset, then set from the next byte.
                             _messageDirection = 0;
                         }
@@ -902,7 +908,7 @@ namespace GardeTro.Comm.Client
                         if (b == 0x3C || b == 0x3E)
                         {
                             _messageDirection = b == 0x3C ? (byte)0 : (byte)1; // '<' or '>' - FC 响应是 '>'
-                            _state = MspState.SizeLo;
+                            _state = MspState.Flag;
                         }
                         else
                         {
@@ -914,7 +920,7 @@ namespace GardeTro.Comm.Client
                         // v2 size low byte
                         _receiveBuffer.RemoveAt(0);
                         _payloadSize = b & 0xFF;
-                        _crc = (byte)b;
+                        _crc = Crc8DvbS2(_crc, b);
                         _state = MspState.SizeHi;
                         break;
 
@@ -922,17 +928,19 @@ namespace GardeTro.Comm.Client
                         // v2 size high byte
                         _receiveBuffer.RemoveAt(0);
                         // The v2 size is little-endian: low 0x10 and high 0x01 give 272. The
-                        // receive checksum here is an XOR over size bytes, flag, code and payload.
+                        // receive checksum here is a CRC8 DVB-S2 over flag, code, size bytes and payload.
                         _payloadSize |= (b << 8);
-                        _crc ^= (byte)b; // accumulate checksum
-                        _state = MspState.Flag; // v2 has a flag byte after size
+                        _crc = Crc8DvbS2(_crc, b); // accumulate checksum
+                        _state = _payloadSize == 0 ? MspState.Checksum : MspState.Payload;
                         break;
 
                     case MspState.Flag:
-                        // v2 flag byte (reserved, typically 0x00)
+                        // v2 flag byte (reserved, typically 0x00), first after the direction
                         _receiveBuffer.RemoveAt(0);
-                        _crc ^= (byte)b; // accumulate checksum
-                        _state = MspState.Code; // v2 code is 1 byte
+                        _crc = Crc8DvbS2(0, b); // accumulate checksum
+                        _payload.Clear();
+                        _v2CodeBytes = 0;
+                        _state = MspState.Code; // v2 code is 2 bytes, little-endian
                         break;
 
                     case MspState.Size:
@@ -947,6 +955,20 @@ namespace GardeTro.Comm.Client
 
                     case MspState.Code:
                         _receiveBuffer.RemoveAt(0);
+                        if (_isV2)
+                        {
+                            _crc = Crc8DvbS2(_crc, b);
+                            if (_v2CodeBytes++ == 0)
+                            {
+                                _messageCode = b & 0xFF;
+                            }
+                            else
+                            {
+                                _messageCode |= (b << 8);
+                                _state = MspState.SizeLo;
+                            }
+                            break;
+                        }
                         _messageCode = b & 0xFF;
                         _crc ^= (byte)b;
                         _state = MspState.Payload;
@@ -969,7 +991,7 @@ namespace GardeTro.Comm.Client
                             {
                                 byte pb = _receiveBuffer[i];
                                 _payload.Add(pb);
-                                _crc ^= (byte)pb; // MSP v1: checksum = size ^ cmd ^ payload[0] ^ ...
+                                _crc = _isV2 ? Crc8DvbS2(_crc, pb) : (byte)(_crc ^ pb); // MSP v1: checksum = size ^ cmd ^ payload[0] ^ ...
                             }
                             _receiveBuffer.RemoveRange(0, _payloadSize);
                             _state = MspState.Checksum;
@@ -1025,6 +1047,16 @@ namespace GardeTro.Comm.Client
                         break;
                 }
             }
+        }
+
+        private static byte Crc8DvbS2(byte crc, byte a)
+        {
+            crc ^= a;
+            for (int i = 0; i < 8; i++)
+            {
+                crc = (crc & 0x80) != 0 ? (byte)((crc << 1) ^ 0xD5) : (byte)(crc << 1);
+            }
+            return crc;
         }
 
         /// <summary>串口错误事件</summary>
