@@ -35,6 +35,35 @@ public class BlackBoxTests
         File.Delete(csv);
     }
 
+    // Betaflight packs P-frame differences: gyro in TAG2_3SVARIABLE groups, motors in TAG8_8SVB
+    // groups whose header flags the first value in its lowest bit.
+    [Fact]
+    public void BinaryLog_PackedDifferences_AreDecoded()
+    {
+        var log = new List<byte>(System.Text.Encoding.ASCII.GetBytes(
+            "H Product:Blackbox flight data recorder by Nicholas Sherlock\nH Data version:2\nH I interval:32\nH P interval:1/1\n" +
+            "H Field I name:loopIteration,time,gyroADC[0],gyroADC[1],gyroADC[2],motor[0],motor[1],motor[2],motor[3]\n" +
+            "H Field I signed:0,0,1,1,1,0,0,0,0\nH Field I predictor:0,0,0,0,0,0,0,0,0\nH Field I encoding:1,1,0,0,0,1,1,1,1\n" +
+            "H Field P predictor:6,2,1,1,1,1,1,1,1\nH Field P encoding:9,0,10,10,10,6,6,6,6\n"));
+        void Vb(long v) { for (; v >= 0x80; v >>= 7) log.Add((byte)(v | 0x80)); log.Add((byte)v); }
+        void Signed(long v) => Vb((v << 1) ^ (v >> 63));
+        log.Add((byte)'I'); Vb(0); Vb(1_000_000); Signed(0); Signed(0); Signed(0); Vb(1000); Vb(1000); Vb(1000); Vb(1000);
+        // gyro +5, -7, +3 as 5-5-4 bits; motor[0] +20 and motor[2] +5
+        log.Add((byte)'P'); Signed(4000); log.AddRange([0x4B, 0x93, 0x05]); Signed(20); Signed(5);
+        // gyro +100, -51, +40 as 8-7-7 bits; motor[3] -10
+        log.Add((byte)'P'); Signed(0); log.AddRange([0x99, 0x26, 0xA8, 0x08]); Signed(-10);
+        log.AddRange([(byte)'E', 255, .. "End of log\0"u8]);
+        string bbl = TempFile(".BFL");
+        File.WriteAllBytes(bbl, log.ToArray());
+        var parser = new BlackBoxBinaryParser();
+
+        Assert.True(parser.ParseBinaryFile(bbl));
+        var last = parser.Frames[^1];
+        Assert.Equal((3, 105L, -58L, 43L), (parser.FrameCount, last.RawValues["gyroADC[0]"], last.RawValues["gyroADC[1]"], last.RawValues["gyroADC[2]"]));
+        Assert.Equal((1020, 1000, 1005, 990), (last.Motor1, last.Motor2, last.Motor3, last.Motor4));
+        File.Delete(bbl);
+    }
+
     private const string TextLog = "H Product:Blackbox flight data recorder\nH Field I name:loopIteration,time,rcCommand[3],vbatLatest,motor[0],gyroADC[0],GPS_coord[0],GPS_coord[1]\n";
     private const string CsvLog = "loopIteration,time (us),rcCommand[3],vbatLatest,motor[0],gyroADC[0],GPS_coord[0],GPS_coord[1]\n";
     private const string Rows = "0,1000000,1200,1650,1210,-30,473977420,85455940\n1,1002000,1500,1640,1520,45,473977420,85455940\n2,1004000,1400,1630,1390,12,473977430,85455960\n";
