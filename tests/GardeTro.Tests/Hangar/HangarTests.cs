@@ -175,6 +175,10 @@ public class HangarTests : IDisposable
         Assert.Contains(confirm.GetLogicalDescendants().OfType<SelectableTextBlock>(), t => t.Text!.Contains("不是同一架"));
         Click(await ButtonOf(confirm, "取消"));
         await restore;
+        // Closing the window itself, not through its buttons, is a 取消 too.
+        restore = _mw.RestoreConfigToFcAsync(config, other);
+        (await DialogAsync<StandardConfirmDialog>()).Close();
+        await restore.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.False(_mw.ViewModel.IsWriting);
         Assert.NotEqual("配置已恢复", _mw.ViewModel.StatusText);
     }
