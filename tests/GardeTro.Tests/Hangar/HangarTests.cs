@@ -140,6 +140,20 @@ public class HangarTests : IDisposable
         await _mw.ImportConfigAsync(null, new RoutedEventArgs());
         Assert.Equal("当前配置与已有配置完全相同，无需重复导入", _mw.ViewModel.ToastMessage);
         Assert.Equal(1, StoredConfigs());
+
+        // Edited and saved while the server cannot be reached and no catalogue is cached: the
+        // drone type chosen in the wizard stays.
+        Assert.NotNull(aircraft.DroneTypeId);
+        var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        closed.Start();
+        Environment.SetEnvironmentVariable("GARDETRO_SERVER", $"http://127.0.0.1:{((System.Net.IPEndPoint)closed.LocalEndpoint).Port}");
+        closed.Stop();
+        Directory.Delete(LocalUserContext.CacheDir, true);
+        Click(((ContextMenu)_mw.Resources["AircraftContextMenu"]!).Items.OfType<MenuItem>().First(i => (i.Header as string)!.Contains("编辑")));
+        Click(await ButtonOf(await DialogAsync<StandardDetailDialog>(), "保存"));
+        await Until(() => _mw.ViewModel.ToastMessage?.EndsWith("信息已更新"));
+        using var db = ClientDbHelper.CreateDb()!;
+        Assert.Equal(aircraft.DroneTypeId, db.Aircrafts.Single().DroneTypeId);
     }
 
     [AvaloniaFact]
