@@ -55,30 +55,6 @@ public partial class MainWindow : Window
         fields.Add((settingLabel, GetString(settingLabel.Trim(), cli.RawSettings), null));
     }
 
-    // GetConfigFields の行追加（値）
-    private static void AddF(string label, object? val, List<(string, string, Color?)> fields) => AddField(label, val, fields);
-    private static void AddT(string label, object? val, List<(string, string, Color?)> fields) => AddField(label, val, fields);
-    private static void ADd(string label, object? val, List<(string, string, Color?)> fields) => AddField(label, val, fields);
-    private static void ADr(string label, object? val, List<(string, string, Color?)> fields) => AddField(label, val, fields);
-    private static void AdFl(string label, object? val, List<(string, string, Color?)> fields) => AddField(label, val, fields);
-    private static void AdFi(string label, object? val, List<(string, string, Color?)> fields) => AddField(label, val, fields);
-    private static void AdMi(string label, object? val, List<(string, string, Color?)> fields) => AddField(label, val, fields);
-    private static void AdMt(string label, object? val, List<(string, string, Color?)> fields) => AddField(label, val, fields);
-    private static void AdFsi(string label, object? val, List<(string, string, Color?)> fields) => AddField(label, val, fields);
-
-    // GetConfigFields の行追加（CLI 設定値）
-    private static void AddB(string settingLabel, FlightCliConfig cli, List<(string, string, Color?)> fields) => AddRawSetting(settingLabel, cli, fields);
-    private static void ADb(string settingLabel, FlightCliConfig cli, List<(string, string, Color?)> fields) => AddRawSetting(settingLabel, cli, fields);
-    private static void AdFb(string settingLabel, FlightCliConfig cli, List<(string, string, Color?)> fields) => AddRawSetting(settingLabel, cli, fields);
-    private static void AdMf(string settingLabel, FlightCliConfig cli, List<(string, string, Color?)> fields) => AddRawSetting(settingLabel, cli, fields);
-    private static void AdMb(string settingLabel, FlightCliConfig cli, List<(string, string, Color?)> fields) => AddRawSetting(settingLabel, cli, fields);
-    private static void AdRv(string settingLabel, FlightCliConfig cli, List<(string, string, Color?)> fields) => AddRawSetting(settingLabel, cli, fields);
-    private static void AdBv(string settingLabel, FlightCliConfig cli, List<(string, string, Color?)> fields) => AddRawSetting(settingLabel, cli, fields);
-    private static void AdOb(string settingLabel, FlightCliConfig cli, List<(string, string, Color?)> fields) => AddRawSetting(settingLabel, cli, fields);
-    private static void AdOv(string settingLabel, FlightCliConfig cli, List<(string, string, Color?)> fields) => AddRawSetting(settingLabel, cli, fields);
-    private static void AdFs(string settingLabel, FlightCliConfig cli, List<(string, string, Color?)> fields) => AddRawSetting(settingLabel, cli, fields);
-    private static void AdFsb(string settingLabel, FlightCliConfig cli, List<(string, string, Color?)> fields) => AddRawSetting(settingLabel, cli, fields);
-
     /// <summary>長さ付きASCII文字列を読み取る</summary>
     internal static string ReadString(byte[] data, ref int offset)
     {
