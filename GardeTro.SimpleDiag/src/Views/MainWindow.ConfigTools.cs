@@ -305,7 +305,7 @@ public partial class MainWindow : Window
 
     #endregion
 
-    #region 配置黑盒导入 (Phase 84)
+    #region 配置黑盒导入
 
     /// <summary>
     /// 批量导入黑盒日志到指定配置下（文件选择器可多选）
