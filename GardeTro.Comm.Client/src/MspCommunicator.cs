@@ -946,7 +946,7 @@ namespace GardeTro.Comm.Client
                     case MspState.Size:
                         _receiveBuffer.RemoveAt(0);
                         _payloadSize = b & 0xFF;
-                        _crc = (byte)b;
+                        _crc = b;
                         // The v1 path clears the payload at the size byte, before any payload
                         // bytes are added.
                         _payload.Clear();
@@ -970,7 +970,7 @@ namespace GardeTro.Comm.Client
                             break;
                         }
                         _messageCode = b & 0xFF;
-                        _crc ^= (byte)b;
+                        _crc ^= b;
                         _state = MspState.Payload;
                         // A zero-length payload goes straight to the checksum.
                         if (_payloadSize == 0)
@@ -991,7 +991,7 @@ namespace GardeTro.Comm.Client
                             {
                                 byte pb = _receiveBuffer[i];
                                 _payload.Add(pb);
-                                _crc = _isV2 ? Crc8DvbS2(_crc, pb) : (byte)(_crc ^ pb); // MSP v1: checksum = size ^ cmd ^ payload[0] ^ ...
+                                _crc = _isV2 ? Crc8DvbS2(_crc, pb) : (byte)(_crc ^ pb); // v2: CRC8 DVB-S2; v1: size ^ cmd ^ payload[0] ^ ...
                             }
                             _receiveBuffer.RemoveRange(0, _payloadSize);
                             _state = MspState.Checksum;
@@ -1008,7 +1008,7 @@ namespace GardeTro.Comm.Client
                         if (_receiveBuffer.Count >= 1)
                         {
                             _receiveBuffer.RemoveAt(0);
-                            _crcReceived = (byte)b;
+                            _crcReceived = b;
 
                             if (_crcReceived == _crc)
                             {
