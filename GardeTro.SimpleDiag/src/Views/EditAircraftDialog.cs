@@ -251,10 +251,6 @@ public static class EditAircraftDialog
             .WithConfirmText("保存")
             .WithContent(scrollViewer);
 
-        var typesLoaded = false;
-        var brandsLoaded = false;
-        var framesLoaded = false;
-
         // 右键菜单：可编辑输入框用标准菜单，只读框只提供复制和全选
         builder.Opened += async (_, _) =>
         {
@@ -283,7 +279,6 @@ public static class EditAircraftDialog
                     // The view model swaps in a new collection, so the combo must be pointed at it
                     // again.
                     droneTypeCombo.ItemsSource = vm.DroneTypes;
-                    typesLoaded = true;
 
                     // 回填原机型，未设置时选中"自组飞机"
                     if (!string.IsNullOrWhiteSpace(aircraft.DroneTypeId))
@@ -302,7 +297,6 @@ public static class EditAircraftDialog
                     brand.AddRange(brands);
                     vm.Brands = new ObservableCollection<BrandItem>(brand);
                     brandCombo.ItemsSource = vm.Brands;
-                    brandsLoaded = true;
 
                     // 按 BrandId 或 Slug 回填原品牌
                     if (!string.IsNullOrWhiteSpace(aircraft.BrandId))
@@ -319,7 +313,6 @@ public static class EditAircraftDialog
                     fnameAll.AddRange(fnames);
                     vm.FrameNames = new ObservableCollection<FrameNameItem>(fnameAll);
                     frameCombo.ItemsSource = vm.FrameNames;
-                    framesLoaded = true;
 
                     // 按 Slug 或 FrameNameId 匹配，匹配不上时显示原文本
                     if (!string.IsNullOrWhiteSpace(aircraft.FrameNameSlug))
@@ -407,7 +400,7 @@ public static class EditAircraftDialog
             var selectedType = droneTypeCombo.SelectedItem as DroneTypeItem;
             // The custom-build entry exists only in the UI and is saved as null, which is also
             // what makes the load path select it again.
-            if (typesLoaded)
+            if (vm.DroneTypes.Count > 0)
                 aircraft.DroneTypeId = selectedType?.DroneTypeId == CustomBuildId ? null : selectedType?.DroneTypeId;
 
             var selectedBrand = brandCombo.SelectedItem as BrandItem;
@@ -415,7 +408,7 @@ public static class EditAircraftDialog
             // into the editable combo is stored as-is when no item is selected. Loading matches
             // either BrandId or Slug, so a stored slug is selected again on the next open. When the
             // brand list never loaded and nothing was typed, the stored value is kept.
-            if (brandsLoaded || !string.IsNullOrWhiteSpace(brandCombo.Text))
+            if (vm.Brands.Count > 0 || !string.IsNullOrWhiteSpace(brandCombo.Text))
                 aircraft.BrandId = selectedBrand?.BrandId == CustomBrandId ? null
                     : selectedBrand?.BrandId ?? (string.IsNullOrWhiteSpace(brandCombo.Text?.Trim()) ? null : brandCombo.Text.Trim());
 
@@ -425,7 +418,7 @@ public static class EditAircraftDialog
             // equals the custom entry's own label. Otherwise the preset's Slug is stored, falling
             // back to the typed text when nothing is selected or the Slug is null. When the frame
             // list never loaded and nothing was typed, the stored value is kept.
-            if (framesLoaded || !string.IsNullOrWhiteSpace(fnameText))
+            if (vm.FrameNames.Count > 0 || !string.IsNullOrWhiteSpace(fnameText))
                 aircraft.FrameNameSlug = selectedFname?.FrameNameId == CustomFrameId
                     ? (string.IsNullOrWhiteSpace(fnameText) || fnameText == "🔧 自定义" ? null : fnameText)
                     : (selectedFname?.Slug ?? (string.IsNullOrWhiteSpace(fnameText) ? null : fnameText));
