@@ -122,12 +122,6 @@ public partial class LoginViewModel : ObservableObject
                 var result = await _api.RegisterAsync(UserName, DisplayName, Password);
                 if (result?.Success == true && result.Data != null)
                 {
-                    if (!string.IsNullOrEmpty(boundUserId) &&
-                        !string.Equals(boundUserId, result.Data.UserId, StringComparison.OrdinalIgnoreCase))
-                    {
-                        ErrorMessage = "该终端已绑定到其他用户，不允许注册新用户";
-                        return;
-                    }
                     var session = new UserSession
                     {
                         UserId = result.Data.UserId,
