@@ -108,8 +108,7 @@ public partial class MainWindow : Window
             while (DateTime.UtcNow - startTime < timeout)
             {
                 await Task.Delay(80);
-                if (gotResponse &&
-                    (DateTime.UtcNow - lastLineTime > TimeSpan.FromMilliseconds(500) && lines.Count > 0))
+                if (gotResponse && DateTime.UtcNow - lastLineTime > TimeSpan.FromMilliseconds(500))
                     break;
             }
 
