@@ -1098,7 +1098,7 @@ public class CliConfigParser
         TrySet(aux, raw, "stick_deadband_threshold", v => aux.StickDeadbandThreshold = v);
         {
             var sce = GetRawString(raw, "stick_commands_enable");
-            if (!string.IsNullOrEmpty(sce)) aux.StickCommandsEnabled = !ParseBool(sce);
+            if (!string.IsNullOrEmpty(sce)) aux.StickCommandsEnabled = ParseBool(sce);
         }
         TrySet(aux, raw, "rc_smoothing_setpoint_cutoff", v => aux.RcSmoothingSetpointCutoff = v);
         TrySet(aux, raw, "rc_smoothing_throttle_cutoff", v => aux.RcSmoothingThrottleCutoff = v);

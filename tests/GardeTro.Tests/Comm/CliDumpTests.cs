@@ -48,6 +48,7 @@ public class CliDumpTests
         var fc = new FcSettings();
         fc.Master["gyro_cal_on_first_arm"] = "ON";
         fc.Profiles[0]["iterm_rotation"] = "ON";
+        fc.Master["stick_commands_enable"] = "OFF";
         var cli = new CliConfigParser().ParseContent(fc.Dump().Replace("rxfail 3 a", "rxfail 3 h\r\nrxfail 5 s 1500"));
 
         var pid0 = CliConfigParser.BuildPidConfig(cli, 0);
@@ -57,6 +58,7 @@ public class CliDumpTests
         string[] rxfail = ["rxfail 0 a", "rxfail 1 a", "rxfail 2 a", "rxfail 3 h", "rxfail 5 s 1500"];
         Assert.Equal(rxfail, RxFail(CliConfigParser.BuildReceiverConfig(cli).ToCliCommands()));
         Assert.Equal(rxfail, RxFail(CliConfigParser.BuildGPSRescueConfig(cli).ToCliCommands()));
+        Assert.Contains("set stick_commands_enable = OFF", CliConfigParser.BuildAuxChannelsConfig(cli).ToCliCommands());
         var master = CliConfigParser.BuildMasterConfig(cli).ToCliCommands();
         foreach (var line in new[] { "gyro_cal_on_first_arm = ON", "acc_hardware = AUTO", "dyn_notch_count = 3", "dyn_notch_q = 300", "dyn_notch_min_hz = 100", "dyn_notch_max_hz = 600" })
             Assert.Contains("set " + line, master);
