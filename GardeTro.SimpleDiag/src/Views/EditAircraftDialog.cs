@@ -251,6 +251,20 @@ public static class EditAircraftDialog
             .WithConfirmText("保存")
             .WithContent(scrollViewer);
 
+        // The name is checked before the dialog closes, so an empty name shows the error panel in
+        // the open dialog and the other edits stay.
+        builder.ClearBottomButtons();
+        var cancelBtn = new Button { Content = "取消", MinWidth = 90, Cursor = new Cursor(StandardCursorType.Hand) };
+        cancelBtn.Click += (_, _) => builder.CloseDialog(false);
+        var saveBtn = new Button { Content = "保存", MinWidth = 90, Cursor = new Cursor(StandardCursorType.Hand), Classes = { "primary-btn" } };
+        saveBtn.Click += (_, _) =>
+        {
+            if (string.IsNullOrWhiteSpace(vm.AircraftName)) { vm.ErrorMessage = "请输入飞机名称"; vm.HasError = true; }
+            else builder.CloseDialog(true);
+        };
+        builder.AddBottomButton(cancelBtn);
+        builder.AddBottomButton(saveBtn);
+
         // 右键菜单：可编辑输入框用标准菜单，只读框只提供复制和全选
         builder.Opened += async (_, _) =>
         {
@@ -368,8 +382,8 @@ public static class EditAircraftDialog
         var confirmed = await builder.ShowAsync();
         if (confirmed)
         {
-            // Validation runs after the dialog has closed. An empty name leaves the record
-            // untouched and returns false.
+            // Save has already refused an empty name; should one still get here, the record is
+            // left untouched and false is returned.
             if (string.IsNullOrWhiteSpace(vm.AircraftName))
             {
                 vm.ErrorMessage = "请输入飞机名称";

@@ -150,7 +150,14 @@ public class HangarTests : IDisposable
         closed.Stop();
         Directory.Delete(LocalUserContext.CacheDir, true);
         Click(((ContextMenu)_mw.Resources["AircraftContextMenu"]!).Items.OfType<MenuItem>().First(i => (i.Header as string)!.Contains("编辑")));
-        Click(await ButtonOf(await DialogAsync<StandardDetailDialog>(), "保存"));
+        var edit = await DialogAsync<StandardDetailDialog>();
+        // A cleared name is refused in the open dialog; the name typed back in then saves.
+        var name = edit.GetLogicalDescendants().OfType<TextBox>().First(t => t.Text == aircraft.DisplayName);
+        name.Text = "";
+        Click(await ButtonOf(edit, "保存"));
+        Assert.True(edit.IsVisible && edit.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "请输入飞机名称" && t.IsEffectivelyVisible));
+        name.Text = aircraft.DisplayName;
+        Click(await ButtonOf(edit, "保存"));
         await Until(() => _mw.ViewModel.ToastMessage?.EndsWith("信息已更新"));
         using var db = ClientDbHelper.CreateDb()!;
         Assert.Equal(aircraft.DroneTypeId, db.Aircrafts.Single().DroneTypeId);
