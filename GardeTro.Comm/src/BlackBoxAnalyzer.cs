@@ -1384,10 +1384,10 @@ namespace GardeTro.Comm
         private static string FormatDouble(double value)
         {
             // NaN and both infinities are all written as the text "NaN". G17 keeps enough digits
-            // to round-trip the double.
+            // to round-trip the double, with a decimal point whatever the system's culture.
             if (double.IsNaN(value) || double.IsInfinity(value))
                 return "NaN";
-            return value.ToString("G17");
+            return value.ToString("G17", System.Globalization.CultureInfo.InvariantCulture);
         }
 
         /// <summary>

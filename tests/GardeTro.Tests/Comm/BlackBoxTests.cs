@@ -95,8 +95,13 @@ public class BlackBoxTests
         Assert.True(await analyzer.LoadFileAsync(path));
 
         Assert.True(await analyzer.ExportToCsvAsync(csv));
-        Assert.True(await analyzer.ExportToRawCsvAsync(raw));
+        // A comma as the system's decimal separator does not split the computed columns.
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try { Assert.True(await analyzer.ExportToRawCsvAsync(raw)); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
         string[] rows = File.ReadAllLines(csv), rawRows = File.ReadAllLines(raw);
+        Assert.Equal(rawRows[0].Split(',').Length, rawRows[^1].Split(',').Length);
         Assert.Equal(("loopIteration,time,rcCommand[3],vbatLatest,gyroADC[0],motor[0],GPS_coord[0],GPS_coord[1]", "2,1004000,1400,1630,12,1390,473977430,85455960"), (rows[0], rows[^1]));
         Assert.Equal((4, "2,1004000,1400,1630,12,1390,473977430,85455960,"), (rawRows.Length, rawRows[^1][..47]));
         File.Delete(path);
