@@ -540,6 +540,10 @@ namespace GardeTro.Comm
                 return;
             }
             
+            // A finished playback leaves the index at the end; Play then starts again from the
+            // first frame.
+            if (_currentFrameIndex >= _frames.Count) _currentFrameIndex = 0;
+
             // 计算播放时间范围
             if (_frames.Count > 1)
             {
@@ -1751,9 +1755,8 @@ namespace GardeTro.Comm
                     // Guard for the one-based formula; the index range check above already keeps
                     // it at or below 100.
                     if (progress > 100) progress = 100;
-                    // The time sent here is the frame's stored Time in seconds, not relative to
-                    // the first frame as the CurrentTime property is.
-                    currentTime = _frames[_currentFrameIndex].Time / 1000.0;
+                    // Relative to the first frame, as TotalTime is.
+                    currentTime = (_frames[_currentFrameIndex].Time - _frames[0].Time) / 1000.0;
                 }
                 else if (_currentFrameIndex == _frames.Count)
                 {

@@ -110,6 +110,30 @@ public class BlackBoxTests
     }
 
     [Fact]
+    public async Task Playback_RunsAgainAfterTheEnd_WithTimesFromTheFirstFrame()
+    {
+        string csv = TempFile(".csv");
+        File.WriteAllText(csv, CsvLog + Rows);
+        var analyzer = new BlackBoxAnalyzer();
+        Assert.True(await analyzer.LoadFileAsync(csv));
+        int played = 0;
+        var progress = new List<PlaybackProgress>();
+        analyzer.FrameUpdated += (_, _) => played++;
+        analyzer.PlaybackProgressChanged += (_, p) => { lock (progress) progress.Add(p); };
+
+        foreach (int total in new[] { 3, 6 })
+        {
+            analyzer.Play();
+            for (int i = 0; i < 100 && (played < total || analyzer.PlaybackState != PlaybackState.Stopped); i++) await Task.Delay(50);
+            Assert.Equal((total, PlaybackState.Stopped), (played, analyzer.PlaybackState));
+        }
+        // The first frame (at 1 s) is at 0 of the log's 0.004 s.
+        Assert.Equal(0.0, progress[0].CurrentTime);
+        Assert.All(progress, p => Assert.InRange(p.CurrentTime, 0, p.TotalTime));
+        File.Delete(csv);
+    }
+
+    [Fact]
     public async Task NextLog_ReplacesThePrevious()
     {
         string csv = TempFile(".csv"), bbl = TempFile(".bbl");
