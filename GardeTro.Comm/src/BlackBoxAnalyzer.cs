@@ -496,7 +496,7 @@ namespace GardeTro.Comm
             _eventMarkers.Add(new EventMarker { Time = 50.0, Type = "disarm", Description = "电机停止" });
 
             // 计算统计
-            _statistics = _parser.CalculateStatistics();
+            _statistics = CalculateStatisticsFromFrames();
             _summary = new BlackBoxSummary
             {
                 LogCount = 1,

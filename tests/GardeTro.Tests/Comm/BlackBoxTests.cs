@@ -148,6 +148,8 @@ public class BlackBoxTests
         Assert.Equal(250, analyzer.Statistics.TotalFrames);
         Assert.True(await analyzer.LoadFileAsync(csv));
         Assert.Equal((3, 3), (analyzer.FrameCount, analyzer.Statistics.TotalFrames));
+        analyzer.GenerateMockData(1, 10);
+        Assert.Equal((10, 10), (analyzer.FrameCount, analyzer.Statistics.TotalFrames));
         File.Delete(csv);
         File.Delete(bbl);
     }
