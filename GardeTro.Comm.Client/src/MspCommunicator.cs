@@ -34,10 +34,9 @@ namespace GardeTro.Comm.Client
         public const byte MSP_DATAFLASH_READ = 71;
         public const byte MSP_DATAFLASH_ERASE = 72;
         /// <summary>
-        /// This shares the value 2 with MSP_FC_VARIANT. Which one is meant depends on whether it
-        /// goes through SendMspCommand or SendMspV2Command.
+        /// A 16-bit MSPv2 code, so it goes through SendMspV2Command.
         /// </summary>
-        public const byte MSP2_GET_TEXT = 2;
+        public const ushort MSP2_GET_TEXT = 0x3006;
         public const byte MSP_OSD = 216;
 
         // MSP 波特率列表
@@ -383,7 +382,7 @@ namespace GardeTro.Comm.Client
         }
 
         /// <summary>发送 MSP v2 命令</summary>
-        public void SendMspV2Command(byte function, byte[] payload = null)
+        public void SendMspV2Command(ushort function, byte[] payload = null)
         {
             if (_serialPort == null || !_serialPort.IsOpen)
             {
@@ -404,8 +403,8 @@ namespace GardeTro.Comm.Client
                 // $ X < [FLAG=0x00] [CMD_L] [CMD_H] [SIZE_L] [SIZE_H] [PAYLOAD...] [CHECKSUM]
                 // Checksum = CRC8 DVB-S2 over FLAG, CMD, SIZE and payload
                 byte checksum = Crc8DvbS2(0, 0x00); // FLAG = 0x00
-                checksum = Crc8DvbS2(checksum, function); // CMD low
-                checksum = Crc8DvbS2(checksum, 0x00); // CMD high
+                checksum = Crc8DvbS2(checksum, (byte)(function & 0xFF)); // CMD low
+                checksum = Crc8DvbS2(checksum, (byte)(function >> 8)); // CMD high
                 checksum = Crc8DvbS2(checksum, (byte)(size & 0xFF));
                 checksum = Crc8DvbS2(checksum, (byte)((size >> 8) & 0xFF));
                 foreach (byte b in payload)
@@ -421,8 +420,8 @@ namespace GardeTro.Comm.Client
                 packet[idx++] = 0x58; // 'X'
                 packet[idx++] = 0x3C; // '<'  direction: to FC
                 packet[idx++] = 0x00;                      // flag
-                packet[idx++] = function;                  // command low
-                packet[idx++] = 0x00;                      // command high
+                packet[idx++] = (byte)(function & 0xFF);   // command low
+                packet[idx++] = (byte)(function >> 8);     // command high
                 packet[idx++] = (byte)(size & 0xFF);      // size low
                 packet[idx++] = (byte)((size >> 8) & 0xFF); // size high
                 if (size > 0)
