@@ -249,21 +249,16 @@ public static class EditAircraftDialog
         var builder = StandardDetailDialog
             .Create("修改飞机信息", owner, "✈️", 580, 780)
             .WithConfirmText("保存")
+            // The name is checked before the dialog closes, so an empty name shows the error panel
+            // in the open dialog and the other edits stay.
+            .WithConfirmValidator(() =>
+            {
+                if (!string.IsNullOrWhiteSpace(vm.AircraftName)) return true;
+                vm.ErrorMessage = "请输入飞机名称";
+                vm.HasError = true;
+                return false;
+            })
             .WithContent(scrollViewer);
-
-        // The name is checked before the dialog closes, so an empty name shows the error panel in
-        // the open dialog and the other edits stay.
-        builder.ClearBottomButtons();
-        var cancelBtn = new Button { Content = "取消", MinWidth = 90, Cursor = new Cursor(StandardCursorType.Hand) };
-        cancelBtn.Click += (_, _) => builder.CloseDialog(false);
-        var saveBtn = new Button { Content = "保存", MinWidth = 90, Cursor = new Cursor(StandardCursorType.Hand), Classes = { "primary-btn" } };
-        saveBtn.Click += (_, _) =>
-        {
-            if (string.IsNullOrWhiteSpace(vm.AircraftName)) { vm.ErrorMessage = "请输入飞机名称"; vm.HasError = true; }
-            else builder.CloseDialog(true);
-        };
-        builder.AddBottomButton(cancelBtn);
-        builder.AddBottomButton(saveBtn);
 
         // 右键菜单：可编辑输入框用标准菜单，只读框只提供复制和全选
         builder.Opened += async (_, _) =>

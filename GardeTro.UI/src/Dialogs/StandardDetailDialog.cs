@@ -25,6 +25,8 @@ public class StandardDetailDialog : Window
     private readonly StackPanel _buttonPanel;
     private string _confirmText = "确定";
     private string _cancelText = "取消";
+    // Asked by the default confirm button; false keeps the dialog open.
+    private Func<bool>? _confirmValidator;
     private bool _showMinimize = true;
     private bool _showMaximize = true;
     private readonly Button? _minBtn;
@@ -267,6 +269,15 @@ public class StandardDetailDialog : Window
         return this;
     }
 
+    /// <summary>
+    /// Asked when the default confirm button is pressed; false keeps the dialog open.
+    /// </summary>
+    public StandardDetailDialog WithConfirmValidator(Func<bool> validator)
+    {
+        _confirmValidator = validator;
+        return this;
+    }
+
     public StandardDetailDialog WithCancelText(string text)
     {
         _cancelText = text;
@@ -399,7 +410,7 @@ public class StandardDetailDialog : Window
 
             // Added after cancel, so in the right-aligned row confirm sits rightmost.
             var confirmBtn = CreateButton(_confirmText, true, false);
-            confirmBtn.Click += (_, _) => CloseDialog(true);
+            confirmBtn.Click += (_, _) => { if (_confirmValidator?.Invoke() != false) CloseDialog(true); };
             _buttonPanel.Children.Add(confirmBtn);
         }
     }
